@@ -1,0 +1,19 @@
+namespace QuareLia.Windows.Context;
+
+/// <summary>
+/// Per-app overrides for the "stuff after the caret" padding. Null = global default.
+/// </summary>
+public sealed record CaretOverrides(
+    bool? TolerateCaretLagTail = null,
+    bool? AppendSpaceAtNewlineEnd = null,
+    bool? AxValueSplitsInlineEmoji = null,
+    bool? AxValueSpellsInlineEmojiShortcode = null,
+    bool? AxValueDropsBlockNewlines = null,
+    bool? AxValueOmitsInlineEmoji = null,
+    bool? AxSelectionDropsBlockNewlines = null);
+
+/// <summary>
+/// Per-app overrides for in-place paragraph correction. Null = global default.
+/// </summary>
+public sealed record ParagraphOverrides(
+    bool? SnapTrailingBlankLineOvershoot = null);

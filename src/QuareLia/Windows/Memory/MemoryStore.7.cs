@@ -1,0 +1,5 @@
+namespace QuareLia.Windows.Memory;
+
+internal sealed partial class MemoryStore : IDisposable
+{
+}

@@ -1,0 +1,25 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using Windows.Win32.Graphics.Direct2D;
+using Windows.Win32.Graphics.Direct2D.Common;
+using Windows.Win32.Foundation;
+using Windows.Win32.Graphics.DirectWrite;
+
+namespace Windows.Win32
+{
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.333+1404ffd3a1.RR")]
+    [SuppressMessage("Interoperability", "CA1421:代码使用 \"CA1422\" 所指示的某些 API，并将在未来版本中移除对这些 API 的支持", Justification = "CsWin32 manager-only")]
+    internal static class Graphics_Direct2D_ID2D1TessellationSink_Extensions
+    {
+        [global::System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
+        internal static unsafe void AddTriangles(this Windows.Win32.Graphics.Direct2D.ID2D1TessellationSink @this, global::System.ReadOnlySpan<global::Windows.Win32.Graphics.Direct2D.D2D1_TRIANGLE> triangles)
+        {
+            // Pointer and count both come from the same span. An empty span passes a null pointer
+            // with a count of zero.
+            fixed (Windows.Win32.Graphics.Direct2D.D2D1_TRIANGLE* ptriangles = &triangles.GetPinnableReference())
+            {
+                @this.AddTriangles(ptriangles, (uint)triangles.Length);
+            }
+        }
+    }
+}

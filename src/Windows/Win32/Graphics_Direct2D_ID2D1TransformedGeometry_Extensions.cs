@@ -1,0 +1,25 @@
+using System.Diagnostics.CodeAnalysis;
+using Windows.Win32.Graphics.Direct2D;
+using Windows.Win32.Graphics.Direct2D.Common;
+using Windows.Win32.Foundation;
+using Windows.Win32.Graphics.DirectWrite;
+
+namespace Windows.Win32
+{
+    [global::System.CodeDom.Compiler.GeneratedCode("Microsoft.Windows.CsWin32", "0.3.333+1404ffd3a1.RR")]
+    [SuppressMessage("Interoperability", "CA1421:代码使用 \"CA1422\" 所指示的某些 API，并将在未来版本中移除对这些 API 的支持", Justification = "CsWin32 manager-only")]
+    internal static class Graphics_Direct2D_ID2D1TransformedGeometry_Extensions
+    {
+        /// <summary>
+        /// The matrix is written through the pinned pointer straight into the caller's out
+        /// variable.
+        /// </summary>
+        internal static unsafe void GetTransform(this Windows.Win32.Graphics.Direct2D.ID2D1TransformedGeometry @this, out global::Windows.Win32.Graphics.Direct2D.Common.D2D_MATRIX_3X2_F transform)
+        {
+            fixed (global::Windows.Win32.Graphics.Direct2D.Common.D2D_MATRIX_3X2_F* ptransform = &transform)
+            {
+                @this.GetTransform(ptransform);
+            }
+        }
+    }
+}
