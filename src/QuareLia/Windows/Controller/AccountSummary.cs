@@ -216,3 +216,11 @@ internal sealed record AccountSummary(
     internal static string MonthDayPattern(CultureInfo culture) =>
         culture.DateTimeFormat.MonthDayPattern.Replace("MMMM", "MMM");
 }
+
+/// <summary>How close one feature is to its cap, as its meter colours it.</summary>
+internal enum AccountUsageLevel
+{
+    Normal,
+    High,
+    Full,
+}

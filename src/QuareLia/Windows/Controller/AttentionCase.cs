@@ -54,3 +54,13 @@ internal sealed record AttentionCase(
         or AttentionKind.QuotaReached
         or AttentionKind.FreeQuotaReached;
 }
+
+/// <summary>Which account condition the attention window is about.</summary>
+internal enum AttentionKind
+{
+    SessionExpired,
+    LegalConsentNeeded,
+    SubscriptionInactive,
+    QuotaReached,
+    FreeQuotaReached,
+}

@@ -4,6 +4,17 @@ using QuareLia.Windows.Monitoring;
 
 namespace QuareLia.Windows.Controller;
 
+/// <summary>The account attention window as the coordinator drives it.</summary>
+internal interface IAttentionWindowPresenting
+{
+    /// <summary>Raised with the action the user chose, including closing the window.</summary>
+    Action<AttentionActionKind>? OnAction { get; set; }
+
+    void Show(AttentionContent content);
+
+    void Hide();
+}
+
 /// <summary>
 /// Decides what the account window shows — first what is presented, then what that
 /// presentation means.
@@ -118,12 +129,12 @@ internal sealed class AttentionCoordinator
             isPro: auth.IsPro,
             capResetsAt: capResetsAt,
             now: now(),
-            hasLegalConsent: auth.NeedsLegalConsent,
-            quota: auth.Quota,
+            needsLegalConsent: auth.NeedsLegalConsent,
+            freeQuota: auth.Quota,
             entitlementKnown: auth.EntitlementKnown,
             legalStatusKnown: auth.LegalStatusKnown || (settleWindow?.Expired ?? false),
             capMonthly: capMonthly(),
-            quotaUnverified: auth.FreeQuotaUnverified);
+            freeQuotaUnverified: auth.FreeQuotaUnverified);
 
     /// <summary>
     /// A sign-in without a decided legal status stays unjudged for a bounded moment:
@@ -171,7 +182,7 @@ internal sealed class AttentionCoordinator
     // read is evaluated as already rendered.
     private void Observe(AttentionCase? current)
     {
-        if (!IsUndecided(current)) policy.Evaluate(current, presentationRendered: true);
+        if (!IsUndecided(current)) policy.Evaluate(current, presentationBlocked: true);
     }
 
     private int settleGeneration;
@@ -235,7 +246,7 @@ internal sealed class AttentionCoordinator
         }
         // A first cross still goes through Evaluate(); a case that
         // stayed on screen stays withdrawn until it leaves.
-        switch (policy.Evaluate(current, presentationRendered: false))
+        switch (policy.Evaluate(current, presentationBlocked: false))
         {
             case AttentionTransition.Show(var attentionCase):
                 Present(attentionCase);
@@ -447,7 +458,7 @@ internal sealed class AttentionCoordinator
         showing = attentionCase;
         coveredCap = coveringCap;
         window.Show(AttentionPresentation.Content(attentionCase, now(),
-            generalSupportContact: auth.Plan is AccountPlan.Free && !auth.FreeQuotaUnverified));
+            free: auth.Plan is AccountPlan.Free && !auth.FreeQuotaUnverified));
     }
 
     private void Hide()
@@ -457,14 +468,14 @@ internal sealed class AttentionCoordinator
         window.Hide();
     }
 
-    private void Handle(QuareLia.Windows.UI.AttentionActionKind kind)
+    private void Handle(AttentionActionKind kind)
     {
         switch (kind)
         {
             // Both actions hand off (sign-in to the browser, upgrade to the account's
             // plan page), so the window has nothing left to present.
-            case QuareLia.Windows.UI.AttentionActionKind.SignIn: auth.SignIn(); break;
-            case QuareLia.Windows.UI.AttentionActionKind.OpenUpgrade: auth.OpenPlanManagement(); break;
+            case AttentionActionKind.SignIn: auth.SignIn(); break;
+            case AttentionActionKind.OpenUpgrade: auth.OpenPlanManagement(); break;
         }
 
         Finish();

@@ -13,6 +13,14 @@ internal sealed record AttentionContent(
     string? Caption,
     bool ActivatesApp = true);
 
+/// <summary>What an attention flyout's button asks for.</summary>
+internal enum AttentionActionKind
+{
+    SignIn,
+    OpenUpgrade,
+    Dismiss,
+}
+
 /// <summary>One button of an attention flyout, and what it asks Core to do.</summary>
 internal sealed record AttentionAction(string Label, AttentionActionKind Kind);
 

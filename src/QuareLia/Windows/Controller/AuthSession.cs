@@ -820,7 +820,7 @@ internal sealed partial class AuthSession
             {
                 Failure = error is BackendException device && device.IsDeviceLimit
                     ? SignInFailure.DeviceLimitReached
-                    : SignInFailure.Exchange;
+                    : SignInFailure.ExchangeFailed;
                 failed = !IsSignedIn;
             }
             DevelopmentDiagnostics.ErrorLine("code exchange failed: " + error.GetType().Name);
@@ -880,6 +880,24 @@ internal sealed partial class AuthSession
                 signInPolls.Remove(state);
             stop.Dispose();
         }
+    }
+
+    /// <summary>
+    /// One poll for a started sign-in: null once its attempt is gone, true when a code not seen
+    /// before came back and was redeemed, false while the browser has not answered.
+    /// </summary>
+    private async Task<bool?> PollOnceAsync(string state, CancellationToken token)
+    {
+        ExpireSignInAttempts();
+        if (client is null || attempts.FirstOrDefault(attempt => attempt.Pkce.State == state) is not { } attempt) { return null; }
+        string? code;
+        try { code = await client.PollSignInAsync(attempt.Pkce.Verifier, token); }
+        catch (Exception) when (!token.IsCancellationRequested) { return false; }
+        // A code already redeemed for this attempt is not exchanged a second time.
+        if (code is null || lastPolledCodes.GetValueOrDefault(state) == code) { return false; }
+        lastPolledCodes[state] = code;
+        await CompleteSignInAsync(code, attempt.Pkce.Verifier, polled: true);
+        return true;
     }
 
     private void PruneSignInPolls()

@@ -26,7 +26,8 @@ internal sealed record BackendUser(string Email, string FirstName, string LastNa
 internal sealed record BackendLegalStatus([property: JsonRequired] bool UpToDate);
 internal sealed record FreePopupClaim(string ClaimToken);
 
-internal sealed class BackendException(string message, HttpStatusCode? statusCode = null, bool isDeviceLimit = false) : Exception(message)
+internal sealed class BackendException(HttpStatusCode? statusCode = null, Exception? innerException = null, bool isDeviceLimit = false)
+    : Exception(statusCode is { } status ? $"HTTP {(int)status}" : null, innerException)
 {
     internal HttpStatusCode? StatusCode { get; } = statusCode;
     /// <summary>

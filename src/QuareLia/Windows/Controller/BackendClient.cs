@@ -75,7 +75,7 @@ internal sealed class BackendClient
 
     /// <summary>Rotates the session at /user/refresh-token. The body carries the
     /// camelCase refreshToken, and new tokens come back.</summary>
-    internal Task<BackendTokens> RefreshAsync(string refreshToken, CancellationToken token)
+    internal Task<BackendTokens> RefreshAsync(string refreshToken, CancellationToken token = default)
     {
         return SendJsonAsync<BackendTokens>(
             "user/refresh-token", new { refreshToken }, bearer: null, token);
@@ -83,27 +83,27 @@ internal sealed class BackendClient
 
     /// <summary>Logs out at /user/logout and closes the refresh session named in the
     /// body.</summary>
-    internal async Task LogoutAsync(string refreshToken, string bearer, CancellationToken token)
+    internal async Task LogoutAsync(string refreshToken, string bearer, CancellationToken token = default)
     {
         await SendAsync("user/logout", HttpMethod.Post, new { refreshToken }, bearer, token);
     }
 
     /// <summary>Deletes the authenticated account at /user. The bearer is required, and
     /// the body is <c>{"confirmEmail":"…"}</c>.</summary>
-    internal async Task DeleteAccountAsync(string confirmEmail, string bearer, CancellationToken token)
+    internal async Task DeleteAccountAsync(string confirmEmail, string bearer, CancellationToken token = default)
     {
         await SendAsync("user", HttpMethod.Delete, new { confirmEmail }, bearer, token);
     }
 
     /// <summary>Reads the subscription from /billing/subscription.</summary>
-    internal Task<BackendSubscription> GetSubscriptionAsync(string bearer, CancellationToken token)
+    internal Task<BackendSubscription> GetSubscriptionAsync(string bearer, CancellationToken token = default)
     {
         return SendJsonAsync<BackendSubscription>(
             "billing/subscription", body: null, bearer, token, HttpMethod.Get);
     }
 
     /// <summary>Reads the free tier's quota from /llm/quota.</summary>
-    internal Task<FreeQuota> GetQuotaAsync(string bearer, CancellationToken token)
+    internal Task<FreeQuota> GetQuotaAsync(string bearer, CancellationToken token = default)
     {
         return SendJsonAsync<FreeQuota>(
             "llm/quota", body: null, bearer, token, HttpMethod.Get);
@@ -130,21 +130,21 @@ internal sealed class BackendClient
     }
 
     /// <summary>GET /user/me: reads the signed-in user.</summary>
-    internal Task<BackendUser> GetUserAsync(string bearer, CancellationToken token)
+    internal Task<BackendUser> GetUserAsync(string bearer, CancellationToken token = default)
     {
         return SendJsonAsync<BackendUser>(
             "user/me", body: null, bearer, token, HttpMethod.Get);
     }
 
     /// <summary>GET /legal/status: reads the consent status.</summary>
-    internal Task<BackendLegalStatus> GetLegalStatusAsync(string bearer, CancellationToken token)
+    internal Task<BackendLegalStatus> GetLegalStatusAsync(string bearer, CancellationToken token = default)
     {
         return SendJsonAsync<BackendLegalStatus>(
             "legal/status", body: null, bearer, token, HttpMethod.Get);
     }
 
     /// <summary>Asks the server to reconcile billing after a checkout.</summary>
-    internal async Task ReconcileAsync(string bearer, CancellationToken token)
+    internal async Task ReconcileAsync(string bearer, CancellationToken token = default)
     {
         await SendAsync("billing/reconcile", HttpMethod.Post, body: null, bearer, token);
     }

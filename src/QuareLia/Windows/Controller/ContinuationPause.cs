@@ -80,3 +80,11 @@ public static class PauseDurations
         return new DateTimeOffset(midnight.DateTime, zone.GetUtcOffset(midnight.DateTime));
     }
 }
+
+/// <summary>The pause lengths the menus offer.</summary>
+public enum PauseDuration
+{
+    OneHour,
+    Today,
+    Indefinite,
+}

@@ -30,7 +30,7 @@ internal sealed class InstallIdentity
         var read = store.Read();
         // A stored value that fails the pattern is replaced by a fresh id, just as an empty store
         // would be.
-        if (read.Kind == TokenReadKind.Value && read.Value is { } value && IsValid(value))
+        if (read.Kind == TokenReadKind.Found && read.Value is { } value && IsValid(value))
             return value;
         // An unavailable store returns null and leaves nothing written. Generating an id here
         // could give each launch a different identity.

@@ -24,6 +24,15 @@ namespace QuareLia.Windows.Controller
         internal static TrayLine Separator { get; } = new TrayLine("");
     }
 
+    /// <summary>What a tray account row does when clicked.</summary>
+    internal enum TrayCommand
+    {
+        None,
+        SignIn,
+        Upgrade,
+        AboutFreeLimit,
+    }
+
     /// <summary>
     /// The tray's account section — who you are signed in as, what your
     /// subscription includes, and the states where you're not ready to check.
@@ -131,7 +140,7 @@ namespace QuareLia.Windows.Controller
                 }
                 else
                 {
-                    status.AddRange(quota.Meters().Select(meter => new TrayLine(meter.Text, Alert: meter.Alert)));
+                    status.AddRange(quota.Meters().Select(meter => new TrayLine(meter.Line, Alert: meter.Paused)));
                     status.Add(new("Upgrade to Pro…", TrayCommand.Upgrade));
                     if (quota.HasLimitNotice)
                     {
