@@ -26,9 +26,9 @@ internal sealed class LanguageDecision
         // The draft is trusted only when it clears both the caller's threshold and the
         // ten-character minimum; otherwise the language comes from context. A decisive draft whose
         // code has no entry in the name table returns null rather than falling back.
-        var top = _recognizer.Recognize(draft).Top;double confidence=top?.Probability??0;int characters=SwiftText.Count(draft);if(confidence>=threshold&&characters>=MinimumCharacters){var language=top is not {} decisive?null:Name(decisive.Locale);DebugLog.Suggestions(()=>$"{phase}: language from draft {confidence:0.00} -> {language??"unknown"} ({characters} chars)");return language;}
+        var top = _recognizer.Recognize(draft).Top;double confidence=top?.Score??0;int characters=SwiftText.Count(draft);if(confidence>=threshold&&characters>=MinimumCharacters){var language=top is not {} decisive?null:Name(decisive.Language);DebugLog.Suggestions(()=>$"{phase}: language from draft {confidence:0.00} -> {language??"unknown"} ({characters} chars)");return language;}
         var fromContext=DetectLanguageWeightedToRecent(context);
-        DebugLog.Suggestions(()=>$"{phase}: draft confidence {confidence:0.00} ({(top is {} start?Name(start.Locale)??start.Locale:"none")}, {characters} chars), using context -> {fromContext??"none"}");
+        DebugLog.Suggestions(()=>$"{phase}: draft confidence {confidence:0.00} ({(top is {} start?Name(start.Language)??start.Language:"none")}, {characters} chars), using context -> {fromContext??"none"}");
         return fromContext;
     }
 

@@ -256,9 +256,9 @@ sealed class SwiftRegex
         };
 
         internal static bool IsWordCharacter(string character) =>
-            character == "_" || SwiftText.IsNumber(character) || UnicodeProperties.IsAlphabetic(IcuRegexSemantics.CodePointAt(character, 0).Value);
+            character == "_" || SwiftText.IsNumber(character) || UnicodeProperties.IsAlphabetic(IcuRegexSemantics.CodePointAt(character, 0).CodePoint);
 
-        static UnicodeCategory FirstCategory(string character) => CharUnicodeInfo.GetUnicodeCategory(IcuRegexSemantics.CodePointAt(character, 0).Value);
+        static UnicodeCategory FirstCategory(string character) => CharUnicodeInfo.GetUnicodeCategory(IcuRegexSemantics.CodePointAt(character, 0).CodePoint);
     }
 
     sealed class CharacterClass : Node
@@ -297,14 +297,14 @@ sealed class SwiftRegex
             var scalar = IcuRegexSemantics.CodePointAt(character, 0);
             // Ranges apply only to a cluster made of a single scalar; a letter with a combining
             // mark never falls inside a range.
-            if (scalar.Step != character.Length) return false;
+            if (scalar.Width != character.Length) return false;
             foreach (var (lower, upper) in ranges)
             {
-                if (scalar.Value >= lower && scalar.Value <= upper) return true;
+                if (scalar.CodePoint >= lower && scalar.CodePoint <= upper) return true;
                 if (subject.CaseInsensitive)
                 {
-                    var loweredScalar = IcuRegexSemantics.CodePointAt(SwiftText.Lowercased(character), 0).Value;
-                    var upperScalar = IcuRegexSemantics.CodePointAt(SwiftText.Uppercased(character), 0).Value;
+                    var loweredScalar = IcuRegexSemantics.CodePointAt(SwiftText.Lowercased(character), 0).CodePoint;
+                    var upperScalar = IcuRegexSemantics.CodePointAt(SwiftText.Uppercased(character), 0).CodePoint;
                     // When case is ignored, both the lowered and the uppered scalar are tested, so
                     // [a-z] accepts "Q" and [A-Z] accepts "q".
                     if ((loweredScalar >= lower && loweredScalar <= upper) || (upperScalar >= lower && upperScalar <= upper)) return true;
@@ -539,8 +539,8 @@ sealed class SwiftRegex
         int Scalar(string character)
         {
             var scalar = IcuRegexSemantics.CodePointAt(character, 0);
-            if (scalar.Step != character.Length) throw new FormatException("range bound of more than one scalar in " + pattern);
-            return scalar.Value;
+            if (scalar.Width != character.Length) throw new FormatException("range bound of more than one scalar in " + pattern);
+            return scalar.CodePoint;
         }
 
         void Expect(char unit)

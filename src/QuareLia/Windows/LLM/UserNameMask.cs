@@ -144,7 +144,7 @@ internal static class UserNameMask
                     break;
                 }
                 // Stepping by whole code points keeps a surrogate pair from being split.
-                cursor += IcuRegexSemantics.CodePointAt(text, cursor).Length;
+                cursor += IcuRegexSemantics.CodePointAt(text, cursor).Width;
             }
         }
         return output is null ? text : output.Append(text, copied, text.Length - copied).ToString();
