@@ -213,7 +213,7 @@ internal static partial class InlineEmojiRepair
         return node;
     }
 
-    internal static string PlaceholderForm(string text)
+    internal static string PlaceholderForm(this string text)
         => Flattened(text, Placeholder);
 
     internal static string SelectionForm(string text)
@@ -230,7 +230,7 @@ internal static partial class InlineEmojiRepair
             : flattened;
     }
 
-    internal static string RemovingInlineImages(string text)
+    internal static string RemovingInlineImages(this string text)
     {
         var flattened = SwiftText.ReplacingOccurrences(text, UnresolvedImagePlaceholder, "");
         var characters = SwiftText.Characters(flattened);

@@ -63,7 +63,7 @@ namespace QuareLia.Windows.Context {
                 .TrimmingWhitespacesAndNewlines();
             // The log line is built from counts only, so the document body itself is never written
             // to diagnostics.
-            string evidence = $"Obsidian cleaned document body ({Count(raw)} → {Count(hiddenDashes)} chars)";
+            string evidence = $"Obsidian cleaned document body ({SwiftText.Count(raw)} → {SwiftText.Count(hiddenDashes)} chars)";
             // Exchange stores the new summary and returns the old one in a single step, so a
             // repeated identical summary is logged once even when callers run concurrently.
             if (Interlocked.Exchange(ref lastLogged, evidence) != evidence)

@@ -113,8 +113,8 @@ namespace QuareLia.Windows.Context {
             string sourceSequence = Alphanumerics(source);
             string analyzedSequence = Alphanumerics(analyzed);
             // The length check makes the tail strict: identical sequences return false.
-            return sourceSequence.Length > 0 && Count(sourceSequence) < Count(analyzedSequence)
-                && HasSuffix(analyzedSequence, sourceSequence);
+            return sourceSequence.Length > 0 && SwiftText.Count(sourceSequence) < SwiftText.Count(analyzedSequence)
+                && SwiftText.HasSuffix(analyzedSequence, sourceSequence);
         }
 
         internal static string StripBlockPrefix(string value) => MarkdownFormatting.StripBlockPrefix(value);
@@ -130,7 +130,7 @@ namespace QuareLia.Windows.Context {
         private static string DroppingLeadingWhitespace(string value) {
             // Whitespace is measured in whole characters and summed as UTF-16 lengths, so the
             // substring never splits a character.
-            int drop = Characters(value).TakeWhile(IsWhitespace).Sum(character => character.Length);
+            int drop = SwiftText.Characters(value).TakeWhile(SwiftText.IsWhitespace).Sum(character => character.Length);
             return value.Substring(drop);
         }
     }

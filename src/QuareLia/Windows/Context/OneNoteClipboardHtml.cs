@@ -174,7 +174,7 @@ namespace QuareLia.Windows.Context {
         /// one after), and changed words are then settled on a single owner.
         /// </summary>
         internal static string[] Rewritten(string plain, int[] owners, string finalText, int nodeCount) {
-            var source = Characters(plain);
+            var source = SwiftText.Characters(plain);
             var sourceOwner = new int[source.Length];
             for (int i = 0, sourceOffset = 0; i < source.Length; i++) {
                 // Owners is indexed by UTF-16 offset, so each character takes the owner of its
@@ -182,9 +182,9 @@ namespace QuareLia.Windows.Context {
                 sourceOwner[i] = owners[sourceOffset];
                 sourceOffset += source[i].Length;
             }
-            string[] target = Characters(finalText);
+            string[] target = SwiftText.Characters(finalText);
             var (inserted, deleted) = CharacterDifference(
-                ComparableCharacters(plain), ComparableCharacters(finalText));
+                SwiftText.ComparableCharacters(plain), SwiftText.ComparableCharacters(finalText));
             var removed = new HashSet<int>(deleted);
             var introduced = new HashSet<int>(inserted);
             var shares = new int?[target.Length];

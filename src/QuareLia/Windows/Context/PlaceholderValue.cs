@@ -44,7 +44,7 @@ internal static class PlaceholderValue
         var lenient = rules.Contains(PlaceholderRule.TrailingNewlineChromeUnlessBlankBlock);
         if ((trailing || lenient) && value.HasSuffix("\n"))
         {
-            var units = Characters(value);
+            var units = value.Characters();
             var end = units.Length;
             // Strip the run of trailing line feeds; end then marks the last unit before them. For
             // "Reply\n\n", end is 5 and two feeds follow.
@@ -60,7 +60,7 @@ internal static class PlaceholderValue
                 if (units.Length - end > 1) { return false; }
                 // Whitespace just before the feed means the shape is not accepted under the
                 // lenient rule.
-                if (IsWhitespace(units[end - 1])) { return false; }
+                if (units[end - 1].IsWhitespace()) { return false; }
                 // With no callback, a blank trailing block is taken as absent and the value counts
                 // as placeholder.
                 return !(blankTrailingBlock?.Invoke() ?? false);

@@ -146,7 +146,7 @@ internal static partial class SlackRichText
     }
 
     // Drops a leading number or list glyph together with the whitespace around it; text without either is returned unchanged.
-    internal static string StrippingListMarker(string value)
+    internal static string StrippingListMarker(this string value)
     {
         var characters = SwiftText.Characters(value);
         var range = 0;

@@ -150,7 +150,7 @@ public static class ParagraphSuggestionPolicy
 
     public const int AfterCaretCap = 600;
 
-    public static CaretRead CaretSplit(string text, int caret, CaretProfile caretProfile)
+    public static CaretRead CaretSplit(this string text, int caret, CaretProfile caretProfile)
     {
         // A negative caret is read as the start of the field.
         caret = Math.Max(0, caret);

@@ -73,7 +73,7 @@ public static partial class CompletionAnchorPolicy
         return lineNormalized;
     }
 
-    internal static string Replacing(string text, string find, string replacement) =>
+    internal static string Replacing(this string text, string find, string replacement) =>
         text.Contains(find, StringComparison.Ordinal) ? Text.ReplacingOccurrences(text, find, replacement) : text;
 
     static string BeforeCaret(QuareLia.Windows.Accessibility.TextSnapshot snapshot)

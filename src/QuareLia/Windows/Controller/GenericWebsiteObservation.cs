@@ -78,7 +78,7 @@ static class GenericWebsiteObservation {
             // element keeps the same fingerprint.
             if (!SwiftText.HasPrefix(line, "OCR|")) { lines.Add(Regex.Replace(Regex.Replace(line, @"\(-?\d+,-?\d+\)", ""), @"\d", "")); continue; }
             ++survivingSnapshots;
-            var words = SplitWhere(FoldingDiacriticsAndCase(SwiftText.DroppingFirst(line, 4)), c => !SwiftText.IsLetter(c)).Where(w => SwiftText.Count(w) >= 3).ToList();
+            var words = SwiftText.SplitWhere(SwiftText.FoldingDiacriticsAndCase(SwiftText.DroppingFirst(line, 4)), c => !SwiftText.IsLetter(c)).Where(w => SwiftText.Count(w) >= 3).ToList();
             // The first OCR snapshot keeps its last 40 words and later ones their first 40;
             // sorting makes the result independent of word order.
             var source = survivingSnapshots == 1 ? words.TakeLast(40) : words.Take(40);
@@ -97,7 +97,7 @@ static class GenericWebsiteObservation {
         // description; other roles do not.
         if (role.Value is "AXStaticText" or "AXTextArea" or "AXTextField") return true;
         if (role.Value != "AXImage") return false;
-        var separator = IndexOfCharacter(line, '|');
+        var separator = SwiftText.IndexOfCharacter(line, '|');
         // An image counts only when its text after the first '|' is longer than 25 characters.
         return separator >= 0 && SwiftText.Count(line[(separator + 1)..]) > 25;
     }

@@ -15,14 +15,14 @@ internal static class SwiftText
     /// <summary>
     /// Returns whether the character is one of Unicode's White_Space scalars.
     /// </summary>
-    internal static bool IsWhitespaceOrNewline(char unit) =>
+    internal static bool IsWhitespaceOrNewline(this char unit) =>
         unit is ' ' or >= '\t' and <= '\r' or '\u0085' or '\u00A0' or '\u1680' or >= '\u2000'
             and <= '\u200B' or '\u2028' or '\u2029' or '\u202F' or '\u205F' or '\u3000';
 
     /// <summary>
     /// Returns whether the character is horizontal Unicode White_Space.
     /// </summary>
-    internal static bool IsSpaceOrTab(char unit) =>
+    internal static bool IsSpaceOrTab(this char unit) =>
         unit is '\t' or ' ' or '\u00A0' or '\u1680' or >= '\u2000' and <= '\u200B' or '\u202F' or '\u205F' or '\u3000';
 
     /// <summary>
@@ -30,7 +30,7 @@ internal static class SwiftText
     /// </summary>
     /// <param name="value">The source string.</param>
     /// <returns>The substring following Swift's leading and trailing whitespace removal.</returns>
-    internal static string TrimmingWhitespacesAndNewlines(string value)
+    internal static string TrimmingWhitespacesAndNewlines(this string value)
     {
         var start = 0;
         var end = value.Length;
@@ -42,7 +42,7 @@ internal static class SwiftText
     /// <summary>
     /// Removes horizontal Unicode White_Space from both ends.
     /// </summary>
-    internal static string TrimmingWhitespaces(string value)
+    internal static string TrimmingWhitespaces(this string value)
     {
         var start = 0;
         var end = value.Length;
@@ -59,7 +59,7 @@ internal static class SwiftText
     /// <summary>
     /// Returns the leading run of Unicode White_Space and how many units it occupies.
     /// </summary>
-    internal static (string Text, int Count) LeadingTrimmedRun(string text)
+    internal static (string Text, int Count) LeadingTrimmedRun(this string text)
     {
         var index = 0;
         while (index < text.Length && IsWhitespaceOrNewline(text[index])) index++;
@@ -69,7 +69,7 @@ internal static class SwiftText
     /// <summary>
     /// Returns the number of extended grapheme clusters in the string.
     /// </summary>
-    internal static int Count(string value)
+    internal static int Count(this string value)
     {
         var count = 0;
         for (var index = 0; index < value.Length; index += CharacterLength(value, index)) count++;
@@ -94,7 +94,7 @@ internal static class SwiftText
     /// <summary>
     /// Returns the UTF-16 index where each extended grapheme cluster begins.
     /// </summary>
-    internal static List<int> CharacterStarts(string value)
+    internal static List<int> CharacterStarts(this string value)
     {
         var starts = new List<int>();
         for (var index = 0; index < value.Length; index += CharacterLength(value, index)) starts.Add(index);
@@ -167,7 +167,7 @@ internal static class SwiftText
     /// <summary>
     /// Returns the extended grapheme clusters in their original order.
     /// </summary>
-    internal static string[] Characters(string value)
+    internal static string[] Characters(this string value)
     {
         var starts = CharacterStarts(value);
         var characters = new string[starts.Count];
@@ -185,7 +185,7 @@ internal static class SwiftText
     /// canonically equivalent sequences compare as one character. Precomposing
     /// before clustering makes `CanonicallyEqual` a plain equality test.
     /// </summary>
-    internal static string[] ComparableCharacters(string value)
+    internal static string[] ComparableCharacters(this string value)
     {
         var characters = Characters(value);
         for (var index = 0; index < characters.Length; index++)
@@ -211,7 +211,7 @@ internal static class SwiftText
     /// <summary>
     /// Returns whether the string starts with the prefix in extended grapheme clusters.
     /// </summary>
-    internal static bool HasPrefix(string value, string prefix)
+    internal static bool HasPrefix(this string value, string prefix)
     {
         // This ordinal shortcut applies only when both strings have one unit per cluster. There,
         // cluster equality is unit equality and NFC changes nothing.
@@ -235,7 +235,7 @@ internal static class SwiftText
     /// <summary>
     /// Returns whether the string contains the needle in extended grapheme clusters.
     /// </summary>
-    internal static bool ContainsCharacters(string value, string needle)
+    internal static bool ContainsCharacters(this string value, string needle)
     {
         // An empty needle is not contained here, unlike .NET's String.Contains, which returns true
         // for it.
@@ -260,7 +260,7 @@ internal static class SwiftText
     /// The UTF-16 start and end of the last extended-grapheme-cluster-wise occurrence of
     /// the needle, canonically equal clusters matching.
     /// </summary>
-    internal static (int Start, int End)? LastCharacterRun(string value, string needle)
+    internal static (int Start, int End)? LastCharacterRun(this string value, string needle)
     {
         if (needle.Length == 0 || value.Length == 0) return null;
 
@@ -293,7 +293,7 @@ internal static class SwiftText
     /// the needle at or after the starting UTF-16 index, canonically equal clusters
     /// matching.
     /// </summary>
-    internal static (int Start, int End)? FirstCharacterRun(string value, string needle, int from = 0)
+    internal static (int Start, int End)? FirstCharacterRun(this string value, string needle, int from = 0)
     {
         if (needle.Length == 0 || from >= value.Length) return null;
 
@@ -323,7 +323,7 @@ internal static class SwiftText
     /// <summary>
     /// Returns whether the string ends with the suffix in extended grapheme clusters.
     /// </summary>
-    internal static bool HasSuffix(string value, string suffix)
+    internal static bool HasSuffix(this string value, string suffix)
     {
         var suffixCharacters = ComparableCharacters(suffix);
         var valueCharacters = ComparableCharacters(value);
@@ -395,7 +395,7 @@ internal static class SwiftText
     /// Canonical equivalence for Swift Character equality: two clusters are the same
     /// character when their canonical compositions (NFC) are equal.
     /// </summary>
-    internal static bool CanonicallyEqual(string left, string right) =>
+    internal static bool CanonicallyEqual(this string left, string right) =>
         IsOneUnitPerCharacter(left) && IsOneUnitPerCharacter(right)
             ? string.Equals(left, right, StringComparison.Ordinal)
             : string.Equals(Composed(left), Composed(right), StringComparison.Ordinal);
@@ -409,7 +409,7 @@ internal static class SwiftText
     /// <summary>
     /// Case insensitive comparison that keeps diacritics significant.
     /// </summary>
-    internal static bool ComparesSameIgnoringCase(string left, string right)
+    internal static bool ComparesSameIgnoringCase(this string left, string right)
         => ComparesSame(left, right, diacriticInsensitive: false);
 
     private static bool ComparesSame(string left, string right, bool diacriticInsensitive)
@@ -735,7 +735,7 @@ internal static class SwiftText
     /// Replaces each occurrence, canonical equivalence counting as equality, in order
     /// from the left, matching Swift's replacingOccurrences(of:with:).
     /// </summary>
-    internal static string ReplacingOccurrences(string value, string find, string replacement)
+    internal static string ReplacingOccurrences(this string value, string find, string replacement)
     {
         if (find.Length == 0 || value.Length == 0) return value;
 
@@ -799,19 +799,19 @@ internal static class SwiftText
     /// The canonical composition of the string, so that equality of canonically
     /// equivalent strings becomes exact equality.
     /// </summary>
-    internal static string Canonical(string value) => Composed(value);
+    internal static string Canonical(this string value) => Composed(value);
 
     /// <summary>
     /// Removes the given number of leading extended grapheme clusters.
     /// Swift's dropFirst(_:) drops no more than a substring's own length.
     /// </summary>
-    internal static string DroppingFirst(string value, int count) => value[Prefix(value, count).Length..];
+    internal static string DroppingFirst(this string value, int count) => value[Prefix(value, count).Length..];
 
     /// <summary>
     /// Removes the given number of trailing extended grapheme clusters.
     /// Swift's dropLast(_:) drops no more than a substring's own length.
     /// </summary>
-    internal static string DroppingLast(string value, int count) => value[..^Suffix(value, count).Length];
+    internal static string DroppingLast(this string value, int count) => value[..^Suffix(value, count).Length];
 
     /// <summary>
     /// Removes every leading extended grapheme cluster that is a newline or a tab,
@@ -912,7 +912,7 @@ internal static class SwiftText
     /// Splits on every UTF-16 unit in Foundation's newline set: line feed, vertical tab,
     /// form feed, carriage return, next line, line separator and paragraph separator.
     /// </summary>
-    internal static string[] ComponentsSeparatedByNewlines(string value)
+    internal static string[] ComponentsSeparatedByNewlines(this string value)
     {
         var components = new List<string>();
         var start = 0;
@@ -937,7 +937,7 @@ internal static class SwiftText
     /// components(separatedBy:). Foundation returns the whole string as a single component
     /// when the separator is empty, while .NET's Split throws instead.
     /// </summary>
-    internal static string[] ComponentsSeparatedBy(string value, string separator)
+    internal static string[] ComponentsSeparatedBy(this string value, string separator)
     {
         if (separator.Length == 0) return [value];
         // .NET's Split(string) leaves empty components in place, which matches the cluster-wise
@@ -976,7 +976,7 @@ internal static class SwiftText
     /// <summary>
     /// Collapses each run of space characters to a single space.
     /// </summary>
-    internal static string CollapsingSpaceRuns(string text)
+    internal static string CollapsingSpaceRuns(this string text)
     {
         // Without a double space there is nothing to collapse, and the input is returned as is.
         if (!text.Contains("  ", StringComparison.Ordinal)) return text;
@@ -995,14 +995,14 @@ internal static class SwiftText
     /// <summary>
     /// Splits on every line feed UTF-16 unit.
     /// </summary>
-    internal static string[] ComponentsSeparatedByLineFeed(string value) =>
+    internal static string[] ComponentsSeparatedByLineFeed(this string value) =>
         value.Split('\n');
 
     /// <summary>
     /// The UTF-16 index of the first occurrence of the character as a grapheme
     /// cluster of its own, or -1 when it never occurs.
     /// </summary>
-    internal static int IndexOfCharacter(string value, char character)
+    internal static int IndexOfCharacter(this string value, char character)
     {
         var index = 0;
         while (index < value.Length)
@@ -1037,7 +1037,7 @@ internal static class SwiftText
     /// Returns at most the given number of leading extended grapheme clusters,
     /// Swift's prefix(count) capped at the string length.
     /// </summary>
-    internal static string Prefix(string value, int count)
+    internal static string Prefix(this string value, int count)
     {
         var end = 0;
         // If count is zero or negative, the loop never runs and the result is empty. If count
@@ -1051,7 +1051,7 @@ internal static class SwiftText
     /// Returns at most the given number of trailing extended grapheme clusters,
     /// Swift's suffix(count) capped at the string length.
     /// </summary>
-    internal static string Suffix(string value, int count)
+    internal static string Suffix(this string value, int count)
     {
         var starts = CharacterStarts(value);
         // If count is zero or negative the result is empty. If count is at least the cluster
@@ -1091,7 +1091,7 @@ internal static class SwiftText
     /// The string with every scalar's simple lowercase mapping, matching Swift's per
     /// scalar lowercased; İ lowercases to i plus U+0307.
     /// </summary>
-    internal static string Lowercased(string value)
+    internal static string Lowercased(this string value)
     {
         var result = new StringBuilder(value.Length);
         var index = 0;
@@ -1111,7 +1111,7 @@ internal static class SwiftText
     }
 
     /// <summary>Uppercases every scalar with its full mapping, which can lengthen the string.</summary>
-    internal static string Uppercased(string value)
+    internal static string Uppercased(this string value)
     {
         var result = new StringBuilder(value.Length);
         var index = 0;
@@ -1131,7 +1131,7 @@ internal static class SwiftText
     /// uppercase mapping, such as a Roman numeral, where uppercasing leaves the
     /// character unchanged.
     /// </summary>
-    internal static bool IsUppercase(string character) =>
+    internal static bool IsUppercase(this string character) =>
         (SingleScalar(character) is { } single && UnicodeProperties.IsUppercase(single))
         || (CanonicallyEqual(character, Uppercased(character))
             && ((SingleScalar(character) is { } cased && UnicodeProperties.IsCased(cased))
@@ -1175,7 +1175,7 @@ internal static class SwiftText
     /// predicate, dropping those clusters and empty parts, matching Swift's
     /// split(whereSeparator:) with the predicate applied per cluster.
     /// </summary>
-    internal static List<string> SplitWhere(string value, Func<string, bool> isSeparator)
+    internal static List<string> SplitWhere(this string value, Func<string, bool> isSeparator)
     {
         var parts = new List<string>();
         var partStart = 0;
@@ -1200,7 +1200,7 @@ internal static class SwiftText
     /// Whether the grapheme cluster's first scalar is alphabetic, matching Swift's
     /// Character.isLetter.
     /// </summary>
-    internal static bool IsLetter(string character) =>
+    internal static bool IsLetter(this string character) =>
         FirstScalar(character) is { } scalar && UnicodeProperties.IsAlphabetic(scalar.Value);
 
     /// <summary>
@@ -1234,7 +1234,7 @@ internal static class SwiftText
     /// lowercasing reassembles them, so the folded form is rescanned for the clusters
     /// it actually holds and the input is copied when the fold is a no-op.
     /// </summary>
-    internal static string FoldingDiacriticsAndCase(string value) => Folding(value, caseInsensitive: true);
+    internal static string FoldingDiacriticsAndCase(this string value) => Folding(value, caseInsensitive: true);
 
     /// <summary>
     /// Removes diacritics without changing case, matching Swift's
@@ -1533,7 +1533,7 @@ internal static class SwiftText
     /// String.localizedCaseInsensitiveContains decides: the needle matches at
     /// some UTF-16 position under the caseless comparison.
     /// </summary>
-    internal static bool LocalizedCaseInsensitiveContains(string haystack, string needle)
+    internal static bool LocalizedCaseInsensitiveContains(this string haystack, string needle)
     {
         if (needle.Length == 0 || haystack.Length == 0) return false;
 
@@ -1635,7 +1635,7 @@ internal static class SwiftText
     /// <summary>
     /// The last grapheme cluster, or null when empty.
     /// </summary>
-    internal static string? Last(string value) => value.Length == 0 ? null : value[CharacterStarts(value)[^1]..];
+    internal static string? Last(this string value) => value.Length == 0 ? null : value[CharacterStarts(value)[^1]..];
 
     /// <summary>
     /// Whether the character is exactly one of the sentence-ending marks: a full
@@ -1656,14 +1656,14 @@ internal static class SwiftText
     /// <summary>
     /// Whether the grapheme cluster's first scalar is whitespace.
     /// </summary>
-    internal static bool IsWhitespace(string character) =>
+    internal static bool IsWhitespace(this string character) =>
         FirstScalar(character) is { } scalar && Rune.IsWhiteSpace(scalar);
 
     /// <summary>
     /// Whether the grapheme cluster is a newline: a line feed, return, vertical tab,
     /// form feed, next line, line separator, or paragraph separator scalar.
     /// </summary>
-    internal static bool IsNewline(string character) =>
+    internal static bool IsNewline(this string character) =>
         character.Length > 0 && character[0] is '\n' or '\r' or '\v' or '\f' or '\u0085'
             or '\u2028' or '\u2029';
 
@@ -1671,7 +1671,7 @@ internal static class SwiftText
     /// Whether the cluster's first scalar is Unicode punctuation, matching
     /// Foundation's CharacterSet.punctuationCharacters.
     /// </summary>
-    internal static bool IsPunctuation(string character) =>
+    internal static bool IsPunctuation(this string character) =>
         FirstScalar(character) is { } scalar
         && Rune.GetUnicodeCategory(scalar)
             is UnicodeCategory.ConnectorPunctuation or UnicodeCategory.DashPunctuation
@@ -1696,7 +1696,7 @@ internal static class SwiftText
     /// <summary>
     /// The first grapheme cluster, or null when empty.
     /// </summary>
-    internal static string? First(string value) => value.Length == 0 ? null : value[..CharacterLength(value, 0)];
+    internal static string? First(this string value) => value.Length == 0 ? null : value[..CharacterLength(value, 0)];
 
     /// <summary>
     /// Whether the grapheme cluster's first scalar is a letter or a number,
@@ -1705,7 +1705,7 @@ internal static class SwiftText
     internal static bool IsLetterOrNumber(string character) =>
         FirstScalar(character) is { } scalar && (Rune.IsLetter(scalar) || Rune.IsNumber(scalar));
 
-    internal static bool IsNumber(string character) =>
+    internal static bool IsNumber(this string character) =>
         FirstScalar(character) is { } scalar && UnicodeProperties.HasNumericType(scalar.Value);
 
     /// <summary>
@@ -1746,7 +1746,7 @@ internal static class SwiftText
     /// Removes every leading string extended grapheme cluster that is a single scalar from
     /// the given set, matching Swift's drop(while:) on the same predicate.
     /// </summary>
-    internal static string DroppingLeading(string value, string units)
+    internal static string DroppingLeading(this string value, string units)
     {
         var removed = 0;
         foreach (var character in Characters(value))
