@@ -168,7 +168,8 @@ internal sealed class SignedInIdentityStore
         catch (Exception exception)
             when (exception is IOException
                 or UnauthorizedAccessException
-                or System.Security.Cryptography.CryptographicException)
+                or System.Security.Cryptography.CryptographicException
+                or PlatformNotSupportedException)
         {
             // Retention is a convenience; the current suggestion remains usable.
         }
