@@ -95,6 +95,25 @@ internal sealed partial class RollingLogWriter(string path, long maximumBytes, i
 		}
 	}
 
+	/// <summary>Writes every queued line through <see cref="Append"/>; the caller holds writeSync.</summary>
+	private void DrainLocked()
+	{
+		Queue<string> lines;
+		// The queues are swapped under the queue lock, so Enqueue goes on filling the other one while
+		// the taken lines are written.
+		lock (queueSync)
+		{
+			lines = queue;
+			queue = spare;
+			spare = lines;
+		}
+		if (lines.Count == 0)
+			return;
+		while (lines.TryDequeue(out var line))
+			Append(line);
+		stream?.Flush();
+	}
+
 	private void EnsureThread()
 	{
 		// Fast path without the lock; the check is repeated under the lock so two callers never
