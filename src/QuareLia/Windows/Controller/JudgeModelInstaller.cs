@@ -42,7 +42,7 @@ internal sealed class JudgeModelInstaller(
         if (pin.Bytes <= 100_000_000 && !source.IsFile)
         {
             throw new InstallException(
-                FailureKind.FileWrite, $"implausible size {pin.Bytes}", null);
+                FailureKind.StoreUnwritable, $"implausible size {pin.Bytes}", null);
         }
 
         EnsureDirectory(installRoot);
@@ -64,13 +64,13 @@ internal sealed class JudgeModelInstaller(
             if (size != pin.Bytes)
             {
                 throw new InstallException(
-                    FailureKind.Integrity, $"expected {pin.Bytes} bytes, got {size}", null);
+                    FailureKind.IntegrityMismatch, $"expected {pin.Bytes} bytes, got {size}", null);
             }
             var actual = await Sha256Async(file, token).ConfigureAwait(false);
             if (!string.Equals(actual, pin.Sha256, StringComparison.OrdinalIgnoreCase))
             {
                 throw new InstallException(
-                    FailureKind.Integrity, "expected " + pin.Sha256 + ", got " + actual, null);
+                    FailureKind.IntegrityMismatch, "expected " + pin.Sha256 + ", got " + actual, null);
             }
 
             // Publish only after bytes and hash match; adoption sees only a final tree.
@@ -131,7 +131,7 @@ internal sealed class JudgeModelInstaller(
             long free = new DriveInfo(root).AvailableFreeSpace;
             if (free < pin.Bytes + SpaceMargin)
             {
-                throw new InstallException(FailureKind.Space, $"{free} bytes free", null);
+                throw new InstallException(FailureKind.NotEnoughSpace, $"{free} bytes free", null);
             }
         }
         catch (Exception error)
