@@ -35,7 +35,7 @@ internal sealed record ModelManifest(string Version, IReadOnlyList<string> Label
                     var relative = file.GetProperty("path").GetString() ?? "";
                     // A listed file must sit inside the model directory.
                     var full = Path.GetFullPath(Path.Combine(directory, relative));
-                    if (relative.Length == 0 || !full.StartsWith(Path.GetFullPath(directory) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
+                    if (relative.Length == 0 || !full.StartsWith(Path.TrimEndingDirectorySeparator(Path.GetFullPath(directory)) + Path.DirectorySeparatorChar, StringComparison.Ordinal))
                         throw new InvalidDataException($"{path} lists a file outside the model: {relative}");
                     files.Add((relative, file.GetProperty("bytes").GetInt64()));
                 }
