@@ -1,0 +1,6 @@
+namespace Windows.Win32.Graphics.Dwm;
+
+internal enum DWMWINDOWATTRIBUTE
+{
+    DWMWA_TRANSITIONS_FORCEDISABLED = 3,
+}

@@ -1,0 +1,12 @@
+namespace Windows.Win32.Graphics.Gdi;
+
+internal partial struct RGBQUAD
+{
+    internal byte rgbBlue;
+
+    internal byte rgbGreen;
+
+    internal byte rgbRed;
+
+    internal byte rgbReserved;
+}
