@@ -739,7 +739,7 @@ namespace Windows.Win32.Graphics.Imaging
 
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [Guid("00000302-a8f2-4877-ba0a-fd2b6645fb94")]
+    [Guid("e4fbcf03-223d-4e81-9333-d635556dd1b5")]
 
     internal interface IWICBitmapClipper : IWICBitmapSource
     {
@@ -804,7 +804,7 @@ namespace Windows.Win32.Graphics.Imaging
 
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [Guid("00000120-a8f2-4877-ba0a-fd2b6645fb94")]
+    [Guid("00000121-a8f2-4877-ba0a-fd2b6645fb94")]
     internal interface IWICBitmap : IWICBitmapSource
     {
         public new void GetSize(
@@ -838,7 +838,7 @@ namespace Windows.Win32.Graphics.Imaging
 
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [Guid("00000121-a8f2-4877-ba0a-fd2b6645fb94")]
+    [Guid("9edde9e7-8dee-47ea-99df-e6faf2ed44bf")]
 
     internal interface IWICBitmapDecoder
     {
@@ -919,7 +919,7 @@ namespace Windows.Win32.Graphics.Imaging
         /// </summary>
         public unsafe void CreateNewFrame(
             [Out] out IWICBitmapFrameEncode ppIFrameEncode,
-            [Out, Optional] Windows.Win32.Foundation.PWSTR_PTR* ppIEncoderOptions);
+            [Out, Optional] out Windows.Win32.System.Com.StructuredStorage.IPropertyBag2? ppIEncoderOptions);
         public void Commit();
         public void GetMetadataQueryWriter(
             [Out] out IWICMetadataQueryWriter ppIMetadataQueryWriter);
@@ -928,7 +928,7 @@ namespace Windows.Win32.Graphics.Imaging
 
     [ComImport]
     [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
-    [Guid("cacaf262-9370-4615-a13b-9f5539da4c0a")]
+    [Guid("5009834f-2d6a-41ce-9e1b-17c5aff7a782")]
     internal interface IWICBitmapFlipRotator : IWICBitmapSource
     {
         public new void GetSize(

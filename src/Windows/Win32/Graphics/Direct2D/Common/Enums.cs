@@ -1,0 +1,34 @@
+namespace Windows.Win32.Graphics.Direct2D.Common;
+
+internal enum D2D1_ALPHA_MODE : uint
+{
+    D2D1_ALPHA_MODE_UNKNOWN = 0,
+    D2D1_ALPHA_MODE_PREMULTIPLIED = 1,
+    D2D1_ALPHA_MODE_STRAIGHT = 2,
+    D2D1_ALPHA_MODE_IGNORE = 3,
+}
+
+internal enum D2D1_FILL_MODE : uint
+{
+    D2D1_FILL_MODE_ALTERNATE = 0,
+    D2D1_FILL_MODE_WINDING = 1,
+}
+
+internal enum D2D1_PATH_SEGMENT : uint
+{
+    D2D1_PATH_SEGMENT_NONE = 0,
+    D2D1_PATH_SEGMENT_FORCE_UNSTROKED = 1,
+    D2D1_PATH_SEGMENT_FORCE_ROUND_LINE_JOIN = 2,
+}
+
+internal enum D2D1_FIGURE_BEGIN : uint
+{
+    D2D1_FIGURE_BEGIN_FILLED = 0,
+    D2D1_FIGURE_BEGIN_HOLLOW = 1,
+}
+
+internal enum D2D1_FIGURE_END : uint
+{
+    D2D1_FIGURE_END_OPEN = 0,
+    D2D1_FIGURE_END_CLOSED = 1,
+}
