@@ -14,12 +14,17 @@ internal static partial class PInvoke
     /// <summary>32-bit BGRA with premultiplied alpha (wincodec.h), the format Direct2D draws into.</summary>
     internal static readonly Guid GUID_WICPixelFormat32bppPBGRA = new(0x6FDDC324, 0x4E03, 0x4BFE, 0xB1, 0x85, 0x3D, 0x77, 0x76, 0x8D, 0xC9, 0x10);
 
-    /// <summary>
-    /// Creates a Direct2D factory of the interface riid names; pFactoryOptions may be null for the
-    /// defaults.
-    /// </summary>
     [DllImport("d2d1.dll", ExactSpelling = true)]
-    internal static extern unsafe HRESULT D2D1CreateFactory(D2D1_FACTORY_TYPE factoryType, in Guid riid, [Optional] D2D1_FACTORY_OPTIONS* pFactoryOptions, [MarshalAs(UnmanagedType.IUnknown)] out object ppIFactory);
+    private static extern unsafe HRESULT D2D1CreateFactory(D2D1_FACTORY_TYPE factoryType, in Guid riid, D2D1_FACTORY_OPTIONS* pFactoryOptions, [MarshalAs(UnmanagedType.IUnknown)] out object ppIFactory);
+
+    /// <summary>
+    /// Creates a Direct2D factory of the interface riid names; null options take the defaults.
+    /// </summary>
+    internal static unsafe HRESULT D2D1CreateFactory(D2D1_FACTORY_TYPE factoryType, in Guid riid, D2D1_FACTORY_OPTIONS? pFactoryOptions, out object ppIFactory)
+    {
+        var options = pFactoryOptions.GetValueOrDefault();
+        return D2D1CreateFactory(factoryType, riid, pFactoryOptions.HasValue ? &options : null, out ppIFactory);
+    }
 
     [DllImport("DWrite.dll", ExactSpelling = true)]
     private static extern HRESULT DWriteCreateFactory(DWRITE_FACTORY_TYPE factoryType, in Guid iid, [MarshalAs(UnmanagedType.IUnknown)] out object factory);

@@ -1,6 +1,7 @@
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using Windows.Win32;
 using Windows.Win32.Graphics.Direct2D;
 using Windows.Win32.Graphics.Direct2D.Common;
@@ -8,7 +9,7 @@ using Windows.Win32.Graphics.DirectWrite;
 using Windows.Win32.Graphics.Gdi;
 using Windows.Win32.Graphics.Imaging;
 using Windows.Win32.System.Com;
-using D2DColor = Windows.Win32.Graphics.Direct2D.Common.D2D_COLOR_F;
+using D2DColor = Windows.Win32.Graphics.Direct2D.Common.D2D1_COLOR_F;
 using D2DMatrix = Windows.Win32.Graphics.Direct2D.Common.D2D_MATRIX_3X2_F;
 using D2DPoint = Windows.Win32.Graphics.Direct2D.Common.D2D_POINT_2F;
 using D2DRange = Windows.Win32.Graphics.DirectWrite.DWRITE_TEXT_RANGE;
@@ -86,6 +87,99 @@ internal static partial class ColorEmojiRenderer
         // every call until the cache is cleared.
         cache[key] = image;
         return image;
+    }
+
+    /// <summary>
+    /// Lays the cluster out with DirectWrite in the colour emoji family and draws it with Direct2D
+    /// into a premultiplied BGRA WIC bitmap at device resolution, colour glyphs enabled; ink colours
+    /// any part the font draws without its own colours. The bitmap also covers the ink's overhang
+    /// past the layout box, and the negative margin takes that overhang back out, so the inline
+    /// advances by the layout width only. Null when the layout has no area.
+    /// </summary>
+    private static unsafe DrawnEmoji? Render(string emoji, double fontSize, double pixelsPerDip, Color ink)
+    {
+        var com = factories ??= new Factories();
+        IDWriteTextFormat? format = null;
+        IDWriteTextLayout? layout = null;
+        IWICBitmap? bitmap = null;
+        ID2D1RenderTarget? target = null;
+        ID2D1SolidColorBrush? brush = null;
+        try
+        {
+            com.DWrite.CreateTextFormat(FontFamily, null, DWRITE_FONT_WEIGHT.DWRITE_FONT_WEIGHT_NORMAL,
+                DWRITE_FONT_STYLE.DWRITE_FONT_STYLE_NORMAL, DWRITE_FONT_STRETCH.DWRITE_FONT_STRETCH_NORMAL,
+                (float)fontSize, "", out format);
+            format.SetWordWrapping(DWRITE_WORD_WRAPPING.DWRITE_WORD_WRAPPING_NO_WRAP);
+            com.DWrite.CreateTextLayout(emoji, (uint)emoji.Length, format, 0, 0, out layout);
+
+            DWRITE_TEXT_METRICS metrics;
+            layout.GetMetrics(&metrics);
+            DWRITE_LINE_METRICS line;
+            layout.GetLineMetrics(&line, 1, out _);
+            // Overhangs are measured from the layout box, so the box is first shrunk to the text.
+            var width = metrics.widthIncludingTrailingWhitespace;
+            var height = metrics.height;
+            layout.SetMaxWidth(width);
+            layout.SetMaxHeight(height);
+            DWRITE_OVERHANG_METRICS overhang;
+            layout.GetOverhangMetrics(&overhang);
+
+            // Everything below is in device pixels: DIPs times pixelsPerDip.
+            var scale = (float)pixelsPerDip;
+            var left = Pad(overhang.left * scale);
+            var top = Pad(overhang.top * scale);
+            var size = new D2DSize
+            {
+                width = (uint)(left + (int)Math.Ceiling(width * scale) + Pad(overhang.right * scale)),
+                height = (uint)(top + (int)Math.Ceiling(height * scale) + Pad(overhang.bottom * scale)),
+            };
+            if (size.width == 0 || size.height == 0)
+            {
+                return null;
+            }
+
+            var pixelFormat = PInvoke.GUID_WICPixelFormat32bppPBGRA;
+            com.Wic.CreateBitmap(size.width, size.height, &pixelFormat, WICBitmapCreateCacheOption.WICBitmapCacheOnLoad, out bitmap);
+            // An unknown pixel format takes the bitmap's own; 96 DPI makes one DIP one pixel, and the
+            // transform applies the display scale and the overhang offset instead.
+            var properties = new D2D1_RENDER_TARGET_PROPERTIES { dpiX = 96, dpiY = 96 };
+            com.D2D.CreateWicBitmapRenderTarget(bitmap, in properties, out target);
+            var color = new D2DColor { r = ink.R / 255f, g = ink.G / 255f, b = ink.B / 255f, a = ink.A / 255f };
+            target.CreateSolidColorBrush(&color, null, out brush);
+
+            var clear = default(D2DColor);
+            var transform = new D2DMatrix { _11 = scale, _22 = scale, _31 = left, _32 = top };
+            target.BeginDraw();
+            target.Clear(&clear);
+            target.SetTransform(in transform);
+            target.DrawTextLayout(default(D2DPoint), layout, brush, D2D1_DRAW_TEXT_OPTIONS.D2D1_DRAW_TEXT_OPTIONS_ENABLE_COLOR_FONT);
+            target.EndDraw().ThrowOnFailure();
+
+            var stride = (int)size.width * 4;
+            var pixels = new byte[stride * (int)size.height];
+            bitmap.CopyPixels(null, (uint)stride, (uint)pixels.Length, pixels);
+            var source = BitmapSource.Create((int)size.width, (int)size.height, 96 * pixelsPerDip, 96 * pixelsPerDip,
+                PixelFormats.Pbgra32, null, pixels, stride);
+            // Frozen so the cached bitmap can be shared by every inline that shows it.
+            source.Freeze();
+
+            var imageWidth = size.width / pixelsPerDip;
+            var imageHeight = size.height / pixelsPerDip;
+            var margin = new Thickness(
+                -left / pixelsPerDip,
+                -top / pixelsPerDip,
+                width - imageWidth + left / pixelsPerDip,
+                height - imageHeight + top / pixelsPerDip);
+            return new DrawnEmoji(source, imageWidth, imageHeight, margin, line.baseline);
+        }
+        finally
+        {
+            Release(brush);
+            Release(target);
+            Release(bitmap);
+            Release(layout);
+            Release(format);
+        }
     }
 
     /// <summary>
