@@ -27,7 +27,7 @@ internal sealed record BlockBreaks(
         return hostOffset;
     }
 
-    internal QuareLia.Windows.Controller.TextRange ToHost(
-        QuareLia.Windows.Controller.TextRange range) =>
+    internal TextRange ToHost(
+        TextRange range) =>
         new(ToHost(range.Location), range.Length);
 }

@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
-using QuareLia.Controller;
-using TextRange = QuareLia.Windows.Controller.TextRange;
 
 namespace QuareLia.Windows.Accessibility;
 

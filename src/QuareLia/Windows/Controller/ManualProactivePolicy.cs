@@ -46,7 +46,7 @@ static class ManualProactivePolicy
             return "not_a_prose_field";
 
         // A composition in progress must not be written through.
-        return context.Composition != ImeComposition.None ? "composition" : null;
+        return context.Composition != CompositionState.Inactive ? "composition" : null;
     }
 
     /// <summary>

@@ -37,7 +37,7 @@ public static class RephraseTriggerPolicy
         {
             // A composition in progress declines ahead of the surface gates, so the reason
             // reported is "composition", not a surface reason.
-            return context.Composition == InputComposition.None
+            return context.Composition == CompositionState.Inactive
                 ? SurfaceDeclineReason(context.Snapshot, allowlist, host, pause, now)
                 : "composition";
         }
@@ -49,7 +49,7 @@ public static class RephraseTriggerPolicy
         // paragraph's own faults.
         if (!context.IsRephraseEligible)
         {
-            return context.Composition == InputComposition.None
+            return context.Composition == CompositionState.Inactive
                 ? ParagraphDeclineReason(context.Paragraph.ParagraphText)
                 : "composition";
         }
@@ -64,7 +64,7 @@ public static class RephraseTriggerPolicy
         DateTimeOffset? now = null)
         => context == null
             ? "no_readable_field"
-            : context.Composition != InputComposition.None
+            : context.Composition != CompositionState.Inactive
                 ? "composition"
                 : SurfaceDeclineReason(context.Snapshot, allowlist, host, pause, now);
 

@@ -3,6 +3,7 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using QuareLia.Windows.Accessibility;
 using QuareLia.Windows.Controller;
 using QuareLia.Windows.Monitoring;
 using PIIMasker;

@@ -1,3 +1,4 @@
+using QuareLia.Windows.Accessibility;
 using QuareLia.Windows.Controller;
 using QuareLia.Windows.LLM;
 

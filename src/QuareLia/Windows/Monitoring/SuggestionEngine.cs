@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using QuareLia.Windows.Accessibility;
 using QuareLia.Windows.Controller;
 
 /// <summary>

@@ -1,6 +1,7 @@
 namespace QuareLia.Windows.Monitoring;
 
 using System.Globalization;
+using QuareLia.Windows.Accessibility;
 using QuareLia.Windows.Controller;
 using QuareLia.Windows.Context;
 using QuareLia.Windows.LLM;
@@ -61,7 +62,7 @@ internal static class TextApplicationPolicy {
         // The prepared snapshot must show the same field, offset and text with no active
         // composition. Its selection must cover the paragraph exactly, with the caret at either
         // end.
-        if (prepared is null || prepared.Composition != CompositionGenerationSnapshot.Inactive ||
+        if (prepared is null || prepared.Composition != CompositionState.Inactive ||
             prepared.Snapshot.Field != origin.Snapshot.Field ||
             prepared.Snapshot.DocumentOffset != origin.Snapshot.DocumentOffset ||
             prepared.Snapshot.Text != origin.Snapshot.Text) return false;
@@ -158,7 +159,7 @@ internal static class TextApplicationPolicy {
 
     internal static bool MatchesAppliedResult(WritingContext origin, string finalText, WritingContext applied)
     {
-        if (applied is null || applied.Composition != CompositionGenerationSnapshot.Inactive ||
+        if (applied is null || applied.Composition != CompositionState.Inactive ||
             applied.Snapshot.Field != origin.Snapshot.Field ||
             applied.Snapshot.DocumentOffset != origin.Snapshot.DocumentOffset) return false;
         var range = origin.Paragraph.ParagraphRange;

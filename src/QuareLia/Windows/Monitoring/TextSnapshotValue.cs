@@ -25,25 +25,25 @@ public sealed record WritingContext(
     public AccessibilityTree? Tree { get; init; }
 
     // Correction: plain committed paragraph, collapsed selection, caret not splitting the paragraph — no composition or existing selection.
-    public bool IsCorrectionEligible => Composition == CompositionState.Clear && Snapshot.SelectionLength == 0 &&
+    public bool IsCorrectionEligible => Composition == CompositionState.Inactive && Snapshot.SelectionLength == 0 &&
         Snapshot.SelectionStart == Snapshot.CaretOffset && IsPlainParagraph(Paragraph.ParagraphText) && !IsMidParagraphEdit;
 
     // The caret splits the paragraph into prefix + suffix.
     public bool IsMidParagraphEdit => ParagraphSuggestionPolicy.CaretSplit(Snapshot.Text, Paragraph.CaretUtf16, Host.Caret).IsMidParagraphEdit;
 
     // Paragraph apply: committed plain paragraph at the caret — selections are allowed.
-    public bool IsParagraphApplyEligible => Composition == CompositionState.Clear && IsPlainParagraph(Paragraph.ParagraphText);
+    public bool IsParagraphApplyEligible => Composition == CompositionState.Inactive && IsPlainParagraph(Paragraph.ParagraphText);
 
     // Reconcile of a pending ghost: committed plain paragraph, collapsed selection, caret not splitting the paragraph.
-    public bool IsCompletionReconcileEligible => Composition == CompositionState.Clear && Snapshot.SelectionLength == 0 &&
+    public bool IsCompletionReconcileEligible => Composition == CompositionState.Inactive && Snapshot.SelectionLength == 0 &&
         Snapshot.SelectionStart == Snapshot.CaretOffset && IsPlainParagraph(Paragraph.ParagraphText) && !IsMidParagraphEdit;
 
     // Fire: committed plain (or empty) paragraph, collapsed selection, caret not splitting the paragraph.
-    public bool IsCompletionFireEligible => Composition == CompositionState.Clear && Snapshot.SelectionLength == 0 &&
+    public bool IsCompletionFireEligible => Composition == CompositionState.Inactive && Snapshot.SelectionLength == 0 &&
         Snapshot.SelectionStart == Snapshot.CaretOffset && (Paragraph.ParagraphText.Length == 0 || IsPlainParagraph(Paragraph.ParagraphText)) && !IsMidParagraphEdit;
 
     // Rephrase: a committed, plain, sufficiently long paragraph under the caret (selections allowed — the selection IS the rephrase scope).
-    public bool IsRephraseEligible => Composition == CompositionState.Clear && IsPlainParagraph(Paragraph.ParagraphText) && Paragraph.ParagraphText.Trim().Length >= 12;
+    public bool IsRephraseEligible => Composition == CompositionState.Inactive && IsPlainParagraph(Paragraph.ParagraphText) && Paragraph.ParagraphText.Trim().Length >= 12;
 
     /// <summary>
     /// A paragraph is plain when it has 1 to 4000 UTF-16 units and no control character other than
@@ -55,7 +55,7 @@ public sealed record WritingContext(
         text.Length is > 0 and <= 4000 && !text.Any(character => (character != '\t' && char.IsControl(character)) || character is '\u2028' or '\u2029');
 
     /// <summary>Exact analysis-input match between two frames (editor read and paragraph), both without an active composition.</summary>
-    public bool SameInput(WritingContext other) => other is not null && Composition == CompositionState.Clear && other.Composition == CompositionState.Clear &&
+    public bool SameInput(WritingContext other) => other is not null && Composition == CompositionState.Inactive && other.Composition == CompositionState.Inactive &&
         Snapshot.Field == other.Snapshot.Field && Snapshot.Text == other.Snapshot.Text &&
         Snapshot.SelectionStart == other.Snapshot.SelectionStart && Snapshot.SelectionLength == other.Snapshot.SelectionLength &&
         Snapshot.CaretOffset == other.Snapshot.CaretOffset && Paragraph == other.Paragraph;

@@ -1,4 +1,5 @@
 using QuareLia.Windows.Context;
+using QuareLia.Windows.Accessibility;
 using QuareLia.Windows.Controller;
 using QuareLia.Windows.LLM;
 using QuareLia.Windows.Monitoring;
