@@ -238,22 +238,22 @@ internal sealed partial class SuggestionEngine
             ? null : lastIntendedText;
         string lastMessage = isProactive && !isWebsiteObservation && isPublicComment is null ? LastMessage(contextString) : "";
         var request = new SuggestionRequest(
-            Kind: isProactive ? "proactive" : "completion",
-            Text: isProactive ? null : draft,
+            Type: isProactive ? "proactive" : "completion",
+            Draft: isProactive ? null : draft,
             Context: contextString.Length == 0 ? null : contextString,
-            Surface: string.IsNullOrEmpty(appName) ? "Unknown" : appName!,
+            App: string.IsNullOrEmpty(appName) ? "Unknown" : appName!,
             Language: language,
             UserName: userName,
-            PublicCommentTarget: isProactive && isPublicComment is null && !string.IsNullOrEmpty(replyTarget)
+            ReplyTarget: isProactive && isPublicComment is null && !string.IsNullOrEmpty(replyTarget)
                 ? replyTarget : null,
-            UserIsTranscriptAuthor: isProactive ? ProactiveUserIsAuthor(contextString, surface.IsChatApp) : null,
-            SenderHint: lastMessage.Length == 0 ? null : lastMessage,
-            PreviousIntendedText: previousIntendedText,
-            IsEmailApp: isProactive && surface.IsEmailApp ? true : null,
-            UserParticipates: isProactive ? isConversationFlag : null,
-            PublicCommentMarker: isProactive ? isPublicComment : null,
+            IsUserAuthor: isProactive ? ProactiveUserIsAuthor(contextString, surface.IsChatApp) : null,
+            LastMessage: lastMessage.Length == 0 ? null : lastMessage,
+            PreviousTarget: previousIntendedText,
+            IsEmail: isProactive && surface.IsEmailApp ? true : null,
+            IsGroup: isProactive ? isConversationFlag : null,
+            PublicComment: isProactive ? isPublicComment : null,
             DraftAbove: draftAbove,
-            HandledProactiveAnchorFingerprint: isProactive && !string.IsNullOrEmpty(handledAnchor) ? handledAnchor : null,
+            HandledAnchor: isProactive && !string.IsNullOrEmpty(handledAnchor) ? handledAnchor : null,
             WebsiteSurface: classifiedSurface);
 
         // Contacts ride beside the request and are masked with it.
@@ -445,7 +445,7 @@ internal sealed partial class SuggestionEngine
         // A proactive request that got no reply but a server failure is marked retryable.
         if (isProactive && reply is null && serverFailure is not null)
         {
-            DebugLog.Suggestions(() => $"proactive result state=retryable reason={serverFailure.StatusCode}.{serverFailure.RequestRef}");
+            DebugLog.Suggestions(() => $"proactive result state=retryable reason={serverFailure.Name}");
             result = result with { RetryableServerFailure = serverFailure };
         }
         // Anything cleaned away before egress was not suggested; discard its reservation.

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using QuareLia.Windows;
-using QuareLia.Windows.ApplicationScripting;
 using QuareLia.Windows.Controller;
 using QuareLia.Windows.Monitoring;
 using PIIMasker;
@@ -429,6 +428,13 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
 		byte[] data = Encoding.UTF8.GetBytes(mode + '\u001F' + text);
 		return Convert.ToHexString(SHA256.HashData(data)).ToLowerInvariant();
 	}
+
+	/// <summary>
+	/// A completion's key: every input that shapes the reply, joined with the unit separator under
+	/// the feature as the mode.
+	/// </summary>
+	internal static string CacheKey(string? language, string feature, string text, string? draftAbove, string context, string surface)
+		=> CacheKey(feature, string.Join('\u001F', language ?? "", draftAbove ?? "", context, surface, text));
 
 	internal static string TrimToRecentContext(string context, int maximum)
 	{

@@ -317,8 +317,8 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
     {
         static string Fold(string word) => SwiftText.FoldingDiacriticsAndCase(word).Replace('\u2019', '\'');
 
-        var (bodyWords, bodyCan) = can(body);
-        var (prefixWords, prefixCan) = can(prefix);
+        var (bodyWords, bodyCan) = Diffable(body);
+        var (prefixWords, prefixCan) = Diffable(prefix);
         // Both sides must have the same word count and the same shape, so only word-for-word
         // substitutions are considered.
         if (bodyWords.Count != prefixWords.Count || !SwiftText.CanonicallyEqual(bodyCan, prefixCan))
@@ -537,7 +537,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         }
         var known = NumberRegex.Matches(context).Select(match => match.Value)
             .ToHashSet(StringComparer.Ordinal);
-        var grounded = known.Select(value => caq(value, out var n) ? (long?)n : null).Where(v => v != null)
+        var grounded = known.Select(value => TryParseDigits(value, out var n) ? (long?)n : null).Where(v => v != null)
             .Select(v => v!.Value).ToHashSet();
         foreach (var number in numbers)
         {
@@ -547,7 +547,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
             }
             // Allows counting on by one. For example, context "step 3" permits "step 4" in the
             // ghost.
-            if (caq(number, out var value) && grounded.Contains(value - 1))
+            if (TryParseDigits(number, out var value) && grounded.Contains(value - 1))
             {
                 continue; // counting on from a number that IS on display
             }

@@ -266,18 +266,18 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
     private static Word[] WordMatches(string text)
     {
         return SwiftText.Words(text, DiffApostrophes)
-            .Select(word => new Word(word.Value, word.Index, word.Length))
+            .Select(word => new Word(word.Word, word.Index, word.Length))
             .ToArray();
     }
 
     private static string[] DiffWords(string text)
     {
-        return SwiftText.Words(text, DiffApostrophes).Select(word => word.Value).ToArray();
+        return SwiftText.Words(text, DiffApostrophes).Select(word => word.Word).ToArray();
     }
 
     internal static string[] RestatementWords(string text)
     {
-        return SwiftText.Words(text, RestatementApostrophes).Select(word => word.Value).ToArray();
+        return SwiftText.Words(text, RestatementApostrophes).Select(word => word.Word).ToArray();
     }
 
     private static ParagraphWordForms WordForms(IReadOnlyList<Word> words)

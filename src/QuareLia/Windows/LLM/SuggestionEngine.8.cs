@@ -3,11 +3,8 @@ using System.Net.Http;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using QuareLia.Windows.Context.Conversation;
 using QuareLia.Windows.Controller;
 using QuareLia.Windows.Monitoring;
-using QuareLia.Windows.Server;
-using QuareLia.Windows.Support;
 
 namespace QuareLia.Windows.LLM;
 
@@ -39,7 +36,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable 
             new(false, true);
     }
 
-    private readonly record struct MatchPair(int Left, int Right);
+    private record struct MatchPair(int Left, int Right);
 
     private readonly record struct Word(string Value, int Index, int Length);
 

@@ -1,4 +1,3 @@
-using QuareLia.Windows.StyleLearning;
 
 namespace QuareLia.Windows.LLM;
 

@@ -1,0 +1,18 @@
+using System.Collections;
+
+namespace QuareLia.Windows.LLM;
+
+/// A read-only list of exactly one item.
+internal sealed class ai<T>(T item) : IReadOnlyList<T>
+{
+    public T this[int index] => index == 0 ? item : throw new ArgumentOutOfRangeException(nameof(index));
+
+    public int Count => 1;
+
+    public IEnumerator<T> GetEnumerator()
+    {
+        yield return item;
+    }
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+}
