@@ -1,6 +1,5 @@
 namespace QuareLia.Windows.Accessibility;
 
-using QuareLia.Infrastructure;
 
 internal static class AccessibilityRoles
 {

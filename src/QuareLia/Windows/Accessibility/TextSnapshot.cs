@@ -1,6 +1,6 @@
 using QuareLia.Windows.Monitoring;
 using QuareLia.Windows.UI;
-using InlineEmojiRepair;
+using static QuareLia.Windows.Accessibility.InlineEmojiRepair;
 
 namespace QuareLia.Windows.Accessibility;
 

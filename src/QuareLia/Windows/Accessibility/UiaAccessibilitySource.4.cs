@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Automation;
-using QuareLia.Core.Accessibility;
 using QuareLia.Windows.Context;
 using Windows.Win32;
 using Windows.Win32.Foundation;

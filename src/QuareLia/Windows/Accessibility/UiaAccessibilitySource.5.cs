@@ -1,5 +1,4 @@
 using Windows.Win32.UI.Accessibility;
-using QuareLia.Controller;
 
 namespace QuareLia.Windows.Accessibility;
 

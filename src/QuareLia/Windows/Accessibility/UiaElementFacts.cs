@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using Accessibility;
 using QuareLia.Windows.Controller;
 using QuareLia.Windows.Monitoring;
-using QuareLia.Windows.Utility;
 using Windows.Win32.UI.Accessibility;
 
 namespace QuareLia.Windows.Accessibility;

@@ -1,5 +1,4 @@
 using System.Runtime.InteropServices;
-using QuareLia.Controller;
 
 namespace QuareLia.Windows.Accessibility;
 
