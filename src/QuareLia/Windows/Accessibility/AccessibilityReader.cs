@@ -277,7 +277,7 @@ internal sealed class AccessibilityReader : IDisposable
         // callback is only asked when the capture reports Unknown.
         CompositionState state = capture.Composition == CompositionState.Unknown ? composition(snapshot, capture.NativeFieldHandle) : capture.Composition;
         WritingContext? context = fieldOnly
-            ? AppContextRegistry.WritingContext(snapshot, state, capture.Tree, windowContext: true)
+            ? AppContextRegistry.WritingContext(snapshot, state, capture.Tree, fieldOnly: true)
             : AppContextRegistry.WritingContext(snapshot, state, capture.Tree, includeContext ? windowScreen?.Invoke(snapshot) : null);
         // Hosts that don't read window context still get a context object, but its Context string
         // is blanked so nothing from outside the field reaches the caller.
@@ -389,6 +389,12 @@ internal sealed class AccessibilityReader : IDisposable
     internal bool IsFocusedCanvasTarget(TextSnapshot snapshot) => source.IsFocusedCanvasTarget(snapshot);
 
     internal ITextSelection? TextSelection(TextSnapshot snapshot) => source.TextSelection(snapshot.Field);
+
+    // The field's text and its selection, read back through the field's selection while a write
+    // holds it; null when the source cannot select in the field.
+    internal string? FieldTextDuringWrite(TextSnapshot snapshot) => TextSelection(snapshot)?.FieldText();
+
+    internal string? SelectedTextDuringWrite(TextSnapshot snapshot) => TextSelection(snapshot)?.SelectedText();
 
     internal IParagraphSelection? ParagraphSelection(TextSnapshot snapshot) => source.ParagraphSelection(snapshot.Field);
 

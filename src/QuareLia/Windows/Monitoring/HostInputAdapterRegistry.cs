@@ -60,7 +60,7 @@ internal static class HostInputAdapterRegistry {
             || !source.IsFocusedField(snapshot, live.NativeFieldHandle)) return EditOutcome.Rejected;
         var lastField = snapshot.Text;
         string LiveField() {
-            var read = source.ReadDuringWrite();
+            var read = source.ReadForWrite();
             // A null read keeps the last text seen, so one failed read mid-write does not look
             // like a change in the field. A read that returns no snapshot falls back to the
             // snapshot's text instead.
@@ -97,7 +97,7 @@ internal static class HostInputAdapterRegistry {
                 return ParagraphBackspacePaste.Apply(origin.Snapshot.Text, origin.Snapshot.CaretOffset,
                     origin.Paragraph.ParagraphRange, finalText, origin.Host.Apply.MoveToParagraphEndBeforeDelete,
                     new Win32Clipboard(), new SynthesizedKeys(),
-                    () => source.ReadDuringWrite() is { Snapshot: { } s } ? new ParagraphBackspacePaste.FieldCaret(s.Text, s.CaretOffset) : null,
+                    () => source.ReadForWrite() is { Snapshot: { } s } ? new ParagraphBackspacePaste.FieldCaret(s.Text, s.CaretOffset) : null,
                     Thread.Sleep, token);
             return NotionWebDataPaste.Apply(finalText, new Win32Clipboard(), new SynthesizedKeys(),
                 ChangeRead(source, snapshot, LiveField), Thread.Sleep, token, origin.Snapshot.Text);
@@ -118,7 +118,7 @@ internal static class HostInputAdapterRegistry {
                     () => source.SelectedTextDuringWrite(snapshot), origin.Paragraph.ParagraphText));
         }
         if (origin.Host.Apply.CorrectionWritePreference == CorrectionWritePreference.SelectAllRetype)
-            return SelectAllClearPaste.Retype(origin, finalText, () => source.ReadDuringWrite() is { Snapshot: { } s }
+            return SelectAllClearPaste.Retype(origin, finalText, () => source.ReadForWrite() is { Snapshot: { } s }
                     ? (s.Text, s.CaretOffset, s.ShowingPlaceholder) : null,
                 snapshot.Text, new Win32Clipboard(), new SynthesizedKeys(), Thread.Sleep, token,
                 source.TextSelection(origin.Snapshot));
@@ -145,7 +145,7 @@ internal static class HostInputAdapterRegistry {
             return source.TextSelection(origin.Snapshot) is { } spanSelection
                 ? InPlaceSpanPaste.Apply(origin.Snapshot.Text, origin.Snapshot.ImageText, origin.Snapshot.BlockBreaks,
                     origin.Paragraph.ParagraphRange, finalText, spanSelection, new Win32Clipboard(), new SynthesizedKeys(),
-                    fieldRead: () => source.ReadDuringWrite()?.Snapshot is { } read
+                    fieldRead: () => source.ReadForWrite()?.Snapshot is { } read
                         ? new InPlaceSpanPaste.FieldRead(read.Text, read.ImageText, read.BlockBreaks)
                         : new InPlaceSpanPaste.FieldRead(snapshot.Text, snapshot.ImageText, snapshot.BlockBreaks),
                     Thread.Sleep, token, AppContextRegistry.LastLineReplaceTakesLineBreak(origin.Snapshot))
@@ -247,12 +247,12 @@ internal static class HostInputAdapterRegistry {
             () => source.IsFocusedField(snapshot, live.NativeFieldHandle),
             source.ParagraphSelection(snapshot), new Win32Clipboard(), new SynthesizedKeys(),
             () => {
-                var read = source.ReadDuringWrite();
+                var read = source.ReadForWrite();
                 var next = read is null ? lastField : read.Snapshot?.Text ?? snapshot.Text;
                 lastField = next;
                 return next;
             },
-            () => source.ReadDuringWrite()?.Context, Thread.Sleep);
+            () => source.ReadForWrite()?.Context, Thread.Sleep);
     }
 
     /// <summary>The changed spans pasted over as plain text, each styled as what it replaces.</summary>
@@ -264,11 +264,11 @@ internal static class HostInputAdapterRegistry {
             () => source.IsFocusedField(snapshot, live.NativeFieldHandle),
             source.ParagraphSelection(snapshot), source.ParagraphFormatting(snapshot), new Win32Clipboard(),
             new SynthesizedKeys(), () => {
-                var read = source.ReadDuringWrite();
+                var read = source.ReadForWrite();
                 var next = read is null ? lastField : read.Snapshot?.Text ?? snapshot.Text;
                 lastField = next;
                 return next;
-            }, () => source.ReadDuringWrite()?.Context, Thread.Sleep);
+            }, () => source.ReadForWrite()?.Context, Thread.Sleep);
     }
 
     /// <summary>The plan for a field that opens with the page's own mention: the typed text after it is replaced and
@@ -361,7 +361,7 @@ internal static class HostInputAdapterRegistry {
             Thread.Sleep(CanvasFocusRetryMilliseconds);
             // A failed read keeps the earlier observation, so the loop counts on the retry limit
             // and not on a fresh read.
-            live = source.ReadDuringWrite() ?? live;
+            live = source.ReadForWrite() ?? live;
         }
         if (!CanvasNow(live)) return EditOutcome.Rejected;
         // The snapshot here is never null, because CanvasNow has just checked for a snapshot.
@@ -388,7 +388,7 @@ internal static class HostInputAdapterRegistry {
         }
         // The overlay is still the target only while its caret bounds are valid. Once the caret
         // rectangle is lost, the paste stops.
-        bool OverlayStillTarget() => source.ReadDuringWrite()?.Snapshot is { FieldSignals.CanvasTextTarget: true, CaretBounds.IsValid: true };
+        bool OverlayStillTarget() => source.ReadForWrite()?.Snapshot is { FieldSignals.CanvasTextTarget: true, CaretBounds.IsValid: true };
         return CanvasParagraphPaste.Apply(paragraph, finalText, keys, keys, new Win32Clipboard(),
             OverlayStillTarget, Thread.Sleep, token,
             requireReadable && live.Context is { } context && context.Paragraph.CaretInParagraph == 0,

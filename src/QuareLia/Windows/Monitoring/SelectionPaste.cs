@@ -131,12 +131,12 @@ internal static class SelectionPaste
               observed.Field.WindowHandle == origin.Field.WindowHandle &&
               observed.Field.ProcessId == origin.Field.ProcessId));
 
-        AccessibilityObservation live = source.ReadDuringWrite();
+        AccessibilityObservation live = source.ReadForWrite();
         for (int attempt = 0; !Snapshot(live?.Snapshot) && attempt < FocusRetries; attempt++)
         {
             if (token.IsCancellationRequested) return EditOutcome.Rejected;
             wait(FocusRetryMilliseconds);
-            live = source.ReadDuringWrite();
+            live = source.ReadForWrite();
         }
         // After the retries have run out, a field that still does not match declines without
         // writing.
@@ -172,7 +172,7 @@ internal static class SelectionPaste
             // caret. Canvas text cannot be read back to compare.
             Func<bool> PasteLanded(SelectionPayload _) => () =>
             {
-                TextSnapshot current = source.ReadDuringWrite()?.Snapshot;
+                TextSnapshot current = source.ReadForWrite()?.Snapshot;
                 return current?.FieldSignals is { CanvasTextTarget: true } &&
                     current.CaretBounds.IsValid;
             };
@@ -203,7 +203,7 @@ internal static class SelectionPaste
         }
 
         Func<string> readField = HostInputAdapterRegistry.ChangeRead(source, snapshot,
-            () => source.ReadDuringWrite()?.Snapshot?.Text ?? snapshot.Text);
+            () => source.ReadForWrite()?.Snapshot?.Text ?? snapshot.Text);
         // The text before the paste is read now, when the check is built, not when it is later
         // polled.
         Func<bool> landedAfter(string pasted, IReadOnlyList<string> lines = null)
@@ -249,7 +249,7 @@ internal static class SelectionPaste
                 return InPlaceSpanPaste.ApplyEdits(snapshot.Text, snapshot.SelectionStart,
                     snapshot.SelectionLength, edits, fieldSelection, clipboard, keys,
                     () => new InPlaceSpanPaste.FieldRead(
-                        source.ReadDuringWrite()?.Snapshot?.Text ?? snapshot.Text, null, null),
+                        source.ReadForWrite()?.Snapshot?.Text ?? snapshot.Text, null, null),
                     wait, token);
             };
         // A single selected line falls back to OneLine. A multi-line selection needs a rewrite
@@ -833,12 +833,12 @@ internal static class SelectionPaste
             source.IsFocusedField(snapshot, live.NativeFieldHandle);
         string lastField = snapshot.Text;
         Func<WritingContext> freshContext = () => source.Read().Context;
-        Func<WritingContext> freshDocumentContext = () => source.ReadDuringWrite()?.Context;
+        Func<WritingContext> freshDocumentContext = () => source.ReadForWrite()?.Context;
         /// When the live read cannot be taken, the last known text stands: the owner's read-back
         /// decides whether the write happened.
         string currentField()
         {
-            string fresh = source.ReadDuringWrite()?.Snapshot?.Text ?? lastField;
+            string fresh = source.ReadForWrite()?.Snapshot?.Text ?? lastField;
             lastField = fresh;
             return fresh;
         }
