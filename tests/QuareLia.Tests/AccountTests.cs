@@ -64,6 +64,25 @@ public sealed class AccountTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task ASignInWithoutItsCallbackFinishesByPolling()
+    {
+        Uri? login = null;
+        var finished = new TaskCompletionSource();
+        var session = new AuthSession(BackendConfig.ReadUri("REST_API_BASE_URL"), Tokens, new HttpClient(),
+            BackendConfig.ReadUri("WEB_APP_BASE_URL"), openUri: uri => login = uri,
+            identityStore: new SignedInIdentityStore(Path.Combine(folder, "identities.bin")),
+            owner: new SynchronizationContext(), signInPollInterval: TimeSpan.FromMilliseconds(20));
+        session.PolledSignInFinished += (_, _) => finished.TrySetResult();
+        session.SignIn();
+
+        // The browser finishes on the web page, but the quarelia:// link never reaches the app.
+        await BrowserAsync(login!);
+        await finished.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.True(session.IsSignedIn);
+        Assert.NotNull(Tokens.Load());
+    }
+
+    [Fact]
     public async Task TheComputerLimitRefusesASignInOnAnotherComputer()
     {
         stub.State.DeviceLimit = 1;
