@@ -1,0 +1,54 @@
+using QuareLia.Windows.LLM;
+using Xunit;
+
+namespace QuareLia.Tests;
+
+public class TextLayerTests
+{
+    [Fact]
+    public void EmojiShortcodesAndSpokenNamesFoldToTheGlyph()
+    {
+        Assert.Equal("see you 👋 and a ❤️", EmojiShortcodes.FoldToEmoji("see you :waving_hand: and a red heart emoji"));
+        Assert.Equal("🇫🇷 :not_an_emoji:", EmojiShortcodes.Restore(":flag_france: :not_an_emoji:"));
+        Assert.Equal("👍", EmojiShortcodes.FoldSpacedCodes(":thumbs up:"));
+        Assert.Equal("👍🏽", EmojiShortcodes.SkinTonedEmoji("thumbs_up_tone3"));
+    }
+
+    [Fact]
+    public void WordBoundariesFollowUax29()
+    {
+        Assert.Equal([0, 5, 6, 10, 11, 12, 16, 17, 20], SwiftWordBoundaries.Of("can't stop, 3.14 now"));
+        // A trailing full stop breaks off; two regional-indicator pairs are two flags.
+        Assert.Equal([0, 3, 4], SwiftWordBoundaries.Of("abc."));
+        Assert.Equal([0, 4, 8], SwiftWordBoundaries.Of("🇫🇷🇩🇪"));
+        // CR LF stays one piece, and a ZWJ sequence one word.
+        Assert.Equal([0, 2, 4, 5], SwiftWordBoundaries.Of("\r\nhi!"));
+        Assert.Equal([0, 5], SwiftWordBoundaries.Of("👩\u200D💻"));
+    }
+
+    [Fact]
+    public void CaseFoldingAndCaseMappingUseTheUnicodeTables()
+    {
+        Assert.Equal("strasse", UnicodeCaseFolding.FullFold("Straße"));
+        Assert.Equal(0x00DF, UnicodeCaseFolding.SimpleFold(0x1E9E));
+        Assert.Equal("σσ", UnicodeCaseFolding.FullFold("Σς"));
+        Assert.Equal("abc", SwiftText.FoldingCaseAndWidth("ＡＢＣ"));
+        Assert.Equal("STRASSE", "Straße".Uppercased());
+        Assert.Equal("i\u0307stanbul", "İstanbul".Lowercased());
+        Assert.True("straße".ComparesSameIgnoringCase("STRASSE"));
+        Assert.True("É".IsUppercase());
+        Assert.False("é".IsUppercase());
+        Assert.True("Ⅻ".IsNumber());
+    }
+
+    [Fact]
+    public void UserNameMaskHidesTheUsersNameButNotTheSenderColumn()
+    {
+        const string transcript = "SENDER|MESSAGE\nAna Pop|Hi Mark, see you at eight?\nMark|Sure, tell Ana that Pop, Ana and A. Pop are one person.\nMark|Ana Maria is someone else.";
+        Assert.Equal(
+            "SENDER|MESSAGE\nAna Pop|Hi Mark, see you at eight?\nMark|Sure, tell [USER] that [USER] and [USER] are one person.\nMark|Ana Maria is someone else.",
+            UserNameMask.MaskContext(transcript, "Ana", "Pop", "SENDER|MESSAGE"));
+        Assert.Equal("Thanks, [USER]! Ana said hi.",
+            UserNameMask.Mask("Thanks, ana  pop! Ana said hi.", "Ana", "Pop", UserNameMask.Scope.FullNameOnly));
+    }
+}
