@@ -6,6 +6,19 @@ namespace QuareLia.Tests;
 public class TextLayerTests
 {
     [Fact]
+    public void TheLanguageSentWithARequestComesFromTheDraftOrElseTheRecentContext()
+    {
+        var languages = new LanguageDecision(LanguageRecognizers.Default);
+        const string context = "SENDER|MESSAGE\nAna|Thanks for yesterday, it was great fun\nMark|Ich habe heute leider keine Zeit, vielleicht morgen?";
+        Assert.Equal("French", languages.FromDraft("Merci pour l'invitation, je serai là demain soir", LanguageDecision.CompletionDraftConfidence, context, "completion"));
+        // A draft too short to read falls back to the latest message of the context.
+        Assert.Equal("German", languages.FromDraft("ok", LanguageDecision.CompletionDraftConfidence, context, "completion"));
+        Assert.Equal("Russian", languages.DetectLanguage("Я приеду к тебе вечером, если успею на поезд."));
+        Assert.Equal("Japanese", languages.DetectLanguage("明日の朝、電車で着きます。よろしくお願いします。"));
+        Assert.Null(languages.DetectLanguage("#hashtag https://example.com/a 12345"));
+    }
+
+    [Fact]
     public void EmojiShortcodesAndSpokenNamesFoldToTheGlyph()
     {
         Assert.Equal("see you 👋 and a ❤️", EmojiShortcodes.FoldToEmoji("see you :waving_hand: and a red heart emoji"));
