@@ -84,7 +84,8 @@ internal static class AppPaths
                 null) as string;
         }
         catch (Exception exception) when (
-            exception is System.Security.SecurityException or UnauthorizedAccessException or IOException)
+            exception is System.Security.SecurityException or UnauthorizedAccessException or IOException
+            or PlatformNotSupportedException)
         {
             return null;
         }
