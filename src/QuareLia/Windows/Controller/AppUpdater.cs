@@ -3,6 +3,9 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
+using Velopack;
+using Velopack.Logging;
+using Velopack.Sources;
 
 namespace QuareLia.Windows.Controller;
 
@@ -14,12 +17,18 @@ namespace QuareLia.Windows.Controller;
 /// </summary>
 internal static partial class AppUpdater
 {
+    /// <summary>Polls of two seconds the relaunch helper gives a new build to come up.</summary>
+    private const int ConfirmationPolls = 30;
+
     private const string AppFolder = "lib/app/";
 
     private static readonly Regex ReleaseBuild = new(@"^\d+\.\d+\.\d+-b\.(\d+)$", RegexOptions.CultureInvariant);
 
     /// <summary>Why a package or an install was refused; the message says what is wrong.</summary>
     internal sealed class UpdateException(string message) : Exception(message);
+
+    /// <summary>A release the feed publishes.</summary>
+    internal sealed record Release(int Build, string Version, string Sha256, VelopackAsset Asset);
 
     /// <summary>The build this copy was installed as; 0 for a copy Velopack did not install.</summary>
     internal static int BundleBuild { get; } = BuildOf(PackageManifest.Read(InstallLayout.Current.InstalledManifest)?["version"]) ?? 0;
@@ -148,6 +157,95 @@ internal static partial class AppUpdater
         {
             throw new UpdateException(string.Join("; ", problems));
         }
+    }
+
+    /// <summary>The release the feed offers over the installed one; null when there is none, or when Velopack did not install this copy.</summary>
+    internal static async Task<Release?> CheckAsync(CancellationToken token)
+    {
+        if (BackendConfig.Current.ManifestUri is not { } feed)
+        {
+            return null;
+        }
+
+        var manager = new UpdateManager(new SimpleWebSource(feed));
+        if (!manager.IsInstalled)
+        {
+            return null;
+        }
+
+        var update = await manager.CheckForUpdatesAsync().WaitAsync(token).ConfigureAwait(false);
+        return update?.TargetFullRelease is { } asset && BuildOf(asset.Version.ToString()) is { } build
+            ? new Release(build, asset.Version.ToString(), asset.SHA256, asset)
+            : null;
+    }
+
+    /// <summary>
+    /// Downloads the release into the staged package, checks it, preserves the running build for a
+    /// roll-back, puts the release on probation and starts the relaunch helper, which applies it once
+    /// this process has exited. True when the helper started and the app should now quit; a refused
+    /// package throws <see cref="UpdateException"/>.
+    /// </summary>
+    internal static async Task<bool> InstallAsync(Release release, Action<int>? progress, CancellationToken token)
+    {
+        var layout = InstallLayout.Current;
+        if (BackendConfig.Current.ManifestUri is not { } feed || layout.StagedPackage(release.Build) is not { } package
+            || layout.Payload is not { } payload)
+        {
+            throw new UpdateException("this copy of QuareLia was not installed to update itself");
+        }
+
+        var staging = Path.Combine(Path.GetTempPath(), "quarelia-update-" + Guid.NewGuid().ToString("N"));
+        try
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(package)!);
+            await new SimpleWebSource(feed)
+                .DownloadReleaseEntry(new NullVelopackLogger(), release.Asset, package, progress ?? (_ => { }), token)
+                .ConfigureAwait(false);
+            var extracted = VerifyPackageFile(package, release.Build, staging, layout.InstalledManifest, release.Sha256);
+            // As for a roll-back: an unsigned installed build (a development copy) holds the package
+            // to its own signature.
+            var reference = Authenticode.Identity.Of(Authenticode.Inspect(layout.Executable)) is null
+                ? Path.Combine(extracted, InstallLayout.ExecutableName)
+                : layout.Executable;
+            VerifyCodeSignature(extracted, reference);
+            using (var assembly = File.OpenRead(Path.Combine(extracted, InstallLayout.AssemblyFileName)))
+            {
+                if (ReleaseCheck.StampedFloor(assembly) is { } floor && !SystemMeets(floor, null))
+                {
+                    throw new UpdateException($"build {release.Build} needs {SystemSupport.FloorRequirement(floor)}");
+                }
+            }
+
+            TryDelete(payload);
+            UpdateRollback.CopyDirectory(layout.AppDirectory, payload);
+            new UpdateRollback(layout).Arm(release.Build, release.Version, release.Sha256, payload);
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or BadImageFormatException)
+        {
+            TryDelete(package);
+            throw new UpdateException($"build {release.Build} could not be staged: {exception.Message}");
+        }
+        catch
+        {
+            TryDelete(package);
+            throw;
+        }
+        finally
+        {
+            TryDelete(staging);
+        }
+
+        var job = new Supervisor.RelaunchJob(layout.AppDirectory, [Environment.ProcessId], payload, package, ConfirmationPolls, release.Build);
+        // The helper runs from the preserved copy, since the apply replaces the files of this one.
+        using var helper = AppRelaunch.StartHelper(Path.Combine(payload, InstallLayout.ExecutableName), Supervisor.Arguments(job), payload);
+        if (helper is null)
+        {
+            new UpdateRollback(layout).ClearProbation();
+            TryDelete(package);
+            return false;
+        }
+
+        return true;
     }
 
     private static PackageManifest? ReadManifest(ZipArchiveEntry entry)

@@ -641,6 +641,9 @@ internal static class Supervisor
         string Beat = null,
         string HangRecord = null);
 
+    /// <summary>The app's last heartbeat: the uptime, in milliseconds, at which its UI thread last answered.</summary>
+    internal sealed record Beat(long At);
+
     internal enum ApplyOutcome
     {
         Applied,
