@@ -1,8 +1,8 @@
 namespace QuareLia.Windows.Accessibility;
 
 /// <summary>
-/// One IAccessible2 text object as the colour reader walks it: its text, caret, the attribute run
-/// at an offset and the embedded child at an offset.
+/// An IAccessible2 text node: its text, its caret (-1 when none) and the attributes of one
+/// character; an embedded object at an offset is reached as a child node.
 /// </summary>
 internal interface IIa2Text
 {
