@@ -85,7 +85,7 @@ internal static class AppPaths
         }
         catch (Exception exception) when (
             exception is System.Security.SecurityException or UnauthorizedAccessException or IOException
-                or PlatformNotSupportedException)
+            or PlatformNotSupportedException)
         {
             return null;
         }
