@@ -78,7 +78,7 @@ internal sealed partial class WindowsSpellCheckerHost : ISpellCheckerHost
                 Release(errors);
                 Release(checker);
             }
-        }, Array.Empty<SpellingIssue>());
+        }, []);
 
     private static List<string> Strings(IEnumString values)
     {
