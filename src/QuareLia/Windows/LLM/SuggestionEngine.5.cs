@@ -235,10 +235,10 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
 			.SelectMany(TranscriptMasking.Tokens)
 			.ToHashSet(StringComparer.Ordinal);
 		string?[] maskedTextRows = texts.Select(text =>
-			cachedTexts.TryGetValue(text, out var entry) ? entry.Text
+			cachedTexts.TryGetValue(text, out var entry) ? entry.Masked
 			: maskedTexts.TryGetValue(text, out var masked) ? masked : null).ToArray();
 		string?[] maskedSenderRows = senders.Select(sender =>
-			cachedSenders.TryGetValue(sender, out var entry) ? entry.Text
+			cachedSenders.TryGetValue(sender, out var entry) ? entry.Masked
 			: maskedSenders.TryGetValue(sender, out var masked) ? masked : null).ToArray();
 		// A null row here means a text that was neither cached nor masked; Joined may then fail
 		// the whole call.
