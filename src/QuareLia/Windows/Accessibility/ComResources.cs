@@ -72,6 +72,43 @@ internal sealed class ComResources : IDisposable
         }
     }
 
+    /// <summary>
+    /// A SAFEARRAY of VARIANTs as objects, taken like TakeArray: a null array gives an empty
+    /// result, any other is destroyed on every path.
+    /// </summary>
+    internal static unsafe object[] TakeVariants(SAFEARRAY* array)
+    {
+        if ((nuint)array == 0) return [];
+        try
+        {
+            // A VARIANT is a 16-bit type, three reserved words and two pointer-sized fields.
+            if (PInvoke.SafeArrayGetDim(array) != 1)
+                throw new InvalidOperationException("InvalidArrayRank");
+            if ((uint)PInvoke.SafeArrayGetElemsize(array) != 8 + 2 * nint.Size)
+                throw new InvalidOperationException("InvalidArrayElementSize");
+            PInvoke.SafeArrayGetLBound(array, 1, out var lower).ThrowOnFailure();
+            PInvoke.SafeArrayGetUBound(array, 1, out var upper).ThrowOnFailure();
+            var count = checked(upper - lower + 1);
+            if (count < 0 || count > 4096)
+                throw new InvalidOperationException("InvalidArrayLength");
+            void* data;
+            PInvoke.SafeArrayAccessData(array, &data).ThrowOnFailure();
+            try
+            {
+                // The objects are copies, so they outlive the array.
+                return Marshal.GetObjectsForNativeVariants((nint)data, count)!;
+            }
+            finally
+            {
+                PInvoke.SafeArrayUnaccessData(array).ThrowOnFailure();
+            }
+        }
+        finally
+        {
+            PInvoke.SafeArrayDestroy(array).ThrowOnFailure();
+        }
+    }
+
     public void Dispose()
     {
         for (var index = objects.Count - 1; index >= 0; index--)
