@@ -410,7 +410,7 @@ internal sealed class DetachedWebViewWindows
             : "";
     }
 
-    private static string ClassName(nint window)
+    internal static string ClassName(nint window)
     {
         StringBuilder name = new(256);
         return GetClassName(window, name, name.Capacity) > 0 ? name.ToString() : "";

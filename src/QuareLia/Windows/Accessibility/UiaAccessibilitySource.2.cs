@@ -429,15 +429,15 @@ internal sealed partial class UiaAccessibilitySource : IAccessibilitySource, IDi
         if (runtimeId.Length > 0)
         {
             nodes.Add(new AccessibilityNode(
-                runtimeId: runtimeId,
-                parentRuntimeId: parentId,
-                controlType: controlType,
-                name: name,
-                automationId: identifier,
-                className: ComResources.TakeString(element.CachedClassName),
-                rect: rect,
-                isOffscreen: isOffscreen,
-                hasKeyboardFocus: element.CachedHasKeyboardFocus));
+                RuntimeId: runtimeId,
+                ParentRuntimeId: parentId,
+                ControlType: controlType,
+                Name: name,
+                AutomationId: identifier,
+                ClassName: ComResources.TakeString(element.CachedClassName),
+                Bounds: rect,
+                IsOffscreen: isOffscreen,
+                HasKeyboardFocus: element.CachedHasKeyboardFocus));
         }
         // Under Qt an element's own automation id is handed down to its descendants.
         string? descendantIdentifier = frameworkId == "Qt" && identifier.Length > 0

@@ -198,7 +198,7 @@ internal sealed partial class UiaAccessibilitySource : IAccessibilitySource, IDi
     /// </summary>
     private static unsafe string RuntimeId(IUIAutomationElement element)
     {
-        int[] id = ComResources.TakeArray(element.GetRuntimeId());
+        int[] id = ComResources.TakeArray<int>(element.GetRuntimeId());
         // Runtime id parts are joined with dots, so [42, 7] becomes "42.7". An empty array gives
         // "".
         return id.Length == 0 ? "" : string.Join(".", id);

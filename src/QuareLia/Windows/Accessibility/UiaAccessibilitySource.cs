@@ -1,14 +1,771 @@
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using QuareLia.Windows.Context;
+using QuareLia.Windows.Controller;
 using QuareLia.Windows.Monitoring;
 using Windows.Win32;
 using Windows.Win32.Foundation;
 using Windows.Win32.UI.Accessibility;
+using Windows.Win32.UI.WindowsAndMessaging;
 
 namespace QuareLia.Windows.Accessibility;
 
+/// <summary>
+/// The live source: the focused field of the foreground window, read through UI Automation. This
+/// part holds the source's state, the capture that ties the other parts together and the field
+/// the selection adapters work on; the canvas-target capture follows it.
+/// </summary>
 internal sealed partial class UiaAccessibilitySource : IAccessibilitySource, IDisposable
 {
+    /// <summary>
+    /// Parents climbed from a Gecko edit to the nearest text provider.
+    /// </summary>
+    private const int GeckoEditableRootDepth = 40;
+
+    /// <summary>
+    /// Levels below its root that a window tree is captured to.
+    /// </summary>
+    private const int MaximumTreeDepth = 64;
+
+    // EM_GETSEL: both ends of a Win32 edit's selection, packed into the result.
+    private const uint EditGetSelection = 0x00B0;
+
+    private readonly ComResources lifetime = new();
+    private readonly IUIAutomation automation;
+    private readonly DetachedWebViewWindows webViews = new();
+
+    private CapturedTree? cachedTree;
+    private long cachedTreeAt;
+    private long cachedTreeWindow;
+    private string cachedTreeScope = "";
+    private string? cachedTreeTitle;
+    private string? cachedTreeField;
+    private bool focusLeftSinceTree;
+
+    // The focused field of the last capture, and the field a selection adapter was handed; both
+    // are held beyond the capture's own ComResources and released when replaced.
+    private HeldField? capturedField;
+    private HeldField? heldField;
+
+    private string? colorlessField;
+    private TextColorsRead? lastTextColors;
+    private string? lastTextColorsKey;
+    private string? lastExtractionStrategyKey;
+    private string? lastFocusedApplicationName;
+
+    /// <summary>
+    /// Raised with the application and window class of every focused field, before shouldRead
+    /// decides whether it is read.
+    /// </summary>
+    internal event Action<AppIdentity, string>? Identified;
+
+    internal UiaAccessibilitySource()
+    {
+        automation = lifetime.Own((IUIAutomation)new CUIAutomation8());
+    }
+
+    private sealed record HeldField(FieldIdentity Field, IUIAutomationElement Element);
+
+    /// <summary>
+    /// The visit budget and the objects of one concealed-leaf scan.
+    /// </summary>
+    private struct ScanState
+    {
+        public ComResources com;
+        public int visited;
+        public IUIAutomationTreeWalker walker;
+    }
+
+    public AccessibilitySourceRead Capture(
+        Func<AppIdentity, AccessibilityFieldSignals, bool> shouldRead,
+        Func<AppIdentity, bool> readsWindowContext)
+    {
+        HWND foreground = PInvoke.GetForegroundWindow();
+        if (foreground == HWND.Null) return Left("NoForegroundWindow", false);
+        using ComResources com = new();
+        try
+        {
+            FocusedElement? focus = FindFocus(com, foreground);
+            if (focus is null) return Left("FocusChanged", true);
+            return CaptureFocused(com, foreground, focus, shouldRead, readsWindowContext);
+        }
+        // UIA is refused access to a process running at a higher integrity level.
+        catch (COMException error) when (error.HResult == unchecked((int)0x80070005))
+        {
+            return new AccessibilitySourceRead("ElevatedOrInaccessibleApplication");
+        }
+        catch (Exception error) when (AccessibilityReader.IsInvalidatedRead(error))
+        {
+            return new AccessibilitySourceRead("ObservationChanged");
+        }
+    }
+
+    /// <summary>
+    /// A read with no field, reporting the field of the last capture as left.
+    /// </summary>
+    private AccessibilitySourceRead Left(string category, bool windowRemains)
+    {
+        FieldLeft? left = capturedField is { } captured ? new FieldLeft(captured.Field, windowRemains) : null;
+        if (capturedField is not null)
+        {
+            focusLeftSinceTree = true;
+            Replace(ref capturedField, null);
+        }
+        return new AccessibilitySourceRead(category) { LeftField = left };
+    }
+
+    private unsafe AccessibilitySourceRead CaptureFocused(
+        ComResources com, HWND foreground, FocusedElement focus,
+        Func<AppIdentity, AccessibilityFieldSignals, bool> shouldRead,
+        Func<AppIdentity, bool> readsWindowContext)
+    {
+        IUIAutomationElement element = focus.Element;
+        IUIAutomationCacheRequest request = com.Own(automation.CreateCacheRequest());
+        foreach (UIA_PROPERTY_ID property in FieldPropertyIds) request.AddProperty(property);
+        IUIAutomationElement field = com.Own(element.BuildUpdatedCache(request));
+        uint processId = (uint)field.CachedProcessId;
+        UIA_CONTROLTYPE_ID controlType = field.CachedControlType;
+        string className = ComResources.TakeString(field.CachedClassName);
+        string frameworkId = ComResources.TakeString(field.CachedFrameworkId);
+        AppIdentity application = Application(com, foreground, processId);
+        LogFocusedApplication(application.Name);
+        // A browser's page names the site the field is on.
+        IUIAutomationElement? webDocument = focus.WebDocument;
+        if (AppAllowlist.IsBrowser(application.Id))
+        {
+            var page = BrowserPage(com, element);
+            application = application with { BrowserHost = page.HostName, BrowserPath = page.AddressPath };
+            webDocument ??= page.Page;
+        }
+        if (CaptureCanvasTarget(com, element, controlType, className, foreground, processId, application,
+                shouldRead, focus) is { } canvas)
+            return Captured(canvas, element);
+
+        // A field that hides a password entry inside it counts as a password field.
+        var scan = new ScanState { com = com, walker = com.Own(automation.RawViewWalker) };
+        bool isPassword = field.CachedIsPassword || ContainsConcealedLeaf(element, null, ref scan);
+        string? ariaRole = field.GetCachedPropertyValue(UIA_PROPERTY_ID.UIA_AriaRolePropertyId) as string;
+        string? ariaProperties = field.GetCachedPropertyValue(UIA_PROPERTY_ID.UIA_AriaPropertiesPropertyId) as string;
+        string? helpText = field.GetCachedPropertyValue(UIA_PROPERTY_ID.UIA_HelpTextPropertyId) as string;
+        string name = ComResources.TakeString(field.CachedName);
+        ScreenRect fieldBounds = ToScreenRect(element.CurrentBoundingRectangle);
+        string controlTypeName = ControlName(controlType);
+        var (searchContainer, browserChrome) = WebsiteFieldStructure(com, element);
+        string windowClass = WindowClass(foreground);
+        var signals = new AccessibilityFieldSignals(
+            controlTypeName,
+            className,
+            AccessibilityRoles.Subrole(new UiaElementFacts(controlTypeName, name, "", ariaRole, ariaProperties,
+                false, frameworkId, null, fieldBounds, IsPassword: isPassword, HelpText: helpText)),
+            null,
+            name,
+            ComResources.TakeString(field.CachedLocalizedControlType),
+            isPassword,
+            false,
+            searchContainer,
+            windowClass,
+            frameworkId,
+            AccessibilityRoles.StatedMultiline(ariaProperties),
+            helpText,
+            false,
+            browserChrome,
+            null,
+            false,
+            false);
+        Identified?.Invoke(application, windowClass);
+        // A password field is captured without its text, so the reader can tell what it refused.
+        if (!isPassword && !shouldRead(application, signals))
+            return new AccessibilitySourceRead("UnsupportedApplication");
+        string runtimeId = RuntimeId(element);
+        if (runtimeId.Length == 0) return new AccessibilitySourceRead("FieldIdentityUnavailable");
+        HWND nativeField = field.CachedNativeWindowHandle;
+        var identity = new FieldIdentity((int)processId, runtimeId,
+            DetachedWebView.HostWindow((long)foreground.Value, (long)nativeField.Value, focus.ContentWindow));
+        uint windowDpi = OperatingSystem.IsWindowsVersionAtLeast(10, 0, 14393)
+            ? PInvoke.GetDpiForWindow(foreground) : 96u;
+        double pixelsPerPoint = windowDpi == 0 ? 1d : windowDpi / 96d;
+        if (isPassword)
+        {
+            return Captured(new AccessibilitySourceRead("Captured", new AccessibilityCapture(identity, application, signals,
+                new ProviderCapture("", "", "", "", fieldBounds, new ScreenRect(fieldBounds.X, fieldBounds.Y, 0, fieldBounds.Height),
+                    "Secure", PixelsPerPoint: pixelsPerPoint), (nint)nativeField.Value)), element);
+        }
+
+        FieldTextSource? source = FieldTextOf(com, element);
+        if (source is not { Pattern: { } pattern, Document: { } document })
+            return new AccessibilitySourceRead("TextPatternUnavailable");
+        if (field.GetCachedPropertyValue(UIA_PROPERTY_ID.UIA_ValueIsReadOnlyPropertyId) is true)
+            return new AccessibilitySourceRead("ReadOnlyOrUnknown");
+        IUIAutomationTextRangeArray selections = com.Own(pattern.GetSelection());
+        // Only one selection maps onto one prefix and one caret.
+        if (selections.Length != 1) return new AccessibilitySourceRead("UnsupportedSelection");
+        IUIAutomationTextRange selection = com.Own(selections.GetElement(0));
+        IUIAutomationTextRange caret = CaretRange(com, source.Pattern2, selection, out string caretSource);
+        // A document states per paragraph whether it can be typed into.
+        if (controlType == UIA_CONTROLTYPE_ID.UIA_DocumentControlTypeId && !IsEditableParagraph(com, caret))
+            return new AccessibilitySourceRead("ReadOnlyOrUnknown");
+        if (!TryCaptureTextWindow(com, caret, selection, document, nativeField,
+                BoundsWindowByText(focus.Bridge is not null, false, frameworkId), source.Nested,
+                out TextWindowCapture? textWindow, out IUIAutomationTextRange? windowRange, out string failure)
+            || textWindow is null || windowRange is null)
+            return new AccessibilitySourceRead(failure);
+        // A window that starts where the document starts is at offset 0 in it.
+        int? documentOffset = textWindow.DocumentOffset
+            ?? (windowRange.CompareEndpoints(TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start, document,
+                TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start) == 0 ? 0 : null);
+        ScreenRect caretBounds = CaretBounds(com, foreground, nativeField, caret, fieldBounds, frameworkId);
+        ScreenRect? selectionBounds = textWindow.SelectedText.Length > 0 ? Bounds(selection) : null;
+        HostTextColors? colors = TextColors(com, caret, windowRange, textWindow, runtimeId,
+            frameworkId == "Gecko" ? (nint)(nativeField == HWND.Null ? foreground : nativeField).Value : 0);
+
+        // Word-like documents carry list labels in their text, and their trailing text anchors a
+        // document read.
+        bool includeContext = readsWindowContext(application);
+        bool notesEditor = OneNoteStickyNote.IsWindowClass(windowClass)
+            && OneNoteStickyNote.IsEditorElement(controlTypeName, className);
+        bool labelled = WordDocumentText.Spells(signals) || OneNotePage.IsPageText(signals);
+        int caretOffset = textWindow.CaretPrefix.Length;
+        WordListLabels? textLabels = labelled ? WordListLabels(com, windowRange, textWindow.Text, caretOffset)
+            : notesEditor ? WordListLabels(com, windowRange, textWindow.Text, caretOffset, ListItemNames(com, element))
+            : null;
+        string? documentTail = null;
+        WordListLabels? tailLabels = null;
+        if (includeContext && controlType == UIA_CONTROLTYPE_ID.UIA_DocumentControlTypeId)
+        {
+            documentTail = ReadDocumentTail(com, document, ContextBudget(application), (tail, text) =>
+            {
+                if (labelled) tailLabels = WordListLabels(com, tail, text, null);
+            });
+        }
+        // The field's own elements are captured only for hosts whose value loses inline images or
+        // block breaks, which are rebuilt from them.
+        WindowsHostProfile profile = AppContextRegistry.HostProfile(application, signals);
+        AccessibilityElement? fieldElement = profile.Caret.AxValueOmitsInlineEmoji || profile.Caret.AxValueDropsBlockNewlines
+            ? CaptureSubtree(com, element, pixelsPerPoint)?.Root
+            : null;
+        AccessibilityTree? tree = includeContext
+            ? TreeFor(com, foreground, webDocument, runtimeId, application.WindowTitle, pixelsPerPoint)
+            : null;
+        CompositionState composition = Composition(com, element);
+        if (!StillFocused(com, focus)) return new AccessibilitySourceRead("ObservationChanged");
+
+        string strategyKey = $"{identity.ProcessId}|{identity.RuntimeId}|text|{caretSource}";
+        if (strategyKey != lastExtractionStrategyKey && !NativeCanvasMutationScope.IsActive)
+        {
+            lastExtractionStrategyKey = strategyKey;
+            DevelopmentDiagnostics.DevNoticeLineFor("ax", () =>
+                "strategy=TextPattern caret=" + caretSource + " role=" + signals.ControlType);
+        }
+        return Captured(new AccessibilitySourceRead("Captured", new AccessibilityCapture(
+            identity,
+            application,
+            signals,
+            new ProviderCapture(textWindow.Text, textWindow.SelectionPrefix, textWindow.SelectedText,
+                textWindow.CaretPrefix, fieldBounds, caretBounds, caretSource, HostFontPointSize(caret),
+                documentOffset, documentTail, pixelsPerPoint, fieldElement, textLabels, tailLabels, colors)
+            {
+                SelectionBounds = selectionBounds,
+                ContentWindowHandle = focus.ContentWindow,
+            },
+            (nint)nativeField.Value,
+            composition,
+            tree)), element);
+    }
+
+    /// <summary>
+    /// Keeps the captured field's element for the selection adapters and passes the read on.
+    /// </summary>
+    private AccessibilitySourceRead Captured(AccessibilitySourceRead read, IUIAutomationElement element)
+    {
+        if (read.Capture is { } capture && capturedField?.Field != capture.Field)
+            Replace(ref capturedField, new HeldField(capture.Field, Retained(element)));
+        return read;
+    }
+
+    /// <summary>
+    /// Each slot owns one reference of its element, so each releases its own.
+    /// </summary>
+    private static void Replace(ref HeldField? slot, HeldField? value)
+    {
+        if (slot is { } old) Release(old.Element);
+        slot = value;
+    }
+
+    /// <summary>
+    /// One more reference of the element's wrapper, beyond those a ComResources releases.
+    /// </summary>
+    private static IUIAutomationElement Retained(IUIAutomationElement element)
+    {
+        nint unknown = Marshal.GetIUnknownForObject(element);
+        try
+        {
+            return (IUIAutomationElement)Marshal.GetObjectForIUnknown(unknown);
+        }
+        finally
+        {
+            Marshal.Release(unknown);
+        }
+    }
+
+    private static void Release(IUIAutomationElement element)
+    {
+        if (Marshal.IsComObject(element)) Marshal.ReleaseComObject(element);
+    }
+
+    /// <summary>
+    /// The element with keyboard focus, when it lies in the foreground window or in a page window
+    /// the foreground's WebView2 bridge shows; null otherwise.
+    /// </summary>
+    private unsafe FocusedElement? FindFocus(ComResources com, HWND foreground)
+    {
+        IUIAutomationElement? focused = automation.GetFocusedElement();
+        if (focused is null) return null;
+        com.Own(focused);
+        IUIAutomationElement? webDocument = AccessibilityRoles.IsWebContent(ComResources.TakeString(focused.CurrentFrameworkId))
+            ? BrowserPage(com, focused).Page
+            : null;
+        if (BelongsToForegroundWindow(com, focused, foreground, out HWND own))
+            return new FocusedElement(focused, null, webDocument);
+        if (own == HWND.Null) return null;
+        // A detached page: its window is a top-level window of a WebView2 process the foreground
+        // started, drawn over the foreground's bridge.
+        var thread = new GUITHREADINFO { cbSize = (uint)sizeof(GUITHREADINFO) };
+        uint foregroundThread = PInvoke.GetWindowThreadProcessId(foreground, out uint foregroundProcess);
+        if (!PInvoke.GetGUIThreadInfo(foregroundThread, ref thread) || thread.hwndFocus == HWND.Null) return null;
+        var (chain, bridge) = DetachedWebViewWindows.Chain((nint)thread.hwndFocus.Value);
+        if (bridge == 0 || !DetachedWebView.UnderBridge(chain)) return null;
+        nint pageWindow = (nint)PInvoke.GetAncestor(own, GET_ANCESTOR_FLAGS.GA_ROOT).Value;
+        nint? content = DetachedWebView.ContentWindow(foregroundProcess, DetachedWebViewWindows.Bounds(bridge),
+            webViews.ChromiumTopLevel(DetachedWebViewWindows.Instance(foregroundProcess)), window => window == pageWindow);
+        return content is { } contentWindow
+            ? new FocusedElement(focused, com.Own(automation.ElementFromHandle(new HWND((void*)bridge))), webDocument,
+                false, contentWindow)
+            : null;
+    }
+
+    /// <summary>
+    /// Whether the element focused now is still the one a read started from.
+    /// </summary>
+    private bool StillFocused(ComResources com, FocusedElement focus)
+    {
+        IUIAutomationElement? now = automation.GetFocusedElement();
+        return now is not null && automation.CompareElements(com.Own(now), focus.Element);
+    }
+
+    /// <summary>
+    /// The application of the focused element's process. A Store application is named after its
+    /// package inside ApplicationFrameHost's frame.
+    /// </summary>
+    private unsafe AppIdentity Application(ComResources com, HWND foreground, uint processId)
+    {
+        string title = ComResources.TakeString(com.Own(automation.ElementFromHandle(foreground)).CurrentName);
+        string hosted = ProcessName(processId);
+        PInvoke.GetWindowThreadProcessId(foreground, out uint frameProcessId);
+        string frame = frameProcessId == processId ? hosted : ProcessName(frameProcessId);
+        return FrameHostedApplication.Resolve(new AppIdentity(hosted.ToLowerInvariant(), hosted, title), frame, title,
+            PackageFamilyName(processId), hosted);
+    }
+
+    private static string ProcessName(uint processId)
+    {
+        try
+        {
+            using Process process = Process.GetProcessById((int)processId);
+            return process.ProcessName;
+        }
+        catch (Exception error) when (error is ArgumentException or InvalidOperationException)
+        {
+            return "";
+        }
+    }
+
+    [DllImport("kernel32.dll", ExactSpelling = true, CharSet = CharSet.Unicode)]
+    private static extern int GetPackageFamilyName(nint process, ref uint length, char[]? name);
+
+    [DllImport("kernel32.dll", ExactSpelling = true)]
+    private static extern nint OpenProcess(uint access, bool inherit, uint processId);
+
+    [DllImport("kernel32.dll", ExactSpelling = true)]
+    private static extern bool CloseHandle(nint handle);
+
+    /// <summary>
+    /// The package family of a packaged process, or null for an unpackaged one.
+    /// </summary>
+    private static string? PackageFamilyName(uint processId)
+    {
+        // PROCESS_QUERY_LIMITED_INFORMATION is all the call needs.
+        nint process = OpenProcess(0x1000, false, processId);
+        if (process == 0) return null;
+        try
+        {
+            uint length = 0;
+            // ERROR_INSUFFICIENT_BUFFER (122) answers the length; anything else means no package.
+            if (GetPackageFamilyName(process, ref length, null) != 122 || length == 0) return null;
+            char[] name = new char[length];
+            return GetPackageFamilyName(process, ref length, name) == 0 ? new string(name, 0, (int)length - 1) : null;
+        }
+        finally
+        {
+            CloseHandle(process);
+        }
+    }
+
+    /// <summary>
+    /// The web page above an element: the nearest document whose value is an http(s) address,
+    /// with that address's host and path. All null when the element is in no page.
+    /// </summary>
+    private (string? HostName, string? AddressPath, IUIAutomationElement? TextElement, IUIAutomationElement? Page)
+        BrowserPage(ComResources com, IUIAutomationElement element)
+    {
+        try
+        {
+            IUIAutomationCacheRequest request = com.Own(automation.CreateCacheRequest());
+            request.AddProperty(UIA_PROPERTY_ID.UIA_ControlTypePropertyId);
+            request.AddProperty(UIA_PROPERTY_ID.UIA_ValueValuePropertyId);
+            request.AddProperty(UIA_PROPERTY_ID.UIA_BoundingRectanglePropertyId);
+            request.TreeFilter = com.Own(automation.RawViewCondition);
+            IUIAutomationTreeWalker walker = com.Own(automation.RawViewWalker);
+            IUIAutomationElement current = com.Own(element.BuildUpdatedCache(request));
+            for (int step = 0; step < 64; step++)
+            {
+                if (current.CachedControlType == UIA_CONTROLTYPE_ID.UIA_DocumentControlTypeId
+                    && current.GetCachedPropertyValue(UIA_PROPERTY_ID.UIA_ValueValuePropertyId) is string address
+                    && Uri.TryCreate(address, UriKind.Absolute, out Uri? uri)
+                    && (uri.Scheme == Uri.UriSchemeHttps || uri.Scheme == Uri.UriSchemeHttp))
+                    return (uri.Host, uri.AbsolutePath, current, current);
+                IUIAutomationElement? parent = walker.GetParentElementBuildCache(current, request);
+                if (parent is null) break;
+                current = com.Own(parent);
+            }
+        }
+        catch (COMException) { }
+        return (null, null, null, null);
+    }
+
+    /// <summary>
+    /// Whether a child of current other than rooted (the ancestor the walk came up through) is a
+    /// web document, counting each child looked at against the shared budget.
+    /// </summary>
+    private bool InspectRoot(ComResources com, IUIAutomationTreeWalker walker, IUIAutomationElement current,
+        IUIAutomationElement? rooted, ref int visited)
+    {
+        IUIAutomationElement? child = walker.GetFirstChildElement(current);
+        while (child is not null && visited <= 64)
+        {
+            com.Own(child);
+            visited++;
+            if ((rooted is null || !automation.CompareElements(child, rooted))
+                && child.CurrentControlType == UIA_CONTROLTYPE_ID.UIA_DocumentControlTypeId
+                && AccessibilityRoles.IsWebContent(ComResources.TakeString(child.CurrentFrameworkId)))
+                return true;
+            child = walker.GetNextSiblingElement(child);
+        }
+        return false;
+    }
+
+    private static unsafe string WindowClass(HWND window) => DetachedWebViewWindows.ClassName((nint)window.Value);
+
+    /// <summary>
+    /// The selection of a Win32 edit control, in UTF-16 units, when the field is one; its 16-bit
+    /// answer is trusted only below 65 535.
+    /// </summary>
+    private static bool TryNativeSelection(HWND nativeField, out int start, out int end)
+    {
+        start = 0;
+        end = 0;
+        if (nativeField == HWND.Null || !string.Equals(WindowClass(nativeField), "Edit", StringComparison.OrdinalIgnoreCase))
+            return false;
+        if (PInvoke.SendMessageTimeout(nativeField, EditGetSelection, default, default,
+                SEND_MESSAGE_TIMEOUT_FLAGS.SMTO_ABORTIFHUNG | SEND_MESSAGE_TIMEOUT_FLAGS.SMTO_BLOCK, 100,
+                out nuint result) == 0)
+            return false;
+        start = (int)(result & 0xFFFF);
+        end = (int)((result >> 16) & 0xFFFF);
+        return end < 0xFFFF && start <= end;
+    }
+
+    /// <summary>
+    /// The text of the document before the range's start.
+    /// </summary>
+    private static string Prefix(ComResources com, IUIAutomationTextRange document, IUIAutomationTextRange range)
+    {
+        IUIAutomationTextRange before = com.Own(document.Clone());
+        before.MoveEndpointByRange(TextPatternRangeEndpoint.TextPatternRangeEndpoint_End, range,
+            TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start);
+        return ReadText(before);
+    }
+
+    /// <summary>
+    /// The union of a range's rectangles, or null when it has none.
+    /// </summary>
+    private static unsafe ScreenRect? Bounds(IUIAutomationTextRange range)
+    {
+        double[] rects = ComResources.TakeArray<double>(range.GetBoundingRectangles());
+        if (rects.Length < 4) return null;
+        double left = rects[0], top = rects[1], right = rects[0] + rects[2], bottom = rects[1] + rects[3];
+        for (int index = 4; index + 3 < rects.Length; index += 4)
+        {
+            left = Math.Min(left, rects[index]);
+            top = Math.Min(top, rects[index + 1]);
+            right = Math.Max(right, rects[index] + rects[index + 2]);
+            bottom = Math.Max(bottom, rects[index + 1] + rects[index + 3]);
+        }
+        return new ScreenRect(left, top, right - left, bottom - top);
+    }
+
+    /// <summary>
+    /// The caret's rectangle: the system caret when it is the field's, else the caret range's own
+    /// rectangle, else placed beside the characters around it (always so in Gecko).
+    /// </summary>
+    private static ScreenRect CaretBounds(ComResources com, HWND foreground, HWND nativeField,
+        IUIAutomationTextRange caret, ScreenRect field, string frameworkId)
+    {
+        if (TryNativeCaret(foreground, nativeField, out ScreenRect native)) return native;
+        ScreenRect? own = Bounds(caret);
+        if (own is { IsValid: true } rect && frameworkId != "Gecko") return rect;
+        return GeckoCaret.Current(own is { IsValid: true } valid ? valid : new ScreenRect(field.X, field.Y, 1, field.Height),
+            Neighbour(com, caret, -1), Neighbour(com, caret, 1), field);
+    }
+
+    private static ScreenRect? Neighbour(ComResources com, IUIAutomationTextRange caret, int direction)
+    {
+        IUIAutomationTextRange character = com.Own(caret.Clone());
+        int moved = direction < 0
+            ? character.MoveEndpointByUnit(TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start, TextUnit.TextUnit_Character, -1)
+            : character.MoveEndpointByUnit(TextPatternRangeEndpoint.TextPatternRangeEndpoint_End, TextUnit.TextUnit_Character, 1);
+        return moved == 0 ? null : Bounds(character);
+    }
+
+    /// <summary>
+    /// Whether an input method is composing in the element, where it offers TextEditPattern.
+    /// </summary>
+    private static CompositionState Composition(ComResources com, IUIAutomationElement element)
+    {
+        if (element.GetCurrentPropertyValue(UIA_PROPERTY_ID.UIA_IsTextEditPatternAvailablePropertyId) is not true)
+            return CompositionState.Unknown;
+        try
+        {
+            var textEdit = (IUIAutomationTextEditPattern)com.Own(element.GetCurrentPattern(UIA_PATTERN_ID.UIA_TextEditPatternId));
+            IUIAutomationTextRange? active = textEdit.GetActiveComposition();
+            if (active is null) return CompositionState.Inactive;
+            com.Own(active);
+            return CompositionState.Active;
+        }
+        catch (COMException) { return CompositionState.Unknown; }
+    }
+
+    public bool IsFocusedField(FieldIdentity field, nint nativeFieldHandle) =>
+        FocusedAs(field, nativeFieldHandle, false);
+
+    public bool IsField(FieldIdentity field, nint nativeFieldHandle) =>
+        FocusedAs(field, nativeFieldHandle, true);
+
+    /// <summary>
+    /// Whether the focused element is the field: by runtime id, or, where the element has none,
+    /// by the carried handle of a field already captured under that identity. withHandle also
+    /// asks the element's own window to be the handle.
+    /// </summary>
+    private unsafe bool FocusedAs(FieldIdentity field, nint nativeFieldHandle, bool withHandle)
+    {
+        HWND foreground = PInvoke.GetForegroundWindow();
+        if (foreground == HWND.Null) return false;
+        using ComResources com = new();
+        try
+        {
+            if (FindFocus(com, foreground) is not { } focus) return false;
+            nint own = (nint)focus.Element.CurrentNativeWindowHandle.Value;
+            if (withHandle && nativeFieldHandle != 0 && own != nativeFieldHandle) return false;
+            string runtimeId = RuntimeId(focus.Element);
+            if (runtimeId.Length > 0)
+                return runtimeId == field.RuntimeId && focus.Element.CurrentProcessId == field.ProcessId;
+            return nativeFieldHandle != 0 && own == nativeFieldHandle && capturedField?.Field == field;
+        }
+        catch (Exception error) when (AccessibilityReader.IsInvalidatedRead(error))
+        {
+            return false;
+        }
+    }
+
+    public AccessibilitySourceRead CaptureWindow(Func<AppIdentity, bool> readsWindowContext)
+    {
+        HWND foreground = PInvoke.GetForegroundWindow();
+        if (foreground == HWND.Null) return new AccessibilitySourceRead("NoForegroundWindow");
+        using ComResources com = new();
+        try
+        {
+            unsafe
+            {
+                PInvoke.GetWindowThreadProcessId(foreground, out uint processId);
+                AppIdentity application = Application(com, foreground, processId);
+                FocusedElement? focus = FindFocus(com, foreground);
+                IUIAutomationElement? webDocument = focus?.WebDocument;
+                if (focus is not null && AppAllowlist.IsBrowser(application.Id))
+                {
+                    var page = BrowserPage(com, focus.Element);
+                    application = application with { BrowserHost = page.HostName, BrowserPath = page.AddressPath };
+                    webDocument ??= page.Page;
+                }
+                if (!readsWindowContext(application)) return new AccessibilitySourceRead("UnsupportedApplication");
+                uint windowDpi = OperatingSystem.IsWindowsVersionAtLeast(10, 0, 14393)
+                    ? PInvoke.GetDpiForWindow(foreground) : 96u;
+                double pixelsPerPoint = windowDpi == 0 ? 1d : windowDpi / 96d;
+                AccessibilityTree? tree = TreeFor(com, foreground, webDocument, null, application.WindowTitle, pixelsPerPoint);
+                if (tree is null) return new AccessibilitySourceRead("WindowReadUnavailable");
+                ScreenRect window = WindowBounds(com, foreground);
+                // The window stands in for the field; its caret is a line at its top left.
+                return new AccessibilitySourceRead("Captured", new AccessibilityCapture(
+                    new FieldIdentity((int)processId, "", (long)foreground.Value),
+                    application,
+                    new AccessibilityFieldSignals("Window", WindowClassName: WindowClass(foreground)),
+                    new ProviderCapture("", "", "", "", window, new ScreenRect(window.X, window.Y, 0, window.Height),
+                        "Window", PixelsPerPoint: pixelsPerPoint),
+                    0,
+                    CompositionState.Inactive,
+                    tree));
+            }
+        }
+        catch (Exception error) when (AccessibilityReader.IsInvalidatedRead(error))
+        {
+            return new AccessibilitySourceRead("ObservationChanged");
+        }
+    }
+
+    public ITextSelection? TextSelection(FieldIdentity field) =>
+        Hold(field) ? new FieldSelection(this, field) : null;
+
+    public IParagraphSelection? ParagraphSelection(FieldIdentity field) =>
+        Hold(field) ? new FieldParagraphSelection(this, field) : null;
+
+    public IParagraphFormatting? ParagraphFormatting(FieldIdentity field) =>
+        Hold(field) ? new FieldParagraphFormatting(this, field) : null;
+
+    /// <summary>
+    /// Holds the captured field's element for an adapter, so a later capture of another field
+    /// does not release it under the adapter.
+    /// </summary>
+    private bool Hold(FieldIdentity field)
+    {
+        if (heldField?.Field == field) return true;
+        if (capturedField is not { } captured || captured.Field != field) return false;
+        Replace(ref heldField, new HeldField(field, Retained(captured.Element)));
+        return true;
+    }
+
+    private IUIAutomationElement? Element(FieldIdentity field) =>
+        heldField?.Field == field ? heldField.Element : capturedField?.Field == field ? capturedField.Element : null;
+
+    /// <summary>
+    /// The field's whole text, or null when it cannot be read.
+    /// </summary>
+    private string? FieldText(FieldIdentity field)
+    {
+        if (Element(field) is not { } element) return null;
+        using ComResources com = new();
+        try
+        {
+            return FieldTextOf(com, element) is { Document: { } document } ? ReadText(document) : null;
+        }
+        catch (Exception error) when (AccessibilityReader.IsInvalidatedRead(error)) { return null; }
+    }
+
+    /// <summary>
+    /// The text of the field's first selection; "" when nothing is selected, null when it cannot
+    /// be read.
+    /// </summary>
+    private string? SelectedText(FieldIdentity field)
+    {
+        if (Element(field) is not { } element) return null;
+        using ComResources com = new();
+        try
+        {
+            if (FieldTextOf(com, element) is not { Pattern: { } pattern }) return null;
+            IUIAutomationTextRangeArray selections = com.Own(pattern.GetSelection());
+            return selections.Length == 0 ? "" : ReadText(com.Own(selections.GetElement(0)));
+        }
+        catch (Exception error) when (AccessibilityReader.IsInvalidatedRead(error)) { return null; }
+    }
+
+    /// <summary>
+    /// Selects start..start+length of the field, counted in fieldText; false when the field no
+    /// longer holds exactly that text or the span cannot be reached.
+    /// </summary>
+    private bool SelectText(FieldIdentity field, string fieldText, int start, int length)
+    {
+        if (start < 0 || length < 0 || start + length > fieldText.Length || Element(field) is not { } element) return false;
+        using ComResources com = new();
+        try
+        {
+            if (FieldTextOf(com, element) is not { Document: { } document } || ReadText(document) != fieldText) return false;
+            if (Span(com, document, start, length) is not { } span) return false;
+            span.Select();
+            return true;
+        }
+        catch (Exception error) when (AccessibilityReader.IsInvalidatedRead(error)) { return false; }
+    }
+
+    /// <summary>
+    /// Selects a span of the paragraph with paragraphText, located by its first occurrence in
+    /// the field.
+    /// </summary>
+    private bool SelectInParagraph(FieldIdentity field, string paragraphText, int start, int length)
+    {
+        if (FieldText(field) is not { } text) return false;
+        int paragraph = text.IndexOf(paragraphText, StringComparison.Ordinal);
+        return paragraph >= 0 && start >= 0 && start + length <= paragraphText.Length
+            && SelectText(field, text, paragraph + start, length);
+    }
+
+    /// <summary>
+    /// Whether none of the formatting attributes is mixed over the span of the paragraph.
+    /// </summary>
+    private bool IsUniformInParagraph(FieldIdentity field, string paragraphText, int start, int length)
+    {
+        if (Element(field) is not { } element || FieldText(field) is not { } text) return false;
+        int paragraph = text.IndexOf(paragraphText, StringComparison.Ordinal);
+        if (paragraph < 0 || start < 0 || start + length > paragraphText.Length) return false;
+        using ComResources com = new();
+        try
+        {
+            if (FieldTextOf(com, element) is not { Document: { } document }
+                || Span(com, document, paragraph + start, length) is not { } span)
+                return false;
+            object mixed = automation.ReservedMixedAttributeValue;
+            foreach (UIA_TEXTATTRIBUTE_ID attribute in FormattingAttributes)
+                if (ReferenceEquals(span.GetAttributeValue(attribute), mixed)) return false;
+            return true;
+        }
+        catch (Exception error) when (AccessibilityReader.IsInvalidatedRead(error)) { return false; }
+    }
+
+    /// <summary>
+    /// The range over start..start+length of the document's text, its ends checked against the
+    /// text before them, since a provider's character unit need not be one UTF-16 unit.
+    /// </summary>
+    private static IUIAutomationTextRange? Span(ComResources com, IUIAutomationTextRange document, int start, int length)
+    {
+        IUIAutomationTextRange span = com.Own(document.Clone());
+        span.MoveEndpointByRange(TextPatternRangeEndpoint.TextPatternRangeEndpoint_End, span,
+            TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start);
+        return MoveTo(com, document, span, TextPatternRangeEndpoint.TextPatternRangeEndpoint_End, start + length)
+            && MoveTo(com, document, span, TextPatternRangeEndpoint.TextPatternRangeEndpoint_Start, start)
+            ? span
+            : null;
+    }
+
+    private static bool MoveTo(ComResources com, IUIAutomationTextRange document, IUIAutomationTextRange span,
+        TextPatternRangeEndpoint endpoint, int offset)
+    {
+        for (int attempt = 0; attempt < 4; attempt++)
+        {
+            IUIAutomationTextRange before = com.Own(document.Clone());
+            before.MoveEndpointByRange(TextPatternRangeEndpoint.TextPatternRangeEndpoint_End, span, endpoint);
+            int delta = offset - ReadText(before).Length;
+            if (delta == 0) return true;
+            if (span.MoveEndpointByUnit(endpoint, TextUnit.TextUnit_Character, delta) == 0) return false;
+        }
+        return false;
+    }
+
     private unsafe AccessibilitySourceRead? CaptureCanvasTarget(
         ComResources com, IUIAutomationElement element, UIA_CONTROLTYPE_ID controlType,
         string className, HWND window, uint processId, AppIdentity application,
@@ -204,13 +961,14 @@ internal sealed partial class UiaAccessibilitySource : IAccessibilitySource, IDi
             : textWindow is not null ? "CanvasBraille" : "CanvasCaret";
         // The selection popover is looked for only on a Google Docs document page when no caret
         // was found, since then a selection rather than a caret may be showing.
+        RECT winRect = default;
         NativeSelectionPopoverGeometry? popover =
             rawCaret is null
                 && textElement is not null
                 && string.Equals(locatedApplication.BrowserHost, "docs.google.com",
                     StringComparison.OrdinalIgnoreCase)
                 && GoogleDocsContextProvider.IsDocumentPage(locatedApplication.BrowserPath)
-                && PInvoke.GetWindowRect(window, out RECT winRect)
+                && PInvoke.GetWindowRect(window, out winRect)
             ? CanvasSelectionPopoverOf(com, textElement, editor.PageClass,
                 (int)processId, new(winRect.left, winRect.top,
                     winRect.right - winRect.left, winRect.bottom - winRect.top))
