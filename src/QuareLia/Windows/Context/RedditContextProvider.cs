@@ -111,7 +111,7 @@ internal sealed class RedditContextProvider : IAppContextProvider
 
     public ChatKind? MemoryChatKind(ProviderRead read) =>
         read.Tree?.Focused is { } focused && ChatMain(focused) is { } main && RoomIsGroup(main) is { } group
-            ? group ? ChatKind.Group : ChatKind.DirectMessage : null;
+            ? group ? ChatKind.Group : ChatKind.OneToOne : null;
 
     /// <summary>
     /// Where a comment's text will be sent, or null when focus is on no post composer. A

@@ -72,6 +72,15 @@ internal static class MemoryChatAddressData
             Array.Empty<Kind>())
     };
 
+    /// <summary>The services whose address rules MemoryText reads apart from <see cref="Services"/>' patterns.</summary>
+    internal static readonly Service LinkedInService = Array.Find(Services, s => s.Name == "linkedin")!;
+
+    internal static readonly Service WhatsAppService = new("whatsapp", new[] { "web.whatsapp.com" },
+        @"^/$", new[] { 1 }, Array.Empty<Kind>());
+
+    internal static readonly Service WeChatService = new("wechat", new[] { "web.wechat.com", "wx.qq.com" },
+        @"^/(?!$).+$", new[] { 1 }, Array.Empty<Kind>());
+
     /// <summary>
     /// Capture is the number of the regex group in the service pattern that Pattern is tested
     /// against; Value is the conversation kind recorded when it matches, "oneToOne" or "group".

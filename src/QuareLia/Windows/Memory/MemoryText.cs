@@ -89,13 +89,13 @@ internal static partial class MemoryText
     [
         (MemoryChatAddressData.LinkedInService,
             new Regex(@"^/in/[^/]+/overlay/(?:messaging|message|reader-chat)/?$", RegexOptions.IgnoreCase),
-            [(1, new Regex(@"^thread/([^/]+)$", RegexOptions.IgnoreCase), ChatKind.Direct)]),
+            [(1, new Regex(@"^thread/([^/]+)$", RegexOptions.IgnoreCase), ChatKind.OneToOne)]),
         (MemoryChatAddressData.WhatsAppService,
             new Regex(@"^/$", RegexOptions.IgnoreCase),
-            [(0, new Regex(@"^chat/([^/]+)$", RegexOptions.IgnoreCase), ChatKind.Direct)]),
+            [(0, new Regex(@"^chat/([^/]+)$", RegexOptions.IgnoreCase), ChatKind.OneToOne)]),
         (MemoryChatAddressData.WeChatService,
             new Regex(@"^/(?!$).+$", RegexOptions.IgnoreCase),
-            [(0, new Regex(@"^[^/]+$", RegexOptions.IgnoreCase), ChatKind.Direct)]),
+            [(0, new Regex(@"^[^/]+$", RegexOptions.IgnoreCase), ChatKind.OneToOne)]),
     ];
 
     /// <summary>Sender names treated as placeholders.</summary>
