@@ -88,7 +88,7 @@ internal static class MemoryPayloadBuilder
             Edits: fitted.Edits.Count > 0
                 ? fitted.Edits.Select(e => new MemoryPayload.Edit(e.Item1, e.Item2)).ToList() : null,
             Expressions: fitted.Expressions.Count > 0 ? fitted.Expressions : null,
-            Person: cardPart.IsEmpty ? null : cardPart,
+            Relationship: cardPart.IsEmpty ? null : cardPart,
             OpenLoops: fitted.OpenLoops.Count > 0
                 ? fitted.OpenLoops.Select(l => new MemoryPayload.OpenLoop(l.Kind, l.Text, l.AgeDays)).ToList() : null,
             UsualAnswers: fitted.UsualAnswers.Count > 0

@@ -1,10 +1,8 @@
 using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
-using QuareLia.Core;
 using QuareLia.Windows.Context;
 using Microsoft.Data.Sqlite;
-using PIIMasking;
 
 namespace QuareLia.Windows.Memory;
 

@@ -122,12 +122,22 @@ internal static partial class MemoryText
     /// </summary>
     internal static Fit Trimmed(Fit input) => new()
     {
-        Examples = input.Examples.Select(e => (Instruction: Strip(e.Instruction), Expected: e.Expected.Trim())).ToList(),
-        Edits = input.Edits.Select(e => (Original: e.Original.Trim(), End: e.End.Trim())).ToList(),
+        Examples = input.Examples.Select(e => (Strip(e.Item1), e.Item2.Trim())).ToList(),
+        Edits = input.Edits.Select(e => (e.Item1.Trim(), e.Item2.Trim())).ToList(),
         Expressions = input.Expressions.Select(Strip).Where(e => e.Length > 0).ToList(),
-        OpenLoops = input.OpenLoops.Select(l => l with { Action = l.Action.Trim(), ExpectedOutcome = l.ExpectedOutcome.Trim(), Without = l.Without.Trim(), Trigger = l.Trigger.Trim() }).ToList(),
+        OpenLoops = input.OpenLoops.Select(l => l with { Text = l.Text.Trim() }).ToList(),
         Earlier = input.Earlier.Select(e => e.Trim()).ToList(),
-        UsualAnswers = input.UsualAnswers.Select(a => (a.Instruction.Trim(), a.Text.Trim())).ToList(),
+        UsualAnswers = input.UsualAnswers.Select(a => (a.Item1.Trim(), a.Item2.Trim())).ToList(),
+    };
+    /// <summary>What one piece of a trimmed fit costs against the budget, in <see cref="CharBudget"/> units.</summary>
+    private static int Units(Fit t, (Piece Piece, int I) x) => x.Piece switch
+    {
+        Piece.Example => CharBudget(t.Examples[x.I].Item1, t.Examples[x.I].Item2),
+        Piece.Edit => CharBudget(t.Edits[x.I].Item1, t.Edits[x.I].Item2),
+        Piece.Expression => CharBudget(t.Expressions[x.I]),
+        Piece.Loop => CharBudget(t.OpenLoops[x.I].Kind, t.OpenLoops[x.I].Text),
+        Piece.Earlier => CharBudget(t.Earlier[x.I]),
+        _ => CharBudget(t.UsualAnswers[x.I].Item1, t.UsualAnswers[x.I].Item2),
     };
     /// <summary>
     /// The pieces of a fit that fit together within <paramref name="budget"/> units, as
