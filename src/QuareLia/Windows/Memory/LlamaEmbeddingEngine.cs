@@ -109,7 +109,7 @@ internal sealed partial class LlamaEmbeddingEngine : IDisposable
 
     private unsafe bool LoadIfNeeded()
     {
-        if (context != IntPtr.Zero) return true;
+        if (this.context != IntPtr.Zero) return true;
         if (DateTimeOffset.UtcNow < retryAfter) return false;
         // The retry window is set before any attempt, so a missing file or failed load is not
         // retried for sixty seconds.
