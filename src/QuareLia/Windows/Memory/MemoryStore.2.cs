@@ -56,7 +56,7 @@ internal sealed partial class MemoryStore : IDisposable
             // The place is needed because senders are matched to people within that place only.
             var placeId = L(placeRaw);
             var labels = LabelsOf(conversationId, placeId);
-            var (stored, _) = StoredKeys(conversationId, labels);
+            var (stored, _, _) = StoredKeys(conversationId, labels);
             var shownKeys = VisibleKeys(shown, stored, labels);
             var person = OtherPersonLocked(conversationId);
             var senderMatches = person is not null
@@ -115,7 +115,7 @@ internal sealed partial class MemoryStore : IDisposable
     {
         MemoryPayloadSource skip(string? reason)
         {
-            trace?.Steps.Add($"skipped: {reason}");
+            trace?.Steps.Add(($"skipped: {reason}", 0));
             return new MemoryPayloadSource();
         }
         lock (gate)
@@ -152,7 +152,7 @@ internal sealed partial class MemoryStore : IDisposable
     {
         MemoryPayloadSource skip(string? reason)
         {
-            trace?.Steps.Add($"skipped: {reason}");
+            trace?.Steps.Add(($"skipped: {reason}", 0));
             return new MemoryPayloadSource();
         }
         var askStarted = Stopwatch.GetTimestamp();
@@ -170,7 +170,7 @@ internal sealed partial class MemoryStore : IDisposable
             {
                 if (trace is not null)
                 {
-                    trace.Steps.Add($"{step} {Stopwatch.GetElapsedTime(entered).TotalMilliseconds:F0}");
+                    trace.Steps.Add((step, Stopwatch.GetElapsedTime(entered).TotalMilliseconds));
                 }
             }
             if (RequestConversationLocked(query, out var skipped, trace, entered) is not { } request)

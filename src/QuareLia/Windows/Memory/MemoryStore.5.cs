@@ -343,7 +343,7 @@ internal sealed partial class MemoryStore : IDisposable
             // When the label's name resolves to no person the lookup yields null, and -1 takes its
             // place so the filter below rejects every conversation rather than accepting any
             // writer; only an absent label leaves named null and accepts all.
-            var named = person is null ? null : (knownPersons.TryGetValue((chat.Place, MemoryText.Key(person)), out var known)
+            long? named = person is null ? null : (knownPersons.TryGetValue((chat.Place, MemoryText.Key(person)), out var known)
                 ? known
                 : Locked(() => store.KnownPerson(MemoryText.Key(person), chat.Place))) ?? -1;
             var found = ConversationsOf(chat)
