@@ -8,14 +8,8 @@ using System.Windows;
 using System.Windows.Media;
 using QuareLia.Windows.Context;
 using QuareLia.Windows.Controller;
-using QuareLia.Windows.Handwriting;
-using QuareLia.Windows.Injection;
 using QuareLia.Windows.LLM;
-using QuareLia.Windows.Motion;
-using QuareLia.Windows.Native;
-using QuareLia.Windows.Translation;
 using Windows.Win32.UI.Accessibility;
-using QuareLia.Windows.HeadGestures;
 using WPoint = System.Windows.Point;
 using WRect = System.Windows.Rect;
 using WSize = System.Windows.Size;
@@ -435,15 +429,15 @@ internal sealed partial class UiaAccessibilitySource : IAccessibilitySource, IDi
         if (runtimeId.Length > 0)
         {
             nodes.Add(new AccessibilityNode(
-                runtimeId: runtimeId,
-                parentRuntimeId: parentId,
-                controlType: controlType,
-                name: name,
-                automationId: identifier,
-                className: ComResources.TakeString(element.CachedClassName),
-                rect: rect,
-                isOffscreen: isOffscreen,
-                hasKeyboardFocus: element.CachedHasKeyboardFocus));
+                RuntimeId: runtimeId,
+                ParentRuntimeId: parentId,
+                ControlType: controlType,
+                Name: name,
+                AutomationId: identifier,
+                ClassName: ComResources.TakeString(element.CachedClassName),
+                Bounds: rect,
+                IsOffscreen: isOffscreen,
+                HasKeyboardFocus: element.CachedHasKeyboardFocus));
         }
         // Under Qt an element's own automation id is handed down to its descendants.
         string? descendantIdentifier = frameworkId == "Qt" && identifier.Length > 0
