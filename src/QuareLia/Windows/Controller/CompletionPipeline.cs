@@ -210,7 +210,7 @@ public sealed class CompletionPipeline : IDisposable
                 }
                 // Both a diverged anchor and one still lagging after the last retry drop the
                 // result; only an Aligned anchor reaches reconcile.
-                if (anchorState != CompletionAnchorState.Aligned)
+                if (anchorState != CompletionAnchorState.Fresh)
                 {
                     DevelopmentDiagnostics.Skipped(
                         "completion.pipeline",

@@ -5,8 +5,12 @@ namespace QuareLia.Windows.Controller;
 /// </summary>
 internal enum ContentVerdict
 {
-    Match,
-    Mismatch,
+    Matches,
+    Diverged,
+    /// <summary>
+    /// The draft was emptied, as after a send.
+    /// </summary>
+    DraftCleared,
     /// <summary>
     /// The comparison is unverifiable, not unmatched.
     /// </summary>

@@ -251,7 +251,7 @@ internal static partial class SuggestionVisibilityPolicy
         return restore switch
         {
             OverlayRestore.ClearProactive => new TickResult(VisibilityAction.ProactiveStale, restoring, Reason: "proactive_not_restored_after_motion"),
-            _ => new TickResult(VisibilityAction.Show, restoring, Reason: state.HiddenByMotion ? "motion_settled" : "live_text_matches"),
+            _ => new TickResult(VisibilityAction.Restore, restoring, Reason: state.HiddenByMotion ? "motion_settled" : "live_text_matches"),
         };
     }
 

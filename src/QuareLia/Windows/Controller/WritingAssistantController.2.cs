@@ -138,7 +138,7 @@ internal sealed partial class WritingAssistantController : IDisposable, QuareLia
             }
             else if (!ProactiveAskLive
                 || SuggestionVisibilityPolicy.FocusFromCategory(sample.Observation.Category)
-                    != SuggestionVisibilityPolicy.Focus.Unrelated)
+                    != VisibilityFocus.Other)
             {
                 CancelSuggestions("unsupported_field", dismissShortcutChop: true);
             }

@@ -239,7 +239,7 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
                 && live is not null && (request.Manual
                     ? ProactiveDetector.ResultStale(request.Origin.Context, live.Context,
                           request.Origin.Snapshot.Application.WindowTitle,
-                          live.Snapshot.Application.WindowTitle) != ProactiveResultStale.NotStale
+                          live.Snapshot.Application.WindowTitle) != ProactiveResultStale.No
                     : DiscardStaleProactiveResult(request.Origin, live, request.SurfaceKey))))
         {
             RecordDrop(result.SuggestionId, "stale_input");
@@ -330,7 +330,7 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
             origin.Context, live.Context, originTitle, liveTitle);
         // Non-stale results return early without diagnostics or side effects; everything below
         // runs only for a stale reply.
-        if (status == ProactiveResultStale.NotStale) return false;
+        if (status == ProactiveResultStale.No) return false;
 
         var skipReason = status == ProactiveResultStale.ChatSwitched
             ? "chat_switched" : "conversation_advanced";

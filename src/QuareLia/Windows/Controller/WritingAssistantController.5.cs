@@ -78,7 +78,7 @@ internal sealed partial class WritingAssistantController
             // typing.
             readings.SinceKeystroke=lastKeystrokeAt is{} at ? now-at : TimeSpan.MaxValue;
             readings.TypingQuiet=Context.AppContextRegistry.Profile(pending.Origin).Timing.TypingQuiet;
-            readings.Window=!PInvoke.IsWindow(hwnd)?PendingWindow.FieldClosed:(PInvoke.IsIconic(hwnd)?PendingWindow.FieldMinimized:PendingWindow.Present);
+            readings.Window=!PInvoke.IsWindow(hwnd)?PendingWindow.Gone:(PInvoke.IsIconic(hwnd)?PendingWindow.Minimized:PendingWindow.Present);
             // The pending app is frontmost when either the foreground window's process or the
             // foreground handle matches the field. This covers fields whose handle is not the
             // foreground window itself.
