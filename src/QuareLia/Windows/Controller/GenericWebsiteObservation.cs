@@ -46,7 +46,7 @@ static class GenericWebsiteObservation {
         // visible region; otherwise the result is empty.
         if (path.LastOrDefault() is not { Role: "AXWebArea", Frame: { } area }
             || focused.Frame is not { } focusedFrame
-            || WebsiteInputRegion.Intersection(area, focused.Window.Frame ?? area) is not { } intersection
+            || (ElementFrame?)WebsiteInputRegion.Intersection(area, focused.Window.Frame ?? area) is not { } intersection
             || !WebsiteInputRegion.Usable(intersection)
             || WebsiteInputRegion.Select(path, intersection, focusedFrame) is not { } selected) return "";
         var capture = WebsiteMarkdown.Read(selected, focused, path, focusedFrame);
