@@ -5,7 +5,7 @@ using Windows.Win32.System.Com;
 namespace Windows.Win32.UI.Accessibility;
 
 /// <summary>
-/// The slots of UIAutomationClient.h in order, up to ReservedNotSupportedValue. Event handler and
+/// The slots of UIAutomationClient.h in order, up to ReservedMixedAttributeValue. Event handler and
 /// proxy factory interfaces, which nothing here passes, are declared as plain IUnknown objects.
 /// </summary>
 [Guid("30CBE57D-D9D0-452A-AB13-7AC5AC4825EE")]
@@ -119,4 +119,6 @@ internal interface IUIAutomation
     BOOL CheckNotSupported([MarshalAs(UnmanagedType.Struct)] object value);
 
     object ReservedNotSupportedValue { [return: MarshalAs(UnmanagedType.IUnknown)] get; }
+
+    object ReservedMixedAttributeValue { [return: MarshalAs(UnmanagedType.IUnknown)] get; }
 }

@@ -4,7 +4,7 @@ using Windows.Win32.System.Com;
 
 namespace Windows.Win32.UI.Accessibility;
 
-/// <summary>The slots of UIAutomationClient.h in order, up to MoveEndpointByRange.</summary>
+/// <summary>The slots of UIAutomationClient.h in order, up to Select.</summary>
 [Guid("A543CC6A-F4AE-494B-8239-C814481187A8")]
 [InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 [ComImport]
@@ -36,4 +36,6 @@ internal interface IUIAutomationTextRange
     int MoveEndpointByUnit(TextPatternRangeEndpoint endpoint, TextUnit unit, int count);
 
     void MoveEndpointByRange(TextPatternRangeEndpoint srcEndPoint, IUIAutomationTextRange range, TextPatternRangeEndpoint targetEndPoint);
+
+    void Select();
 }

@@ -40,7 +40,7 @@ internal interface IUIAutomationTextRange3 : IUIAutomationTextRange
 
     new void MoveEndpointByRange(TextPatternRangeEndpoint srcEndPoint, IUIAutomationTextRange range, TextPatternRangeEndpoint targetEndPoint);
 
-    void Select();
+    new void Select();
 
     void AddToSelection();
 
