@@ -1,8 +1,101 @@
 using System.Windows;
+using System.Windows.Threading;
+using QuareLia.Windows.Controller;
+using QuareLia.Windows.UI;
 
 namespace QuareLia.Windows;
 
 /// <summary>The tray application: creates the app's services on the UI thread and disposes them on exit.</summary>
 public partial class App : Application
 {
+    private static readonly TimeSpan RecheckAfter = TimeSpan.FromHours(24);
+    private static readonly TimeSpan RetryAfterFailure = TimeSpan.FromHours(1);
+
+    private readonly Uri? launchCallback;
+    private WindowsTheme? theme;
+    private AuthSession? auth;
+    private IDisposable? heartbeat;
+    private DispatcherTimer? recheck;
+    private DispatcherTimer? updates;
+    private DateTimeOffset? lastUpdateCheck;
+    private DateTimeOffset? lastUpdateFailure;
+    private (int Build, string Sha256)? offered;
+    private bool installing;
+
+    internal App(Uri? launchCallback = null) => this.launchCallback = launchCallback;
+
+    protected override void OnStartup(StartupEventArgs e)
+    {
+        base.OnStartup(e);
+        theme = new WindowsTheme();
+        auth = AuthSession.CreateDefault();
+        auth.ResumeSavedSignIns();
+        _ = auth.RestoreAsync();
+        // The session throttles its own rechecks; the timer only gives it the chance.
+        recheck = new DispatcherTimer(TimeSpan.FromMinutes(5), DispatcherPriority.Background, (_, _) => _ = auth.RefreshIfStaleAsync(), Dispatcher);
+        heartbeat = Heartbeat.Start(SynchronizationContext.Current!);
+        DevelopmentProtocolRegistration.Register();
+        LaunchAtLogin.ApplyOptIn();
+        _ = ModelInstall.Shared.RefreshIfOutdatedAsync();
+        updates = new DispatcherTimer(TimeSpan.FromHours(1), DispatcherPriority.Background, (_, _) => _ = CheckForUpdateAsync(), Dispatcher);
+        _ = CheckForUpdateAsync();
+        if (launchCallback is { } callback) HandleCallback(callback);
+    }
+
+    /// <summary>A <c>quarelia://</c> hand-back from the browser, at launch or from a later launch.</summary>
+    internal void HandleCallback(Uri callback) => _ = auth?.HandleCallbackAsync(callback);
+
+    /// <summary>
+    /// Checks the feed when <see cref="UpdateCheckPolicy"/> says a check is due and, with automatic
+    /// updates on, installs a release it may offer and quits for the relaunch helper.
+    /// </summary>
+    private async Task CheckForUpdateAsync(bool force = false)
+    {
+        var now = DateTimeOffset.Now;
+        var rollback = new UpdateRollback();
+        if (installing
+            || !force && !UpdateCheckPolicy.IsDue(lastUpdateCheck, lastUpdateFailure, now, RecheckAfter, RetryAfterFailure)
+            || !UpdateCheckPolicy.MayUpdateApp(rollback.IsPending, ModelInstall.Shared.IsProving))
+        {
+            return;
+        }
+        try
+        {
+            var release = await AppUpdater.CheckAsync(CancellationToken.None);
+            lastUpdateCheck = DateTimeOffset.Now;
+            var published = release is null ? ((int, string)?)null : (release.Build, release.Sha256);
+            var refused = UpdateCheckPolicy.IsStuck(!UpdatePreferences.AutoInstall, rollback.DistinctFailedBuilds);
+            if (release is null || !UpdatePreferences.AutoInstall
+                || UpdateCheckPolicy.OfferAfter(published, refused, rollback.Withdrawn(release.Build), offered) != UpdateCheckPolicy.OfferAfterCheck.Offer)
+            {
+                return;
+            }
+            offered = published;
+            installing = true;
+            if (await AppUpdater.InstallAsync(release, null, CancellationToken.None))
+            {
+                Shutdown();
+            }
+        }
+        catch (Exception error) when (error is AppUpdater.UpdateException or HttpRequestException or IOException or InvalidOperationException)
+        {
+            lastUpdateFailure = DateTimeOffset.Now;
+            DevelopmentDiagnostics.ErrorLineFor("update", "update check failed: " + error.Message);
+        }
+        finally
+        {
+            installing = false;
+        }
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        recheck?.Stop();
+        updates?.Stop();
+        heartbeat?.Dispose();
+        theme?.Dispose();
+        CrashWatchdog.MarkCleanShutdown();
+        DevelopmentDiagnostics.CloseLog();
+        base.OnExit(e);
+    }
 }

@@ -13,6 +13,45 @@ namespace QuareLia.Windows;
 /// <summary>Entry point: checks the system, then starts.</summary>
 internal static class Program
 {
+	[STAThread]
+	private static int Main(string[] args)
+	{
+		VelopackApp.Build().Run();
+		// The update and crash helpers are this same executable started in a helper mode.
+		if (Supervisor.Parse(args) is { } mode)
+		{
+			Supervisor.Run(mode);
+			return 0;
+		}
+		if (RollbackRunner.RollbackTarget(args) is var (canonical, build))
+		{
+			return RollbackRunner.ExitCodeFor(RollbackRunner.PerformRollback(canonical, build));
+		}
+		if (!RunsOnThisWindows())
+		{
+			return 1;
+		}
+		if (!RollbackRunner.ProceedsToApp(RollbackRunner.ResolveLaunch(), AppRelaunch.LaunchRollback,
+			() => new UpdateRollback().ClearProbation()))
+		{
+			return 0;
+		}
+		// A second launch, typically the browser's quarelia:// hand-back, goes to the running app.
+		var callback = SingleInstance.CallbackIn(args);
+		using var instance = SingleInstance.TryClaim();
+		if (instance is null)
+		{
+			if (callback is not null)
+				SingleInstance.Forward(callback);
+			return 0;
+		}
+		CrashWatchdog.Install();
+		var app = new App(callback);
+		instance.Listen(uri => app.Dispatcher.InvokeAsync(() => app.HandleCallback(uri)));
+		Start(app);
+		return 0;
+	}
+
 	private static void Start(App app)
 	{
 		WinForms.Application.EnableVisualStyles();
