@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using QuareLia.Stubs.Backend;
+using QuareLia.Windows.Controller;
 
 namespace QuareLia.Tests;
 
@@ -26,6 +27,8 @@ internal static class TestBackend
         Environment.SetEnvironmentVariable("REST_API_BASE_URL", Stub.RestApiUri.AbsoluteUri);
         Environment.SetEnvironmentVariable("WEB_APP_BASE_URL", Stub.WebAppUri.AbsoluteUri);
         Environment.SetEnvironmentVariable("WINDOWS_MANIFEST_URL", Stub.ManifestUri.AbsoluteUri);
+        // Read now, so a test that points the variables elsewhere later can't change what the app sees.
+        _ = BackendConfig.Current;
         AppDomain.CurrentDomain.ProcessExit += (_, _) =>
         {
             try { Directory.Delete(Folder, true); }
