@@ -146,22 +146,55 @@ internal static partial class MemoryText
 
     internal const int MinStyleMessages = 5;
 
-    internal static readonly string[] CardFields;
-    internal static readonly IReadOnlyDictionary<string, string[]> CardChoices;
+    /// <summary>A person card's fields; language comes before diacritics, which depend on it.</summary>
+    internal static readonly string[] CardFields = ["language", "emoji", "diacritics", "instructions"];
+
+    /// <summary>The choices of the fields picked from a list; language and instructions are free text.</summary>
+    internal static readonly IReadOnlyDictionary<string, string[]> CardChoices = new Dictionary<string, string[]>(StringComparer.Ordinal)
+    {
+        ["emoji"] = ["often", "rarely", "never"],
+        ["diacritics"] = ["none"],
+    };
 
     internal const int LanguageLimit = 40;
     internal const int InstructionsLimit = 300;
 
-    internal static readonly HashSet<string> UserOnlyFields;
-    internal static readonly IReadOnlyDictionary<string, string> DiacriticsLabels;
-    internal static readonly string[] SummaryOrder;
-    private static readonly IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> SummaryWords;
-    private static readonly IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> ChoiceLabels;
+    /// <summary>Fields only the user sets: nothing is learned for them.</summary>
+    internal static readonly HashSet<string> UserOnlyFields = new(StringComparer.Ordinal) { "diacritics", "instructions" };
+
+    /// <summary>What each language whose writers often leave them out calls its diacritics.</summary>
+    internal static readonly IReadOnlyDictionary<string, string> DiacriticsLabels = new Dictionary<string, string>(StringComparer.Ordinal)
+    {
+        ["Catalan"] = "Accents", ["Croatian"] = "Diacritics", ["Czech"] = "Diacritics", ["French"] = "Accents",
+        ["German"] = "Umlauts", ["Hungarian"] = "Accents", ["Icelandic"] = "Accents", ["Polish"] = "Diacritics",
+        ["Portuguese"] = "Accents", ["Romanian"] = "Diacritics", ["Slovak"] = "Diacritics", ["Spanish"] = "Accents",
+        ["Turkish"] = "Diacritics", ["Vietnamese"] = "Tone marks",
+    };
+
+    /// <summary>The fields a card's summary names, in order.</summary>
+    internal static readonly string[] SummaryOrder = ["language", "emoji", "diacritics"];
+
+    private static readonly IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> SummaryWords =
+        new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.Ordinal)
+        {
+            ["emoji"] = Words(("often", "lots of emoji"), ("rarely", "few emoji"), ("never", "no emoji")),
+        };
+
+    private static readonly IReadOnlyDictionary<string, IReadOnlyDictionary<string, string>> ChoiceLabels =
+        new Dictionary<string, IReadOnlyDictionary<string, string>>(StringComparer.Ordinal)
+        {
+            ["emoji"] = Words(("often", "Often"), ("rarely", "Rarely"), ("never", "Never")),
+            ["diacritics"] = Words(("none", "Leave out")),
+        };
 
     internal const string SummarySeparator = " · ";
     internal const string NotSet = "Not set";
 
-    internal static readonly IReadOnlyDictionary<string, string> CardDefaults;
+    /// <summary>What a field's picker shows when nothing is set or learned, where "Not set" would mislead.</summary>
+    internal static readonly IReadOnlyDictionary<string, string> CardDefaults = new Dictionary<string, string>(StringComparer.Ordinal)
+    {
+        ["diacritics"] = "Keep",
+    };
 
     internal const int FieldLimit = 400;
     internal const int LoopLimit = 300;
