@@ -364,6 +364,149 @@ internal sealed partial class MemoryStore : IDisposable
         return false;
     }
 
+    // -- Reading a view in ------------------------------------------------------------
+
+    /// <summary>
+    /// Files one observed view: its place, its conversation under the view's key, the turns the stored
+    /// history lacks (merged through <see cref="MemoryText.PlanMerge"/>), the people who wrote them and
+    /// the chat's record. A view that shares nothing with a stored history is held until it has stood
+    /// for <see cref="MemoryText.GapConfirmSeconds"/>; an older view that lines up nowhere is ignored.
+    /// </summary>
+    internal MemoryReadResult Receive(MemoryRead read)
+    {
+        lock (gate)
+        {
+            var scope = read.PlaceKey + '\u001F' + read.Account;
+            var existingPlace = Query("SELECT id FROM places WHERE key = $1", read.PlaceKey).FirstOrDefault();
+            var named = existingPlace is null ? null : ConversationAtLocked(L(existingPlace[0]), read.Account, read.ConversationKey);
+            var labels = named is { } known ? LabelsOf(known, L(existingPlace![0])) : [];
+            var (stored, ids, seqs) = named is { } c0 ? StoredKeys(c0, labels) : ([], [], []);
+            var visible = VisibleKeys(read.Turns, stored, labels);
+            var plan = MemoryText.PlanMerge(stored, visible, read.LatestVisible, Gaps(seqs));
+            if (plan.Action == MemoryText.MergeAction.Gap
+                && !standing.Stands(scope, read.ConversationKey, read.IsGroup, visible, read.Time))
+                return new MemoryReadResult(named ?? 0, 0, named is { } q && QuietLocked(q), [], Held: true,
+                    Key: read.ConversationKey, Title: read.Title, Named: named);
+            var inserted = new List<int>();
+            var conversation = Transaction(() =>
+            {
+                var place = PlaceLocked(read.PlaceKey, read.PlaceName, read.PlaceNameIsFallback);
+                var id = named ?? L(Query("""
+                    INSERT INTO conversations(place_id, account, title, kind, is_group, first_seen, last_seen, counts_since)
+                    VALUES ($1, $2, $3, $4, $5, $6, $6, $6) RETURNING id
+                    """, place, read.Account, read.Title, read.Kind, read.IsGroup, read.Time)[0][0]);
+                if (named is null)
+                    Query("INSERT INTO conversation_keys(conversation_id, place_id, account, key) VALUES ($1, $2, $3, $4)",
+                        id, place, read.Account, read.ConversationKey);
+                Query("""
+                    UPDATE conversations SET last_seen = max(last_seen, $2), title = CASE WHEN $3 = '' THEN title ELSE $3 END,
+                    is_group = COALESCE($4, is_group) WHERE id = $1
+                    """, id, read.Time, read.Title, read.IsGroup);
+                var people = PeopleOfLocked(id, place, read.Turns);
+                var after = seqs.Count == 0 ? 0 : seqs[^1] + (plan.Action == MemoryText.MergeAction.Gap ? 2 : 1);
+                var before = seqs.Count == 0 ? 0 : seqs[0] - plan.Before.Count;
+                foreach (var (turn, seq) in plan.Before.Select((t, i) => (t, before + i))
+                             .Concat(plan.After.Select((t, i) => (t, after + i))))
+                {
+                    var shown = read.Turns[turn];
+                    Query("""
+                        INSERT INTO messages(conversation_id, seq, sender, from_user, text, text_key, first_seen, person_id)
+                        VALUES ($1, $2, $3, $4, $5, $6, $7, $8)
+                        """, id, seq, shown.Sender, shown.FromUser ? 1 : 0, shown.Text, MemoryText.Key(shown.Text), read.Time,
+                        shown.FromUser ? UserPersonId : people.GetValueOrDefault(turn));
+                    inserted.Add(turn);
+                }
+                // An edited turn takes the text the view shows; one read under another sender takes that sender.
+                foreach (var (turn, at) in plan.Replace)
+                {
+                    Query("UPDATE messages SET text = $1, text_key = $2, embedded = '' WHERE id = $3",
+                        read.Turns[turn].Text, MemoryText.Key(read.Turns[turn].Text), ids[at]);
+                    Query("DELETE FROM chunks WHERE conversation_id = $1 AND first_seq <= $2 AND last_seq >= $2", id, seqs[at]);
+                }
+                foreach (var (turn, at) in plan.Resender)
+                    Query("UPDATE messages SET sender = $1, person_id = $2 WHERE id = $3",
+                        read.Turns[turn].Sender, read.Turns[turn].FromUser ? UserPersonId : people.GetValueOrDefault(turn), ids[at]);
+                if (inserted.Count > 0 || plan.Replace.Count > 0 || plan.Resender.Count > 0)
+                    bankEpoch++;
+                if (read.Kind is "chat" or "email")
+                    RecordChatLocked(read, place, visible);
+                return id;
+            });
+            RefreshReasonsOf(conversation);
+            var added = inserted.ToHashSet();
+            return new MemoryReadResult(conversation, inserted.Count, QuietLocked(conversation),
+                read.Turns.Where((t, i) => t.FromUser && !added.Contains(i)).Select(t => t.Text).ToList(),
+                Key: read.ConversationKey, InsertedTurns: inserted, Replaced: plan.Replace.Count, Resent: plan.Resender.Count,
+                OtherLabels: OtherSenders(read.Turns).Keys.ToList(), Title: read.Title,
+                Continues: plan.Action == MemoryText.MergeAction.Extend && stored.Count > 0,
+                AnotherThread: plan.Action == MemoryText.MergeAction.Ignore, Named: named);
+        }
+    }
+
+    private long? ConversationAtLocked(long place, string account, string key) =>
+        Query("SELECT conversation_id FROM conversation_keys WHERE place_id = $1 AND account = $2 AND key = $3", place, account, key)
+            .Select(r => (long?)L(r[0])).FirstOrDefault();
+
+    /// <summary>The place's row, its shown name kept up to date unless the view only guessed it.</summary>
+    private long PlaceLocked(string key, string name, bool nameIsFallback)
+    {
+        if (Query("SELECT id FROM places WHERE key = $1", key).FirstOrDefault() is { } row)
+        {
+            if (!nameIsFallback && name.Length > 0)
+                Query("UPDATE places SET name = $1 WHERE id = $2", name, L(row[0]));
+            return L(row[0]);
+        }
+        return L(Query("INSERT INTO places(key, name) VALUES ($1, $2) RETURNING id", key, name)[0][0]);
+    }
+
+    /// <summary>
+    /// The person behind each other sender's turn, by the label they go by at the place; a label seen
+    /// for the first time makes a person. Each of them joins the conversation.
+    /// </summary>
+    private Dictionary<int, long> PeopleOfLocked(long conversationId, long place, IReadOnlyList<MemoryTurn> turns)
+    {
+        var people = new Dictionary<int, long>();
+        for (var i = 0; i < turns.Count; i++)
+        {
+            var label = MemoryText.Strip(turns[i].Sender);
+            var labelKey = MemoryText.Key(label);
+            if (turns[i].FromUser || labelKey.Length == 0 || MemoryText.IsPlaceholderSender(label))
+                continue;
+            if (KnownPerson(labelKey, place) is not { } person)
+            {
+                person = L(Query("INSERT INTO people(name) VALUES ($1) RETURNING id", label)[0][0]);
+                Query("INSERT INTO aliases(person_id, place_id, label, label_key) VALUES ($1, $2, $3, $4)", person, place, label, labelKey);
+            }
+            Query("INSERT OR IGNORE INTO participants(conversation_id, person_id) VALUES ($1, $2)", conversationId, person);
+            people[i] = person;
+        }
+        return people;
+    }
+
+    /// <summary>
+    /// Counts the view's signs on the place's chat stand and folds what stood into the chat's record:
+    /// its kind, the person it names, whether it is a bot.
+    /// </summary>
+    private void RecordChatLocked(MemoryRead read, long place, IReadOnlyList<string> visible)
+    {
+        var scope = read.PlaceKey + '\u001F' + read.Account;
+        if (!chatStands.TryGetValue(scope, out var stand))
+            chatStands[scope] = stand = new MemoryText.ChatStand();
+        var sign = read.IsGroup switch { true => MemoryText.GroupChat, false => MemoryText.DirectChat, null => null };
+        var counted = stand.Step(new MemoryText.ChatSignRead(read.ConversationKey, read.Time, visible, sign, read.KindSource,
+            read.Person, read.IsBot, Straight: read.KindSource is not null));
+        var row = ChatRowLocked(place, read.Account, read.ConversationKey);
+        if (MemoryText.ChatUpdate(row?.Record, read.ConversationKey, read.Kind, counted) is not { } record || record == row?.Record)
+            return;
+        var person = record.Person is { } name ? KnownPerson(MemoryText.Key(name), place) : null;
+        Query($"""
+            INSERT INTO chats({ChatColumns}) VALUES ($1, $2, $3, $4, $5, $6, $7, $8, $9, $10)
+            ON CONFLICT(place_id, account, key) DO UPDATE SET kind = excluded.kind, kind_source = excluded.kind_source,
+            person = excluded.person, person_id = excluded.person_id, self = excluded.self, bot = excluded.bot, conflict = excluded.conflict
+            """, place, read.Account, read.ConversationKey, record.Kind, record.KindSource, record.Person, person,
+            record.Self ? 1 : 0, record.Bot ? 1 : 0, record.Conflict ? 1 : 0);
+    }
+
     // -- Suggestions ----------------------------------------------------------------
 
     /// <summary>Records a suggestion as shown, with what memory gave it; the row id for its outcome.</summary>

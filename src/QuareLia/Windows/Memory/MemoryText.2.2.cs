@@ -276,8 +276,4 @@ internal static partial class MemoryText
         internal static readonly ChatRecord Empty =
             new(null, null, null, false, false, false);
     }
-
-    internal sealed record ChatTwin(
-        IReadOnlyList<string> Others,
-        bool UserLine);
 }

@@ -359,7 +359,7 @@ internal static partial class MemoryText
             source = value == DirectChat ? BetterSource(source, counted.Source) : counted.Source;
             value = DirectChat;
         }
-        if (counted.Pers is { } pending)
+        if (counted.Person is { } pending)
         {
             if (person is null)
             {

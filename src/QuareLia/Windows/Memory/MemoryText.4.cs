@@ -56,7 +56,7 @@ internal static partial class MemoryText
         placeKey == otherKey || IsWebsite(placeKey) && IsWebsite(otherKey) && Bare(placeKey[4..]) == Bare(otherKey[4..]);
     /// <summary>The distinct keys of a text's tokens, separators shorter than three scalars left out.</summary>
     internal static HashSet<string> ContentKeys(string text) =>
-        Tokens(text).Where(t => t.Kind != TokenKind.Separator || ScalarCount(t.Key) >= 3).Select(t => t.Key).ToHashSet(StringComparer.Ordinal);
+        Tokens(text).Where(t => t.Kind != TokenKind.Char || ScalarCount(t.Key) >= 3).Select(t => t.Key).ToHashSet(StringComparer.Ordinal);
     /// <summary>
     /// The share of two texts' content keys they have in common, out of all keys of both;
     /// 0 when either text has none.

@@ -271,6 +271,10 @@ internal static partial class MemoryText
 
     internal sealed partial record ChatAddressMatch
     {
+        public string Key { get; init; }
+
+        public ChatKind? Kind { get; init; }
+
         public ChatAddressMatch(string Key, ChatKind? Kind)
         {
             this.Key = Key;

@@ -39,6 +39,12 @@ internal static partial class MemoryText
         internal string Account { get; init; }
 
         internal long? ConversationId { get; set; }
+
+        /// <summary>
+        /// Whether a line at this position of a view that lines up with nothing could be what the send
+        /// added: a position past every turn the send saw.
+        /// </summary>
+        internal bool WasPlausibleGap(int index) => index >= Order.Count;
     }
 
     internal readonly record struct Expression(string Phrase, int Count, double Score);

@@ -52,6 +52,9 @@ internal static partial class MemoryText
         Gap,
         New,
         Repair,
+        ClearUnreadRow,
+        ClearDraft,
+        ClearWrongChat,
     }
 
     private enum Step

@@ -142,7 +142,8 @@ internal static partial class MemoryText
     internal const int ExpressionRefreshDays = 30;
     internal const int ExpressionWindowDays = 183;
 
-    private static readonly HashSet<int> WordJoiners;
+    /// <summary>Punctuation that keeps a word whole when a word character follows: apostrophes, hyphens, the middle dot.</summary>
+    private static readonly HashSet<int> WordJoiners = [0x0027, 0x002D, 0x00B7, 0x2010, 0x2011, 0x2019];
 
     internal const int MinStyleMessages = 5;
 
