@@ -97,7 +97,7 @@ internal static class MemoryIdentity
     {
         // Public-comment, group and reply-target markers are peeled off in that order before the
         // header is checked.
-        string[] lines = SuggestionEngine.SplitReplyTarget(SuggestionEngine.SplitGroupMarker(SuggestionEngine.SplitPublicCommentMarker(context).Context).Context).Context.Split('\n');
+        string[] lines = SuggestionEngine.SplitReplyTarget(SuggestionEngine.SplitGroupMarker(SuggestionEngine.SplitPublicCommentMarker(context).Text).Text).Text.Split('\n');
         if (lines.Length == 0 || lines[0] != "SENDER|MESSAGE") return null;
         List<MemoryTurn> turns = new();
         foreach (string raw in lines.Skip(1))
