@@ -26,7 +26,7 @@ internal sealed partial class LocalMemory
         detector.MemoryHasPendingSend = HasPendingSend;
         detector.MemoryWantsWindowRead = HasPendingSend;
         detector.MemoryIsQuiet = IsQuiet;
-        detector.MemoryKnownLineKeys = surfaceKey => OnStore(s => s.PageLineKeys(surfaceKey), []).Result;
+        detector.MemoryKnownLineKeys = surfaceKey => Read(s => s.PageLineKeys(surfaceKey), []);
         detector.MemoryLineKeys = (surfaceKey, lines) => WithStore(s => s.RecordPageLines(surfaceKey, lines, Now()));
         detector.MemoryPageKind = pageKey => OnStore(s => s.PageKind(pageKey) is { } known
             ? new WebsiteSurfaceClassification(known.Kind, (float)known.Confidence)

@@ -128,21 +128,30 @@ internal sealed partial class LocalMemory
     /// <summary>The open store is closing: the background passes stop.</summary>
     partial void StoppedLocked();
 
-    /// <summary>Runs <paramref name="work"/> on the open store, here and now; nothing without one or on a store error.</summary>
-    private void WithStore(Action<MemoryStore> work)
+    /// <summary>
+    /// Runs <paramref name="read"/> on the open store, here and now; <paramref name="none"/> without one, on a
+    /// store error, or when the store closed under it.
+    /// </summary>
+    private T Read<T>(Func<MemoryStore, T> read, T none)
     {
         var open = store;
         if (open is null)
-            return;
+            return none;
         try
         {
-            work(open);
+            return read(open);
         }
-        catch (Exception error) when (IsStoreError(error))
+        catch (Exception error) when (IsStoreError(error) || store != open)
         {
             DevelopmentDiagnostics.Error("memory", "store_failed", "error=" + error.GetType().Name);
+            return none;
         }
     }
+
+    private void WithStore(Action<MemoryStore> work) => Read(s => { work(s); return true; }, false);
+
+    /// <summary><see cref="Read"/> off the caller's thread.</summary>
+    private Task<T> OnStore<T>(Func<MemoryStore, T> read, T none) => Task.Run(() => Read(read, none));
 
     /// <summary>A suggestion was painted on a surface: it is remembered as shown, with what memory gave it.</summary>
     internal void SuggestionShown(string? suggestionId, string surfaceKey, string type, string text) => WithStore(s =>
@@ -184,10 +193,7 @@ internal sealed partial class LocalMemory
     /// <summary>Whether the conversation a surface shows is off Quick Reply.</summary>
     internal bool IsQuiet(string surfaceKey)
     {
-        var quiet = false;
-        if (ConversationOf(surfaceKey) is { } conversation)
-            WithStore(s => quiet = s.Quiet(conversation));
-        return quiet;
+        return ConversationOf(surfaceKey) is { } conversation && Read(s => s.Quiet(conversation), false);
     }
 
     private long? ConversationOf(string surfaceKey)
@@ -195,23 +201,6 @@ internal sealed partial class LocalMemory
         lock (sync)
             return surfaces.TryGetValue(surfaceKey, out var conversation) ? conversation : null;
     }
-
-    /// <summary>Runs <paramref name="read"/> on the open store off the caller's thread; <paramref name="none"/> without one or on a store error.</summary>
-    private Task<T> OnStore<T>(Func<MemoryStore, T> read, T none) => Task.Run(() =>
-    {
-        var open = store;
-        if (open is null)
-            return none;
-        try
-        {
-            return read(open);
-        }
-        catch (Exception error) when (IsStoreError(error))
-        {
-            DevelopmentDiagnostics.Error("memory", "store_failed", "error=" + error.GetType().Name);
-            return none;
-        }
-    });
 
     /// <summary>Erases the account's memory file (every account's when none is given) and starts it afresh.</summary>
     internal Task DeleteAll(string? userId) => Task.Run(() =>
@@ -264,18 +253,6 @@ internal sealed partial class LocalMemory
     }
 
     /// <summary>The user's latest texts on a website, for telling their own lines from others'.</summary>
-    internal IReadOnlyList<string> OwnTextsForHost(string host)
-    {
-        var open = store;
-        if (open is null || host.Length == 0)
-            return [];
-        try
-        {
-            return open.OwnTextsAt("web:" + host.ToLowerInvariant());
-        }
-        catch (Exception error) when (IsStoreError(error))
-        {
-            return [];
-        }
-    }
+    internal IReadOnlyList<string> OwnTextsForHost(string host) =>
+        host.Length == 0 ? [] : Read(s => s.OwnTextsAt("web:" + host.ToLowerInvariant()), []);
 }
