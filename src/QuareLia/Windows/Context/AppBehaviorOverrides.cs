@@ -34,7 +34,8 @@ public sealed record ProactiveOverrides(
 );
 
 public sealed record RenderingOverrides(
-    bool? CorrectionBarAnchorsAtCaret = null
+    bool? CorrectionBarAnchorsAtCaret = null,
+    bool? CmIndependentRenders = null
 );
 
 public sealed record DraftReconcileOverrides(
@@ -46,7 +47,9 @@ public sealed record VisibilityOverrides(
 );
 
 public sealed record TextExtractionOverrides(
-    bool? SkipExpensiveTextFallbacks = null
+    bool? SkipExpensiveTextFallbacks = null,
+    bool? RichRunsEnabled = null,
+    bool? ReadsCompositionFromInputMethod = null
 );
 
 /// <summary>
@@ -54,5 +57,7 @@ public sealed record TextExtractionOverrides(
 /// </summary>
 public sealed record SelectionOverrides(
     bool? AxSelectionDropsBlankLines = null,
-    bool? PasteBlankLinesAsBlocks = null
+    bool? PasteBlankLinesAsBlocks = null,
+    bool? AllowShortTokens = null,
+    bool? ProtectHorizontalCaret = null
 );

@@ -88,7 +88,10 @@ public sealed record TimingOverrides(
 public sealed record LlmOverrides(
     int? MaximumContextLength = null,
     bool? MarkdownSurface = null,
-    PostProcessSteps? PostProcessing = null);
+    PostProcessSteps? PostProcessing = null,
+    int? BatchProcessMaxCount = null,
+    bool? RestoreFixedImpressum = null,
+    PostProcessSteps? Remove = null);
 
 /// <summary>
 /// Replacement placeholder-detection rules for this target.

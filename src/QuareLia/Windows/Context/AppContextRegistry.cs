@@ -79,7 +79,7 @@ public static class AppContextRegistry
             // Each supported domain is tested on its own, so the recorded domain is the specific
             // entry that matched, not the whole set.
             var domain = provider.SupportedHosts.FirstOrDefault(domain =>
-                ProviderRouting.MatchesPage(new HashSet<string> { domain }, host));
+                ProviderRouting.MatchesHost(new HashSet<string> { domain }, host));
             if (domain is not null && provider.ServesField(field))
                 return signals with { ServedFieldHost = domain };
         }

@@ -10,10 +10,21 @@ public sealed record CaretOverrides(
     bool? AxValueSpellsInlineEmojiShortcode = null,
     bool? AxValueDropsBlockNewlines = null,
     bool? AxValueOmitsInlineEmoji = null,
-    bool? AxSelectionDropsBlockNewlines = null);
+    bool? AxSelectionDropsBlockNewlines = null,
+    bool? IgnoreDuplicateSelectionRead = null,
+    bool? FieldIsRichText = null,
+    bool? AncestorRenderBounds = null);
 
 /// <summary>
 /// Per-app overrides for in-place paragraph correction. Null = global default.
 /// </summary>
 public sealed record ParagraphOverrides(
-    bool? SnapTrailingBlankLineOvershoot = null);
+    bool? SnapTrailingBlankLineOvershoot = null,
+    ApplyOverrides? Apply = null,
+    EmissionOverrides? Emission = null);
+
+/// <summary>
+/// Per-app overrides for which corrections are emitted. Null = global default.
+/// </summary>
+public sealed record EmissionOverrides(
+    bool? RejectCorrectionWordsMismatchingLatin = null);

@@ -21,4 +21,16 @@ public sealed record ApplyOverrides(
     bool? CopiedPlainDoublesParagraphBreaks = null,
     bool? PasteOverSelectAllKeepsLeadingText = null,
     bool? ProseMirrorParagraphPaste = null,
-    bool? InPlaceEditsAroundTags = null);
+    bool? InPlaceEditsAroundTags = null,
+    bool? WebEditable = null,
+    bool? SendsBackspacesToReplaceSelection = null,
+    bool? WriteMarkdown = null,
+    bool? BuiltInCharacterOffsets = null,
+    bool? BuiltInNativeRanges = null,
+    bool? OmitEndOffset = null,
+    bool? ReformatsRichRuns = null,
+    bool? RejectsBulkInsertWhileComposing = null,
+    bool? SkipForcedRefresh = null,
+    bool? CmUseScaledCaretPrefixCount = null,
+    bool? CmUseAppKitOffset = null,
+    bool? CmInjectLeadingContext = null);

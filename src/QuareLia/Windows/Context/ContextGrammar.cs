@@ -156,9 +156,9 @@ internal static class ContextGrammar
         // The markers are split off in this order, public comment, then group, then reply target.
         // Each split works on the previous one's output, so the last-speaker check sees only turn
         // lines. The returned context still holds the full original text.
-        string withoutPublicComment = SuggestionEngine.SplitPublicCommentMarker(context).Context;
+        string withoutPublicComment = SuggestionEngine.SplitPublicCommentMarker(context).Text;
         var (withoutGroupMarker, groupMarker) = SuggestionEngine.SplitGroupMarker(withoutPublicComment);
-        string withoutReplyTarget = SuggestionEngine.SplitReplyTarget(withoutGroupMarker).Context;
+        string withoutReplyTarget = SuggestionEngine.SplitReplyTarget(withoutGroupMarker).Text;
         return new ConversationContext(key, context, SuggestionEngine.UserIsLastSpeaker(withoutReplyTarget), groupMarker);
     }
 

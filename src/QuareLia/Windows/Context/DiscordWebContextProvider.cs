@@ -32,14 +32,14 @@ public bool ReadsHostedPages => false;
 public AppBehaviorOverrides BehaviorOverrides { get;
 }
 = new AppBehaviorOverrides(
-    textExtraction: new TextExtractionOverrides(boundsScopedFilter: true),
-    draftReconcile: new DraftReconcileOverrides(alwaysRead: true),
-    visibility: new VisibilityOverrides(latestMessagePolicy: LatestMessageVisibilityPolicy.JumpButtonOrCollapsedRows));
+    TextExtraction: new TextExtractionOverrides(SkipExpensiveTextFallbacks: true),
+    DraftReconcile: new DraftReconcileOverrides(NormalizeForTypedAhead: true),
+    Visibility: new VisibilityOverrides(LatestMessagePolicy: LatestMessageVisibilityPolicy.JumpButtonOrCollapsedRows));
 public WindowsHostOverrides HostOverrides { get;
 }
 = new WindowsHostOverrides(
-    caret: new CaretOverrides(ancestorRenderBounds: true),
-    apply: new ApplyOverrides
+    Caret: new CaretOverrides(AncestorRenderBounds: true),
+    Apply: new ApplyOverrides
     {
         WebEditable = true
     });

@@ -346,7 +346,7 @@ internal sealed class FacebookContextProvider : IAppContextProvider
             if (stopped) return;
             if (IsArticle(element)) { stopped = true; return; }
             if (element.Role == "AXLink" && !ContainsScrambledTime(element)
-                && WebProviderSupport.FirstStaticText(element)?.TrimmingWhitespacesAndNewlines() is { } caption
+                && WebProviderSupport.FirstStaticText(element, 5)?.TrimmingWhitespacesAndNewlines() is { } caption
                 && caption.Length > 0 && !IsNoise(caption) && !IsBadgeLabel(caption))
             {
                 var words = NameWords(caption).Count(title.Contains);
@@ -401,7 +401,7 @@ internal sealed class FacebookContextProvider : IAppContextProvider
             if (element.Role == "AXHeading")
             {
                 headingIndex++;
-                var title = (element.Title ?? WebProviderSupport.FirstStaticText(element) ?? "")
+                var title = (element.Title ?? WebProviderSupport.FirstStaticText(element, 5) ?? "")
                     .TrimmingWhitespacesAndNewlines();
                 if (!started)
                 {
@@ -424,7 +424,7 @@ internal sealed class FacebookContextProvider : IAppContextProvider
                 case "AXLink":
                     // Without a header image the text starts at the author's link.
                     if (openOnActorLink && !started
-                        && WebProviderSupport.FirstStaticText(element) is { } label
+                        && WebProviderSupport.FirstStaticText(element, 5) is { } label
                         && HeadingKey(label).CanonicallyEqual(target)) { started = true; return; }
                     if (ContainsScrambledTime(element)) return;
                     if (WrapsImage(element)) return;
@@ -490,7 +490,7 @@ internal sealed class FacebookContextProvider : IAppContextProvider
             // comment's author.
             if (found is not null || (!isRoot && IsArticle(element))) return;
             if (element.Role == "AXLink"
-                && WebProviderSupport.FirstStaticText(element) is { } caption
+                && WebProviderSupport.FirstStaticText(element, 5) is { } caption
                 && caption.TrimmingWhitespacesAndNewlines() is { Length: > 0 } text
                 && !IsNoise(text) && !IsBadgeLabel(text)) { found = text; return; }
             foreach (var child in element.Children) Visit(child, false);
@@ -519,7 +519,7 @@ internal sealed class FacebookContextProvider : IAppContextProvider
                 case "AXLink" when ContainsScrambledTime(element):
                     pastHeader = true; return;
                 case "AXLink":
-                    if (WebProviderSupport.FirstStaticText(element)?.TrimmingWhitespacesAndNewlines()
+                    if (WebProviderSupport.FirstStaticText(element, 5)?.TrimmingWhitespacesAndNewlines()
                         is var caption && caption is not null && IsRelativeTimestamp(caption))
                     { pastHeader = true; return; }
                     // The author link is dropped even after the header has been passed.
@@ -747,7 +747,7 @@ internal sealed class FacebookContextProvider : IAppContextProvider
             if (stopped) return;
             if (stopAtArticle && IsArticle(element)) { stopped = true; return; }
             if (element.Role == "AXHeading"
-                && (element.Title ?? WebProviderSupport.FirstStaticText(element))
+                && (element.Title ?? WebProviderSupport.FirstStaticText(element, 5))
                     ?.TrimmingWhitespacesAndNewlines() is { Length: > 0 } title)
                 titles.Add(title);
             foreach (var child in element.Children) Visit(child);

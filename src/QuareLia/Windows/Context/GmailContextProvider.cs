@@ -29,14 +29,14 @@ internal sealed class GmailContextProvider : IAppContextProvider
         new HashSet<string>(StringComparer.Ordinal) { "mail.google.com" };
 
     public AppBehaviorOverrides BehaviorOverrides { get; } = new(
-        proactive: new(enabled: false),
-        draftReconcile: new(discardPreReadTurns: true),
-        selection: new(null, false));
+        Proactive: new(false),
+        DraftReconcile: new(true),
+        Selection: new(null, false));
 
     public WindowsHostOverrides HostOverrides { get; } = new(
-        caret: new(true, null, null, null, null, null, null),
-        apply: new(null, null, null, null, true, null, null, true, null, null, null, null, null, null, null, null, null, null, null, null),
-        textExtraction: new(webContent: true));
+        Caret: new(true, null, null, null, null, null, null),
+        Apply: new(null, null, null, null, true, null, null, true, null, null, null, null, null, null, null, null, null, null, null, null),
+        TextExtraction: new(StripsInlineHostSuggestion: true));
 
     public bool Supports(AppIdentity application, AccessibilityFieldSignals signals) => false;
 

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using QuareLia.Windows.Accessibility;
-using QuareLia.Windows.Interop;
 
 namespace QuareLia.Windows.Context;
 
@@ -84,7 +83,7 @@ internal sealed class GoogleDocsContextProvider : IAppContextProvider
                 RejectsBulkInsertWhileComposing: true),
             Emission: new EmissionOverrides(
                 RejectCorrectionWordsMismatchingLatin: true)),
-        Extraction: new TextExtractionHostOverrides(
+        TextExtraction: new TextExtractionHostOverrides(
             Apply: new TextExtractionApplyOverrides(UseKeyboardMoveLastObservation: true)));
 
     /// <summary>

@@ -134,7 +134,7 @@ internal sealed class LinkedInContextProvider : IAppContextProvider
     {
         var composer = read.Tree?.Focused;
         return composer != null && IsCommentComposer(composer)
-            ? IsComposingReply(composer) ? PublicCommentSurface.Reply : PublicCommentSurface.NewComment
+            ? IsComposingReply(composer) ? PublicCommentSurface.Reply : PublicCommentSurface.Post
             : null;
     }
 

@@ -31,7 +31,7 @@ sealed class NotionContextProvider : IAppContextProvider
     public AppBehaviorOverrides BehaviorOverrides => AppBehaviorOverrides.None;
 
     public WindowsHostOverrides HostOverrides { get; } = new WindowsHostOverrides(
-        CaretOverrides: new CaretOverrides(IgnoreDuplicateSelectionRead: true),
+        Caret: new CaretOverrides(IgnoreDuplicateSelectionRead: true),
         Apply: new ApplyOverrides(
             BuiltInCharacterOffsets: true,
             BuiltInNativeRanges: true));

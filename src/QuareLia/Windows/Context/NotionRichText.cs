@@ -18,7 +18,7 @@ internal static class NotionRichText
         BlocksEntry(SignalRichText.WebCustomDataEntries(data)) is not null;
 
     internal static bool CopiesWholeBlocks(byte[] data) =>
-        SignalRichText.WebCustomDataEntries(data).Any(entry => entry.Type == NotionBlocksType);
+        SignalRichText.WebCustomDataEntries(data).Any(entry => entry.Tag == NotionBlocksType);
 
     internal static IReadOnlyList<string>? SelectedBlockTexts(byte[] data)
     {
@@ -54,7 +54,7 @@ internal static class NotionRichText
         var patched = entry is null ? null : PatchedBlocks(entry.Value.Json, text);
         if (patched is null)
             return null;
-        entries[entry!.Value.Index] = (entries[entry.Value.Index].Type, patched);
+        entries[entry!.Value.Index] = (entries[entry.Value.Index].Tag, patched);
         return SlackDelta.WebCustomData(entries);
     }
 
@@ -246,13 +246,13 @@ internal static class NotionRichText
     internal static byte[]? PatchedWebCustomData(byte[] data, string finalText)
     {
         var entries = SignalRichText.WebCustomDataEntries(data).ToList();
-        var index = entries.FindIndex(entry => entry.Type == NotionTextType);
+        var index = entries.FindIndex(entry => entry.Tag == NotionTextType);
         if (index < 0)
             return null;
-        var patched = PatchedNotionText(entries[index].Json, finalText);
+        var patched = PatchedNotionText(entries[index].Html, finalText);
         if (patched is null)
             return null;
-        entries[index] = (entries[index].Type, patched);
+        entries[index] = (entries[index].Tag, patched);
         return SlackDelta.WebCustomData(entries);
     }
 
@@ -844,13 +844,13 @@ internal static class NotionRichText
         if (fieldText is null)
             return PatchedWebCustomData(data, finalText);
         var entries = SignalRichText.WebCustomDataEntries(data).ToList();
-        var index = entries.FindIndex(entry => entry.Type == NotionTextType);
+        var index = entries.FindIndex(entry => entry.Tag == NotionTextType);
         if (index < 0)
             return null;
-        var patched = PatchedNotionText(entries[index].Json, finalText, fieldText);
+        var patched = PatchedNotionText(entries[index].Html, finalText, fieldText);
         if (patched is null)
             return null;
-        entries[index] = (entries[index].Type, patched);
+        entries[index] = (entries[index].Tag, patched);
         return SlackDelta.WebCustomData(entries);
     }
 

@@ -115,7 +115,7 @@ internal sealed class ProductHuntContextProvider : IAppContextProvider
     /// comment composers.</summary>
     public PublicCommentSurface? PublicComment(ProviderRead read) =>
         read.Tree?.Focused is { } focused && IsCommentComposer(focused)
-            ? (IsComposingReply(focused) ? PublicCommentSurface.Reply : PublicCommentSurface.Compose)
+            ? (IsComposingReply(focused) ? PublicCommentSurface.Reply : PublicCommentSurface.Post)
             : null;
 
     // ---- Draft gates -----------------------------------------------------
@@ -247,14 +247,14 @@ internal sealed class ProductHuntContextProvider : IAppContextProvider
     /// <summary>The composer's own section: the nearest ancestor whose DOM id
     /// is <c>comments</c>.</summary>
     static AccessibilityElement? CommentsSection(AccessibilityElement focused) =>
-        WebProviderSupport.NearestAncestor(focused, levels: 60,
-            matching: element => element.DomIdentifier == "comments");
+        WebProviderSupport.NearestAncestor(focused, maxHops: 60,
+            matches: element => element.DomIdentifier == "comments");
 
     /// <summary>The <c>comment-*</c> envelope that contains the focused
     /// box — nearest first, so an outer comment never stands in for the
     /// one being replied to.</summary>
     static AccessibilityElement? EnclosingComment(AccessibilityElement focused) =>
-        WebProviderSupport.NearestAncestor(focused, levels: 40, IsCommentContainer);
+        WebProviderSupport.NearestAncestor(focused, maxHops: 40, IsCommentContainer);
 
     /// <summary>
     /// The id must be "comment-" followed only by digits. "comment-42" matches;
@@ -271,8 +271,8 @@ internal sealed class ProductHuntContextProvider : IAppContextProvider
     static AccessibilityElement ProductRegion(
         AccessibilityElement focused,
         AccessibilityElement window) =>
-        WebProviderSupport.NearestAncestor(focused, levels: 60,
-            matching: element => element.Subrole == "AXLandmarkMain") ?? window;
+        WebProviderSupport.NearestAncestor(focused, maxHops: 60,
+            matches: element => element.Subrole == "AXLandmarkMain") ?? window;
 
     /// <summary>The product lead-in: the product's name (first heading), then
     /// the listing's own description, or the tagline (second heading) when
@@ -379,7 +379,7 @@ internal sealed class ProductHuntContextProvider : IAppContextProvider
         WebProviderSupport.CollapsingWhitespace(element.Title ?? "") is { Length: > 0 } titled
             ? titled
             : WebProviderSupport.CollapsingWhitespace(
-                WebProviderSupport.FirstStaticText(element, levels: 3) ?? "");
+                WebProviderSupport.FirstStaticText(element, maxDepth: 3) ?? "");
 
     static AccessibilityElement? ForumThreadBlock(
         AccessibilityElement region,
@@ -411,8 +411,8 @@ internal sealed class ProductHuntContextProvider : IAppContextProvider
             if (!ReferenceEquals(child, comments)
                 && !WebProviderSupport.ContainsDescendant(
                     child,
-                    levels: 20,
-                    matching: element => ReferenceEquals(element, comments)))
+                    maxDepth: 20,
+                    matches: element => ReferenceEquals(element, comments)))
             {
                 continue;
             }
@@ -476,8 +476,8 @@ internal sealed class ProductHuntContextProvider : IAppContextProvider
                     && child.Subrole != "AXTimeGroup"
                     && !WebProviderSupport.ContainsDescendant(
                         child,
-                        levels: 8,
-                        matching: element => element.Role == "AXButton"))
+                        maxDepth: 8,
+                        matches: element => element.Role == "AXButton"))
                 .Select(child => NormalizedBody(CollectText(child)))
                 .Where(text => text.Length > 0));
     }
@@ -489,11 +489,11 @@ internal sealed class ProductHuntContextProvider : IAppContextProvider
             // The first author candidate is an image-only pop-up before the heading, named by its
             // description.
             if (!IsPopUp(child)
-                || WebProviderSupport.FirstStaticText(child, levels: 3) is not null
+                || WebProviderSupport.FirstStaticText(child, maxDepth: 3) is not null
                 || !WebProviderSupport.ContainsDescendant(
                     child,
-                    levels: 3,
-                    matching: element => element.Role == "AXImage"))
+                    maxDepth: 3,
+                    matches: element => element.Role == "AXImage"))
             {
                 continue;
             }
@@ -540,7 +540,7 @@ internal sealed class ProductHuntContextProvider : IAppContextProvider
                 if (child.DomIdentifier != identifier + "-company-trigger") continue;
 
                 var name = WebProviderSupport.CollapsingWhitespace(
-                    WebProviderSupport.FirstStaticText(child, levels: 4) ?? "");
+                    WebProviderSupport.FirstStaticText(child, maxDepth: 4) ?? "");
                 // Case and diacritics are ignored when comparing, so "Cafe" matches "Café".
                 if (name.Length > 0 && SwiftText.ComparesSameIgnoringCaseAndDiacritics(name, productName))
                 {
@@ -597,7 +597,7 @@ internal sealed class ProductHuntContextProvider : IAppContextProvider
             if (name.Length > 0) return name;
 
             var visible = WebProviderSupport.CollapsingWhitespace(
-                WebProviderSupport.FirstStaticText(child, levels: 4) ?? "");
+                WebProviderSupport.FirstStaticText(child, maxDepth: 4) ?? "");
             if (visible.Length > 0) return visible;
         }
 
@@ -650,7 +650,7 @@ internal sealed class ProductHuntContextProvider : IAppContextProvider
             return element.Value ?? "";
 
         // A pop-up without visible text reads as its title.
-        if (IsPopUp(element) && WebProviderSupport.FirstStaticText(element, levels: 3) is null)
+        if (IsPopUp(element) && WebProviderSupport.FirstStaticText(element, maxDepth: 3) is null)
         {
             var label = WebProviderSupport.CollapsingWhitespace(element.Title ?? "");
             if (label.Length > 0) return label;
@@ -711,7 +711,7 @@ internal sealed class ProductHuntContextProvider : IAppContextProvider
         // An account menu is a pop-up whose first link shows an image and no static text within
         // three levels.
         return WebProviderSupport.ContainsDescendant(link, 3, node => node.Role == "AXImage")
-            && WebProviderSupport.FirstStaticText(link, levels: 3) is null;
+            && WebProviderSupport.FirstStaticText(link, maxDepth: 3) is null;
     }
 
     static bool IsPopUp(AccessibilityElement element) =>

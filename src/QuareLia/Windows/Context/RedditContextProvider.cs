@@ -121,7 +121,7 @@ internal sealed class RedditContextProvider : IAppContextProvider
     {
         if (read.Tree is not { Root: { } root, Focused: { } focused }) return null;
         if (!ComposesOnAPost(focused, root)) return null;
-        return EnclosingCommentArticle(focused) is null ? PublicCommentSurface.Post : PublicCommentSurface.Comment;
+        return EnclosingCommentArticle(focused) is null ? PublicCommentSurface.Post : PublicCommentSurface.Reply;
     }
 
     /// <summary>

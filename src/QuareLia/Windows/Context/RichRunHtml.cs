@@ -508,7 +508,7 @@ internal static partial class RichRunHtml
         if (corrected.Length == 0) { return null; }
         Run[] runs = ParseRuns(originalHtml, includeFontFamily: true);
         if (!runs.Any(run => !run.Style.IsPlain)) { return null; }
-        Run[] aligned = RichRunText.Align(runs, corrected, emitAllCss: true, preserveMovedTokens);
+        Run[] aligned = RichRunText.Align(runs, corrected, preserveMovedTokens: preserveMovedTokens);
         if (!aligned.Any(run => !run.Style.IsPlain)) { return null; }
         // If the original started highlighted and the first aligned run is not, that run's
         // background is set to unhighlightedBackground, so a background the editor carried over

@@ -1,6 +1,7 @@
 using System.Text.RegularExpressions;
 using QuareLia.Windows.Accessibility;
 using QuareLia.Windows.LLM;
+using QuareLia.Windows.Memory;
 
 namespace QuareLia.Windows.Context;
 
@@ -39,7 +40,7 @@ internal sealed partial class SlackContextProvider : IAppContextProvider
     public AppBehaviorOverrides BehaviorOverrides => AppBehaviorOverrides.None;
 
     public WindowsHostOverrides HostOverrides { get; } = new(
-        CaretOverrides: new(FieldIsRichText: true),
+        Caret: new(FieldIsRichText: true),
         Paragraph: null,
         Apply: new(WriteMarkdown: true));
 

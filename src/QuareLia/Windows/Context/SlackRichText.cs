@@ -3,6 +3,7 @@ namespace QuareLia.Windows.Context;
 using System.Text.RegularExpressions;
 using System.Linq;
 using QuareLia.Windows.LLM;
+using QuareLia.Windows.Memory;
 
 /// <summary>The Slack web realization.</summary>
 internal sealed class SlackWebContextProvider : IAppContextProvider

@@ -69,7 +69,7 @@ internal static class TelegramWebRichText
     internal static Run[] Runs(string html)
     {
         var result = new List<Run>();
-        var parsed = NotionRichText.ParseRuns(Recognized(html), allowLinks: true);
+        var parsed = NotionRichText.ParseRuns(Recognized(html), includeExtended: true);
         foreach (var run in parsed)
         {
             var format = run.Style;

@@ -10,4 +10,12 @@ namespace QuareLia.Windows.Context;
 /// extracted context. <c>null</c> means "use the shipped default".
 /// </param>
 public sealed record TextExtractionHostOverrides(
-    bool? StripsInlineHostSuggestion = null);
+    bool? StripsInlineHostSuggestion = null,
+    TextExtractionApplyOverrides? Apply = null);
+
+/// <summary>
+/// How the extraction observes the field around a write. <c>null</c> means "use the shipped
+/// default".
+/// </summary>
+public sealed record TextExtractionApplyOverrides(
+    bool? UseKeyboardMoveLastObservation = null);

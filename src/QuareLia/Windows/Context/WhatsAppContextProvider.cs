@@ -17,10 +17,10 @@ internal sealed class WhatsAppContextProvider : IAppContextProvider
     public WhatsAppContextProvider()
     {
         BehaviorOverrides = new AppBehaviorOverrides(
-            visibility: new VisibilityOverrides(
-                policy: LatestMessageVisibilityPolicy.JumpButtonOrVisibleRows));
+            Visibility: new VisibilityOverrides(
+                LatestMessagePolicy: LatestMessageVisibilityPolicy.JumpButtonOrVisibleRows));
         HostOverrides = new WindowsHostOverrides(
-            apply: new ApplyOverrides(defaultPreference: CorrectionWritePreference.Ranged));
+            Apply: new ApplyOverrides(CorrectionWritePreference: CorrectionWritePreference.Ranged));
     }
 
     public bool Supports(AppIdentity application, AccessibilityFieldSignals signals)

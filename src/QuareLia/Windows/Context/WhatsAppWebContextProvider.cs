@@ -49,7 +49,7 @@ internal sealed class WhatsAppWebContextProvider : IAppContextProvider
     public WindowsHostOverrides HostOverrides { get; } = new()
     {
         Apply = new ApplyOverrides(
-            PreferredCorrectionWrite: CorrectionWritePreference.SelectAllRetype),
+            CorrectionWritePreference: CorrectionWritePreference.SelectAllRetype),
     };
 
     public string ExtractContext(ProviderRead read)

@@ -19,12 +19,12 @@ internal sealed class XContextProvider : IAppContextProvider
         new HashSet<string>(StringComparer.Ordinal) { "x.com" };
 
     public AppBehaviorOverrides BehaviorOverrides { get; } = new(
-        Placeholders: new(PlaceholderProfile.Standard),
+        Placeholder: new(PlaceholderProfile.Standard),
         Context: new(30),
         Selection: new(ProtectHorizontalCaret: false));
 
     public WindowsHostOverrides HostOverrides { get; } = new(
-        Apply: new(CorrectionWrite: CorrectionWritePreference.SelectAllRetype));
+        Apply: new(CorrectionWritePreference: CorrectionWritePreference.SelectAllRetype));
 
     public bool SelfSufficientColumnExtraction => true;
     public bool BoundsTextWindowByText => true;
@@ -173,7 +173,7 @@ internal sealed class XContextProvider : IAppContextProvider
     // The nearest application-dialog ancestor of `element`, if any.
     private static AccessibilityElement? EnclosingDialog(AccessibilityElement element)
     {
-        return WebProviderSupport.NearestAncestor(element, maxSteps: 60, candidate => candidate.Subrole == "AXApplicationDialog");
+        return WebProviderSupport.NearestAncestor(element, maxHops: 60, candidate => candidate.Subrole == "AXApplicationDialog");
     }
 
     // One predecessor post, as document-order text.
@@ -534,7 +534,7 @@ internal sealed class XContextProvider : IAppContextProvider
     // conversation rather than posts.
     private static AccessibilityElement? ChatPane(AccessibilityElement element)
     {
-        if (WebProviderSupport.NearestAncestor(element, maxSteps: 60, candidate => candidate.Subrole == "AXLandmarkMain") is not { } pane)
+        if (WebProviderSupport.NearestAncestor(element, maxHops: 60, candidate => candidate.Subrole == "AXLandmarkMain") is not { } pane)
         {
             return null;
         }
@@ -601,7 +601,7 @@ internal sealed class XContextProvider : IAppContextProvider
     private static bool Contains(AccessibilityElement ancestor, AccessibilityElement element)
     {
         return element == ancestor
-            || WebProviderSupport.NearestAncestor(element, maxSteps: 40, candidate => candidate == ancestor) is not null;
+            || WebProviderSupport.NearestAncestor(element, maxHops: 40, candidate => candidate == ancestor) is not null;
     }
 
     private static string ChatContext(AccessibilityElement pane)
@@ -763,7 +763,7 @@ internal sealed class XContextProvider : IAppContextProvider
     private static bool IsLoggedMessage(AccessibilityElement element)
     {
         return element.Subrole == "AXDocumentArticle"
-            && WebProviderSupport.NearestAncestor(element, maxSteps: 12, ancestor => ancestor.Subrole == "AXApplicationLog") is not null;
+            && WebProviderSupport.NearestAncestor(element, maxHops: 12, ancestor => ancestor.Subrole == "AXApplicationLog") is not null;
     }
 
     // A message: a group with body text and either a timestamp or a place in

@@ -26,9 +26,9 @@ internal sealed class YahooMailContextProvider(Func<string>? systemUserName = nu
 
     public bool RequiresConfirmedEmptyDraft => true;
 
-    public AppBehaviorOverrides BehaviorOverrides { get; } = new(Proactive: new(Enabled: false),
+    public AppBehaviorOverrides BehaviorOverrides { get; } = new(Proactive: new(false),
         Rendering: new(CmIndependentRenders: true),
-        Placeholders: new(PlaceholderProfile.Standard));
+        Placeholder: new(PlaceholderProfile.Standard));
 
     public WindowsHostOverrides HostOverrides { get; } = new(
         Apply: new(SkipForcedRefresh: true, CmUseScaledCaretPrefixCount: true, CmUseAppKitOffset: true, CmInjectLeadingContext: true));
