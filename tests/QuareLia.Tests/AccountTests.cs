@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.Runtime.CompilerServices;
 using System.Web;
 using QuareLia.Stubs.Backend;
 using QuareLia.Windows.Controller;
@@ -22,11 +21,8 @@ public sealed class AccountTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // A stand-in of its own per test, as the tests change its plan, limits and sessions.
         stub = await BackendStub.StartAsync();
-        // The app finds its servers through BackendConfig, as a development build run against the
-        // stand-in does.
-        Environment.SetEnvironmentVariable("REST_API_BASE_URL", stub.RestApiUri.AbsoluteUri);
-        Environment.SetEnvironmentVariable("WEB_APP_BASE_URL", stub.WebAppUri.AbsoluteUri);
     }
 
     public async Task DisposeAsync()
@@ -38,6 +34,9 @@ public sealed class AccountTests : IAsyncLifetime
     [Fact]
     public async Task BrowserSignInKeepsTheExchangedSession()
     {
+        // BackendConfig takes plain http only from this machine, as this development build is stamped to.
+        Assert.True(BackendConfig.IsTransportSecure(stub.RestApiUri));
+        Assert.False(BackendConfig.IsTransportSecure(new Uri("http://quarelia.example/")));
         Uri? login = null;
         var session = Session(open: uri => login = uri);
         session.SignIn();
@@ -68,8 +67,8 @@ public sealed class AccountTests : IAsyncLifetime
     {
         Uri? login = null;
         var finished = new TaskCompletionSource();
-        var session = new AuthSession(BackendConfig.ReadUri("REST_API_BASE_URL"), Tokens, new HttpClient(),
-            BackendConfig.ReadUri("WEB_APP_BASE_URL"), openUri: uri => login = uri,
+        var session = new AuthSession(stub.RestApiUri, Tokens, new HttpClient(),
+            stub.WebAppUri, openUri: uri => login = uri,
             identityStore: new SignedInIdentityStore(Path.Combine(folder, "identities.bin")),
             owner: new SynchronizationContext(), signInPollInterval: TimeSpan.FromMilliseconds(20));
         session.PolledSignInFinished += (_, _) => finished.TrySetResult();
@@ -235,8 +234,8 @@ public sealed class AccountTests : IAsyncLifetime
     }
 
     private AuthSession Session(string install = "install", ITokenStore? store = null, Action<Uri>? open = null)
-        => new(BackendConfig.ReadUri("REST_API_BASE_URL"), store ?? Tokens, new HttpClient(),
-            BackendConfig.ReadUri("WEB_APP_BASE_URL"), openUri: open ?? (_ => { }),
+        => new(stub.RestApiUri, store ?? Tokens, new HttpClient(),
+            stub.WebAppUri, openUri: open ?? (_ => { }),
             identityStore: new SignedInIdentityStore(Path.Combine(folder, "identities.bin")),
             installIdentity: new InstallIdentity(new FileTokenStore(Path.Combine(folder, install))));
 
@@ -267,12 +266,4 @@ public sealed class AccountTests : IAsyncLifetime
 
         public void Clear() => File.Delete(path);
     }
-}
-
-internal static class AccountTestData
-{
-    /// <summary>The data root (AppPaths) in the temporary folder, not the user's own.</summary>
-    [ModuleInitializer]
-    internal static void UseTemporaryDataRoot()
-        => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Path.GetTempPath(), "quarelia-tests-data"));
 }
