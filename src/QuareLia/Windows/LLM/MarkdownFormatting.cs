@@ -55,10 +55,11 @@ internal static partial class MarkdownFormatting
                && original[^(suffix + 1)] == corrected[^(suffix + 1)])
             suffix++;
         // The change never starts or ends inside a surrogate pair.
-        while (prefix > 0 && (char.IsLowSurrogate(original, prefix) || char.IsLowSurrogate(corrected, prefix)))
+        while (prefix > 0 && (prefix < original.Length && char.IsLowSurrogate(original[prefix])
+                              || prefix < corrected.Length && char.IsLowSurrogate(corrected[prefix])))
             prefix--;
-        while (suffix > 0 && (char.IsHighSurrogate(original, original.Length - suffix - 1)
-                              || char.IsHighSurrogate(corrected, corrected.Length - suffix - 1)))
+        while (suffix > 0 && (suffix < original.Length && char.IsHighSurrogate(original[^(suffix + 1)])
+                              || suffix < corrected.Length && char.IsHighSurrogate(corrected[^(suffix + 1)])))
             suffix--;
         if (prefix == original.Length && prefix == corrected.Length)
             return source;
