@@ -371,7 +371,7 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
             applying = false;
         }
         // After disposal, neither the outcome is recorded nor Tab is replayed.
-        if (!disposed && outcome == EditOutcome.Success)
+        if (!disposed && outcome == EditOutcome.Applied)
         {
             lastAppliedAt = Stopwatch.GetTimestamp();
             RecordAppliedSuggestion(edit.LiveOrigin, edit.FinalText);
@@ -421,7 +421,7 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
 
             applying = false;
         }
-        if (!disposed && outcome == EditOutcome.Success)
+        if (!disposed && outcome == EditOutcome.Applied)
         {
             lastAppliedAt = Stopwatch.GetTimestamp();
             RecordAppliedSuggestion(edit.LiveOrigin, edit.FinalText);
@@ -468,7 +468,7 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
 
             applying = false;
         }
-        if (!disposed && outcome == EditOutcome.Success)
+        if (!disposed && outcome == EditOutcome.Applied)
         {
             lastAppliedAt = Stopwatch.GetTimestamp();
             RecordAppliedSuggestion(edit.LiveOrigin, edit.FinalText);
@@ -518,7 +518,7 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
 
             applying = false;
         }
-        if (!disposed && outcome == EditOutcome.Success)
+        if (!disposed && outcome == EditOutcome.Applied)
         {
             lastAppliedAt = Stopwatch.GetTimestamp();
             rephraseCoachmark.RecordAccepted();
@@ -569,7 +569,7 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
         {
             applying = false;
         }
-        if (!disposed && outcome == EditOutcome.Success)
+        if (!disposed && outcome == EditOutcome.Applied)
         {
             lastAppliedAt = Stopwatch.GetTimestamp();
             RecordAppliedSuggestion(edit.LiveOrigin, edit.FinalText);

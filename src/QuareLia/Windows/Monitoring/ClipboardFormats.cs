@@ -1,5 +1,4 @@
 using QuareLia.Windows.Accessibility;
-using QuareLia.Windows.Buffering;
 using QuareLia.Windows.Context;
 using QuareLia.Windows.Controller;
 

@@ -97,7 +97,7 @@ internal static class WholeFieldClipboardPaste
             int paste = clipboard.SequenceNumber;
             bool progressed = readField() != fieldBeforePaste;
             switch (ClipboardRoundTrip.Restore(paste, payloadSequence, progressed,
-                lastAttempt: attempt == 39))
+                timedOut: attempt == 39))
             {
             case ClipboardRoundTrip.RestoreDecision.Restore:
                 clipboard.Restore(saved);

@@ -179,8 +179,7 @@ internal static class HostInputAdapterRegistry {
                 ? ParagraphHtmlPaste.Apply(quoteBreaks.HostText, quoteBreaks.ToHost(
                         WithoutEdgeFiller(origin.Snapshot.Text, origin.Paragraph.ParagraphRange)),
                     WithoutEdgeFiller(finalText), false, quoteSelection,
-                    new Win32Clipboard(), new SynthesizedKeys(), LiveField, Thread.Sleep, token,
-                    liveAddressesHostText: true)
+                    new Win32Clipboard(), new SynthesizedKeys(), LiveField, Thread.Sleep, token)
                 : EditOutcome.Rejected;
         if (origin.Host.Apply.RichReplaceViaHtmlClipboard
             && TextApplicationPolicy.HtmlPasteRequest(origin, finalText,

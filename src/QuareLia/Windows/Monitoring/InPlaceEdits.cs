@@ -329,7 +329,7 @@ internal static class InPlaceEdits
             // Only starts of composed characters are tried, so a match never begins inside a
             // surrogate pair or a combined character.
             if (offset < from
-                || SwiftText.AnchoredInsensitiveMatchEnd(value.Substring(offset), needle, mayShrink: true) is not { } length)
+                || SwiftText.AnchoredInsensitiveMatchEnd(value.Substring(offset), needle) is not { } length)
             {
                 continue;
             }

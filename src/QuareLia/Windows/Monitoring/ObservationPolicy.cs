@@ -112,7 +112,7 @@ internal static class OneNoteParagraphPaste
             return Bail(selection, target, "the copy is not the paragraph", clipboard, saved);
         // Patched works from the copied html; a null result aborts and restores the user's
         // clipboard.
-        if (OneNoteClipboardHtml.Patched(htmlSource, plain, finalText) is not var html || html is null)
+        if (OneNoteClipboardHtml.Patched(htmlSource, plain, finalText) is not { } html)
             return Bail(selection, target, "the copy's html does not spell the paragraph", clipboard, saved);
 
         clipboard.Clear();

@@ -256,7 +256,7 @@ internal static class ParagraphBackspacePaste
             if (now != last) { last = now; lastChange = polls; }
             switch (ClipboardRoundTrip.BurstRestore(clipboard.SequenceNumber, sequenceNumber,
                 landed: ClipboardRoundTrip.BurstPasteLanded(now, expectedField, fieldBefore),
-                polls, quietPolls: polls - lastChange, keysAhead))
+                polls, pollsSinceFieldChanged: polls - lastChange, keysAhead))
             {
                 case ClipboardRoundTrip.RestoreDecision.Restore:
                     // 40 polls of 50 ms is two seconds; only longer holds are noted.

@@ -78,8 +78,8 @@ internal static class SelectionFormat
             // Without custom data there is nothing for the codec to patch, so the edit goes back
             // as plain text.
             if (copied.CustomData is not { } webData) return plain;
-            var patched = apply.RichReplaceViaClipboardDelta ? SlackDelta.PatchedSpanWebCustomData(webData, replacement) : SignalRichText.PatchedSpanWebCustomData(webData, replacement);
-            return patched == null ? plain : WebData(copied, patched, plain);
+            var patchedSpan = apply.RichReplaceViaClipboardDelta ? SlackDelta.PatchedSpanWebCustomData(webData, replacement) : SignalRichText.PatchedSpanWebCustomData(webData, replacement);
+            return patchedSpan == null ? plain : WebData(copied, patchedSpan, plain);
         }
         // A Notion copy of blocks is patched block by block and lands as the replacement's lines; one covering whole blocks goes back empty.
         if (apply.RichReplaceViaNotionWebData && copied.CustomData is { } notionSelectionData && NotionRichText.CopiesBlocks(notionSelectionData))
@@ -96,7 +96,7 @@ internal static class SelectionFormat
         if (apply.ReconstructInlineFormat)
             return Built(NotionRichText.ReformattedHtml(fragment, replacement, false, false), null);
         if (apply.DocsParagraphHtmlPaste)
-            return Built(RichRunHtml.ReformattedHtmlExplicit(fragment, replacement, fallbackColor: "#ffffff", docsDocumentBody: docsDocumentBody), null);
+            return Built(RichRunHtml.ReformattedHtmlExplicit(fragment, replacement, unhighlightedBackground: "#ffffff", preserveMovedTokens: docsDocumentBody), null);
         if (apply.RichParagraphViaHtmlClipboard)
         {
             var html = host.TelegramMarkup ? TelegramWebRichText.ReformattedHtml(fragment, replacement)

@@ -328,7 +328,7 @@ internal sealed class ShortcutRouter
                 ? []
                 : found;
 
-            var effective = matches.Count == 0
+            var effective = matches.Length == 0
                 ? (AssistShortcutAction[])[]
                 : matches.Where(host.Available(matches).Contains).ToArray();
 

@@ -11,9 +11,9 @@ internal static class WpfKeys
     {
         var held = Keyboard.Modifiers;
         return (held.HasFlag(ModifierKeys.Control) ? KeyModifiers.Control : 0)
-            | (held.HasFlag(ModifierKeys.Alt) ? KeyModifiers.Alternate : 0)
+            | (held.HasFlag(ModifierKeys.Alt) ? KeyModifiers.Alt : 0)
             | (held.HasFlag(ModifierKeys.Shift) ? KeyModifiers.Shift : 0)
-            | (held.HasFlag(ModifierKeys.Windows) ? KeyModifiers.Command : 0);
+            | (held.HasFlag(ModifierKeys.Windows) ? KeyModifiers.Windows : 0);
     }
 
     /// <summary>Held modifiers other than <paramref name="virtualKey"/> itself, so a modifier key pressed on
@@ -24,9 +24,9 @@ internal static class WpfKeys
         // gives no Shift bit.
         bool Held(Key key) => KeyInterop.VirtualKeyFromKey(key) != virtualKey && Keyboard.IsKeyDown(key);
         return (Held(Key.LeftCtrl) || Held(Key.RightCtrl) ? KeyModifiers.Control : 0)
-            | (Held(Key.LeftAlt) || Held(Key.RightAlt) ? KeyModifiers.Alternate : 0)
+            | (Held(Key.LeftAlt) || Held(Key.RightAlt) ? KeyModifiers.Alt : 0)
             | (Held(Key.LeftShift) || Held(Key.RightShift) ? KeyModifiers.Shift : 0)
-            | (Held(Key.LWin) || Held(Key.RWin) ? KeyModifiers.Command : 0);
+            | (Held(Key.LWin) || Held(Key.RWin) ? KeyModifiers.Windows : 0);
     }
 
     /// <summary>The Win32 code of what a key event means - system (Alt), IME-processed and dead-char keys

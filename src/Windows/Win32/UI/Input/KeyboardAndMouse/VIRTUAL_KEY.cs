@@ -1,0 +1,5 @@
+namespace Windows.Win32.UI.Input.KeyboardAndMouse;
+
+internal enum VIRTUAL_KEY : ushort
+{
+}

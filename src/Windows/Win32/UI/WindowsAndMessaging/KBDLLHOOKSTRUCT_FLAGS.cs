@@ -1,0 +1,11 @@
+namespace Windows.Win32.UI.WindowsAndMessaging;
+
+[Flags]
+internal enum KBDLLHOOKSTRUCT_FLAGS : uint
+{
+    LLKHF_EXTENDED = 0x00000001,
+    LLKHF_LOWER_IL_INJECTED = 0x00000002,
+    LLKHF_INJECTED = 0x00000010,
+    LLKHF_ALTDOWN = 0x00000020,
+    LLKHF_UP = 0x00000080,
+}
