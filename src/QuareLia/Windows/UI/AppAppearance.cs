@@ -81,7 +81,7 @@ internal static class AppAppearance
 	private static void AppModeChanged(object? sender, EventArgs e)
 	{
 		// System light or dark changes matter only while the setting follows the system.
-		if (AppearancePreferences.Theme == AppTheme.Automatic)
+		if (AppearancePreferences.Theme == AppTheme.System)
 			Apply();
 	}
 

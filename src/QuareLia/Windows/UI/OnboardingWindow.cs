@@ -408,7 +408,7 @@ public partial class OnboardingWindow : Window
     static UIElement ActionLabel(bool retry)
     {
         StackPanel panel = new() { Orientation = Orientation.Horizontal };
-        Path icon = new()
+        System.Windows.Shapes.Path icon = new()
         {
             Width = 13,
             Height = 13,
@@ -421,7 +421,7 @@ public partial class OnboardingWindow : Window
                 ? "M 11.2,4.2 A 5.2,5.2 0 1 0 11.7,8 M 11.6,0.9 V 4.6 H 7.9"
                 : "M 2,11 L 11,2 M 4.5,2 H 11 V 8.5"),
         };
-        icon.SetResourceReference(Path.StrokeProperty, "BrandOnPrimaryBrush");
+        icon.SetResourceReference(System.Windows.Shapes.Path.StrokeProperty, "BrandOnPrimaryBrush");
         panel.Children.Add(icon);
         BrandTextBlock label = new()
         {
@@ -442,7 +442,7 @@ public partial class OnboardingWindow : Window
             ? "BrandOliveBrush" : "BrandFailureBrush";
         void line(string data, double width)
         {
-            Path path = new()
+            System.Windows.Shapes.Path path = new()
             {
                 Data = Geometry.Parse(data),
                 StrokeThickness = width,
@@ -450,7 +450,7 @@ public partial class OnboardingWindow : Window
                 StrokeEndLineCap = PenLineCap.Round,
                 StrokeLineJoin = PenLineJoin.Round,
             };
-            path.SetResourceReference(Path.StrokeProperty, color);
+            path.SetResourceReference(System.Windows.Shapes.Path.StrokeProperty, color);
             canvas.Children.Add(path);
         }
         void dot(double x, double y)

@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Windows;
 using WpfApp = System.Windows.Application;
 
 namespace QuareLia.Windows.UI;

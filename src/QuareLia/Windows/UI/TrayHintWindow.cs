@@ -9,8 +9,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Windows.Win32;
 using Windows.Win32.Foundation;
-using QuareLia.Windows.Engine;
-using QuareLia.Windows.Preview;
 
 namespace QuareLia.Windows.UI;
 
