@@ -276,7 +276,7 @@ public partial class MainWindow : Window
             NoticeTitle.Text = banner?.Notice.Title;
             NoticeDetail.Text = banner?.Notice.Detail;
             NoticeUpgradeButton.Visibility =
-                banner is { Upgrade: true } ? Visibility.Visible : Visibility.Collapsed;
+                banner is { Paused: true } ? Visibility.Visible : Visibility.Collapsed;
             // The cap timer runs only while a cap notice is shown. It reschedules for when that
             // cap resets.
             capShown = summary.CapNotice is null ? null : cap;

@@ -162,7 +162,7 @@ public partial class CorrectionOverlay : Window
         ShowCandidate(snapshot,
             ParagraphPreviewPolicy.Candidate(
                 HostLines(hostParagraph), edit.Issues, ghost: "",
-                final: edit.FinalText, correction: false), false);
+                finalText: edit.FinalText, rephrase: false), false);
     }
 
     internal CandidateText ShowCompletion(TextSnapshot snapshot, CompletionEdit edit, bool fast)
@@ -254,8 +254,8 @@ public partial class CorrectionOverlay : Window
             CorrectionPresentationPolicy.RetainsRephraseWidth(loading, canApply, unchanged);
         CandidateText? candidate = canApply
             ? ParagraphPreviewPolicy.Candidate(
-                HostLines(original), issues, ghost: ghost, final: body,
-                correction: true)
+                HostLines(original), issues, ghost: ghost, finalText: body,
+                rephrase: true)
             : null;
 
         if (loading)
@@ -356,7 +356,7 @@ public partial class CorrectionOverlay : Window
         InlineBadge first, InlineBadge? second, double topGap, string committed = "")
     {
         ColorEmoji.Clear(tag);
-        ColorEmoji.Add(tag, tagText, scale: paintScale);
+        ColorEmoji.Add(tag, tagText, null, pixelsPerDip: paintScale);
         pill.Visibility = tagText.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         body.Margin = new(5, topGap, 0, 0);
         ColorEmoji.Clear(body);
@@ -501,7 +501,7 @@ public partial class CorrectionOverlay : Window
             if (text.Length == 0) continue;
             inlines.Add(ColorEmoji.Add(
                 Suggestion, keepLineBreaks ? ParagraphPreviewPolicy.LineFeeds(text) : Collapse(text),
-                brush, scale: paintScale));
+                brush, pixelsPerDip: paintScale));
         }
         if (!showBadge) return inlines;
         // The badge and its container are created once and reused, so later reads of "badge" never
@@ -544,7 +544,7 @@ public partial class CorrectionOverlay : Window
     {
         ResetTextLayout();
         ColorEmoji.Clear(Suggestion);
-        ColorEmoji.Add(Suggestion, ParagraphPreviewPolicy.LineFeeds(text), dimBrush, scale: paintScale);
+        ColorEmoji.Add(Suggestion, ParagraphPreviewPolicy.LineFeeds(text), dimBrush, pixelsPerDip: paintScale);
         var slash = new global::System.Windows.Shapes.Path
         {
             Data = Geometry.Parse("M 4.25,7.15 L 6.25,8.95 L 9.85,5.05"),
