@@ -167,7 +167,7 @@ internal sealed partial class WritingAssistantController : IDisposable, QuareLia
             // (displayMatches = false so its own staleness check still applies.)
             if (VisibilityPendingNow() is not null)
             {
-                VisibilityTick(sample, displayMatches: false);
+                VisibilityTick(sample, fresh: false);
             }
             if (ShouldLogObservation(
                 "stale",
@@ -216,7 +216,7 @@ internal sealed partial class WritingAssistantController : IDisposable, QuareLia
                 // The paragraph moved (or the field scrolled) after the view — keep it
                 // over its paragraph while the engine works; the restore gate holds the
                 // first paint until the field has settled.
-                if (!VisibilityTick(sample, displayMatches: true) && restorePending
+                if (!VisibilityTick(sample, fresh: true) && restorePending
                     && rephraseDisplay is { Loading: false } pendingResult
                     && auth.AllowsResult(pendingResult.SuggestionId))
                 {
@@ -297,7 +297,7 @@ internal sealed partial class WritingAssistantController : IDisposable, QuareLia
             // clean read decide.
             if (VisibilityPendingNow() is not null)
             {
-                VisibilityTick(sample, displayMatches: true);
+                VisibilityTick(sample, fresh: true);
                 return;
             }
             if (ProactiveAskLive)
@@ -407,7 +407,7 @@ internal sealed partial class WritingAssistantController : IDisposable, QuareLia
         // Restore-gate proof beats any new ask, so it runs before anything else the
         // corrections and ranking wires would do.
         RefreshStage("visibility_tick");
-        if (VisibilityTick(sample, displayMatches: true))
+        if (VisibilityTick(sample, fresh: true))
         {
             return;
         }
@@ -460,7 +460,7 @@ internal sealed partial class WritingAssistantController : IDisposable, QuareLia
             // painted; otherwise the suggestion is kept without repainting.
             if (restorePending && FieldVisibleForPaint(snapshot))
             {
-                PaintProactive(snapshot, pendingProactive, keepTyping: false);
+                PaintProactive(snapshot, pendingProactive, fast: false);
                 Painted(snapshot);
             }
             return;
@@ -618,21 +618,21 @@ internal sealed partial class WritingAssistantController : IDisposable, QuareLia
             fireNow,
             app.Timing,
             new IdleArmingPolicy.CorrectionCheck(
-                ModelBusy: completionInFlight || completionCompletedAwaitingPaint,
-                AwaitingVisibleLoading: completionCompletedAwaitingPaint
+                CompletionInFlight: completionInFlight || completionCompletedAwaitingPaint,
+                CompletionPending: completionCompletedAwaitingPaint
                     || (completionInFlight && loadingReveal is not null)
                     || (unansweredFire is { } unansweredCheck
                         && fireNow < unansweredCheck.Item1
                         && arms.LastKeystroke == unansweredCheck.Item2),
-                Eligible: correctionTextOk && correctionModelText is not null,
-                AtCompletionBoundary: atCompletionBoundary,
-                ParagraphEndsWithPhraseEnd: IdleArmingPolicy.EndsAtCompletionBoundary(
+                CanStart: correctionTextOk && correctionModelText is not null,
+                EndsTrigger: atCompletionBoundary,
+                EndsAtCompletionBoundary: IdleArmingPolicy.EndsAtCompletionBoundary(
                     paragraphText[..Math.Clamp(
                         composing.Paragraph.CaretInParagraph,
                         0,
                         paragraphText.Length)],
                     BeforeCaret(composing)),
-                PinchToImprove: false));
+                AfterAccept: false));
         arms = postCompletionArms;
         // A gated skip is logged under its own reason only when the text itself was acceptable;
         // every other step goes through the usual timer log.

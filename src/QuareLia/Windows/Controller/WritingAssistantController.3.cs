@@ -291,7 +291,7 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
                 if (pendingProactive is null && live is not null)
                 {
                     RestoreProactiveForReturn(live, request.Origin.Context,
-                        evenIfSettled: true);
+                        serverSaysSameMessage: true);
                 }
                 return;
             }
@@ -434,10 +434,10 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
     private void PaintProactive(TextSnapshot snapshot, ProactiveEdit edit, bool fast = false)
     {
         renderer.ShowProactive(snapshot, edit.FinalText,
-            v1Tag: proactiveVariants?.PrimaryTag ?? "",
-            v2Text: proactiveVariants?.Alternate ?? "",
-            v2Tag: proactiveVariants?.AlternateTag ?? "",
-            typedRun: ghost.Original, remainingInk: ghost.Ghost, fast: fast);
+            primaryTag: proactiveVariants?.PrimaryTag ?? "",
+            alternate: proactiveVariants?.Alternate ?? "",
+            alternateTag: proactiveVariants?.AlternateTag ?? "",
+            typed: ghost.Original, ghost: ghost.Ghost, fast: fast);
     }
 
     /// <summary>
@@ -510,12 +510,12 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
         var rewriteOpen = rephraseSession is not null && renderer.IsPresented;
         return new ShortcutFieldEligibility.Pending(
             Proactive: pendingProactive is not null,
-            RewriteOwnsAccept: pendingRephrase is not null || rewriteOpen,
+            Rephrase: pendingRephrase is not null || rewriteOpen,
             Completion: pendingCompletion is not null,
-            Prediction: pendingEdit is not null,
-            Loading: loadingReveal is not null || loadingHold is not null || loadingHandoff,
+            Issues: pendingEdit is not null,
+            Placeholder: loadingReveal is not null || loadingHold is not null || loadingHandoff,
             Alternate: pendingProactive is not null && proactiveVariants is not null,
-            RewriteOpen: rewriteOpen);
+            RephrasePopup: rewriteOpen);
     }
 
     IReadOnlySet<AssistShortcutAction> IShortcutHost.Available(

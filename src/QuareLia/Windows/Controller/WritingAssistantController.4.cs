@@ -493,23 +493,23 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
             (string visible, string settlement) = ProactiveTypingAlong.VisibilityTexts(ghost);
             return new VisiblePending(
                 proactive.LiveOrigin.Snapshot, "proactive", false, false,
-                Rephrasing: false, Proactive: true,
-                Loading: false, visible, settlement);
+                IsRephrase: false, IsProactive: true,
+                IsLoading: false, visible, settlement);
         }
         if (pendingCompletion is { } completion)
         {
             return new VisiblePending(
                 completion.LiveOrigin.Snapshot, "completion", false,
                 completion.PendingIssues.Count > 0,
-                Rephrasing: false, Proactive: false,
-                Loading: false, ghost.Original, ghost.Anchor);
+                IsRephrase: false, IsProactive: false,
+                IsLoading: false, ghost.Original, ghost.Anchor);
         }
         if (pendingEdit is { } edit)
         {
             return new VisiblePending(
                 edit.Request.Origin.Snapshot, "correction", true, true,
-                Rephrasing: false, Proactive: false,
-                Loading: false, edit.Request.Origin.Paragraph.ParagraphText, "");
+                IsRephrase: false, IsProactive: false,
+                IsLoading: false, edit.Request.Origin.Paragraph.ParagraphText, "");
         }
         // After a handoff the balloon counts only while still presented. The settlement text is
         // the text before the caret, with the caret clamped into range.
@@ -518,8 +518,8 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
             // The drawn loading balloon counts as pending, so focus movement
             // dismisses it like any other suggestion.
             return new VisiblePending(loading, "", false, false,
-                Rephrasing: false, Proactive: loadingIsProactive,
-                Loading: true, "",
+                IsRephrase: false, IsProactive: loadingIsProactive,
+                IsLoading: true, "",
                 loading.Text[..Math.Clamp(loading.CaretOffset, 0, loading.Text.Length)]);
         }
         return null;
