@@ -215,7 +215,7 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
                 return;
             }
         }
-        else if (!gating.IsEnabled(AssistFeature.Proactive, liveApplication, websiteHost: null))
+        else if (!gating.IsEnabled(AssistFeature.Proactive, liveApplication, host: null))
         {
             DevelopmentDiagnostics.Skipped("proactive.result", "feature_disabled");
             DropPendingCompletion("proactive_disabled");

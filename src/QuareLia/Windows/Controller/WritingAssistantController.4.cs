@@ -80,7 +80,7 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
         DevelopmentDiagnostics.Notice("rephrase.request", "requesting",
             $"mode={RephraseModes.WireValue(mode)} scope={analysis.Request.Scope.ToString().ToLowerInvariant()} " +
             $"draftChars={session.Origin.Paragraph.ParagraphText.Length} contextChars={session.Origin.Context.Length}");
-        Task task = RunRephraseAsync(session, analysis.Request, analysis.Token);
+        Task task = RunRephraseAsync(session, analysis.Request, analysis.Cancel);
         // Tasks are chained rather than replaced, so waiting on rephraseWork covers every request
         // still running, including superseded ones.
         rephraseWork = Task.WhenAll(rephraseWork ?? Task.CompletedTask, task);

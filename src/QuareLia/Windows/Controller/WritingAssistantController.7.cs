@@ -489,14 +489,4 @@ sealed partial class WritingAssistantController : IDisposable, MonitoringShortcu
     private static readonly TimeSpan ProactiveBurstInterval = TimeSpan.FromMilliseconds(100);
     private static readonly TimeSpan ProactiveHeartbeatInterval = TimeSpan.FromMilliseconds(250);
     private static readonly TimeSpan CanvasKeysSettle = TimeSpan.FromMilliseconds(500);
-
-    readonly partial record struct RephraseDisplay(
-        string Body,
-        RephraseMode Mode,
-        bool CanApply,
-        bool Unchanged,
-        bool Loading,
-        string Ghost,
-        IReadOnlyList<WritingIssue> Issues,
-        string SuggestionId);
 }
