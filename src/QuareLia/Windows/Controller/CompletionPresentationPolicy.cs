@@ -65,8 +65,8 @@ public static partial class CompletionPresentationPolicy
         if (correctionOnly)
         {
             edit = new CompletionEdit(request, live, result.FinalText,
-                result.Ghost, result.Corrections, result.Ghost, apply: true, result.SuggestionId)
-            { RecordedFromRequest = true };
+                result.Ghost, result.Corrections, result.Ghost, Restated: true, result.SuggestionId)
+            { RecordedFromRequest = true, IssuesCleared = false };
             return true;
         }
 
@@ -77,7 +77,7 @@ public static partial class CompletionPresentationPolicy
             if (IsBlank(result.Ghost)) return false;
             edit = new CompletionEdit(request, live, result.FinalText, result.Ghost,
                 result.Corrections, result.Ghost, false, result.SuggestionId)
-            { RecordedFromRequest = true };
+            { RecordedFromRequest = true, IssuesCleared = false };
             return true;
         }
 
@@ -87,7 +87,7 @@ public static partial class CompletionPresentationPolicy
         if (typedAhead.Result is not { } textEdit || IsBlank(textEdit.Item2)) return false;
         edit = new CompletionEdit(request, live, result.FinalText, textEdit.Item2,
             result.Corrections, result.Ghost, false, result.SuggestionId)
-        { RecordedFromRequest = typedAhead.LiveLagged };
+        { RecordedFromRequest = typedAhead.LiveLagged, IssuesCleared = false };
         return true;
     }
 

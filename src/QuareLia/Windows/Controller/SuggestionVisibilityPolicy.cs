@@ -31,46 +31,46 @@ internal static partial class SuggestionVisibilityPolicy
     }
 
     /// <summary>Everything the tick reads.</summary>
-    internal readonly record struct Readings
+    internal record struct Readings
     {
-        public bool HasPendingCompletion { get; init; }
-        public bool HasPendingIssues { get; init; }
-        public bool PendingIsRephrase { get; init; }
-        public bool IsPendingProactive { get; init; }
-        public bool IsLoadingIndicator { get; init; }
-        public bool AnchorIsBeforeCaret { get; init; }
+        public bool HasPendingCompletion { get; set; }
+        public bool HasPendingIssues { get; set; }
+        public bool PendingIsRephrase { get; set; }
+        public bool IsPendingProactive { get; set; }
+        public bool IsLoadingIndicator { get; set; }
+        public bool AnchorIsBeforeCaret { get; set; }
         /// <summary>Skips the selection, content, caret and frame checks.</summary>
-        public bool SuppressesContentCheck { get; init; }
+        public bool SuppressesContentCheck { get; set; }
         /// <summary>Skips only the frame motion check.</summary>
-        public bool SuppressesFrameMotion { get; init; }
-        public bool RequiresReadableDraft { get; init; }
-        public bool LiveReadableDraft { get; init; }
-        public TimeSpan SinceKeystroke { get; init; }
-        public TimeSpan TypingQuiet { get; init; }
-        public PendingWindow Window { get; init; }
-        public bool PendingAppFrontmost { get; init; }
-        public VisibilityFocus Focus { get; init; }
-        public bool LiveWindowMinimized { get; init; }
-        public bool PopupVisible { get; init; }
-        public string Anchor { get; init; }
-        public string? LiveText { get; init; }
-        public int LiveCaret { get; init; }
+        public bool SuppressesFrameMotion { get; set; }
+        public bool RequiresReadableDraft { get; set; }
+        public bool LiveReadableDraft { get; set; }
+        public TimeSpan SinceKeystroke { get; set; }
+        public TimeSpan TypingQuiet { get; set; }
+        public PendingWindow Window { get; set; }
+        public bool PendingAppFrontmost { get; set; }
+        public VisibilityFocus Focus { get; set; }
+        public bool LiveWindowMinimized { get; set; }
+        public bool PopupVisible { get; set; }
+        public string Anchor { get; set; }
+        public string? LiveText { get; set; }
+        public int LiveCaret { get; set; }
         /// <summary>The composer text before the caret.</summary>
-        public string? BeforeCaret { get; init; }
-        public string? AfterCaret { get; init; }
-        public ScreenRect LiveFrame { get; init; }
-        public ScreenRect LastRenderedFrame { get; init; }
-        public TimeSpan SinceScroll { get; init; }
-        public bool ScrolledAwayFromLatest { get; init; }
-        public bool ConversationVerifiable { get; init; }
+        public string? BeforeCaret { get; set; }
+        public string? AfterCaret { get; set; }
+        public ScreenRect LiveFrame { get; set; }
+        public ScreenRect LastRenderedFrame { get; set; }
+        public TimeSpan SinceScroll { get; set; }
+        public bool ScrolledAwayFromLatest { get; set; }
+        public bool ConversationVerifiable { get; set; }
         /// <summary>The window title the pending suggestion was opened in.</summary>
-        public string? PendingWindowTitle { get; init; }
-        public string? LiveWindowTitle { get; init; }
+        public string? PendingWindowTitle { get; set; }
+        public string? LiveWindowTitle { get; set; }
         /// <summary>When set, the window title is not compared for a proactive suggestion.</summary>
-        public bool PendingAnswersWebsite { get; init; }
+        public bool PendingAnswersWebsite { get; set; }
         /// <summary>Text the user had selected when the suggestion was opened.</summary>
-        public string? PendingSelection { get; init; }
-        public string? LiveSelection { get; init; }
+        public string? PendingSelection { get; set; }
+        public string? LiveSelection { get; set; }
     }
 
     internal readonly record struct TickResult(VisibilityAction Action, TrackerState State, ScreenRect? RenderedFrame = null, string? Reason = null);

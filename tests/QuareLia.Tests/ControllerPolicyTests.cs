@@ -1,0 +1,74 @@
+using QuareLia.Windows.Controller;
+using Xunit;
+
+namespace QuareLia.Tests;
+
+/// <summary>
+/// The writing assistant controller's decisions, through the pure policies it calls (the class
+/// itself needs WPF and a desktop).
+/// </summary>
+public class ControllerPolicyTests
+{
+    // --- Judging generic websites with the local model --------------------------------------
+
+    /// <summary>Label logits in JudgePromptData.SurfaceLabels order: CHAT, EMAIL, COMMENTS, DOCUMENT, OTHER.</summary>
+    private static float[] Surface(float chat, float email, float comments, float document, float other) =>
+        [chat, email, comments, document, other];
+
+    private static JudgeWebsiteClassifier Classifier(params float[][] looks)
+    {
+        var asked = 0;
+        return new JudgeWebsiteClassifier((id, prefix, suffix, labels, token) =>
+        {
+            Assert.Equal("surface", id);
+            return Task.FromResult<float[]?>(looks[Math.Min(asked++, looks.Length - 1)]);
+        });
+    }
+
+    private static readonly string ChatPage = "WEBSITE_OBSERVATION\nFOCUS|AXTextArea Message\n\n"
+        + "Sam: Running late, start without me.\n\nYou: No problem, I'll order for us.";
+
+    [Fact]
+    public async Task AWebsiteScoredAsAChatPermitsAProactiveReplyAndASureOtherDoesNot()
+    {
+        var chat = await Classifier(Surface(4, 0, 0, 0, 0)).ClassifyAsync(ChatPage, CancellationToken.None);
+        Assert.Equal("chat_conversation", chat!.Kind);
+        Assert.True(chat.PermitsProactive);
+
+        var checkout = await Classifier(Surface(0, 0, 0, 0, 5)).ClassifyAsync("# Payment details\n\nCard number\nPay now", CancellationToken.None);
+        Assert.Equal("other", checkout!.Kind);
+        Assert.False(checkout.PermitsProactive);
+
+        // A model that could not answer leaves the page unjudged.
+        var unanswered = new JudgeWebsiteClassifier((_, _, _, _, _) => Task.FromResult<float[]?>(null));
+        Assert.Null(await unanswered.ClassifyAsync(ChatPage, CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task AnUnsureOtherOnALongPageTakesTheSecondLooksChatButNeverItsOther()
+    {
+        // A long page: the second look reads its last 500 characters.
+        var page = "FOCUS|AXTextArea Reply\n\n" + string.Join("\n", Enumerable.Range(1, 60).Select(i => $"Line {i} of the thread so far."));
+        var unsureOther = Surface(0.5f, 0, 0, 0, 1);
+        Assert.Equal("other", JudgeWebsiteClassifier.Decide(unsureOther)!.Kind);
+        Assert.True(JudgeWebsiteClassifier.WantsSecondLook(JudgeWebsiteClassifier.Decide(unsureOther)!));
+
+        var second = await Classifier(unsureOther, Surface(5, 0, 0, 0, 0)).ClassifyAsync(page, CancellationToken.None);
+        Assert.Equal("chat_conversation", second!.Kind);
+
+        // A second look saying document does not replace the first answer.
+        Assert.Equal("other", JudgeWebsiteClassifier.Decide(unsureOther, Surface(0, 0, 0, 5, 0))!.Kind);
+        // A sure first-screen other is never looked at again.
+        Assert.False(JudgeWebsiteClassifier.WantsSecondLook(JudgeWebsiteClassifier.Decide(Surface(0, 0, 0, 0, 5))!));
+    }
+
+    [Fact]
+    public void NewWebsiteLinesAreKeptOnlyWhenTheMessageLabelLeadsByTheThreshold()
+    {
+        Assert.Equal(WebsiteChangeVerdict.Keep, JudgeChangeJudge.Decide([4.5f, 1f]));
+        Assert.Equal(WebsiteChangeVerdict.Noise, JudgeChangeJudge.Decide([2.9f, 0f]));
+        Assert.Equal(WebsiteChangeVerdict.Noise, JudgeChangeJudge.Decide([0f, 3f]));
+        Assert.Null(JudgeChangeJudge.Decide([float.NaN, 0f]));
+        Assert.Null(JudgeChangeJudge.Decide([1f, 0f, 0f]));
+    }
+}
