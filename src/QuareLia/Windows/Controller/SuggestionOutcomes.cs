@@ -38,7 +38,7 @@ internal enum UnshownProactiveLoss
 }
 
 /// <summary>Whether a delivered proactive reply still answers the conversation on screen.</summary>
-internal enum ProactiveResultStale
+public enum ProactiveResultStale
 {
     No,
     ChatSwitched,
@@ -46,7 +46,7 @@ internal enum ProactiveResultStale
 }
 
 /// <summary>What a recent scroll means for a proactive check.</summary>
-internal enum ProactiveScrollGate
+public enum ProactiveScrollGate
 {
     Proceed,
     Skip,
