@@ -28,5 +28,11 @@ internal sealed class InstagramContextProvider : IAppContextProvider
     public IReadOnlySet<string> SupportedHosts { get; } =
         new HashSet<string>(StringComparer.Ordinal) { Host };
 
+    /// <summary>
+    /// As for Google Chat, only some paths of the host apply, so no label is long enough to match
+    /// by window title and the provider is reached only through its host.
+    /// </summary>
+    public int MinimumTitleMatchLabelLength => int.MaxValue;
+
     public AppBehaviorOverrides BehaviorOverrides => AppBehaviorOverrides.None;
 }

@@ -15,6 +15,12 @@ internal sealed class TelegramWebContextProvider : IAppContextProvider
     public IReadOnlySet<string> SupportedHosts { get; } =
         new HashSet<string>(StringComparer.Ordinal) { "web.telegram.org" };
 
+    /// <summary>
+    /// The host's first label is the bare "web", so as for WhatsApp web a title must carry a longer
+    /// label to match.
+    /// </summary>
+    public int MinimumTitleMatchLabelLength => 4;
+
     public AppBehaviorOverrides BehaviorOverrides => AppBehaviorOverrides.None;
 
     public WindowsHostOverrides HostOverrides { get; } = new(
