@@ -1,4 +1,5 @@
 using QuareLia.Windows.Controller;
+using Key = QuareLia.Windows.Controller.GhostKeystrokeReducer.Key;
 using Xunit;
 
 namespace QuareLia.Tests;
@@ -9,6 +10,36 @@ namespace QuareLia.Tests;
 /// </summary>
 public class ControllerPolicyTests
 {
+    // --- Typing through the ghost -------------------------------------------------------------
+
+    [Fact]
+    public void TypingTheGhostsOwnCharactersShedsThemAndADifferentCharacterEndsIt()
+    {
+        var shown = new GhostKeystrokeReducer.Shown("lo world", "Hel", "Hel");
+        Key[] two = [Key.Character, Key.Character];
+
+        var along = GhostKeystrokeReducer.Read(shown, two, "Hel", "Hello");
+        Assert.False(along.ExternalEdit);
+        Assert.Equal(2, along.KeysTaken);
+        Assert.Equal(" world", along.Shown.Ghost);
+        Assert.Equal("Hello", along.Shown.Anchor);
+        Assert.True(along.Shown.Pending);
+        // Typing into a live ghost holds the completion timer back.
+        Assert.Equal(GhostKeystrokeReducer.Timer.Cancel, along.Steps[^1].Completion);
+
+        var off = GhostKeystrokeReducer.Read(shown, [Key.Character], "Hel", "Help");
+        Assert.True(off.Steps[0].Ignored);
+        Assert.False(off.Shown.Pending);
+
+        // A backspace gives the last typed character back to the ghost.
+        var back = GhostKeystrokeReducer.Read(along.Shown, [Key.Backspace], "Hello", "Hell");
+        Assert.Equal("o world", back.Shown.Ghost);
+
+        // Text the recorded keys cannot explain is someone else's edit.
+        Assert.True(GhostKeystrokeReducer.Read(shown, [], "Hel", "Hello").ExternalEdit);
+        Assert.True(GhostKeystrokeReducer.Read(shown, two, "Hel", "Jelly").ExternalEdit);
+    }
+
     // --- Judging generic websites with the local model --------------------------------------
 
     /// <summary>Label logits in JudgePromptData.SurfaceLabels order: CHAT, EMAIL, COMMENTS, DOCUMENT, OTHER.</summary>
