@@ -119,6 +119,73 @@ internal static class GoogleDocsNativeClipboard
       return transportMatches?.Invoke(actual, model) ?? actual == model;
    }
 
+   /// <summary>
+   /// Docs gives pasted HTML the style of the selection's first character wherever the HTML
+   /// states none, so a rewrite with a run plainer than that character needs Docs' own slice,
+   /// restyled run by run, to land as written. Required says whether it does; Data is that slice
+   /// when it can be proven from the copy (every copied run read back in the slice's own styles,
+   /// and every rewritten run styled as a copied run), null otherwise.
+   /// </summary>
+   internal static Prepared Prepare(
+      byte[]? native, string copiedPlain, string copiedHtml, string? payloadHtml, string payloadPlain)
+   {
+      var copied = RichRunHtml.ParseRuns(copiedHtml, true);
+      if (copied.Length == 0) return default;
+      var first = copied[0].Style;
+      Run[] payload = payloadHtml is null ? [new Run(payloadPlain, new InlineStyle())]
+         : RichRunHtml.ParseRuns(payloadHtml, true);
+      if (!payload.Any(run => NeedsReset(first, run.Style))) return default;
+      try
+      {
+         return new Prepared(true, native is null ? null : Restyled(native, copiedPlain, copied, payload, payloadPlain));
+      }
+      catch (Exception e) when (e is JsonException or InvalidOperationException
+         or ArgumentException or OverflowException) { return new Prepared(true, null); }
+   }
+
+   /// <summary>The copy's own slice carrying the rewrite, each run in the slice style of the copied run it matches.</summary>
+   static byte[]? Restyled(
+      byte[] native, string copiedPlain, Run[] copied, Run[] payload, string payloadPlain)
+   {
+      if (ReadWrapped(native) is not { } wrapped || SlackDelta.Entries(native) is not { } entries ||
+         Data(wrapped) is not { } data || data["resolved"] is not JsonObject resolved ||
+         !SafeResolved(data, resolved) || Text(resolved["dsl_spacers"]) is not { } text ||
+         !LiteralCopyMatches(copiedPlain, text) ||
+         string.Concat(copied.Select(run => run.Text)) != text ||
+         string.Concat(payload.Select(run => run.Text)) != payloadPlain || payloadPlain.Length == 0 ||
+         resolved["dsl_styleslices"] is not JsonArray slices ||
+         slices.OfType<JsonObject>().FirstOrDefault(slice => Text(slice["stsl_type"]) == "text")
+            is not { } textSlice ||
+         textSlice["stsl_styles"] is not JsonArray styles || !ValidTextStyles(styles, text)) return null;
+      // Every copied run must read back as the slice styles it, so the styles borrowed below
+      // are known to mean what the HTML says.
+      var known = new List<(InlineStyle Style, JsonObject Native)>();
+      var offset = 0;
+      foreach (var run in copied)
+      {
+         if (StyleAt(styles, offset) is not { } style || !MatchesStyle(style, run.Style)) return null;
+         known.Add((run.Style, style));
+         offset += run.Text.Length;
+      }
+      var restyled = new JsonArray();
+      JsonObject? previous = null;
+      foreach (var run in payload)
+      {
+         if (run.Text.Length == 0) continue;
+         if (known.FirstOrDefault(pair => pair.Style == run.Style).Native is not { } style) return null;
+         // A style is stated where it starts; the positions after it inherit it.
+         restyled.Add(ReferenceEquals(style, previous) ? null : style.DeepClone());
+         for (var i = 1; i < run.Text.Length; i++) restyled.Add(null);
+         previous = style;
+      }
+      resolved["dsl_spacers"] = payloadPlain;
+      textSlice["stsl_styles"] = restyled;
+      wrapped["data"] = data.ToJsonString();
+      var slice = wrapped.ToJsonString();
+      return SlackDelta.WebCustomData(
+         entries.Select(entry => entry.Type == Mime ? (entry.Type, slice) : entry).ToArray());
+   }
+
    static JsonObject? Data(JsonObject wrapped)
    {
       var text = Text(wrapped["data"]);
