@@ -1,4 +1,5 @@
 using QuareLia.Windows.Controller;
+using QuareLia.Windows.LLM;
 using Key = QuareLia.Windows.Controller.GhostKeystrokeReducer.Key;
 using Xunit;
 
@@ -38,6 +39,57 @@ public class ControllerPolicyTests
         // Text the recorded keys cannot explain is someone else's edit.
         Assert.True(GhostKeystrokeReducer.Read(shown, [], "Hel", "Hello").ExternalEdit);
         Assert.True(GhostKeystrokeReducer.Read(shown, two, "Hel", "Jelly").ExternalEdit);
+    }
+
+    // --- Proactive replies ----------------------------------------------------------------------
+
+    /// <summary>A chat field read by the heartbeat, its draft empty unless given, long past the last key.</summary>
+    private static ProactiveReadings Chat(string context, double seconds, string draft = "") => new()
+    {
+        ReachableAnywhere = true,
+        ApplicationEnabled = true,
+        HasTextField = true,
+        Suggestible = true,
+        FieldKey = "composer",
+        Value = draft,
+        WindowContext = context,
+        WindowTitle = "Sam | Chat",
+        SurfaceKey = "chat|Sam",
+        ApplicationId = "chat",
+        ApplicationName = "Chat",
+        HasContextProvider = true,
+        Now = TimeSpan.FromSeconds(seconds),
+        ReadStartedAt = TimeSpan.FromSeconds(seconds),
+    };
+
+    private const string Conversation = "SENDER|MESSAGE\nSam|Are we still on for lunch?";
+
+    [Fact]
+    public void ANewMessageFiresAProactiveReplyButTheUsersOwnDraftAndTheAnsweredConversationDoNot()
+    {
+        var detector = new ProactiveDetector();
+
+        var first = detector.Check(Chat(Conversation, 10));
+        Assert.StartsWith("fire", first.Decision);
+        Assert.Equal(Conversation, first.FireContext);
+
+        // The same conversation again is handled already.
+        Assert.Null(detector.Check(Chat(Conversation, 11)).FireContext);
+
+        // The user writing their own message is no occasion for a reply.
+        var typing = detector.Check(Chat(Conversation + "\nSam|One more thing", 12, draft: "Yes, see you"));
+        Assert.Null(typing.FireContext);
+        Assert.Equal("skip: draft not empty", typing.Decision);
+
+        // A turn of the user's own is a new last line to the detector; the controller's fire gate
+        // (FireProactive asks the engine's self-authored check) drops it. Sam's answer fires.
+        var sent = Conversation + "\nSam|One more thing\n[USER]|Yes, see you";
+        var own = detector.Check(Chat(sent, 13));
+        Assert.True(SuggestionEngine.ProactiveShouldSkipSelfAuthored(own.FireContext!, isChatApp: true));
+        var next = detector.Check(Chat(sent + "\nSam|Great, 12:30 then", 14));
+        Assert.StartsWith("fire", next.Decision);
+        Assert.False(SuggestionEngine.ProactiveShouldSkipSelfAuthored(next.FireContext!, isChatApp: true));
+        Assert.False(SuggestionEngine.ProactiveShouldSkipSelfAuthored(first.FireContext!, isChatApp: true));
     }
 
     // --- Judging generic websites with the local model --------------------------------------
