@@ -489,7 +489,7 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
 
     bool IShortcutHost.EditorOwnsKeyboard => renderer.OwnsKeyboard;
 
-    object IShortcutHost.Context()
+    unsafe object IShortcutHost.Context()
     {
         // GetGUIThreadInfo requires cbSize set to the struct size; when the call fails the focus
         // handle is reported as zero.

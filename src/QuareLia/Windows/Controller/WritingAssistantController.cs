@@ -17,7 +17,7 @@ namespace QuareLia.Windows.Controller;
 
 internal sealed partial class WritingAssistantController : IDisposable, IShortcutHost
 {
-    private void OnWindowEvent(global::Windows.Win32.UI.Accessibility.HWINEVENTHOOK hook,
+    private unsafe void OnWindowEvent(global::Windows.Win32.UI.Accessibility.HWINEVENTHOOK hook,
         uint eventId, HWND hwnd, int objectId, int childId, uint thread, uint time)
     {
         if (disposed) return;
