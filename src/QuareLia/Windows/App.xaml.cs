@@ -13,7 +13,10 @@ public partial class App : Application
 
     private readonly Uri? launchCallback;
     private WindowsTheme? theme;
+    private GatingStore? gating;
+    private PauseState? state;
     private AuthSession? auth;
+    private TrayIcon? tray;
     private IDisposable? heartbeat;
     private DispatcherTimer? recheck;
     private DispatcherTimer? updates;
@@ -28,11 +31,15 @@ public partial class App : Application
     {
         base.OnStartup(e);
         theme = new WindowsTheme();
+        gating = new GatingStore();
+        state = new PauseState(gating);
         auth = AuthSession.CreateDefault();
         auth.ResumeSavedSignIns();
         _ = auth.RestoreAsync();
         // The session throttles its own rechecks; the timer only gives it the chance.
         recheck = new DispatcherTimer(TimeSpan.FromMinutes(5), DispatcherPriority.Background, (_, _) => _ = auth.RefreshIfStaleAsync(), Dispatcher);
+        tray = new TrayIcon(theme, auth, gating, state, cap: () => null, attentionElsewhere: () => ModelInstall.Shared.NeedsRepair);
+        tray.QuitRequested += Shutdown;
         heartbeat = Heartbeat.Start(SynchronizationContext.Current!);
         DevelopmentProtocolRegistration.Register();
         LaunchAtLogin.ApplyOptIn();
@@ -93,6 +100,7 @@ public partial class App : Application
         recheck?.Stop();
         updates?.Stop();
         heartbeat?.Dispose();
+        tray?.Dispose();
         theme?.Dispose();
         CrashWatchdog.MarkCleanShutdown();
         DevelopmentDiagnostics.CloseLog();
