@@ -64,4 +64,24 @@ public class TextLayerTests
         Assert.Equal("Thanks, [USER]! Ana said hi.",
             UserNameMask.Mask("Thanks, ana  pop! Ana said hi.", "Ana", "Pop", UserNameMask.Scope.FullNameOnly));
     }
+    [Fact]
+    public void ATranscriptSplitsIntoSendersAndTextsAndJoinsBackWithTheNamesKeptButNotTheContacts()
+    {
+        const string context = "SENDER|MESSAGE\nAna|See you at eight?\nwith a second line\n[USER]|Sure\nBob|Mail [EMAIL_1] please";
+        var lines = TranscriptMasking.Lines.Split(context)!;
+        Assert.Equal(["Ana", "Bob"], lines.Senders);
+        Assert.Equal(["See you at eight?\nwith a second line", "Sure", "Mail [EMAIL_1] please"], lines.Texts);
+
+        var restore = new Dictionary<string, string> { ["[NAME_1]"] = "Bob", ["[EMAIL_1]"] = "bob@example.org" };
+        Assert.Equal(
+            "SENDER|MESSAGE\nAna|See you at eight?\nwith a second line\n[USER]|Sure thing\nBob|Mail [EMAIL_1] please",
+            lines.Joined(["See you at eight?\nwith a second line", "Sure thing", "Mail [EMAIL_1] please"], ["Ana", "[NAME_1]"], restore));
+        Assert.Null(lines.Joined(["only one"], ["Ana", "[NAME_1]"], restore));
+        Assert.Null(TranscriptMasking.Lines.Split("just a draft"));
+
+        var map = new Dictionary<string, string> { ["[NAME_1]"] = "Ana" };
+        Assert.Equal("[NAME_1] and [NAME_2]",
+            TranscriptMasking.Merged("[NAME_1] and [NAME_2]", new Dictionary<string, string> { ["[NAME_1]"] = "Ana", ["[NAME_2]"] = "Bob" }, map, new HashSet<string>()));
+        Assert.Equal("Bob", map["[NAME_2]"]);
+    }
 }
