@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Web;
 using QuareLia.Stubs.Backend;
+using QuareLia.Windows.Accessibility;
 using QuareLia.Windows.Controller;
 using QuareLia.Windows.LLM;
 using Xunit;
@@ -170,21 +171,26 @@ public sealed class AccountTests : IAsyncLifetime
     public void ASitePauseForOneHourCoversItsSubdomainsUntilItRunsOut()
     {
         var now = new DateTimeOffset(2026, 3, 2, 9, 0, 0, TimeSpan.Zero);
-        var pause = PauseSettings.None.Setting(PauseScope.Site("www.Reddit.com"), PauseDuration.OneHour.Resolve(now));
-        var chrome = new PauseMenuModel.AppIdentityRef("chrome", "Chrome");
+        var path = Path.Combine(folder, "gating.json");
+        var gating = new GatingStore(persistence: new GatingPersistence(path, () => now), now: () => now);
+        var chrome = new AppIdentity("chrome", "Chrome") { BrowserHost = "old.reddit.com" };
+        var current = new PauseMenuModel.AppIdentityRef("chrome", "Chrome");
+        gating.Pause(PauseScope.Site("www.Reddit.com"), PauseDuration.OneHour);
 
-        Assert.True(pause.IsPaused("chrome", "old.reddit.com", now.AddMinutes(59)));
-        Assert.False(pause.IsPaused("chrome", "news.ycombinator.com", now));
-        var row = Assert.IsType<PauseMenuModel.Item.Resume>(
-            PauseMenuModel.Build(chrome, "old.reddit.com", isBrowser: true, allowlisted: true, pause, now)[0]);
+        now = now.AddMinutes(59);
+        Assert.True(gating.IsPaused("chrome", "old.reddit.com"));
+        Assert.False(gating.IsPaused("chrome", "news.ycombinator.com"));
+        Assert.False(gating.IsEnabled(AssistFeature.Completion, chrome));
+        var row = Assert.IsType<PauseMenuModel.Item.Resume>(gating.PauseMenu(current, "old.reddit.com", isBrowser: true, allowlisted: true)[0]);
         Assert.Equal(PauseScope.Site("reddit.com"), row.Target.Scope);
-        Assert.Equal(now.AddHours(1), PausedAppsModel.NextExpiry(pause, now));
+        // The pause is kept across a restart until its hour is up.
+        Assert.True(new GatingStore(persistence: new GatingPersistence(path, () => now), now: () => now).IsPaused("chrome", "old.reddit.com"));
 
-        var later = now.AddHours(1);
-        Assert.False(pause.IsPaused("chrome", "old.reddit.com", later));
-        Assert.IsType<PauseMenuModel.Item.PauseSubmenu>(
-            PauseMenuModel.Build(chrome, "old.reddit.com", isBrowser: true, allowlisted: true, pause, later)[0]);
-        Assert.True(pause.Pruned(later).IsEmpty);
+        now = now.AddMinutes(1);
+        Assert.False(gating.IsPaused("chrome", "old.reddit.com"));
+        Assert.IsType<PauseMenuModel.Item.PauseSubmenu>(gating.PauseMenu(current, "old.reddit.com", isBrowser: true, allowlisted: true)[0]);
+        gating.PruneExpiredPauses();
+        Assert.Empty(gating.PausedRows());
     }
 
     [Fact]
