@@ -2,15 +2,14 @@ using QuareLia.Windows.Accessibility;
 
 namespace QuareLia.Windows.Controller;
 
-/// <summary>Whether the assistant works on the surface in front of the user.</summary>
+/// <summary>
+/// Which surfaces the assistant works on: every application outside a browser; in a browser, a
+/// page <see cref="AppAllowlist.IsAllowedInBrowser"/> admits (a listed document or mail host, a
+/// host a context provider reads, or a service named in the title), or one whose focused field a
+/// provider serves.
+/// </summary>
 internal static class AppSurfacePolicy
 {
-    /// <summary>
-    /// An allowlisted app; in a browser, also a page the allowlist accepts by host, path or title,
-    /// or one whose focused field a provider serves.
-    /// </summary>
-    internal static bool IsSupported(AppIdentity application, AccessibilityFieldSignals signals) =>
-        AppAllowlist.IsAllowed(application.Id)
-        && (!AppAllowlist.IsBrowser(application.Id) || signals.ServedFieldHost is not null
-            || AppAllowlist.IsAllowedInBrowser(application));
+    internal static bool IsSupported(AppIdentity application, AccessibilityFieldSignals signals)
+        => signals.ServedFieldHost is not null || AppAllowlist.IsAllowedInBrowser(application);
 }
