@@ -80,7 +80,7 @@ public sealed class SuggestionEngineTests : IAsyncLifetime
     public async Task AProactiveReplyAnswersTheLastMessageInTwoVariants()
     {
         var result = await engine.CompleteAsync("",
-            "SENDER|MESSAGE\nAna Popescu|My address is ana.popescu@example.com\n" + Chat["SENDER|MESSAGE\n".Length..], "Chat", "chat.app");
+            "SENDER|MESSAGE\nAna Popescu|Sam Stub, my address is ana.popescu@example.com\n" + Chat["SENDER|MESSAGE\n".Length..], "Chat", "chat.app");
 
         Assert.StartsWith("Yes, Ana!", result.Ghost);
         Assert.StartsWith("Not yet, Ana.", Assert.Single(result.Alternates!));
@@ -88,6 +88,8 @@ public sealed class SuggestionEngineTests : IAsyncLifetime
         var sent = (await SentAsync("suggestions"))[^1];
         Assert.Equal("proactive", sent.GetProperty("type").GetString());
         Assert.DoesNotContain("ana.popescu@example.com", sent.GetProperty("context").GetString());
+        // The signed-in user's own name leaves as [USER].
+        Assert.Contains("Popescu|[USER], my address is", sent.GetProperty("context").GetString());
     }
 
     [Fact]
