@@ -1,5 +1,7 @@
 using QuareLia.Windows.Accessibility;
+using QuareLia.Windows.Context;
 using QuareLia.Windows.Controller;
+using QuareLia.Windows.Monitoring;
 using QuareLia.Windows.UI;
 using Xunit;
 
@@ -11,6 +13,94 @@ namespace QuareLia.Tests;
 /// </summary>
 public class PresentationRulesTests
 {
+    private static double Measure(string text) => text.Length * 7;
+
+    [Fact]
+    public void ACorrectionPreviewMarksTheFixedWordsAndIsShownInFull()
+    {
+        // As ShowCorrection asks: the host paragraph, its issues, no ghost, the corrected text.
+        WritingIssue[] issues =
+        [
+            new("helo", "hello", "spelling", new TextRange(0, 4)),
+            new("wrld", "world", "spelling", new TextRange(5, 4)),
+        ];
+        var candidate = ParagraphPreviewPolicy.Candidate("helo wrld", issues, ghost: "", finalText: "hello world", rephrase: false);
+        Assert.Equal("hello world", candidate.Committed);
+        Assert.True(candidate.Correction);
+        Assert.Equal([new TextRange(0, 5), new TextRange(6, 5)], candidate.CorrectedRanges);
+
+        // A correction is never head-truncated, however narrow the line.
+        var runs = ParagraphPreviewPolicy.Paint(candidate, 30, 30, Measure);
+        Assert.Equal(
+            [new PreviewRun("hello", PreviewRunKind.Fix), new PreviewRun(" ", PreviewRunKind.Typed), new PreviewRun("world", PreviewRunKind.Fix)],
+            runs);
+
+        // Without a final text the issues themselves are applied; an issue without a range is left out.
+        WritingIssue[] unplaced = [.. issues, new("x", "y", "grammar", null)];
+        Assert.Equal("hello world", ParagraphPreviewPolicy.Candidate("helo wrld", unplaced, "", "").Committed);
+    }
+
+    [Fact]
+    public void ACompletionKeepsTheTailOfLongTypedTextAndEndsInTheGhost()
+    {
+        // As ShowCompletion asks: the typed paragraph up to the caret, the ghost, the final text.
+        const string typed = "Thanks for the notes from the meeting";
+        var candidate = ParagraphPreviewPolicy.Candidate(typed, [], " yesterday.", typed + " yesterday.", false);
+        Assert.Equal(typed, candidate.Committed);
+        Assert.False(candidate.Correction);
+        Assert.Empty(candidate.CorrectedRanges);
+
+        // 20 characters of room: the head gives way to one ellipsis, the ghost comes last.
+        var runs = ParagraphPreviewPolicy.Paint(candidate, 140, 400, Measure);
+        Assert.Equal(2, runs.Count);
+        Assert.Equal(new PreviewRun("…es from the meeting", PreviewRunKind.Typed), runs[0]);
+        Assert.True(Measure(runs[0].Text) <= 140);
+        Assert.Equal(new PreviewRun(" yesterday.", PreviewRunKind.Ghost), runs[1]);
+
+        // A proactive reply typed along: the typed part is committed, the rest is ghost; a reply
+        // still untouched is shown as it is, not as a candidate.
+        var along = ParagraphPreviewPolicy.TypedAlongReply("See you at six", "See you", " at six");
+        Assert.Equal("See you", along!.Value.Committed);
+        Assert.Equal(" at six", along.Value.Ghost);
+        Assert.Null(ParagraphPreviewPolicy.TypedAlongReply("See you at six", "", "See you at six"));
+    }
+
+    [Fact]
+    public void ThePopupTakesTheHostsSurfaceOverTheSystemThemeAndForgetsItWhenTheSystemFlips()
+    {
+        var systemDark = true;
+        var appearance = new HostAppearance(() => systemDark);
+        var field = new TextSnapshot(new FieldIdentity(1, "1", 0x10), "Notepad", "hi", 2, 0, 2,
+            new ScreenRect(0, 0, 300, 40), new ScreenRect(20, 10, 1, 20));
+        // Dark ink on an opaque white page: a light host on a dark system.
+        var lightPage = field with { TextColors = new HostTextColors(new HostColor(0.1, 0.1, 0.1), new HostColor(1, 1, 1)) };
+        Assert.Equal(HostThemePreference.Light, HostThemeReading.For(lightPage));
+        Assert.False(appearance.IsDark(lightPage));
+        // A placeholder says nothing, so the same app's remembered page still speaks.
+        var placeholder = field with { ShowingPlaceholder = true };
+        Assert.Null(HostThemeReading.For(placeholder));
+        Assert.False(appearance.IsDark(placeholder));
+        // After the system theme changes nothing is remembered, and the system decides again.
+        systemDark = false;
+        appearance.SystemSettingsChanged();
+        systemDark = true;
+        Assert.True(appearance.IsDark(placeholder));
+        // What the host visibly paints counts only when the snapshot gave no reading.
+        Assert.False(appearance.IsDark(placeholder, HostThemePreference.Light));
+        Assert.False(appearance.IsDark(lightPage, HostThemePreference.Dark));
+        // Ink and an opaque background that disagree make no decision.
+        Assert.Equal(HostThemePreference.System,
+            HostThemeReading.ForTextColors(new HostTextColors(new HostColor(0.1, 0.1, 0.1), new HostColor(0.2, 0.2, 0.2))));
+
+        // The capture swatch decides only when the capture shows the host, i.e. no display affinity.
+        Assert.True(CandidatePopupVisualPolicy.CaptureShowsHost(0));
+        Assert.False(CandidatePopupVisualPolicy.CaptureShowsHost(0x11));
+        Assert.False(CandidatePopupVisualPolicy.HostIsDark(true, 0.9, systemIsDark: true));
+        Assert.True(CandidatePopupVisualPolicy.HostIsDark(true, 0.2, systemIsDark: false));
+        Assert.True(CandidatePopupVisualPolicy.HostIsDark(true, 0.5, systemIsDark: true));
+        Assert.True(CandidatePopupVisualPolicy.HostIsDark(false, 0.9, systemIsDark: true));
+    }
+
     [Fact]
     public void RephraseButtonsWrapWhenTheNextOneWouldOverrunTheInset()
     {
