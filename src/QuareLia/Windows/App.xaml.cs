@@ -1,6 +1,7 @@
 using System.Windows;
 using System.Windows.Threading;
 using QuareLia.Windows.Controller;
+using QuareLia.Windows.LLM;
 using QuareLia.Windows.UI;
 
 namespace QuareLia.Windows;
@@ -16,6 +17,9 @@ public partial class App : Application
     private GatingStore? gating;
     private PauseState? state;
     private AuthSession? auth;
+    private MainWindow? window;
+    private GhostRenderer? renderer;
+    private AttentionCoordinator? attention;
     private TrayIcon? tray;
     private IDisposable? heartbeat;
     private DispatcherTimer? recheck;
@@ -38,15 +42,55 @@ public partial class App : Application
         _ = auth.RestoreAsync();
         // The session throttles its own rechecks; the timer only gives it the chance.
         recheck = new DispatcherTimer(TimeSpan.FromMinutes(5), DispatcherPriority.Background, (_, _) => _ = auth.RefreshIfStaleAsync(), Dispatcher);
-        tray = new TrayIcon(theme, auth, gating, state, cap: () => null, attentionElsewhere: () => ModelInstall.Shared.NeedsRepair);
+        window = new MainWindow(state, auth, gating, theme);
+        window.ShowCap(() => Cap);
+        window.AutomaticUpdatesTurnedOn += () => _ = CheckForUpdateAsync(force: true);
+        renderer = new GhostRenderer();
+        renderer.Prepare();
+        attention = new AttentionCoordinator(new AttentionWindowController { Theme = theme }, auth,
+            capResetsAt: () => Cap?.ResetsAt, capMonthly: () => Cap?.IsMonthly);
+        auth.Changed += (_, _) => attention.Reevaluate();
+        OnboardingWindow.OpenChanged += (_, _) => attention.IsSuppressed = OnboardingWindow.IsOpen;
+        tray = new TrayIcon(theme, auth, gating, state, () => Cap, attentionElsewhere: () => ModelInstall.Shared.NeedsRepair);
+        tray.SettingsRequested += window.ShowFromTray;
+        tray.AccountRequested += window.ShowAccount;
+        tray.AboutFreeLimitRequested += attention.PresentFreeLimitExplanation;
         tray.QuitRequested += Shutdown;
+        StartOnboarding();
+        attention.Reevaluate();
         heartbeat = Heartbeat.Start(SynchronizationContext.Current!);
         DevelopmentProtocolRegistration.Register();
         LaunchAtLogin.ApplyOptIn();
-        _ = ModelInstall.Shared.RefreshIfOutdatedAsync();
         updates = new DispatcherTimer(TimeSpan.FromHours(1), DispatcherPriority.Background, (_, _) => _ = CheckForUpdateAsync(), Dispatcher);
         _ = CheckForUpdateAsync();
         if (launchCallback is { } callback) HandleCallback(callback);
+    }
+
+    /// <summary>The usage cap in force, as the suggestion engine last reported it.</summary>
+    private CapInfo? Cap => null;
+
+    /// <summary>
+    /// First run: the onboarding window, or silent completion when there is nothing left to show;
+    /// later runs: the model repair window when the privacy model is unusable, else a model refresh.
+    /// </summary>
+    private void StartOnboarding()
+    {
+        var install = ModelInstall.Shared;
+        if (OnboardingState.Shared.IsNeeded)
+        {
+            if (OnboardingFlow.CompletesWithoutWindow(OnboardingWindow.IsOpen, ModelInstall.IsInstalled, auth!.IsSignedIn))
+                OnboardingState.Shared.MarkComplete();
+            else
+                new OnboardingWindow(auth, _ => attention?.Reevaluate()).Show();
+        }
+        else if (install.NeedsRepair)
+        {
+            new OnboardingWindow(auth!, _ => attention?.Reevaluate(), recoveryOnly: true).Show();
+        }
+        else
+        {
+            _ = install.RefreshIfOutdatedAsync();
+        }
     }
 
     /// <summary>A <c>quarelia://</c> hand-back from the browser, at launch or from a later launch.</summary>
@@ -101,6 +145,7 @@ public partial class App : Application
         updates?.Stop();
         heartbeat?.Dispose();
         tray?.Dispose();
+        renderer?.Dispose();
         theme?.Dispose();
         CrashWatchdog.MarkCleanShutdown();
         DevelopmentDiagnostics.CloseLog();
