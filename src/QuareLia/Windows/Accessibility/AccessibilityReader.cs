@@ -147,7 +147,7 @@ internal sealed class AccessibilityReader : IDisposable
             FieldSignals = AppContextRegistry.WithFieldRoute(capture.Application, capture.Signals, capture.Tree),
             HostFontPointSize = provider.HostFontPointSize,
             PixelsPerPoint = provider.PixelsPerPoint,
-            DocumentTail = includeContext ? DocumentTail(provider) : null,
+            DocumentTail = includeContext && DocumentBranch(capture) ? DocumentTail(provider) : null,
             NativeFieldHandle = capture.NativeFieldHandle,
             WordText = word,
             TextColors = provider.TextColors,
@@ -372,6 +372,13 @@ internal sealed class AccessibilityReader : IDisposable
         return TextSnapshot.FromProviderRanges(capture.Field, capture.Application.Name, word.Text, word.Text[..selectionStart],
             word.Text[selectionStart..selectionEnd], word.Text[..caretOffset], p.FieldBounds, p.CaretBounds, p.DocumentOffset);
     }
+
+    // Whether the window text takes the document branch; without the field in a window tree the
+    // source's reading of the tail stands.
+    private static bool DocumentBranch(AccessibilityCapture capture) =>
+        capture.Tree is not { Root: { } window, Focused: { Frame: { } input } focused }
+        || WindowText.Branch(focused.Role, input, window.Frame?.Height ?? 0,
+            AppContextRegistry.DocumentProvider(capture.Application, capture.Signals), window, focused) == WindowTextBranch.Document;
 
     // The document tail drops its list labels when the provider reported them.
     private static string? DocumentTail(ProviderCapture provider)

@@ -230,7 +230,10 @@ internal sealed partial class UiaAccessibilitySource : IAccessibilitySource, IDi
             : null;
         string? documentTail = null;
         WordListLabels? tailLabels = null;
-        if (includeContext && controlType == UIA_CONTROLTYPE_ID.UIA_DocumentControlTypeId)
+        // The tail is read for a field that may take the document branch: one owning most of its
+        // window, or one whose backend formats the document body; the reader then decides.
+        if (includeContext && (WindowText.IsDocumentMode(fieldBounds, WindowBounds(com, foreground))
+            || AppContextRegistry.ForcesDocumentMode(application, signals)))
         {
             documentTail = ReadDocumentTail(com, document, ContextBudget(application), (tail, text) =>
             {
