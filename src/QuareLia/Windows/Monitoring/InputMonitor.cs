@@ -109,7 +109,8 @@ internal sealed class InputMonitor : IDisposable
         disposed = true;
         stopping.Cancel();
         work.CompleteAdding();
-        thread.Join(TimeSpan.FromSeconds(2));
+        // A read still stuck in another app keeps the reader it is using.
+        if (!thread.Join(TimeSpan.FromSeconds(2))) return;
         reader.Dispose();
         stopping.Dispose();
     }
