@@ -40,6 +40,9 @@ internal sealed class KeystrokeInterceptor : IDisposable
     /// </summary>
     internal event Action<int, KeyModifiers, long>? KeyPressed;
 
+    /// <summary>A physical key released, on the hook thread: the virtual key and the Stopwatch time.</summary>
+    internal event Action<int, long>? KeyReleased;
+
     /// <param name="host">What the shortcuts act on.</param>
     /// <param name="post">Runs an action on the host's own thread.</param>
     internal KeystrokeInterceptor(IShortcutHost host, Action<Action> post)
@@ -159,6 +162,7 @@ internal sealed class KeystrokeInterceptor : IDisposable
             return false;
         }
         down.Remove(virtualKey);
+        KeyReleased?.Invoke(virtualKey, at);
         if (taps.KeyUp(virtualKey, Stopwatch.GetElapsedTime(0, at)) is not { } tap
             || !router.HasModifierTaps || !router.ModifierTap(tap))
             return false;
