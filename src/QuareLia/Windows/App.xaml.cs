@@ -35,6 +35,8 @@ public partial class App : Application
     {
         base.OnStartup(e);
         theme = new WindowsTheme();
+        AppAppearance.Use(theme);
+        ShortcutIcons.Follow(theme);
         gating = new GatingStore();
         state = new PauseState(gating);
         auth = AuthSession.CreateDefault();
