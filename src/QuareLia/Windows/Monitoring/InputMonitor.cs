@@ -12,7 +12,7 @@ namespace QuareLia.Windows.Monitoring;
 /// every <see cref="ObservationPolicy.Interval"/> and publishes the newest sample; writes, copies
 /// and fresh reads are queued to the same thread, so a write never races a read.
 /// </summary>
-internal sealed class InputMonitor : IDisposable
+internal sealed class InputMonitor : IWritingContextSource, IDisposable
 {
     private readonly AccessibilityReader reader;
     private readonly BlockingCollection<Action> work = new();
@@ -64,7 +64,7 @@ internal sealed class InputMonitor : IDisposable
     }
 
     /// <summary>A fresh read of the focused field's writing context.</summary>
-    internal Task<WritingContext?> ReadAsync(CancellationToken token) => Run(() => reader.Read().Context, token);
+    public Task<WritingContext?> ReadAsync(CancellationToken token) => Run(() => reader.Read().Context, token);
 
     /// <summary>
     /// A read the field has stopped changing under, with the window's conversation when a reply is
