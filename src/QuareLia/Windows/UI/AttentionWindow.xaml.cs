@@ -178,6 +178,11 @@ sealed class AttentionWindowController : QuareLia.Windows.Controller.IAttentionW
             handled = true;
             OnAction?.Invoke(AttentionActionKind.Dismiss);
         }
+        else if (message == 0x0006) // WM_ACTIVATE: WA_INACTIVE (0) in the low word hands over to lParam's window
+        {
+            if ((wParam.ToInt64() & 0xFFFF) == 0) ResignedActive(lParam, (uint)GetMessageTime());
+            else BecameActive();
+        }
         else if (message == 0x00000021 && !activates) // WM_MOUSEACTIVATE: the card must not gain keyboard focus
         {
             handled = true;
@@ -187,6 +192,9 @@ sealed class AttentionWindowController : QuareLia.Windows.Controller.IAttentionW
         }
         return IntPtr.Zero;
     }
+
+    [DllImport("user32.dll")]
+    static extern int GetMessageTime();
 
     internal static bool IsUserClose(int message, nint wParam)
         => message == 0x0112 && (wParam.ToInt64() & 0xFFF0) == 0xF060; // WM_SYSCOMMAND with SC_CLOSE
