@@ -1,5 +1,8 @@
+using QuareLia.Windows.Accessibility;
+using QuareLia.Windows.Context;
 using QuareLia.Windows.Controller;
 using QuareLia.Windows.LLM;
+using QuareLia.Windows.Monitoring;
 using Key = QuareLia.Windows.Controller.GhostKeystrokeReducer.Key;
 using Xunit;
 
@@ -39,6 +42,178 @@ public class ControllerPolicyTests
         // Text the recorded keys cannot explain is someone else's edit.
         Assert.True(GhostKeystrokeReducer.Read(shown, [], "Hel", "Hello").ExternalEdit);
         Assert.True(GhostKeystrokeReducer.Read(shown, two, "Hel", "Jelly").ExternalEdit);
+    }
+
+    // --- Completion, correction and rephrase --------------------------------------------------
+
+    private static TimeSpan Ms(int milliseconds) => TimeSpan.FromMilliseconds(milliseconds);
+
+    /// <summary>The field in front: its text with the caret at the end, unless given.</summary>
+    private static WritingContext Field(string text, int? caret = null)
+    {
+        var at = caret ?? text.Length;
+        var snapshot = new TextSnapshot(new FieldIdentity(7, "7.1", 0x2001), "notes", text, at, 0, at,
+            new ScreenRect(100, 100, 400, 60), new ScreenRect(110, 100, 1, 16))
+        {
+            Application = new AppIdentity("notes", "Notes"),
+            FieldSignals = new AccessibilityFieldSignals("Edit"),
+        };
+        return new WritingContext(snapshot, ParagraphDraftSnapshot.From(snapshot)!, "", CompositionState.Inactive);
+    }
+
+    [Fact]
+    public void ACompletionFiresOneTypingPauseAfterTheLastKeyUnlessAGhostOrARequestIsUp()
+    {
+        var timing = new TimingProfile();
+        var arms = IdleArmingPolicy.TextKey(Ms(1000), timing);
+
+        Assert.Equal(IdleArmingPolicy.CompletionStep.NotDue,
+            IdleArmingPolicy.CompletionTick(arms, Ms(1200), timing, false, false, true).Item2);
+        var (fired, step) = IdleArmingPolicy.CompletionTick(arms, Ms(1350), timing, false, false, true);
+        Assert.Equal(IdleArmingPolicy.CompletionStep.Start, step);
+        Assert.Null(fired.CompletionDue);
+
+        Assert.Equal(IdleArmingPolicy.CompletionStep.SkipGhostShown,
+            IdleArmingPolicy.CompletionTick(arms, Ms(1400), timing, true, false, true).Item2);
+        Assert.Equal(IdleArmingPolicy.CompletionStep.SkipGated,
+            IdleArmingPolicy.CompletionTick(arms, Ms(1400), timing, false, false, false).Item2);
+        var (retry, retried) = IdleArmingPolicy.CompletionTick(arms, Ms(1400), timing, false, true, true);
+        Assert.Equal(IdleArmingPolicy.CompletionStep.Retry, retried);
+        Assert.Equal(Ms(1600), retry.CompletionDue);
+    }
+
+    [Fact]
+    public void ACorrectionWaitsForTheIdleDelayUnlessThePhraseEndedAndGivesWayAtACompletionBoundary()
+    {
+        var timing = new TimingProfile();
+        var arms = IdleArmingPolicy.TextKey(Ms(1000), timing);
+        IdleArmingPolicy.CorrectionCheck Check(bool inFlight = false, bool ended = false, bool boundary = false) =>
+            new(inFlight, false, true, ended, boundary);
+
+        var (later, waits) = IdleArmingPolicy.CorrectionTick(arms, Ms(1350), timing, Check());
+        Assert.Equal(IdleArmingPolicy.CorrectionStep.Retry, waits);
+        Assert.Equal(Ms(1600), later.CorrectionDue);
+        Assert.Equal(IdleArmingPolicy.CorrectionStep.Start, IdleArmingPolicy.CorrectionTick(later, Ms(1600), timing, Check()).Item2);
+        Assert.Equal(IdleArmingPolicy.CorrectionStep.Start, IdleArmingPolicy.CorrectionTick(arms, Ms(1350), timing, Check(ended: true)).Item2);
+        Assert.Equal(IdleArmingPolicy.CorrectionStep.SkipCompletionsTurn,
+            IdleArmingPolicy.CorrectionTick(arms, Ms(1350), timing, Check(boundary: true)).Item2);
+        Assert.Equal(IdleArmingPolicy.CorrectionStep.CancelCompletionAndStart,
+            IdleArmingPolicy.CorrectionTick(later, Ms(1600), timing, Check(inFlight: true)).Item2);
+        Assert.True(IdleArmingPolicy.CorrectionPhraseEnded("See you at noon."));
+        Assert.False(IdleArmingPolicy.CorrectionPhraseEnded("See you at"));
+    }
+
+    [Fact]
+    public void ACompletionShedsWhatWasTypedSinceTheRequestAndIsDroppedWhenTheTypingLeavesIt()
+    {
+        var asked = Field("Thanks for the");
+        var request = new CompletionAnalysisRequest(1, asked);
+        var result = new CompletionResult(" quick reply", "Thanks for the quick reply", [], SuggestionId: "s1");
+
+        Assert.True(CompletionPresentationPolicy.TryReconcile(request, result, Field("Thanks for the qu"), out var edit));
+        Assert.Equal("ick reply", edit.Ghost);
+        Assert.Equal("s1", edit.SuggestionId);
+        Assert.False(CompletionPresentationPolicy.TryReconcile(request, result, Field("Thanks for the note"), out _));
+        // The whole ghost typed: nothing is left to show.
+        Assert.False(CompletionPresentationPolicy.TryReconcile(request, result, Field("Thanks for the quick reply"), out _));
+        Assert.True(CompletionPresentationPolicy.MayWriteAfterTyping("Thanks for the qu", "Thanks for the qu", "Thanks for the quick reply"));
+    }
+
+    [Fact]
+    public void ACorrectionIsShownAndAcceptedOnlyOverTheParagraphItWasMadeFor()
+    {
+        var asked = Field("Teh meeting is at noon.");
+        var edit = new ParagraphEdit(new CorrectionAnalysisRequest(1, asked), "The meeting is at noon.", [], "c1");
+        long window = asked.Snapshot.Field.WindowHandle;
+
+        Assert.True(CorrectionPresentationPolicy.CanDeliver(edit, asked, false, true, 3, 3, window, Ms(100)));
+        Assert.False(CorrectionPresentationPolicy.CanDeliver(edit, asked, false, false, 3, 3, window, Ms(100)));
+        Assert.False(CorrectionPresentationPolicy.CanDeliver(edit, asked, true, true, 3, 3, window, Ms(100)));
+        Assert.False(CorrectionPresentationPolicy.CanDeliver(edit, Field("Teh meeting moved."), false, true, 3, 3, window, Ms(100)));
+
+        Assert.True(CorrectionPresentationPolicy.CanAccept(edit, asked, false, true, window, Ms(200)));
+        // The corrected text already in the field still takes the accept.
+        Assert.True(CorrectionPresentationPolicy.CanAccept(edit, Field("The meeting is at noon."), false, true, window, Ms(200)));
+        Assert.False(CorrectionPresentationPolicy.CanAccept(edit, Field("Lunch is cancelled."), false, true, window, Ms(200)));
+        Assert.False(CorrectionPresentationPolicy.CanAccept(edit, asked, false, true, window + 1, Ms(200)));
+    }
+
+    [Fact]
+    public void ARephraseAnswerIsAChangeAnUnchangedParagraphOrAFailure()
+    {
+        const string paragraph = "i think we shoud meet tomorow";
+        Assert.Equal(RephrasePresentation.Changed, RephrasePresentationPolicy.Resolve(
+            new CompletionResult("I think we should meet tomorrow.", "I think we should meet tomorrow.", []), paragraph, paragraph));
+        Assert.Equal(RephrasePresentation.Unchanged, RephrasePresentationPolicy.Resolve(
+            new CompletionResult(paragraph, paragraph, []), paragraph, paragraph));
+        Assert.Equal(RephrasePresentation.Unchanged, RephrasePresentationPolicy.Resolve(
+            CompletionResult.Empty with { RephraseUnchanged = true }, paragraph, paragraph));
+        Assert.Equal(RephrasePresentation.Failed, RephrasePresentationPolicy.Resolve(CompletionResult.Empty, paragraph, paragraph));
+        Assert.Equal(RephrasePresentation.Failed, RephrasePresentationPolicy.Resolve(
+            new CompletionResult("Hello", "Hello", []), paragraph, "   "));
+        // A failure while the monthly cap is in force closes the card.
+        var now = DateTimeOffset.UtcNow;
+        Assert.True(RephrasePresentationPolicy.ClosesForCap(RephrasePresentation.Failed, now.AddDays(3), now));
+        Assert.False(RephrasePresentationPolicy.ClosesForCap(RephrasePresentation.Failed, now.AddDays(-1), now));
+    }
+
+    // --- Visibility -----------------------------------------------------------------------------
+
+    [Fact]
+    public void AShownSuggestionHidesWhenFocusMovesToAnotherElementAndStaysForItsOwnField()
+    {
+        var state = SuggestionVisibilityPolicy.TrackerState.Initial;
+        SuggestionVisibilityPolicy.Readings Reading(VisibilityFocus focus) => new()
+        {
+            HasPendingCompletion = true,
+            AnchorIsBeforeCaret = true,
+            SinceKeystroke = TimeSpan.MaxValue,
+            TypingQuiet = Ms(350),
+            Window = PendingWindow.Present,
+            PendingAppFrontmost = true,
+            Focus = focus,
+            PopupVisible = true,
+            Anchor = "Thanks for the",
+            LiveText = "Thanks for the",
+            LiveCaret = 14,
+            BeforeCaret = "Thanks for the",
+            AfterCaret = "",
+            LiveFrame = new ScreenRect(100, 100, 400, 60),
+            LastRenderedFrame = new ScreenRect(100, 100, 400, 60),
+            SinceScroll = TimeSpan.MaxValue,
+        };
+
+        var moved = SuggestionVisibilityPolicy.Tick(Reading(VisibilityFocus.Other), state, Ms(5000));
+        Assert.Equal(VisibilityAction.Hide, moved.Action);
+        Assert.Equal("element_changed", moved.Reason);
+        Assert.Equal(VisibilityAction.None, SuggestionVisibilityPolicy.Tick(Reading(VisibilityFocus.Pending), state, Ms(5000)).Action);
+        // A focus the read could not tell is no verdict.
+        Assert.Equal(VisibilityAction.None, SuggestionVisibilityPolicy.Tick(Reading(VisibilityFocus.Unknown), state, Ms(5000)).Action);
+        // A proactive reply whose composer lost focus is put away for the return instead.
+        var reply = SuggestionVisibilityPolicy.Tick(Reading(VisibilityFocus.Other) with { IsPendingProactive = true }, state, Ms(5000));
+        Assert.Equal(VisibilityAction.ProactiveStale, reply.Action);
+        Assert.Equal(ProactiveStaleCause.FocusLeft, SuggestionVisibilityPolicy.ProactiveStaleCauseOf(reply.Reason!));
+        // A field whose window closed drops the suggestion.
+        Assert.Equal(VisibilityAction.HideAndClear,
+            SuggestionVisibilityPolicy.Tick(Reading(VisibilityFocus.Pending) with { Window = PendingWindow.Gone }, state, Ms(5000)).Action);
+    }
+
+    // --- Manual replies -------------------------------------------------------------------------
+
+    [Fact]
+    public void AManualReplyIsHeldOnlyForAFreshEmptyDraftInTheWindowInFrontWithTheSettingOn()
+    {
+        var on = GatingPolicy.Default with { Settings = GatingSettings.Default with { ManualProactive = true } };
+        var empty = Field("");
+        long window = empty.Snapshot.Field.WindowHandle;
+
+        Assert.Null(ManualProactivePolicy.HoldDeclineReason(empty, on, 5, 5, window, Ms(100), false));
+        Assert.Equal("on_demand_off", ManualProactivePolicy.HoldDeclineReason(empty, GatingPolicy.Default, 5, 5, window, Ms(100), false));
+        Assert.Equal("draft", ManualProactivePolicy.HoldDeclineReason(Field("Sure, I"), on, 5, 5, window, Ms(100), false));
+        Assert.Equal("draft", ManualProactivePolicy.HoldDeclineReason(empty, on, 5, 5, window, Ms(100), unreadUserText: true));
+        Assert.Equal("other_window", ManualProactivePolicy.HoldDeclineReason(empty, on, 5, 5, window + 1, Ms(100), false));
+        Assert.Equal("stale_read", ManualProactivePolicy.HoldDeclineReason(empty, on, 4, 5, window, TimeSpan.FromSeconds(2), false));
+        Assert.Equal("no_readable_field", ManualProactivePolicy.HoldDeclineReason(null, on, 5, 5, window, Ms(100), false));
     }
 
     // --- Proactive replies ----------------------------------------------------------------------
