@@ -198,6 +198,9 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
 
         monitor = new InputMonitor(gating.ShouldObserve);
         monitor.NativeDraftObserved += NativeDraftObserved;
+        // A native read moved the canvas caret with keys of its own; that move is no scroll.
+        monitor.NativeDraftObserved += () => Interlocked.Exchange(ref canvasKeysSentAt, Stopwatch.GetTimestamp());
+        monitor.Invalidate(state.IsPaused);
         NativeCanvasDraftReader.ReadAllowed = _ => !disposed && !state.IsPaused;
         interceptor = new KeystrokeInterceptor(this, action => window.Dispatcher.BeginInvoke(action));
         interceptor.KeyPressed += KeyObserved;

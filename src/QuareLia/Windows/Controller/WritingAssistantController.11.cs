@@ -318,6 +318,8 @@ internal sealed partial class WritingAssistantController
                 Arm(IdleArmingPolicy.TextKey(at, timing), "deleted");
                 break;
             case KeyIntent.Return:
+                // A line break is typed text; a send empties the field, which the read explains.
+                pendingKeys.Add(new PendingKey(GhostKeystrokeReducer.Key.Character, at));
                 Arm(IdleArmingPolicy.TextKey(at, timing), "return");
                 break;
             default:
@@ -327,7 +329,6 @@ internal sealed partial class WritingAssistantController
         if (intent is KeyIntent.Character or KeyIntent.Backspace or KeyIntent.ForwardDelete or KeyIntent.Return)
         {
             activityWarm.NoteUserText();
-            if (docsBodyFocusEpoch >= 0) canvasKeysSentAt = Stopwatch.GetTimestamp();
             // The coachmark waits for the typing to pause.
             if (coachmarkShownOver is null && rephraseCoachmark.IsArmed(DateTimeOffset.Now) && CoachmarkUnavailableReason() is null)
                 coachmarkDueAt = at + CoachmarkWaitInterval;
