@@ -62,6 +62,9 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
     /// <summary>The monthly token cap the engine last reported, for the account it belongs to.</summary>
     internal CapInfo? CapInfo { get; private set; }
 
+    /// <summary>The engine reported a new cap, on the UI thread.</summary>
+    internal event Action? CapChanged;
+
     // What is on screen or on its way.
     private CompletionEdit? pendingCompletion;
     private CompletionEdit? retainedCompletion;
@@ -162,7 +165,6 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
         this.renderer = renderer;
         capAccount = auth.UserId;
         if (auth.IsSignedIn) RestorePersistedCap();
-        window.ShowCap(() => CapInfo);
         suppression = new SuggestionSuppression();
         suggestionEvents = new SuggestionEventRecorder(this);
         activityWarm = new ActivityWarmUp(

@@ -73,6 +73,7 @@ internal sealed partial class WritingAssistantController
             if (disposed) return;
             CapInfo = cap;
             window.CapChanged();
+            CapChanged?.Invoke();
         });
         created.CapChanged += engineCapChanged;
         completionPipeline = new CompletionPipeline(monitor, created)
