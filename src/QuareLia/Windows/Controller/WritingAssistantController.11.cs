@@ -1020,9 +1020,12 @@ internal sealed partial class WritingAssistantController
                 "proactive result gave way before it was shown (reason=" + reason + ")");
     }
 
-    /// <summary>Escape with something of ours on screen takes it down; otherwise the key is the app's.</summary>
+    /// <summary>
+    /// Escape with something of ours on screen takes it down; otherwise the key is the app's. Read
+    /// on the keyboard hook's thread too, so the overlay is asked without its dispatcher.
+    /// </summary>
     private SuggestionDismissal.Pending EscapePending() =>
-        new(renderer.IsPresented || rephraseSession is not null || loadingShownAt != 0,
+        new(renderer.PresentedAnyThread || rephraseSession is not null || loadingShownAt != 0,
             AnyRequestInFlight || rephraseStarting || manualProactiveStarting,
             coachmarkShownOver is not null);
 

@@ -446,6 +446,8 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
     /// </summary>
     private bool TryApplyProactiveAlternate(Action onDeclined)
     {
+        // Like Tab, the press can arrive off the UI thread; the answer comes from the dispatcher.
+        if (!window.Dispatcher.CheckAccess()) return window.Dispatcher.Invoke(() => TryApplyProactiveAlternate(onDeclined));
         if (pendingProactive is not { } edit || proactiveVariants is not { } variants)
         {
             DevelopmentDiagnostics.Debug("proactive.alternate", "none_pending",
@@ -507,7 +509,7 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
     private ShortcutFieldEligibility.Pending ShortcutPending()
     {
         // A rewrite counts as open only while its renderer is actually showing.
-        var rewriteOpen = rephraseSession is not null && renderer.IsPresented;
+        var rewriteOpen = rephraseSession is not null && renderer.PresentedAnyThread;
         return new ShortcutFieldEligibility.Pending(
             Proactive: pendingProactive is not null,
             Rephrase: pendingRephrase is not null || rewriteOpen,
