@@ -83,16 +83,23 @@ public partial class App : Application
             if (OnboardingFlow.CompletesWithoutWindow(OnboardingWindow.IsOpen, ModelInstall.IsInstalled, auth!.IsSignedIn))
                 OnboardingState.Shared.MarkComplete();
             else
-                new OnboardingWindow(auth, _ => attention?.Reevaluate()).Show();
+                ShowOnboarding(new OnboardingWindow(auth, _ => attention?.Reevaluate()));
         }
         else if (install.NeedsRepair)
         {
-            new OnboardingWindow(auth!, _ => attention?.Reevaluate(), recoveryOnly: true).Show();
+            ShowOnboarding(new OnboardingWindow(auth!, _ => attention?.Reevaluate(), recoveryOnly: true));
         }
         else
         {
             _ = install.RefreshIfOutdatedAsync();
         }
+    }
+
+    private void ShowOnboarding(OnboardingWindow onboarding)
+    {
+        AppAppearance.Follow(onboarding);
+        ThemeIconResources.Follow(onboarding, theme!);
+        onboarding.Show();
     }
 
     /// <summary>A <c>quarelia://</c> hand-back from the browser, at launch or from a later launch.</summary>
