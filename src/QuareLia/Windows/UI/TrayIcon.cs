@@ -1,4 +1,5 @@
 using System.Drawing;
+using System.Reflection;
 using QuareLia.Windows.Controller;
 using QuareLia.Windows.LLM;
 using WinForms = System.Windows.Forms;
@@ -40,6 +41,13 @@ internal sealed class TrayIcon : IDisposable
         this.cap = cap;
         this.attentionElsewhere = attentionElsewhere;
         icon = new WinForms.NotifyIcon { Text = "QuareLia", ContextMenuStrip = menu, Visible = true };
+        // WinForms keeps the icon's owner window and id to itself; the tray hint needs them to find the icon.
+        var field = BindingFlags.NonPublic | BindingFlags.Instance;
+        if (typeof(WinForms.NotifyIcon).GetField("_window", field)?.GetValue(icon) is WinForms.NativeWindow owner
+            && typeof(WinForms.NotifyIcon).GetField("_id", field)?.GetValue(icon) is uint id)
+        {
+            TrayIconLocation.Icon = (owner.Handle, id);
+        }
         menu.Opening += (_, _) => Build();
         icon.MouseClick += (_, e) => { if (e.Button == WinForms.MouseButtons.Left) SettingsRequested?.Invoke(); };
         theme.Changed += Repaint;
