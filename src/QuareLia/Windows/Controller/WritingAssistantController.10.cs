@@ -262,8 +262,8 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
 
         internal void RecordDiscard(string? suggestionId, string reason)
         {
-            if (suggestionId is null) return;
-            owner.engine?.DiscardNow(suggestionId, reason);
+            if (suggestionId is null || owner.engine is not { } engine) return;
+            owner.eventWork = Task.WhenAll(owner.eventWork, engine.RecordEventAsync(suggestionId, "discarded", reason));
         }
     }
 
