@@ -18,7 +18,7 @@ public partial class App : Application
     private PauseState? state;
     private AuthSession? auth;
     private MainWindow? window;
-    private GhostRenderer? renderer;
+    private WritingAssistantController? controller;
     private AttentionCoordinator? attention;
     private TrayIcon? tray;
     private IDisposable? heartbeat;
@@ -45,13 +45,14 @@ public partial class App : Application
         // The session throttles its own rechecks; the timer only gives it the chance.
         recheck = new DispatcherTimer(TimeSpan.FromMinutes(5), DispatcherPriority.Background, (_, _) => _ = auth.RefreshIfStaleAsync(), Dispatcher);
         window = new MainWindow(state, auth, gating, theme);
-        window.ShowCap(() => Cap);
         window.AutomaticUpdatesTurnedOn += () => _ = CheckForUpdateAsync(force: true);
-        renderer = new GhostRenderer();
+        var renderer = new GhostRenderer();
         renderer.Prepare();
+        controller = new WritingAssistantController(window, state, auth, gating, renderer);
         attention = new AttentionCoordinator(new AttentionWindowController { Theme = theme }, auth,
             capResetsAt: () => Cap?.ResetsAt, capMonthly: () => Cap?.IsMonthly);
         auth.Changed += (_, _) => attention.Reevaluate();
+        controller.CapChanged += attention.Reevaluate;
         OnboardingWindow.OpenChanged += (_, _) => attention.IsSuppressed = OnboardingWindow.IsOpen;
         tray = new TrayIcon(theme, auth, gating, state, () => Cap, attentionElsewhere: () => ModelInstall.Shared.NeedsRepair);
         tray.SettingsRequested += window.ShowFromTray;
@@ -69,7 +70,7 @@ public partial class App : Application
     }
 
     /// <summary>The usage cap in force, as the suggestion engine last reported it.</summary>
-    private CapInfo? Cap => null;
+    private CapInfo? Cap => controller?.CapInfo;
 
     /// <summary>
     /// First run: the onboarding window, or silent completion when there is nothing left to show;
@@ -153,8 +154,8 @@ public partial class App : Application
         recheck?.Stop();
         updates?.Stop();
         heartbeat?.Dispose();
+        controller?.Dispose();
         tray?.Dispose();
-        renderer?.Dispose();
         theme?.Dispose();
         CrashWatchdog.MarkCleanShutdown();
         DevelopmentDiagnostics.CloseLog();
