@@ -14,10 +14,7 @@ public partial class App : Application
 
     private readonly Uri? launchCallback;
     private WindowsTheme? theme;
-    private GatingStore? gating;
-    private PauseState? state;
     private AuthSession? auth;
-    private MainWindow? window;
     private WritingAssistantController? controller;
     private AttentionCoordinator? attention;
     private TrayIcon? tray;
@@ -37,14 +34,14 @@ public partial class App : Application
         theme = new WindowsTheme();
         AppAppearance.Use(theme);
         ShortcutIcons.Follow(theme);
-        gating = new GatingStore();
-        state = new PauseState(gating);
+        var gating = new GatingStore();
+        var state = new PauseState(gating);
         auth = AuthSession.CreateDefault();
         auth.ResumeSavedSignIns();
         _ = auth.RestoreAsync();
         // The session throttles its own rechecks; the timer only gives it the chance.
         recheck = new DispatcherTimer(TimeSpan.FromMinutes(5), DispatcherPriority.Background, (_, _) => _ = auth.RefreshIfStaleAsync(), Dispatcher);
-        window = new MainWindow(state, auth, gating, theme);
+        var window = new MainWindow(state, auth, gating, theme);
         window.AutomaticUpdatesTurnedOn += () => _ = CheckForUpdateAsync(force: true);
         var renderer = new GhostRenderer();
         renderer.Prepare();
@@ -124,14 +121,14 @@ public partial class App : Application
         {
             var release = await AppUpdater.CheckAsync(CancellationToken.None);
             lastUpdateCheck = DateTimeOffset.Now;
-            var published = release is null ? ((int, string)?)null : (release.Build, release.Sha256);
-            var refused = UpdateCheckPolicy.IsStuck(!UpdatePreferences.AutoInstall, rollback.DistinctFailedBuilds);
+            // With automatic updates on, the offer is taken as it is made: nothing refuses it.
             if (release is null || !UpdatePreferences.AutoInstall
-                || UpdateCheckPolicy.OfferAfter(published, refused, rollback.Withdrawn(release.Build), offered) != UpdateCheckPolicy.OfferAfterCheck.Offer)
+                || UpdateCheckPolicy.OfferAfter((release.Build, release.Sha256), refused: false, rollback.Withdrawn(release.Build), offered)
+                    != UpdateCheckPolicy.OfferAfterCheck.Offer)
             {
                 return;
             }
-            offered = published;
+            offered = (release.Build, release.Sha256);
             installing = true;
             if (await AppUpdater.InstallAsync(release, null, CancellationToken.None))
             {
