@@ -468,6 +468,9 @@ internal sealed partial class AuthSession
     /// <summary>A session is stored locally.</summary>
     internal bool HasStoredSession { get; private set; }
 
+    /// <summary>Whether startup's restore has finished, whatever it found.</summary>
+    internal bool IsRestored { get; private set; }
+
     /// <summary>
     /// A session exists locally but this copy is not running it yet.
     /// </summary>
@@ -595,34 +598,38 @@ internal sealed partial class AuthSession
     /// </summary>
     internal async Task RestoreAsync()
     {
-        var stored = tokenStore.Read();
-        if (stored.Kind == TokenReadKind.Found && stored.Value is { } refreshToken)
+        try
         {
-            HasStoredSession = true;
-            FireChanged();
-            DevelopmentDiagnostics.NoticeLine("refreshing stored session");
-            await RefreshSessionAsync(refreshToken);
-            return;
+            var stored = tokenStore.Read();
+            if (stored.Kind == TokenReadKind.Found && stored.Value is { } refreshToken)
+            {
+                HasStoredSession = true;
+                FireChanged();
+                DevelopmentDiagnostics.NoticeLine("refreshing stored session");
+                await RefreshSessionAsync(refreshToken);
+                return;
+            }
+            var marked = sessionMarker?.IsSet ?? false;
+            // An unreadable store with the marker set is not treated as gone. It gets one retry pass
+            // in RetryRestoreIfSignedOutAsync before being marked expired.
+            if (marked && stored.Kind == TokenReadKind.Unavailable)
+            {
+                DevelopmentDiagnostics.NoticeLine("stored session unreadable; retrying before marking it expired");
+                HasStoredSession = true;
+                tokenUnreadable = true;
+                lastOutageRetry = now();
+                FireChanged();
+                return;
+            }
+            HasStoredSession = false;
+            if (marked)
+                MarkSessionLost("stored session gone without a sign-out");
+            else if (stored.Kind == TokenReadKind.Unavailable)
+                DevelopmentDiagnostics.ErrorLine("token store unreadable; treating the session as unread, not absent");
+            else
+                DevelopmentDiagnostics.DebugLine("restore: no stored session");
         }
-        var marked = sessionMarker?.IsSet ?? false;
-        // An unreadable store with the marker set is not treated as gone. It gets one retry pass
-        // in RetryRestoreIfSignedOutAsync before being marked expired.
-        if (marked && stored.Kind == TokenReadKind.Unavailable)
-        {
-            DevelopmentDiagnostics.NoticeLine("stored session unreadable; retrying before marking it expired");
-            HasStoredSession = true;
-            tokenUnreadable = true;
-            lastOutageRetry = now();
-            FireChanged();
-            return;
-        }
-        HasStoredSession = false;
-        if (marked)
-            MarkSessionLost("stored session gone without a sign-out");
-        else if (stored.Kind == TokenReadKind.Unavailable)
-            DevelopmentDiagnostics.ErrorLine("token store unreadable; treating the session as unread, not absent");
-        else
-            DevelopmentDiagnostics.DebugLine("restore: no stored session");
+        finally { IsRestored = true; }
     }
 
     /// <summary>

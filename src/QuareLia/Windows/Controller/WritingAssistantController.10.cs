@@ -198,7 +198,9 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
         LocalMemory.Shared.Attach(proactiveDetector);
         LocalMemory.Shared.UseJudge(judgeEngine);
 
-        monitor = new InputMonitor(gating.ShouldObserve);
+        monitor = new InputMonitor((application, signals) => ObservationGate.Reason(
+            gating.ShouldObserve(application, signals), auth.IsRestored, OnboardingState.Shared.IsNeeded, auth)
+            == ObservationGate.Allowed);
         monitor.NativeDraftObserved += NativeDraftObserved;
         // A native read moved the canvas caret with keys of its own; that move is no scroll.
         monitor.NativeDraftObserved += () => Interlocked.Exchange(ref canvasKeysSentAt, Stopwatch.GetTimestamp());
