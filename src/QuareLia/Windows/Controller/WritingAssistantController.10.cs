@@ -129,6 +129,8 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
     private WritingContext? pendingFieldRead;
     private (nint Host, long Browser, ScreenRect Frame)? heldClick;
     private int foregroundProcessId;
+    /// <summary>Whether QuareLia is the active application, fed every foreground window.</summary>
+    private readonly ForegroundActivation activation = new((uint)Environment.ProcessId);
     private long docsBodyFocusEpoch = -1;
 
     // The local memory's reads.
@@ -219,6 +221,7 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
         {
             hooks.Add(new WinEventHook(windowEvent, OnWindowEvent));
         }
+        activation.Seed(ForegroundWindowOf(PInvoke.GetForegroundWindow()));
 
         renderer.RephraseModeSelected += SelectRephraseModeFromMenu;
         renderer.CustomRephraseSubmitted += RequestCustomRephrase;

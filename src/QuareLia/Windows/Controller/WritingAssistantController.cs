@@ -29,6 +29,11 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
         if (eventId is AccessibilityEvents.ForegroundChanged or AccessibilityEvents.Focus)
         {
             PInvoke.GetWindowThreadProcessId(hwnd, out uint processId);
+            // Becoming the active application is reported as desktop foreground activity.
+            if (eventId == AccessibilityEvents.ForegroundChanged
+                && activation.Next(processId, activation.Classify(ForegroundWindowOf(hwnd)))
+                    .HasFlag(ForegroundActivation.Moment.BecameActive))
+                _ = auth.RecordForegroundAsync();
             // Foreground moves into this process, such as onto a popup, are not tracked as app
             // switches.
             if (eventId == AccessibilityEvents.ForegroundChanged && processId != (uint)Environment.ProcessId)
@@ -105,6 +110,22 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
         }
         // Never let a failed capture edit into the wrong window.
         window.Dispatcher.BeginInvoke(() => ClearForAppSwitch(true));
+    }
+
+    /// <summary>A foreground window as <see cref="ForegroundActivation"/> classifies it; our own
+    /// windows shown in the taskbar are app windows, the rest of ours chrome.</summary>
+    private static unsafe ForegroundActivation.ForegroundWindow ForegroundWindowOf(HWND hwnd)
+    {
+        PInvoke.GetWindowThreadProcessId(hwnd, out uint processId);
+        return new(processId,
+            System.Windows.Interop.HwndSource.FromHwnd((nint)hwnd.Value)?.RootVisual is Window { ShowInTaskbar: true },
+            DetachedWebViewWindows.ClassName((nint)hwnd.Value), PInvoke.IsWindowVisible(hwnd),
+            PInvoke.GetWindowLong(hwnd, global::Windows.Win32.UI.WindowsAndMessaging.WINDOW_LONG_PTR_INDEX.GWL_EXSTYLE),
+            () =>
+            {
+                try { return Process.GetProcessById((int)processId).MainModule?.FileName; }
+                catch { return null; }
+            });
     }
 
     private void PauseChanged(object? sender, EventArgs e)
