@@ -329,4 +329,36 @@ public class ControllerPolicyTests
         Assert.Null(JudgeChangeJudge.Decide([float.NaN, 0f]));
         Assert.Null(JudgeChangeJudge.Decide([1f, 0f, 0f]));
     }
+
+    // --- Observation and foreground ------------------------------------------------------------
+
+    [Fact]
+    public void ObservationGateNamesTheFirstFailingCheckInOrder()
+    {
+        Assert.Equal("outside_allowlist_or_disabled", ObservationGate.Reason(false, false, false, true, false, true, false));
+        Assert.Equal("auth_not_restored", ObservationGate.Reason(true, true, false, true, false, true, true));
+        Assert.Equal("setup_not_finished", ObservationGate.Reason(true, true, true, true, false, true, true));
+        Assert.Equal("signed_out", ObservationGate.Reason(true, true, true, false, false, true, true));
+        Assert.Equal("not_entitled", ObservationGate.Reason(true, true, true, false, true, false, false));
+        Assert.Equal(ObservationGate.Allowed, ObservationGate.Reason(true, true, true, false, true, false, true));
+    }
+
+    [Fact]
+    public void QuareLiaBecomesActiveOnceAndResignsToTheNextApplication()
+    {
+        const uint own = 10, editor = 20;
+        var activation = new ForegroundActivation(own);
+        activation.Seed(new ForegroundActivation.ForegroundWindow(editor, false, "Notepad"));
+        var ours = activation.Classify(new ForegroundActivation.ForegroundWindow(own, true, "HwndWrapper"));
+        Assert.Equal(ForegroundActivation.Moment.ApplicationActivated | ForegroundActivation.Moment.BecameActive,
+            activation.Next(own, ours));
+        Assert.Equal(ForegroundActivation.Moment.None, activation.Next(own, ours));
+        var popup = activation.Classify(new ForegroundActivation.ForegroundWindow(own, false, "HwndWrapper"));
+        Assert.Equal(ForegroundActivation.Moment.None, activation.Next(own, popup));
+        Assert.True(activation.Active);
+        var back = activation.Classify(new ForegroundActivation.ForegroundWindow(editor, false, "Notepad"));
+        Assert.Equal(ForegroundActivation.Moment.ResignedActive | ForegroundActivation.Moment.ApplicationActivated,
+            activation.Next(editor, back));
+        Assert.False(activation.Active);
+    }
 }
