@@ -129,6 +129,8 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
     private WritingContext? pendingFieldRead;
     private (nint Host, long Browser, ScreenRect Frame)? heldClick;
     private int foregroundProcessId;
+    /// <summary>Whether QuareLia is the active application, fed every foreground window.</summary>
+    private readonly ForegroundActivation activation = new((uint)Environment.ProcessId);
     private long docsBodyFocusEpoch = -1;
 
     // The local memory's reads.
@@ -198,7 +200,9 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
         LocalMemory.Shared.Attach(proactiveDetector);
         LocalMemory.Shared.UseJudge(judgeEngine);
 
-        monitor = new InputMonitor(gating.ShouldObserve);
+        monitor = new InputMonitor((application, signals) => ObservationGate.Reason(
+            gating.ShouldObserve(application, signals), auth.IsRestored, OnboardingState.Shared.IsNeeded, auth)
+            == ObservationGate.Allowed);
         monitor.NativeDraftObserved += NativeDraftObserved;
         // A native read moved the canvas caret with keys of its own; that move is no scroll.
         monitor.NativeDraftObserved += () => Interlocked.Exchange(ref canvasKeysSentAt, Stopwatch.GetTimestamp());
@@ -217,6 +221,7 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
         {
             hooks.Add(new WinEventHook(windowEvent, OnWindowEvent));
         }
+        activation.Seed(ForegroundWindowOf(PInvoke.GetForegroundWindow()));
 
         renderer.RephraseModeSelected += SelectRephraseModeFromMenu;
         renderer.CustomRephraseSubmitted += RequestCustomRephrase;
