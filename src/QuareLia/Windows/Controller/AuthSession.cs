@@ -598,38 +598,40 @@ internal sealed partial class AuthSession
     /// </summary>
     internal async Task RestoreAsync()
     {
-        try
-        {
-            var stored = tokenStore.Read();
-            if (stored.Kind == TokenReadKind.Found && stored.Value is { } refreshToken)
-            {
-                HasStoredSession = true;
-                FireChanged();
-                DevelopmentDiagnostics.NoticeLine("refreshing stored session");
-                await RefreshSessionAsync(refreshToken);
-                return;
-            }
-            var marked = sessionMarker?.IsSet ?? false;
-            // An unreadable store with the marker set is not treated as gone. It gets one retry pass
-            // in RetryRestoreIfSignedOutAsync before being marked expired.
-            if (marked && stored.Kind == TokenReadKind.Unavailable)
-            {
-                DevelopmentDiagnostics.NoticeLine("stored session unreadable; retrying before marking it expired");
-                HasStoredSession = true;
-                tokenUnreadable = true;
-                lastOutageRetry = now();
-                FireChanged();
-                return;
-            }
-            HasStoredSession = false;
-            if (marked)
-                MarkSessionLost("stored session gone without a sign-out");
-            else if (stored.Kind == TokenReadKind.Unavailable)
-                DevelopmentDiagnostics.ErrorLine("token store unreadable; treating the session as unread, not absent");
-            else
-                DevelopmentDiagnostics.DebugLine("restore: no stored session");
-        }
+        try { await RestoreStoredSessionAsync(); }
         finally { IsRestored = true; }
+    }
+
+    private async Task RestoreStoredSessionAsync()
+    {
+        var stored = tokenStore.Read();
+        if (stored.Kind == TokenReadKind.Found && stored.Value is { } refreshToken)
+        {
+            HasStoredSession = true;
+            FireChanged();
+            DevelopmentDiagnostics.NoticeLine("refreshing stored session");
+            await RefreshSessionAsync(refreshToken);
+            return;
+        }
+        var marked = sessionMarker?.IsSet ?? false;
+        // An unreadable store with the marker set is not treated as gone. It gets one retry pass
+        // in RetryRestoreIfSignedOutAsync before being marked expired.
+        if (marked && stored.Kind == TokenReadKind.Unavailable)
+        {
+            DevelopmentDiagnostics.NoticeLine("stored session unreadable; retrying before marking it expired");
+            HasStoredSession = true;
+            tokenUnreadable = true;
+            lastOutageRetry = now();
+            FireChanged();
+            return;
+        }
+        HasStoredSession = false;
+        if (marked)
+            MarkSessionLost("stored session gone without a sign-out");
+        else if (stored.Kind == TokenReadKind.Unavailable)
+            DevelopmentDiagnostics.ErrorLine("token store unreadable; treating the session as unread, not absent");
+        else
+            DevelopmentDiagnostics.DebugLine("restore: no stored session");
     }
 
     /// <summary>
