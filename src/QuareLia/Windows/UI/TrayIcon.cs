@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using QuareLia.Windows.Controller;
 using QuareLia.Windows.LLM;
 using WinForms = System.Windows.Forms;
@@ -22,6 +23,9 @@ internal sealed class TrayIcon : IDisposable
     private readonly Func<CapInfo?> cap;
     private readonly Func<bool> attentionElsewhere;
     private Icon? drawn;
+
+    [DllImport("user32.dll")]
+    private static extern bool DestroyIcon(nint icon);
 
     /// <summary>The foreground app (and site) the pause rows act on; null when none is known.</summary>
     internal Func<(PauseMenuModel.AppIdentityRef App, string? Host, bool IsBrowser, bool Allowlisted)?> Foreground { get; set; } = () => null;
@@ -64,7 +68,6 @@ internal sealed class TrayIcon : IDisposable
         using var plain = new Icon(file, size, size);
         var capActive = cap() is { } limit && limit.ResetsAt > DateTimeOffset.Now;
         var previous = drawn;
-        drawn = null;
         if (MenuBarAttention.NeedsAttention(auth.SessionExpired, auth.IsSignedIn, auth.IsPro, capActive,
                 hasStoredSession: auth.HasStoredSession, legalConsentNeeded: auth.NeedsLegalConsent, entitlementKnown: auth.EntitlementKnown,
                 entitlementReadFailed: auth.EntitlementReadFailed, reconnecting: auth.IsReconnecting,
@@ -78,13 +81,18 @@ internal sealed class TrayIcon : IDisposable
                 AttentionBadge.Paint(graphics, new RectangleF(bitmap.Width - disc, bitmap.Height - disc, disc, disc),
                     theme.IsDark ? Color.White : Color.Black);
             }
-            drawn = Icon.FromHandle(bitmap.GetHicon());
-            icon.Icon = drawn;
+            // The handle GetHicon makes is the caller's: the icon keeps an owned copy and the handle goes.
+            var handle = bitmap.GetHicon();
+            using (var borrowed = Icon.FromHandle(handle))
+                drawn = (Icon)borrowed.Clone();
+            DestroyIcon(handle);
         }
         else
         {
-            icon.Icon = (Icon)plain.Clone();
+            drawn = (Icon)plain.Clone();
         }
+        // Each repaint's icon replaces and releases the one before it.
+        icon.Icon = drawn;
         previous?.Dispose();
         icon.Text = state.IsPaused ? "QuareLia (paused)" : "QuareLia";
     }
