@@ -11,6 +11,8 @@ namespace QuareLia.Tests;
 /// <summary>The privacy model's probation and rollback over the app's update store
 /// (<see cref="UpdateStore.ModelRecords"/>, as MaskerFactory.Rollback builds it), with the
 /// PIIMasker stand-in's installer and filter.</summary>
+// The privacy model's store is process-wide, so the classes that install, roll back or mask with it run one at a time.
+[Collection("Privacy model")]
 public sealed class PrivacyMaskingTests : IDisposable
 {
     private const string NewVersion = "2026.11.0";

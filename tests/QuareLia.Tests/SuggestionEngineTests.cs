@@ -14,6 +14,8 @@ namespace QuareLia.Tests;
 /// the stand-in privacy model: what is sent, what comes back, the usage cap, a rejected access
 /// token, a privacy failure, and the outcome reports.
 /// </summary>
+// The privacy model's store is process-wide, so the classes that install, roll back or mask with it run one at a time.
+[Collection("Privacy model")]
 public sealed class SuggestionEngineTests : IAsyncLifetime
 {
     private const string Chat = "SENDER|MESSAGE\n[USER]|hi\nAna Popescu|Are we still meeting at the station tomorrow?";

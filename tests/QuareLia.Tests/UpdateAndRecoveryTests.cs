@@ -9,6 +9,8 @@ using Xunit;
 
 namespace QuareLia.Tests;
 
+// The privacy model's store is process-wide, so the classes that install, roll back or mask with it run one at a time.
+[Collection("Privacy model")]
 public sealed class UpdateAndRecoveryTests : IDisposable
 {
     private readonly DirectoryInfo folder = Directory.CreateTempSubdirectory("quarelia-update-");
