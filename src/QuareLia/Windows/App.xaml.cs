@@ -46,17 +46,26 @@ public partial class App : Application
         var renderer = new GhostRenderer();
         renderer.Prepare();
         controller = new WritingAssistantController(window, state, auth, gating, renderer);
+        window.ShowCap(() => Cap);
         attention = new AttentionCoordinator(new AttentionWindowController { Theme = theme }, auth,
             capResetsAt: () => Cap?.ResetsAt, capMonthly: () => Cap?.IsMonthly);
         auth.Changed += (_, _) => attention.Reevaluate();
         controller.CapChanged += attention.Reevaluate;
         OnboardingWindow.OpenChanged += (_, _) => attention.IsSuppressed = OnboardingWindow.IsOpen;
-        tray = new TrayIcon(theme, auth, gating, state, () => Cap, attentionElsewhere: () => ModelInstall.Shared.NeedsRepair);
+        tray = new TrayIcon(theme, auth, gating, state, () => Cap, attentionElsewhere: () => ModelInstall.Shared.NeedsRepair)
+        {
+            Foreground = () => controller.ForegroundApplication is { } app
+                ? (new(app.Id, app.Name), app.BrowserHost, AppAllowlist.IsBrowser(app.Id), gating.Policy.Allowlist.IsAllowed(app.Id))
+                : null,
+        };
+        controller.CapChanged += () => tray.Repaint(null, EventArgs.Empty);
+        ModelInstall.Shared.PropertyChanged += (_, _) => Dispatcher.BeginInvoke(() => tray.Repaint(null, EventArgs.Empty));
         tray.SettingsRequested += window.ShowFromTray;
         tray.AccountRequested += window.ShowAccount;
         tray.AboutFreeLimitRequested += attention.PresentFreeLimitExplanation;
         tray.QuitRequested += Shutdown;
         StartOnboarding();
+        LlamaJudgeEngine.PrewarmBackend();
         attention.Reevaluate();
         heartbeat = Heartbeat.Start(SynchronizationContext.Current!);
         DevelopmentProtocolRegistration.Register();
@@ -71,11 +80,13 @@ public partial class App : Application
 
     /// <summary>
     /// First run: the onboarding window, or silent completion when there is nothing left to show;
-    /// later runs: the model repair window when the privacy model is unusable, else a model refresh.
+    /// later runs: the model repair window, which starts the repair, when the privacy model is unusable, else
+    /// a model refresh. Each launch first settles a model probation an earlier launch left pending.
     /// </summary>
     private void StartOnboarding()
     {
         var install = ModelInstall.Shared;
+        _ = Task.Run(install.VerifyProbationIfPendingAsync);
         if (OnboardingState.Shared.IsNeeded)
         {
             if (OnboardingFlow.CompletesWithoutWindow(OnboardingWindow.IsOpen, ModelInstall.IsInstalled, auth!.IsSignedIn))
@@ -86,6 +97,7 @@ public partial class App : Application
         else if (install.NeedsRepair)
         {
             ShowOnboarding(new OnboardingWindow(auth!, _ => attention?.Reevaluate(), recoveryOnly: true));
+            _ = install.RetryAsync();
         }
         else
         {

@@ -31,11 +31,6 @@ internal static class Program
 		{
 			return 1;
 		}
-		if (!RollbackRunner.ProceedsToApp(RollbackRunner.ResolveLaunch(), AppRelaunch.LaunchRollback,
-			() => new UpdateRollback().ClearProbation()))
-		{
-			return 0;
-		}
 		// A second launch, typically the browser's quarelia:// hand-back, goes to the running app.
 		var callback = SingleInstance.CallbackIn(args);
 		using var instance = SingleInstance.TryClaim();
@@ -43,6 +38,11 @@ internal static class Program
 		{
 			if (callback is not null)
 				SingleInstance.Forward(callback);
+			return 0;
+		}
+		if (!RollbackRunner.ProceedsToApp(RollbackRunner.ResolveLaunch(), AppRelaunch.LaunchRollback,
+			() => new UpdateRollback().ClearProbation()))
+		{
 			return 0;
 		}
 		CrashWatchdog.Install();

@@ -65,6 +65,9 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
     /// <summary>The engine reported a new cap, on the UI thread.</summary>
     internal event Action? CapChanged;
 
+    /// <summary>The application (and site) of the last focused field, read or declined; the tray's pause rows act on it.</summary>
+    internal AppIdentity? ForegroundApplication { get; private set; }
+
     // What is on screen or on its way.
     private CompletionEdit? pendingCompletion;
     private CompletionEdit? retainedCompletion;
@@ -198,12 +201,13 @@ internal sealed partial class WritingAssistantController : IDisposable, IShortcu
         proactiveDetector.WebsiteClassificationCompleted +=
             () => window.Dispatcher.BeginInvoke(() => { if (!disposed) TimedRefresh(); });
         LocalMemory.Shared.Attach(proactiveDetector);
-        LocalMemory.Shared.UseJudge(judgeEngine);
+        LocalMemory.Shared.UseEngines(judgeEngine, embeddingEngine);
 
         monitor = new InputMonitor((application, signals) => ObservationGate.Reason(
             gating.ShouldObserve(application, signals), auth.IsRestored, OnboardingState.Shared.IsNeeded, auth)
             == ObservationGate.Allowed);
         monitor.NativeDraftObserved += NativeDraftObserved;
+        monitor.Identified += (application, _) => ForegroundApplication = application;
         // A native read moved the canvas caret with keys of its own; that move is no scroll.
         monitor.NativeDraftObserved += () => Interlocked.Exchange(ref canvasKeysSentAt, Stopwatch.GetTimestamp());
         monitor.Invalidate(state.IsPaused);

@@ -5,7 +5,7 @@ namespace QuareLia.Windows.Memory;
 
 internal sealed partial class LocalMemory
 {
-    private readonly LlamaEmbeddingEngine embeddings = new();
+    private LlamaEmbeddingEngine? embeddings;
     private LlamaJudgeEngine? judge;
     private CancellationTokenSource? background;
     private long? bankDue;
@@ -44,12 +44,16 @@ internal sealed partial class LocalMemory
         engine.OwnTextSource = draft => OnStore(s => MemoryText.OwnTextCompletion(draft, s.OwnTextCandidates(Current())), null);
     }
 
-    /// <summary>The judge the tagger and the phrase banks ask; their passes run while a store is open.</summary>
-    internal void UseJudge(LlamaJudgeEngine engine)
+    /// <summary>
+    /// The judge the tagger and the phrase banks ask, and the embedding engine the indexer runs; their passes
+    /// run while a store is open.
+    /// </summary>
+    internal void UseEngines(LlamaJudgeEngine engine, LlamaEmbeddingEngine embedder)
     {
         lock (sync)
         {
             judge = engine;
+            embeddings = embedder;
             if (store is null)
                 return;
             StoppedLocked();
@@ -168,6 +172,8 @@ internal sealed partial class LocalMemory
 
     partial void StartedLocked()
     {
+        if (embeddings is null)
+            return;
         var open = store!;
         var stop = new CancellationTokenSource();
         background = stop;

@@ -14,6 +14,7 @@ namespace QuareLia.Windows.Monitoring;
 /// </summary>
 internal sealed class InputMonitor : IWritingContextSource, IDisposable
 {
+    private readonly UiaAccessibilitySource source = new();
     private readonly AccessibilityReader reader;
     private readonly BlockingCollection<Action> work = new();
     private readonly CancellationTokenSource stopping = new();
@@ -32,13 +33,20 @@ internal sealed class InputMonitor : IWritingContextSource, IDisposable
     /// <param name="shouldRead">Which fields are read at all; the allowed applications by default.</param>
     internal InputMonitor(Func<AppIdentity, AccessibilityFieldSignals, bool>? shouldRead = null)
     {
-        reader = new AccessibilityReader(new UiaAccessibilitySource(), HostInputAdapterRegistry.Composition,
+        reader = new AccessibilityReader(source, HostInputAdapterRegistry.Composition,
             shouldRead ?? ((application, _) => AppAllowlist.IsAllowed(application.Id)),
             AppContextRegistry.HasProvider, WindowScreen.OnScreen);
         nativeReader = new NativeCanvasDraftReader(reader, () => NativeDraftObserved?.Invoke());
         thread = new Thread(Run) { IsBackground = true, Name = "InputMonitor" };
         thread.SetApartmentState(ApartmentState.MTA);
         thread.Start();
+    }
+
+    /// <summary>The application and window class of every focused field, raised on the monitor thread before the read gate.</summary>
+    internal event Action<AppIdentity, string>? Identified
+    {
+        add => source.Identified += value;
+        remove => source.Identified -= value;
     }
 
     /// <summary>The newest sample; null before the first read and while paused.</summary>

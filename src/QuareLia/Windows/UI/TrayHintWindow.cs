@@ -125,7 +125,7 @@ public partial class TrayHintWindow
         Tail.Margin = new Thickness(ActualWidth / 2 - ((FrameworkElement)Shape).Margin.Left - 9 + shift, -1, 0, 0);
         TopTail.Margin = new Thickness(Tail.Margin.Left, 0, 0, -1);
 
-        if (icon is { } i) { halo = new TrayIconHalo(i); halo.Show(); }
+        if (icon is { } i) { halo = new TrayIconHalo(i); AppAppearance.Follow(halo); halo.Show(); }
     }
 
     // Measure the message on one line, then take the narrowest width from half of that

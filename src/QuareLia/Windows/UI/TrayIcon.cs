@@ -52,7 +52,8 @@ internal sealed class TrayIcon : IDisposable
         {
             TrayIconLocation.Icon = (owner.Handle, id);
         }
-        menu.Opening += (_, _) => Build();
+        // WinForms cancels the opening of a strip with no items; once built, the menu opens.
+        menu.Opening += (_, e) => { Build(); e.Cancel = false; };
         icon.MouseClick += (_, e) => { if (e.Button == WinForms.MouseButtons.Left) SettingsRequested?.Invoke(); };
         theme.Changed += Repaint;
         auth.Changed += Repaint;
@@ -101,15 +102,8 @@ internal sealed class TrayIcon : IDisposable
     {
         menu.Items.Clear();
         var now = DateTimeOffset.Now;
-        var (status, includeCaps) = TrayAccountMenu.Build(auth, cap(), now, authSettled: true);
-        foreach (var line in status)
+        foreach (var line in TrayAccountMenu.Build(auth, cap(), now, authSettled: true).Status)
             menu.Items.Add(line.IsSeparator ? new WinForms.ToolStripSeparator() : Line(line));
-        if (includeCaps && auth.Quota is { IsFree: true } quota)
-        {
-            foreach (var (text, paused) in quota.Meters())
-                menu.Items.Add(new WinForms.ToolStripMenuItem(text) { Enabled = false, Font = paused ? Bold() : null });
-            menu.Items.Add(new WinForms.ToolStripSeparator());
-        }
         if (auth.IsSignedIn)
             menu.Items.Add(Item("Account…", () => AccountRequested?.Invoke()));
 
