@@ -95,6 +95,19 @@ public sealed class SuggestionEngineTests : IAsyncLifetime
     }
 
     [Fact]
+    public async Task AProactiveReplyOverASenderSeenBeforeIsMaskedAndRestoredAsTheFirst()
+    {
+        const string Nora = "SENDER|MESSAGE\nNora Vance|";
+        foreach (var message in (string[])["Are you free on Friday afternoon?", "Did you get the tickets for Friday?"])
+        {
+            var result = await engine.CompleteAsync("", Nora + message, "Signal", "org.signal", bypassCache: true);
+
+            Assert.StartsWith("Yes, Nora!", result.Ghost);
+            Assert.Equal(Nora + message, (await SentAsync("suggestions"))[^1].GetProperty("context").GetString());
+        }
+    }
+
+    [Fact]
     public async Task AUsageCapHoldsRequestsBackUntilItIsLifted()
     {
         CapInfo? raised = null;

@@ -230,15 +230,15 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
 		foreach (var (sender, masked) in maskedSenders)
 			cache.Put(MaskedMessageCache.Kind.Sender, sender, masked, map);
 
-		// Built from unmasked inputs and not read further on in this method.
+		// Tokens the unmasked inputs already spell: a cached row re-keyed into map skips them.
 		HashSet<string> literal = direct.Concat(texts).Concat(senders)
 			.SelectMany(TranscriptMasking.Tokens)
 			.ToHashSet(StringComparer.Ordinal);
 		string?[] maskedTextRows = texts.Select(text =>
-			cachedTexts.TryGetValue(text, out var entry) ? entry.Masked
+			cachedTexts.TryGetValue(text, out var entry) ? TranscriptMasking.Merged(entry.Masked, entry.Map, map, literal)
 			: maskedTexts.TryGetValue(text, out var masked) ? masked : null).ToArray();
 		string?[] maskedSenderRows = senders.Select(sender =>
-			cachedSenders.TryGetValue(sender, out var entry) ? entry.Masked
+			cachedSenders.TryGetValue(sender, out var entry) ? TranscriptMasking.Merged(entry.Masked, entry.Map, map, literal)
 			: maskedSenders.TryGetValue(sender, out var masked) ? masked : null).ToArray();
 		// A null row here means a text that was neither cached nor masked; Joined may then fail
 		// the whole call.
