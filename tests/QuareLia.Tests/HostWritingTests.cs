@@ -147,14 +147,15 @@ public class HostWritingTests
         // What UI Automation reads: a Notepad RichEdit field, focused.
         internal static readonly FieldIdentity Identity = new(4242, "42.7", 0x5150);
         internal const nint Handle = 0x5151;
+        internal AppIdentity App = new("notepad", "Notepad", "notes.txt - Notepad");
+        internal AccessibilityFieldSignals Signals = new("Document", "RichEditD2DPT", WindowClassName: "Notepad", Multiline: true);
 
         public AccessibilitySourceRead Capture(Func<AppIdentity, AccessibilityFieldSignals, bool> shouldRead,
             Func<AppIdentity, bool> readsWindowContext)
         {
             var caret = new ScreenRect(100, 100, 1, 16);
             return new AccessibilitySourceRead("Captured", new AccessibilityCapture(Identity,
-                new AppIdentity("notepad", "Notepad", "notes.txt - Notepad"),
-                new AccessibilityFieldSignals("Document", "RichEditD2DPT", WindowClassName: "Notepad", Multiline: true),
+                App, Signals,
                 new ProviderCapture(Text, Text[..Start], SelectedText(), Text[..(Start + Length)],
                     new ScreenRect(0, 0, 800, 600), caret, "test", DocumentOffset: 0),
                 Handle, CompositionState.Inactive));
@@ -188,6 +189,25 @@ public class HostWritingTests
         Assert.Equal(EditOutcome.Rejected,
             RichEditTextAdapter.ApplyForTesting(reader, live, edit, CancellationToken.None, field));
         Assert.Equal("Teh cat sat on teh mat!\nSecond line.", field.Text);
+    }
+
+    [Fact]
+    public void NotionsAndYahooMailsCorrectionsReachTheirOwnWriters()
+    {
+        var notion = new Field("Teh plan is ready.\nNext steps.") { Start = 18, App = new("notion", "Notion", "Launch plan"),
+            Signals = new("Document", "Chrome_RenderWidgetHostHWND", Multiline: true) };
+        var yahoo = new Field("Teh plan is ready.\nNext steps.") { Start = 18,
+            App = new("msedge", "Microsoft Edge", "Yahoo Mail") { BrowserHost = "mail.yahoo.com" },
+            Signals = new("Document", "Chrome_RenderWidgetHostHWND", Multiline: true) };
+        string Mechanism(Field field)
+        {
+            using var reader = new AccessibilityReader(field, (_, _) => CompositionState.Inactive);
+            var live = reader.Read();
+            return HostInputAdapterRegistry.Mechanism(live.Snapshot!, live.Context!, "The plan is ready.");
+        }
+
+        Assert.Equal("the paragraph backspaced and the rewrite pasted as plain text", Mechanism(notion));
+        Assert.StartsWith("an addition pasted at the caret, else the paragraph selected, its own HTML copied", Mechanism(yahoo));
     }
 
     [Fact]

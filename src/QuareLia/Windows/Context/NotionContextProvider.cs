@@ -33,6 +33,8 @@ sealed class NotionContextProvider : IAppContextProvider
     public WindowsHostOverrides HostOverrides { get; } = new WindowsHostOverrides(
         Caret: new CaretOverrides(IgnoreDuplicateSelectionRead: true),
         Apply: new ApplyOverrides(
+            ReconstructInlineFormat: true,
+            RichReplaceViaNotionWebData: true,
             BuiltInCharacterOffsets: true,
             BuiltInNativeRanges: true));
 

@@ -31,7 +31,7 @@ internal sealed class YahooMailContextProvider(Func<string>? systemUserName = nu
         Placeholder: new(PlaceholderProfile.Standard));
 
     public WindowsHostOverrides HostOverrides { get; } = new(
-        Apply: new(SkipForcedRefresh: true, CmUseScaledCaretPrefixCount: true, CmUseAppKitOffset: true, CmInjectLeadingContext: true));
+        Apply: new(RichParagraphViaHtmlClipboard: true, YahooWholeParagraphPlainReplace: true, SkipForcedRefresh: true, CmUseScaledCaretPrefixCount: true, CmUseAppKitOffset: true, CmInjectLeadingContext: true));
 
     private const double MinimumMeasurableLineHeight = 4;
     /// <summary>
