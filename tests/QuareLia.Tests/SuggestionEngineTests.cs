@@ -36,6 +36,8 @@ public sealed class SuggestionEngineTests : IAsyncLifetime
         using var page = await browser.GetAsync(login);
         await auth.HandleCallbackAsync(page.Headers.Location!);
         Assert.True(auth.IsSignedIn);
+        // The profile loads after the sign-in lands; an engine built before it is retired by the name it then reads.
+        Assert.True(SpinWait.SpinUntil(() => auth.LastName is not null, TimeSpan.FromSeconds(10)));
         engine = SuggestionEngine.CreateDefault(auth)!;
     }
 
