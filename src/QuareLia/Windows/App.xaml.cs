@@ -59,7 +59,12 @@ public partial class App : Application
                 : null,
         };
         controller.CapChanged += () => tray.Repaint(null, EventArgs.Empty);
-        ModelInstall.Shared.PropertyChanged += (_, _) => Dispatcher.BeginInvoke(() => tray.Repaint(null, EventArgs.Empty));
+        // The badge reads NeedsRepair, which moves with the install's phase, not its download progress.
+        ModelInstall.Shared.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(ModelInstall.CurrentPhase))
+                Dispatcher.BeginInvoke(() => tray.Repaint(null, EventArgs.Empty));
+        };
         tray.SettingsRequested += window.ShowFromTray;
         tray.AccountRequested += window.ShowAccount;
         tray.AboutFreeLimitRequested += attention.PresentFreeLimitExplanation;
