@@ -29,5 +29,5 @@ internal sealed record BlockBreaks(
 
     internal TextRange ToHost(
         TextRange range) =>
-        new(ToHost(range.Location), range.Length);
+        new(ToHost(range.Location), ToHost(range.Location + range.Length) - ToHost(range.Location));
 }
