@@ -90,7 +90,7 @@ internal sealed class DiscordContextProvider : IAppContextProvider
             // heading button "Sam Lee" teaches "sam" -> "Sam Lee". Equal or unrelated hints teach
             // nothing.
             if (ParseTitle(title) is { Sender: var sender } && facts.SenderHint is { } hint
-                && !sender.CanonicallyEqual(hint) && sender.HasPrefix(hint))
+                && !sender.CanonicallyEqual(hint) && hint.HasPrefix(sender))
             {
                 authorHints[sender.Canonical()] = hint;
             }
@@ -107,7 +107,7 @@ internal sealed class DiscordContextProvider : IAppContextProvider
             var sender = rawSender;
             // The article's own hint takes precedence; the learned hint only applies to articles
             // whose heading had no longer name, such as follow-up messages without a heading.
-            if (facts.SenderHint is { } ownHint && !sender.CanonicallyEqual(ownHint) && sender.HasPrefix(ownHint))
+            if (facts.SenderHint is { } ownHint && !sender.CanonicallyEqual(ownHint) && ownHint.HasPrefix(sender))
             {
                 sender = ownHint;
             }
