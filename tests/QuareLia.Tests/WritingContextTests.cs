@@ -196,4 +196,12 @@ public class WritingContextTests
         Assert.Equal("""[{"insert":"Hello team","attributes":{"bold":true}},{"insert":", the deploy is done"},{"insert":"\n"}]""",
             JsonNode.Parse(entries[1].Value)!["ops"]!.ToJsonString());
     }
+
+    [Fact]
+    public void ACorrectedNotionLinkKeepsItsAddress()
+    {
+        var html = NotionRichText.ReformattedHtml("""<a href="https://example.com/?a=1&amp;b=2">the tem page</a>""", "the team page");
+
+        Assert.Equal("""<a href="https://example.com/?a=1&amp;b=2">the team page</a>""", html);
+    }
 }

@@ -666,7 +666,7 @@ internal static class NotionRichText
             "strike" or "del" or "s" => result with { Strikethrough = true },
             "sup" => result with { Superscript = true },
             "u" when includeExtended => result with { Underline = true },
-            "a" when AttributeValue("href", attributes) is { Length: > 0 } href => result with { Link = href },
+            "a" when DecodeEntities(AttributeValue("href", attributes)) is { Length: > 0 } href => result with { Link = href },
             _ => result
         };
     }

@@ -381,7 +381,7 @@ internal static partial class RichRunHtml
             case "strike" or "del" or "s": return new InlineStyle { Strikethrough = true };
             case "code":        return new InlineStyle { Code = true };
             case "a":
-                string href = AttributeValue("href", attributes);
+                string href = DecodeEntities(AttributeValue("href", attributes));
                 return new InlineStyle { Link = href.Length == 0 ? null : href };
             case "font":
                 string colour = AttributeValue("color", attributes);
