@@ -548,7 +548,7 @@ internal static class NotionRichText
 
     internal static Run[] ParseRuns(string html, bool includeExtended = false)
     {
-        var source = IcuRegex.Replace(html, "<!--.*?-->", "");
+        var source = IcuRegex.Replace(html, "<!--[\\s\\S]*?-->", "");
         var runs = new List<(StringBuilder Text, InlineStyle Style)>();
         var stack = new List<InlineStyle>();
         var text = new StringBuilder();

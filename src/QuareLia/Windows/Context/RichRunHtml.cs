@@ -470,7 +470,7 @@ internal static partial class RichRunHtml
             .Replace("&amp;", "&");
     }
 
-    [GeneratedRegex(@"<!--.*?-->", RegexOptions.CultureInvariant)] private static partial Regex Comment();
+    [GeneratedRegex(@"<!--.*?-->", RegexOptions.CultureInvariant | RegexOptions.Singleline)] private static partial Regex Comment();
     [GeneratedRegex(@"^<meta\b[^>]*>", RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)] private static partial Regex LeadingMeta();
     [GeneratedRegex(@"<br\s*/?>|</?(?:p|li|ol|ul|div)\b[^>]*>", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)] private static partial Regex LineBoundary();
     [GeneratedRegex(@"font-weight\s*:\s*([a-z0-9]+)", RegexOptions.CultureInvariant)] private static partial Regex Weight();
