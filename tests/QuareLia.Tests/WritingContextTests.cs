@@ -204,4 +204,16 @@ public class WritingContextTests
 
         Assert.Equal("""<a href="https://example.com/?a=1&amp;b=2">the team page</a>""", html);
     }
+
+    [Fact]
+    public void ACorrectedSlackQuoteStaysAQuote()
+    {
+        const string delta = """{"ops":[{"insert":"Helo team"},{"insert":"\n","attributes":{"blockquote":true}}]}""";
+        var copied = SlackDelta.WebCustomData([(SlackDelta.PlainTextEntry, "Helo team"), (SlackDelta.DeltaEntry, delta)]);
+
+        var written = SlackDelta.ReplacedWebCustomData(copied, "Helo team", "Hello team")!;
+
+        Assert.Equal("""[{"insert":"Hello team"},{"insert":"\n","attributes":{"blockquote":true}}]""",
+            JsonNode.Parse(SlackDelta.Entries(written)![1].Value)!["ops"]!.ToJsonString());
+    }
 }

@@ -242,7 +242,7 @@ internal static class SlackDelta
             }
             AppendText(styled.Length);
             var newline = new JsonObject { ["insert"] = "\n" };
-            // A blockquote has no case in BlockAttributes, so its line break is written with no
+            // A paragraph has no case in BlockAttributes, so its line break is written with no
             // attributes.
             if (BlockAttributes(line.Block) is { } attributes) newline["attributes"] = attributes;
             ops.Add(newline);
@@ -272,6 +272,7 @@ internal static class SlackDelta
 
     private static JsonObject? BlockAttributes(Block block) => block.Kind switch
     {
+        BlockKind.Blockquote => new JsonObject { ["blockquote"] = true },
         BlockKind.CodeBlock => new JsonObject { ["code-block"] = true },
         BlockKind.OrderedList => new JsonObject { ["list"] = "ordered" },
         BlockKind.BulletList => new JsonObject { ["list"] = "bullet" },
