@@ -69,7 +69,7 @@ internal sealed class BackendClient
     /// carries the verifier, and the bearer is the session's access token.</summary>
     internal async Task ConfirmSignInAsync(string verifier, string bearer, CancellationToken token)
     {
-        await SendAsync("auth/extension/connected", HttpMethod.Post,
+        using var response = await SendAsync("auth/extension/connected", HttpMethod.Post,
             new { codeVerifier = verifier }, bearer, token);
     }
 
@@ -85,14 +85,14 @@ internal sealed class BackendClient
     /// body.</summary>
     internal async Task LogoutAsync(string refreshToken, string bearer, CancellationToken token = default)
     {
-        await SendAsync("user/logout", HttpMethod.Post, new { refreshToken }, bearer, token);
+        using var response = await SendAsync("user/logout", HttpMethod.Post, new { refreshToken }, bearer, token);
     }
 
     /// <summary>Deletes the authenticated account at /user. The bearer is required, and
     /// the body is <c>{"confirmEmail":"…"}</c>.</summary>
     internal async Task DeleteAccountAsync(string confirmEmail, string bearer, CancellationToken token = default)
     {
-        await SendAsync("user", HttpMethod.Delete, new { confirmEmail }, bearer, token);
+        using var response = await SendAsync("user", HttpMethod.Delete, new { confirmEmail }, bearer, token);
     }
 
     /// <summary>Reads the subscription from /billing/subscription.</summary>
@@ -125,7 +125,7 @@ internal sealed class BackendClient
     {
         // Any failure still throws to the caller; best-effort here only means this method adds no
         // retry of its own.
-        await SendAsync("user/upgrade-emails/activity", HttpMethod.Post,
+        using var response = await SendAsync("user/upgrade-emails/activity", HttpMethod.Post,
             null, bearer, CancellationToken.None);
     }
 
@@ -146,7 +146,7 @@ internal sealed class BackendClient
     /// <summary>Asks the server to reconcile billing after a checkout.</summary>
     internal async Task ReconcileAsync(string bearer, CancellationToken token = default)
     {
-        await SendAsync("billing/reconcile", HttpMethod.Post, body: null, bearer, token);
+        using var response = await SendAsync("billing/reconcile", HttpMethod.Post, body: null, bearer, token);
     }
 
     /// <summary>Whether an HTTP response carries the server's stable
