@@ -361,4 +361,14 @@ public class ControllerPolicyTests
             activation.Next(editor, back));
         Assert.False(activation.Active);
     }
+
+    [Fact]
+    public void ACaretAfterAnInlineImageSplitsTheStrippedTextAtTheSamePlace()
+    {
+        // An inline image is read as U+FFFC and stripped; the caret after "will" must still split there.
+        var text = "Thanks \uFFFC I will be there";
+        var read = text.CaretSplit(text.IndexOf(" be", StringComparison.Ordinal), CaretProfile.Default);
+        Assert.Equal("Thanks  I will", read.Before);
+        Assert.Equal(" be there", read.After);
+    }
 }

@@ -164,8 +164,10 @@ public static class ParagraphSuggestionPolicy
             fullText = Strip(text);
         }
 
-        // Stripping can shorten the text, so the caret is clamped to the stripped length.
-        var boundedCaret = Math.Min(caret, fullText.Length);
+        // Stripping can shorten the text, so the caret moves back by the characters stripped
+        // before it and is clamped to the stripped length.
+        var strippedCaret = Strip(text[..Math.Min(text.Length, caret)]).Length;
+        var boundedCaret = Math.Min(strippedCaret, fullText.Length);
         return new CaretRead(
             fullText[..boundedCaret],
             fullText[boundedCaret..].Prefix(AfterCaretCap),
