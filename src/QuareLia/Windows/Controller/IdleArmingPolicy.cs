@@ -78,8 +78,8 @@ internal static class IdleArmingPolicy
     // A read that started within ExternalEditFlush of the last keystroke, with no key awaiting
     // its own read, belongs to that keystroke.
     internal static bool IsExternalEdit(Arms arms, TimeSpan readStartedAt, bool keyAwaitingRead) =>
-        !keyAwaitingRead && arms.LastKeystroke is { } lastKeystroke &&
-        readStartedAt - lastKeystroke <= ExternalEditFlush;
+        !keyAwaitingRead && (arms.LastKeystroke is not { } lastKeystroke ||
+        readStartedAt - lastKeystroke > ExternalEditFlush);
 
     internal static Arms Cleared(Arms arms) => arms with { CompletionDue = null, CorrectionDue = null };
 
