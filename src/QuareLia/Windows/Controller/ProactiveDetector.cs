@@ -2196,7 +2196,7 @@ public sealed class ProactiveDetector
             }
             result ??= await classifier.ClassifyAsync(markdown, token).ConfigureAwait(false);
         }
-        catch (OperationCanceledException) { return; }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
         catch (Exception) { result = null; }
         // A new verdict worth remembering is stored for the page before the staleness check, so it
         // is kept even if the surface moved on.
@@ -2282,7 +2282,7 @@ public sealed class ProactiveDetector
     {
         WebsiteChangeVerdict? verdict;
         try { verdict = await judge.VerdictAsync(added, token).ConfigureAwait(false); }
-        catch (OperationCanceledException) { return; }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { return; }
         catch (Exception) { verdict = null; }
         lock (classificationLock)
         {
