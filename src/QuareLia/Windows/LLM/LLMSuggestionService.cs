@@ -200,7 +200,7 @@ public class LLMSuggestionService
         // The per-request deadline is enforced by the linked token source, not by
         // HttpClient.Timeout, so cancelling the caller's token or hitting 120 s both end this read
         // loop.
-        while (!reader.EndOfStream)
+        while (true)
         {
             var line = await reader.ReadLineAsync(token);
             if (line == null) break;
@@ -311,7 +311,7 @@ public class LLMSuggestionService
 
         string? currentEvent = null;
         List<string>? lastSuggestions = null;
-        while (!reader.EndOfStream)
+        while (true)
         {
             var line = await reader.ReadLineAsync(token);
             if (line == null) break;
