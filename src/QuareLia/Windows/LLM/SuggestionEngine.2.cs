@@ -183,6 +183,9 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
     private static string CompletionFeature(string text) =>
         SwiftText.TrimmingWhitespacesAndNewlines(text).Length != 0 ? "completion" : "proactive";
 
+    // Held across the awaits of one entry, so the next entry starts only after it finishes.
+    private readonly SemaphoreSlim callGate = new(1, 1);
+
     /// Every entry is queued behind the actor: one LLM call at a time. The await
     /// is a fresh task per call; sharing one task would let a successor inherit
     /// its predecessor's cancellation.
@@ -198,19 +201,27 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         return Task.Factory
                .StartNew(async () =>
                {
-                   // Authorization runs inside the exclusive scheduler, so a quota check and the
-                   // call it admits never interleave with another entry's. A refused authorization
-                   // returns NotQueried rather than throwing.
-                   if (bzs is not null &&
-                       !await bzs.AuthorizeAsync(false, feature))
+                   await callGate.WaitAsync(token);
+                   try
                    {
-                       return CompletionResult.NotQueried;
+                       // Authorization runs while the call gate is held, so a quota check and the
+                       // call it admits never interleave with another entry's. A refused authorization
+                       // returns NotQueried rather than throwing.
+                       if (bzs is not null &&
+                           !await bzs.AuthorizeAsync(false, feature))
+                       {
+                           return CompletionResult.NotQueried;
+                       }
+                       // The token is checked again after authorization because the wait in the queue
+                       // and the authorize await can outlast a cancellation that arrived after
+                       // scheduling.
+                       token.ThrowIfCancellationRequested();
+                       return await call();
                    }
-                   // The token is checked again after authorization because the wait in the queue
-                   // and the authorize await can outlast a cancellation that arrived after
-                   // scheduling.
-                   token.ThrowIfCancellationRequested();
-                   return await call();
+                   finally
+                   {
+                       callGate.Release();
+                   }
                }, token, TaskCreationOptions.DenyChildAttach, actor.ExclusiveScheduler)
                .Unwrap();
     }
