@@ -114,7 +114,7 @@ sealed class SwiftRegex
         {
             // Each metacharacter gets a backslash; since an escaped non-alphanumeric stands for
             // itself, the result matches the text literally.
-            if (c is '$' or '(' or ')' or '*' or '+' or '.' or '/' or '?' or '[' or '\\' or '^' or '{' or '|' or '}')
+            if (c is '$' or '(' or ')' or '*' or '+' or '.' or '/' or '?' or '[' or ']' or '\\' or '^' or '{' or '|' or '}')
                 builder.Append('\\');
             builder.Append(c);
         }
