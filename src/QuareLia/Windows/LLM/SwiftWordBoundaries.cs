@@ -16,6 +16,7 @@ internal static class SwiftWordBoundaries
         AfterWB7b,
         AfterWB12,
         AfterMidFlag,
+        AfterWB7a,
     }
 
     private static bool HasPendingCandidate(State state)
@@ -128,13 +129,19 @@ internal static class SwiftWordBoundaries
         if ((currentBase is WordBreak.MidLetter or WordBreak.MidNumLet or WordBreak.SingleQuote)
             && IsLetter(next))
         {
+            if (state == State.AfterWB7a)
+                return Reject(ref state);
             return Expect(ref state, State.AfterWB6);
         }
 
         // WB7a-WB7c. Hebrew before an apostrophe must join;
         // Hebrew before a quotation mark may split only followed by Hebrew.
         if (currentBase == WordBreak.HebrewLetter && next == WordBreak.SingleQuote)
-            return Reject(ref state);
+        {
+            var joined = Reject(ref state);
+            state = State.AfterWB7a;
+            return joined;
+        }
         if (currentBase == WordBreak.HebrewLetter && next == WordBreak.DoubleQuote)
             return Transition(ref state, State.AfterWB7b);
         if (currentBase == WordBreak.DoubleQuote && next == WordBreak.HebrewLetter)
