@@ -156,6 +156,20 @@ public sealed class MemoryStoreTests : IDisposable
     }
 
     [Fact]
+    public void ForgettingAPersonKeepsAnotherChatThatHasNoMessagesYet()
+    {
+        using var store = new MemoryStore(PathOf("memory.sqlite"));
+        store.Receive(ChatWithAna(Start, Asked, Answered, Harness, Packed));
+        store.Receive(new MemoryRead("app:whatsapp", "WhatsApp", "", "title:Mihai", "Mihai", "chat", false, [], true,
+            Start + 30, Person: "Mihai", KindSource: "reader"));
+        Assert.Equal(2, store.Counts().Conversations);
+
+        store.DeletePerson(store.People().Single().Id);
+        // Ana's chat keeps the user's lines; Mihai's chat, which Ana never wrote in, stays too.
+        Assert.Equal((2, 2), (store.Counts().Conversations, store.Counts().Messages));
+    }
+
+    [Fact]
     public void AFileMadeByANewerSchemaIsRefusedAndLeftAsItWas()
     {
         var path = PathOf("newer.sqlite");

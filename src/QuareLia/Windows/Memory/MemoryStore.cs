@@ -290,13 +290,16 @@ internal sealed partial class MemoryStore : IDisposable
             Transaction(() =>
             {
                 bankEpoch++;
+                var touched = Query("SELECT DISTINCT conversation_id FROM messages WHERE person_id = $1", id)
+                    .Select(r => L(r[0])).ToList();
                 Query("DELETE FROM messages WHERE person_id = $1", id);
                 Query("DELETE FROM chats WHERE person_id = $1", id);
                 Query("DELETE FROM people WHERE id = $1", id);
                 // The conversations the person left empty are removed too, with their chats.
-                var orphaned = Query("SELECT id FROM conversations WHERE NOT EXISTS (SELECT 1 FROM messages m WHERE m.conversation_id = conversations.id)")
-                    .Select(r => L(r[0])).ToList().SelectMany(ChatsOfConversationLocked).Distinct().ToList();
-                Query("DELETE FROM conversations WHERE NOT EXISTS (SELECT 1 FROM messages m WHERE m.conversation_id = conversations.id)");
+                var emptied = touched.Where(c => Query("SELECT 1 FROM messages WHERE conversation_id = $1 LIMIT 1", c).Count == 0).ToList();
+                var orphaned = emptied.SelectMany(ChatsOfConversationLocked).Distinct().ToList();
+                foreach (var c in emptied)
+                    Query("DELETE FROM conversations WHERE id = $1", c);
                 foreach (var (place, account, key) in orphaned)
                     if (ChatConversationsLocked(place, account, key).Count == 0)
                         Query("DELETE FROM chats WHERE place_id = $1 AND account = $2 AND key = $3", place, account, key);
