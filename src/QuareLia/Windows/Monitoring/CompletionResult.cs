@@ -52,7 +52,7 @@ public sealed record CompletionResult(string Ghost, string FinalText, IReadOnlyL
 
 	// A proofreading result: the corrections, with `FinalText` the text they apply to.
 	public static CompletionResult Correction(string finalText, IReadOnlyList<WritingIssue> issues = null) =>
-		new(Ghost: "", FinalText: finalText, Corrections: issues ?? [new WritingIssue("", "", "", null)]);
+		new(Ghost: "", FinalText: finalText, Corrections: issues ?? []);
 
 	// A completion result: the ghost text and `FinalText` = the draft extended by it.
 	public static CompletionResult Completion(string draft, string ghost) =>
