@@ -257,6 +257,16 @@ public class HostWritingTests
         Assert.Equal("newer", slow.ReadPlain());
     }
 
+    [Fact]
+    public void CharactersABackspaceRunLeftAtTheFieldsStartAreBackspacedBeforeThePaste()
+    {
+        // The paragraph starts the field; three of its characters survived the backspaces.
+        Assert.Equal(new ParagraphBackspacePaste.Repair(3, ""),
+            ParagraphBackspacePaste.PostDeleteRepair("Hel", "", "Hello world, see you soon."));
+        Assert.Equal(new ParagraphBackspacePaste.Repair(0, ""),
+            ParagraphBackspacePaste.PostDeleteRepair("", "", "Hello world, see you soon."));
+    }
+
     /// <summary>The controller's side of the shortcuts: what it offers, and what it was asked to do.</summary>
     private sealed class Host(params AssistShortcutAction[] offered) : IShortcutHost
     {

@@ -60,9 +60,9 @@ internal static class ParagraphBackspacePaste
 
     internal static Repair PostDeleteRepair(string beforeCaretAfterDelete, string expectedPrefixBeforeParagraph, string finalText)
     {
-        // With nothing before the paragraph there is no prefix to compare against, so no repair is
-        // attempted.
-        if (expectedPrefixBeforeParagraph.Length == 0) return new Repair(0, "");
+        // With nothing before the paragraph and nothing before the caret, no repair is
+        // needed.
+        if (expectedPrefixBeforeParagraph.Length == 0 && beforeCaretAfterDelete.Length == 0) return new Repair(0, "");
         if (beforeCaretAfterDelete.CanonicallyEqual(expectedPrefixBeforeParagraph)) return new Repair(0, "");
         if (beforeCaretAfterDelete.HasPrefix(expectedPrefixBeforeParagraph))
         {
