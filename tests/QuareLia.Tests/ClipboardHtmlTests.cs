@@ -1,4 +1,5 @@
 using System.Text;
+using QuareLia.Windows.Accessibility;
 using QuareLia.Windows.Monitoring;
 using Xunit;
 
@@ -26,5 +27,14 @@ public class ClipboardHtmlTests
         Assert.Equal("<p>hi</p>", ClipboardHtml.Fragment("Version:0.9\r\nStartHTML:1\r\n<p>hi</p>"));
         Assert.Null(ClipboardHtml.Fragment("Version:0.9\r\nStartHTML:1"));
         Assert.Null(ClipboardHtml.Fragment(""));
+    }
+
+    [Fact]
+    public void AMentionInACopyWithoutBlockTagsIsStillATag()
+    {
+        const string html = "Thanks <span contenteditable=\"false\">@Ana Pop</span> for teh notes";
+        var line = Assert.Single(SelectionFormat.CopiedTags(html)!);
+        Assert.Equal([new TextRange(7, 8)], line);
+        Assert.Equal([new TextRange(7, 8)], InPlaceEdits.TagsIn("Thanks @Ana Pop for teh notes", html));
     }
 }

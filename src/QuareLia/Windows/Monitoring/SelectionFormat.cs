@@ -200,9 +200,9 @@ internal static class SelectionFormat
     {
         // The unmarked walk is the reference for the lines; the marked walk must produce the same
         // line count or the ranges cannot be attached line by line.
-        if (CopiedLines(html) is not { } lines || LineWalk.Of(html, marksTags: true) is not { Lines: var expected, Tags: var tags } || expected.Count != lines.Count) return null;
-        // With no tagged blocks, every copied line gets an empty range list, one per line.
-        if (tags.Count == 0) return [.. lines.Select(_ => (IReadOnlyList<TextRange>)[])];
+        if (CopiedLines(html) is not { } lines || LineWalk.Of(html, marksTags: true) is not { Lines: var expected } || expected.Count != lines.Count) return null;
+        // With no marked text, every copied line gets an empty range list, one per line.
+        if (!expected.Any(line => line.Contains(LineWalk.MarkStart))) return [.. lines.Select(_ => (IReadOnlyList<TextRange>)[])];
         var result = new List<IReadOnlyList<TextRange>>();
         foreach (var (marked, copied) in expected.Zip(lines))
         {
