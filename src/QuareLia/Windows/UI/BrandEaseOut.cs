@@ -7,7 +7,7 @@ namespace QuareLia.Windows.UI;
 public sealed class BrandEaseOut : EasingFunctionBase
 {
     const double X2 = .58;
-    public BrandEaseOut() => EasingMode = EasingMode.EaseOut;
+    public BrandEaseOut() => EasingMode = EasingMode.EaseIn;
 
     protected override double EaseInCore(double normalizedTime)
     {
