@@ -74,6 +74,7 @@ public partial class OnboardingWindow : Window
         if (install is not null) install.PropertyChanged += OnInstallChanged;
         if (auth is not null) auth.Changed += OnAuthChanged;
         if (live) SetOpen(true);
+        if (recoveryOnly) Loaded += (_, _) => Dispatcher.BeginInvoke(new Action(Render));
         Closed += (_, _) =>
         {
             closed = true;
