@@ -1,104 +1,117 @@
-using System.Collections.Generic;
-
 namespace QuareLia.Windows.Context;
 
 /// <summary>
-/// Selection-text guard and paste-block opt-ins. These control how the engine
-/// transforms editor selections and clipboard writes.
+/// An application's effective engine behavior for one session.
+///
+/// Construction flows one direction only:
+/// <c>AppBehaviorProfile.Default.Applying(provider).Applying(application)</c> —
+/// provider base, then per-application overrides; layers later in sequence win.
+/// Every field constructs here (defaults) or arrives (overrides) — no copy-and-
+/// patch surgery (Swift
+/// QuareLiaCore/Context/AppBehaviorProfile.swift).
 /// </summary>
-public sealed record SelectionProfile
+public sealed record AppBehaviorProfile
 {
-    /// <summary>
-    /// Defaults to false, so blank lines in selections are left alone unless a profile opts in.
-    /// </summary>
-    public bool AxSelectionDropsBlankLines { get; init; }
+    /// <summary>The engine defaults; layer the session's profile over this in order.</summary>
+    public static AppBehaviorProfile Default { get; } = new();
 
     /// <summary>
-    /// Off by default, so pasting blank lines as blocks is an opt-in for each profile.
+    /// Every group starts from its own defaults, so a profile built with no layers is fully
+    /// populated and no field is ever null.
     /// </summary>
-    public bool PasteBlankLinesAsBlocks { get; init; }
+    public TimingProfile Timing { get; init; } = new();
+    public LlmProfile Llm { get; init; } = new();
+    public PlaceholderProfile Placeholder { get; init; } = new();
+    public ContextProfile Context { get; init; } = new();
+    public ProactiveProfile Proactive { get; init; } = new();
+    public DraftReconcileProfile DraftReconcile { get; init; } = new();
+    public VisibilityProfile Visibility { get; init; } = new();
+    public RenderingProfile Rendering { get; init; } = new();
+    public TextExtractionProfile TextExtraction { get; init; } = new();
+    /// <summary>
+    /// Fields of these groups that the overrides types cannot name keep the receiver's value
+    /// through every layer.
+    /// </summary>
+    public SelectionProfile Selection { get; init; } = new();
+
+    /// <summary>Apply overrides; nil fields keep this profile's value.</summary>
+    public AppBehaviorProfile Applying(AppBehaviorOverrides overrides)
+    {
+        // Each override group may be null as a whole; the null-conditional reads below then fall
+        // back field by field to this profile's own value, so an absent group changes nothing.
+        TimingOverrides? timing = overrides.Timing;
+        LlmOverrides? llm = overrides.Llm;
+        ProactiveOverrides? proactive = overrides.Proactive;
+        SelectionOverrides? selection = overrides.Selection;
+
+        // A non-destructive copy: the receiver, including Default, is never mutated, so Default
+        // can be shared by every session and any layer can be reapplied in a different order.
+        return this with
+        {
+            Timing = Timing with
+            {
+                TypingQuiet = timing?.TypingQuiet ?? Timing.TypingQuiet,
+                CorrectionIdleDelay = timing?.CorrectionIdleDelay ?? Timing.CorrectionIdleDelay,
+                CorrectionHandoffDelay = timing?.CorrectionHandoffDelay ?? Timing.CorrectionHandoffDelay,
+                CorrectionPreemptDelay = timing?.CorrectionPreemptDelay ?? Timing.CorrectionPreemptDelay,
+                MaximumStaleRenderRetries = timing?.MaximumStaleRenderRetries ?? Timing.MaximumStaleRenderRetries,
+            },
+
+            Llm = Llm with
+            {
+                PostProcessing = llm?.PostProcessing ?? Llm.PostProcessing,
+                MaximumContextLength = llm?.MaximumContextLength ?? Llm.MaximumContextLength,
+                MarkdownSurface = llm?.MarkdownSurface ?? Llm.MarkdownSurface,
+            },
+
+            Placeholder = Placeholder with
+            {
+                Rules = overrides.Placeholder?.Rules ?? Placeholder.Rules,
+            },
+
+            Context = Context with
+            {
+                MinimumContextLength = overrides.Context?.MinimumContextLength ?? Context.MinimumContextLength,
+            },
+
+            Proactive = Proactive with
+            {
+                RequiresSettleConfirmation = proactive?.RequiresSettleConfirmation
+                                             ?? Proactive.RequiresSettleConfirmation,
+                RequireLatestMessageVisible = proactive?.RequireLatestMessageVisible
+                                              ?? Proactive.RequireLatestMessageVisible,
+            },
+
+            Rendering = Rendering with
+            {
+                CorrectionBarAnchorsAtCaret = overrides.Rendering?.CorrectionBarAnchorsAtCaret
+                                              ?? Rendering.CorrectionBarAnchorsAtCaret,
+            },
+
+            DraftReconcile = DraftReconcile with
+            {
+                NormalizeDraftForTypedAhead = overrides.DraftReconcile?.NormalizeForTypedAhead
+                                              ?? DraftReconcile.NormalizeDraftForTypedAhead,
+            },
+
+            Visibility = Visibility with
+            {
+                LatestMessagePolicy = overrides.Visibility?.LatestMessagePolicy ?? Visibility.LatestMessagePolicy,
+            },
+
+            TextExtraction = TextExtraction with
+            {
+                SkipExpensiveTextFallbacks = overrides.TextExtraction?.SkipExpensiveTextFallbacks
+                                             ?? TextExtraction.SkipExpensiveTextFallbacks,
+            },
+
+            Selection = Selection with
+            {
+                AxSelectionDropsBlankLines = selection?.AxSelectionDropsBlankLines
+                                             ?? Selection.AxSelectionDropsBlankLines,
+                PasteBlankLinesAsBlocks = selection?.PasteBlankLinesAsBlocks
+                                          ?? Selection.PasteBlankLinesAsBlocks,
+            },
+        };
+    }
 }
-
-/// <summary>
-/// Overlay drawing hints. Independent of app identity.
-/// </summary>
-public sealed record RenderingProfile
-{
-    /// <summary>
-    /// False unless a profile sets it.
-    /// </summary>
-    public bool CorrectionBarAnchorsAtCaret { get; init; }
-}
-
-/// <summary>
-/// Conditions the engine must observe before it speaks without a prompt.
-/// These are global defaults.
-/// </summary>
-public sealed record ProactiveProfile
-{
-    /// <summary>
-    /// Defaults to true like RequireLatestMessageVisible, so a profile that sets nothing keeps this
-    /// proactive guard on and must set it to false explicitly to drop it.
-    /// </summary>
-    public bool RequiresSettleConfirmation { get; init; } = true;
-
-    // Do not predict over the user's focused reply when the conversation's
-    // newest message is outside the viewport.
-    public bool RequireLatestMessageVisible { get; init; } = true;
-}
-
-/// <summary>
-/// Delivery-point draft cleanup.
-/// </summary>
-public sealed record DraftReconcileProfile
-{
-    /// <summary>
-    /// False unless set, so draft cleanup at delivery is an opt-in.
-    /// </summary>
-    public bool NormalizeDraftForTypedAhead { get; init; }
-}
-
-/// <summary>
-/// Product policy for which latest-message body the engine deliberately
-/// speaks. `LatestMessagePolicy` decides what the user hears.
-/// </summary>
-public sealed record VisibilityProfile
-{
-    /// <summary>
-    /// Has no initializer, so a profile that omits it gets the enum's zero value, whichever member
-    /// that is.
-    /// </summary>
-    public LatestMessageVisibilityPolicy LatestMessagePolicy { get; init; }
-}
-
-/// <summary>
-/// Only the listed fields override the engine's calibrated timing defaults,
-/// and `null` means "keep the calibrated value".
-/// </summary>
-public sealed record TimingOverrides(
-    System.TimeSpan? TypingQuiet = null,
-    System.TimeSpan? CorrectionIdleDelay = null,
-    System.TimeSpan? CorrectionHandoffDelay = null,
-    System.TimeSpan? CorrectionPreemptDelay = null,
-    int? MaximumStaleRenderRetries = null);
-
-/// <summary>
-/// Only the listed fields override the calibrated model topology.
-/// </summary>
-public sealed record LlmOverrides(
-    int? MaximumContextLength = null,
-    bool? MarkdownSurface = null,
-    PostProcessSteps? PostProcessing = null,
-    int? BatchProcessMaxCount = null,
-    bool? RestoreFixedImpressum = null,
-    PostProcessSteps? Remove = null);
-
-/// <summary>
-/// Replacement placeholder-detection rules for this target.
-/// </summary>
-public sealed record PlaceholderOverrides(IReadOnlyList<PlaceholderRule>? Rules = null);
-
-/// <summary>
-/// Only the listed fields override product policy.
-/// </summary>
-public sealed record ContextOverrides(int? MinimumContextLength = null);
