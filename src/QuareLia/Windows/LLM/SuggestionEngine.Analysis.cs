@@ -20,8 +20,8 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
 {
     private async Task<CompletionResult> AnalyzeCoreAsync(string text, string context, bool markdownSurface, CancellationToken token)
     {
-        // Only an explicit false blocks. A null bzu lets the analysis proceed.
-        if (bzu?.Invoke() == false)
+        // Only an explicit false blocks. A null canUseAI lets the analysis proceed.
+        if (canUseAI?.Invoke() == false)
         {
             DevelopmentDiagnostics.Skipped("suggestion.analyze", "entitlement_blocked");
             return CompletionResult.Empty;
@@ -63,12 +63,12 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         // This key uses whatever memory is ready at this moment. A hit here can therefore differ
         // from a later lookup that finishes in time for the request.
         string cacheKey = CacheKey(Ready(diacriticsLookup));
-        if (bzt && analysisCache.TryGetValue(cacheKey, out var cached))
+        if (cacheEnabled && analysisCache.TryGetValue(cacheKey, out var cached))
         {
             DevelopmentDiagnostics.Notice("suggestion.analyze", "cache_hit", $"fixes={cached.Corrections.Count}");
             // Checked at use: the web service must not be reachable from a surface
             // before the user has signed in and authorized it.
-            if (bzs != null && !await bzs.AuthorizeAsync(true, "correction")) return CompletionResult.NotQueried;
+            if (proxy != null && !await proxy.AuthorizeAsync(true, "correction")) return CompletionResult.NotQueried;
             return cached;
         }
 
@@ -77,7 +77,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
             DraftAbove: null, Language: language, UserName: userName);
         var masked = await MaskPiecesAsync("analyze", request, token);
         if (masked is not { } mask) return CompletionResult.Empty;
-        if (bzs is null) { LogNoProxy("analyze"); return CompletionResult.Empty; }
+        if (proxy is null) { LogNoProxy("analyze"); return CompletionResult.Empty; }
         // A lookup that has not finished by now is not waited for: the request
         // goes without memory.
         var memory = Ready(diacriticsLookup);
@@ -87,7 +87,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         // since the first key was built. The stored result then matches the request that produced
         // it.
         cacheKey = CacheKey(memory);
-        var reply = await bzs.SuggestAsync(WithMemory(mask.Item1, memory), token);
+        var reply = await proxy.SuggestAsync(WithMemory(mask.Item1, memory), token);
         if (reply is null) return CompletionResult.Empty;
         var clean = Clean(reply.Content, trimmed, mask.Item2, userName, markdownSurface, hiddenEmoji, textForLLM);
         // An empty cleaned reply counts as a rejection of that suggestion, not as an empty result.
@@ -119,12 +119,12 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
 
         // A reply that yields no fix is discarded explicitly.
         if (corrections.Count == 0)
-            bzs.DiscardNow(reply.SuggestionId, "client_rejected");
+            proxy.DiscardNow(reply.SuggestionId, "client_rejected");
 
         // The id is attached even to an empty result.
         result = result with { SuggestionId = reply.SuggestionId };
 
-        if (bzt) Store(analysisCache, cacheKey, result);
+        if (cacheEnabled) Store(analysisCache, cacheKey, result);
 
         DevelopmentDiagnostics.State(
             "suggestion.analyze", "ready",
@@ -140,18 +140,18 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         MaskPiecesAsync(string phase, SuggestionRequest pieces, CancellationToken token)
     {
         // With privacy disabled the request passes through unmasked, with nothing to restore.
-        if (bzx == PrivacyMode.Disabled)
+        if (privacyMode == PrivacyMode.Disabled)
             return (pieces, NothingToRestore);
-        if (bzr is FollowingPrivacyFilter following)
+        if (privacy is FollowingPrivacyFilter following)
             maskedMessages.Follow(following.ModelGeneration);
-        var mask = bzr is not null
-            ? await MaskRequestAsync(pieces, bzr, resolver, userName, token, maskedMessages)
+        var mask = privacy is not null
+            ? await MaskRequestAsync(pieces, privacy, resolver, userName, token, maskedMessages)
             : null;
         // Cancellation and failure both return null, but are logged at different levels.
         if (mask is null && token.IsCancellationRequested)
             DevelopmentDiagnostics.NoticeLine(phase + ": cancelled during the privacy pass — dropping");
         else if (mask is null)
-            DevelopmentDiagnostics.ErrorLine(bzr is null
+            DevelopmentDiagnostics.ErrorLine(privacy is null
                 ? phase + ": privacy gate unavailable — dropping (never send unmasked)"
                 : phase + ": privacy gate rejected request — dropping (never send unmasked)");
         return mask;
@@ -190,7 +190,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         MaskMemoryAsync(MemoryPayload memory,
             IReadOnlyDictionary<string, string> previous, CancellationToken token)
     {
-        if (bzr is null) return null;
+        if (privacy is null) return null;
         var first = resolver.FirstName;
         var last = resolver.LastName;
         var texts = memory.Maskable().Select(m =>
@@ -200,7 +200,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         // With no maskable text the memory goes unchanged and the existing restore map is returned
         // as is.
         if (texts.Count == 0) return (memory, previous);      // nothing pseudonymizable
-        if (bzr is FollowingPrivacyFilter makingMemory)
+        if (privacy is FollowingPrivacyFilter makingMemory)
             maskedMemory.Follow(makingMemory.ModelGeneration);
         MaskedMemoryCache.Entry entry;
         if (maskedMemory.TryGet(texts, out entry))
@@ -210,7 +210,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         else
         {
             var startedAt = maskedMemory.Epoch;
-            var result = await bzr.MaskAsync(texts, token);
+            var result = await privacy.MaskAsync(texts, token);
             // A field count that differs from the input breaks the one-to-one match between texts
             // and masked fields, so memory is dropped entirely rather than partly sent.
             if (result is null || result.Fields.Count != texts.Count)
@@ -218,7 +218,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
                 DebugLog.Privacy(() => "memory: privacy mask failed — the request goes without memory");
                 return null;
             }
-            if (bzr is FollowingPrivacyFilter madeMemory)
+            if (privacy is FollowingPrivacyFilter madeMemory)
                 maskedMemory.Follow(madeMemory.ModelGeneration);
             // The earlier mask is cached only if the pass was not cancelled. startedAt is taken
             // before the await, so the entry is tied to the cache epoch at the start of masking,

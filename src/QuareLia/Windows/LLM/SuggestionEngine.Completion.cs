@@ -27,7 +27,7 @@ internal sealed partial class SuggestionEngine
     {
         // Returns Empty without querying when the entitlement check reports false. A null delegate
         // does not block.
-        if (bzu?.Invoke() == false)
+        if (canUseAI?.Invoke() == false)
         {
             DevelopmentDiagnostics.Skipped("suggestion.complete", "entitlement_blocked");
             return CompletionResult.Empty;
@@ -173,7 +173,7 @@ internal sealed partial class SuggestionEngine
         contextString = ResolverFor(appId, browserHost).Resolve(contextString)?.Context ?? contextString;
         // The U+001E record separator joins the two parts so that different splits of similar
         // strings cannot produce the same identity.
-        string accountIdentity = cad + "\u001E" + userName;
+        string accountIdentity = accountId + "\u001E" + userName;
         // Memory and contacts are never used for public comments or for comment-section and
         // document website surfaces.
         bool memoryAllowed = isPublicComment is null
@@ -204,27 +204,27 @@ internal sealed partial class SuggestionEngine
             });
         string cacheKey = CacheKey(language, feature, isProactive ? text : draft, draftAbove,
             contextString, cacheSurface);
-        DiskCompletionCache? cacheBackend = isProactive ? bzw : bzv;
+        DiskCompletionCache? cacheBackend = isProactive ? proactiveDiskCache : diskCompletionCache;
         // Serve a remembered outcome instead of another server call.
-        if (bzt && !bypassCache
+        if (cacheEnabled && !bypassCache
             && completionCache.TryGetValue(cacheKey, out CompletionResult? cached))
         {
             DevelopmentDiagnostics.Notice(requestArea, "cache_hit", $"ghostChars={cached.Ghost.Length}");
             // A cache hit still counts against the plan. When authorization is refused, the cached
             // answer is withheld.
-            if (bzs is not null && !await bzs.AuthorizeAsync(true, feature))
+            if (proxy is not null && !await proxy.AuthorizeAsync(true, feature))
                 return CompletionResult.NotQueried;
             if (token.IsCancellationRequested) return CompletionResult.NotQueried;
             return cached;
         }
         // Then the disk cache — its hits survive restarts.
-        if (bzt && !bypassCache
+        if (cacheEnabled && !bypassCache
             && cacheBackend?.Get(cacheKey) is { } diskCached)
         {
             // A disk hit is promoted into the in-memory cache so the next lookup skips the disk.
             completionCache[cacheKey] = diskCached;
             DevelopmentDiagnostics.Notice(requestArea, "disk_cache_hit", $"ghostChars={diskCached.Ghost.Length}");
-            if (bzs is not null && !await bzs.AuthorizeAsync(true, feature))
+            if (proxy is not null && !await proxy.AuthorizeAsync(true, feature))
                 return CompletionResult.NotQueried;
             if (token.IsCancellationRequested) return CompletionResult.NotQueried;
             return diskCached;
@@ -257,7 +257,7 @@ internal sealed partial class SuggestionEngine
             WebsiteSurface: classifiedSurface);
 
         // Contacts ride beside the request and are masked with it.
-        Task<List<string>?>? contactsLookup = memoryAllowed && bzx != PrivacyMode.Disabled
+        Task<List<string>?>? contactsLookup = memoryAllowed && privacyMode != PrivacyMode.Disabled
             && ContactSource is { } contactSource
             ? contactSource()
             : null;
@@ -273,7 +273,7 @@ internal sealed partial class SuggestionEngine
         // With privacy enabled, memory is masked against the request's restore map, and the
         // combined map replaces the old one. If masking yields null, the request goes without
         // memory.
-        if (memory is not null && bzx != PrivacyMode.Disabled)
+        if (memory is not null && privacyMode != PrivacyMode.Disabled)
         {
             long memoryMaskStarted = Stopwatch.GetTimestamp();
             if (await MaskMemoryAsync(memory, prepared.Restore, token) is { } maskedMemory)
@@ -301,13 +301,13 @@ internal sealed partial class SuggestionEngine
         // is stored under both keys so either lookup hits.
         string retainedKey = CacheKey(language, feature, isProactive ? text : draft,
             draftAbove, contextString, cacheSurface);
-        if (bzs is null)
+        if (proxy is null)
         {
             LogNoProxy(isProactive ? "proactive" : "complete");
             return CompletionResult.NotQueried;
         }
         DebugLog.Benchmark(() => $"benchmark prepMs={DebugLog.Milliseconds(prepStarted)} memMs={memoryMs} maskMs={maskMs} memoryMaskMs={memoryMaskMs} contactsMs={contactsMs} contextChars={contextString.Length}");
-        var (reply, serverFailure) = await bzs.SuggestOutcomeAsync(prepared.Request, token);
+        var (reply, serverFailure) = await proxy.SuggestOutcomeAsync(prepared.Request, token);
         // The user kept typing while the server call was in flight: this draft is stale.
         if (token.IsCancellationRequested) return CompletionResult.NotQueried;
         string? resultSuggestionId = reply?.SuggestionId;
@@ -329,7 +329,7 @@ internal sealed partial class SuggestionEngine
         bool restatesDraft = !isProactive && cleaned.Length > 0
             && reply?.CompletionShape != "continuation"
             && (serverRestatement
-                || ResponseRestatesDraft(draft, cleaned, caa?.For(language)));
+                || ResponseRestatesDraft(draft, cleaned, wordDictionary?.For(language)));
         if (restatesDraft)
         {
             cleaned = SelectParagraph(draft, cleaned);
@@ -357,8 +357,8 @@ internal sealed partial class SuggestionEngine
             }
         }
         // A proactive suggestion with misspellings is sent once for correction.
-        if (cab && isProactive && cleaned.Length > 0
-            && HasSpellingErrors(bzz, cleaned, contextString, userName))
+        if (proactiveSpellCorrectionEnabled && isProactive && cleaned.Length > 0
+            && HasSpellingErrors(spellingOracle, cleaned, contextString, userName))
         {
             string misspelled = cleaned;
             DebugLog.Suggestions(() => $"proactive spell-check: misspellings detected in \"{misspelled}\", sending for correction");
@@ -372,8 +372,8 @@ internal sealed partial class SuggestionEngine
             if (token.IsCancellationRequested) return CompletionResult.NotQueried;
         }
         // The second variant is checked the same way.
-        if (cab && isProactive && alternateText.Length > 0
-            && HasSpellingErrors(bzz, alternateText, contextString, userName))
+        if (proactiveSpellCorrectionEnabled && isProactive && alternateText.Length > 0
+            && HasSpellingErrors(spellingOracle, alternateText, contextString, userName))
         {
             string misspelled = alternateText;
             DebugLog.Suggestions(() => $"proactive spell-check: misspellings in alternate \"{misspelled}\", sending for correction");
@@ -449,19 +449,19 @@ internal sealed partial class SuggestionEngine
             result = result with { RetryableServerFailure = serverFailure };
         }
         // Anything cleaned away before egress was not suggested; discard its reservation.
-        if (result.IsEmpty && !intentionalSkip) bzs.DiscardNow(resultSuggestionId, "client_rejected");
+        if (result.IsEmpty && !intentionalSkip) proxy.DiscardNow(resultSuggestionId, "client_rejected");
         // Plan limits gate proactive enrichments.
-        if (isProactive && !await bzs.AuthorizeAsync(false, feature))
+        if (isProactive && !await proxy.AuthorizeAsync(false, feature))
             result = result with { Alternates = null, AlternateTag = "" };
         if (token.IsCancellationRequested) return CompletionResult.NotQueried;
         // Only results without paragraph corrections are cached. An empty result is cached only
         // when the cleaner marked it as an intentional skip, so a rejected answer is asked for
         // again next time.
-        if (bzt && result.Corrections.Count == 0 && (!result.IsEmpty || intentionalSkip))
+        if (cacheEnabled && result.Corrections.Count == 0 && (!result.IsEmpty || intentionalSkip))
         {
             // Re-checked at store time: logging out while this call was in flight must
             // not cache its answer.
-            if (bzu?.Invoke() ?? true)
+            if (canUseAI?.Invoke() ?? true)
             {
                 Store(completionCache, cacheKey, result);
                 cacheBackend?.Set(cacheKey, result);

@@ -629,40 +629,40 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
 
     internal Task RecordEventAsync(string id, string eventName, string? reason = null)
     {
-        return bzs?.RecordEventAsync(id, eventName, reason) ?? Task.CompletedTask;
+        return proxy?.RecordEventAsync(id, eventName, reason) ?? Task.CompletedTask;
     }
 
     internal Task RecordAcceptedAsync(string type, int savedCharacters, string? suggestionId = null)
     {
-        return bzs?.RecordAcceptedAsync(type, savedCharacters, suggestionId) ?? Task.CompletedTask;
+        return proxy?.RecordAcceptedAsync(type, savedCharacters, suggestionId) ?? Task.CompletedTask;
     }
 
     internal void DiscardNow(string id, string reason)
     {
-        bzs?.DiscardNow(id, reason);
+        proxy?.DiscardNow(id, reason);
     }
 
     internal void SettleWithoutEvent(string id)
     {
-        bzs?.SettleWithoutEvent(id);
+        proxy?.SettleWithoutEvent(id);
     }
 
     internal async Task FlushUnreportedAsync()
     {
-        if (bzs is null)
+        if (proxy is null)
         {
             return;
         }
 
         // Waits for pending events only after the flush, so events it queues are included.
-        await bzs.FlushUnreported();
-        await bzs.PendingEvents;
+        await proxy.FlushUnreported();
+        await proxy.PendingEvents;
     }
 
     private CompletionResult Rejected(string id)
     {
         // Discards the suggestion as "client_rejected" and returns the empty result.
-        bzs?.DiscardNow(id, "client_rejected");
+        proxy?.DiscardNow(id, "client_rejected");
         return CompletionResult.Empty;
     }
 

@@ -28,18 +28,18 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         IWordDictionary? wordDictionary = null, Random? random = null,
         bool proactiveSpellCorrectionEnabled = false, string? accountId = null)
     {
-        bzr = privacy;
-        bzs = proxy;
-        bzt = cacheEnabled;
-        bzu = canUseAI;
-        bzv = diskCompletionCache;
-        bzw = proactiveDiskCache;
-        bzx = privacyMode;
-        bzy = identities;
-        bzz = spellingOracle;
-        caa = wordDictionary;
-        cab = proactiveSpellCorrectionEnabled;
-        cad = accountId;
+        this.privacy = privacy;
+        this.proxy = proxy;
+        this.cacheEnabled = cacheEnabled;
+        this.canUseAI = canUseAI;
+        this.diskCompletionCache = diskCompletionCache;
+        this.proactiveDiskCache = proactiveDiskCache;
+        this.privacyMode = privacyMode;
+        this.identities = identities;
+        this.spellingOracle = spellingOracle;
+        this.wordDictionary = wordDictionary;
+        this.proactiveSpellCorrectionEnabled = proactiveSpellCorrectionEnabled;
+        this.accountId = accountId;
         analysisCache = new Dictionary<string, CompletionResult>(StringComparer.Ordinal);
         rephraseCache = new Dictionary<string, CompletionResult>(StringComparer.Ordinal);
         completionCache = new Dictionary<string, CompletionResult>(StringComparer.Ordinal);
@@ -61,11 +61,11 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
 
     internal event Action<CapInfo>? CapChanged
     {
-        add { if (bzs is not null) bzs.CapChanged += value; }
-        remove { if (bzs is not null) bzs.CapChanged -= value; }
+        add { if (proxy is not null) proxy.CapChanged += value; }
+        remove { if (proxy is not null) proxy.CapChanged -= value; }
     }
 
-    internal void LiftCap() => bzs?.LiftCap();
+    internal void LiftCap() => proxy?.LiftCap();
 
     /// <summary>
     /// Assumes about 3.5 characters per token, rounded down and never below 1. For example, 70
@@ -207,8 +207,8 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
                        // Authorization runs while the call gate is held, so a quota check and the
                        // call it admits never interleave with another entry's. A refused authorization
                        // returns NotQueried rather than throwing.
-                       if (bzs is not null &&
-                           !await bzs.AuthorizeAsync(false, feature))
+                       if (proxy is not null &&
+                           !await proxy.AuthorizeAsync(false, feature))
                        {
                            return CompletionResult.NotQueried;
                        }
@@ -288,7 +288,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
     /// scope when there is one, else the base resolver.
     private UserResolver ResolverFor(string? appId, string? browserHost)
     {
-        var stored = bzy?.Handle(SignedInIdentityStore.Scope(appId, browserHost));
+        var stored = identities?.Handle(SignedInIdentityStore.Scope(appId, browserHost));
         // A stored signed-in identity for this app and host scope is added on top of the base
         // resolver and does not replace it.
         return stored is null ? resolver : resolver.Adding(new ai<string>(stored));
@@ -300,7 +300,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
     {
         // The entitlement predicate is checked again on the actor because the account can change
         // between queueing and running.
-        if (bzu?.Invoke() == false)
+        if (canUseAI?.Invoke() == false)
         {
             DevelopmentDiagnostics.Skipped("suggestion.rephrase", "entitlement_blocked", null);
             return CompletionResult.Empty;
@@ -373,13 +373,13 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         // the diacritics lookup. The key is rebuilt at the later step once memory may have
         // arrived, and stores go under that later key.
         var cacheKey = CacheKey(Ready(diacriticsLookup));
-        if (bzt && rephraseCache.TryGetValue(cacheKey, out var cached))
+        if (cacheEnabled && rephraseCache.TryGetValue(cacheKey, out var cached))
         {
             DevelopmentDiagnostics.Notice("suggestion.rephrase", "cache_hit",
                 $"mode={RephraseModes.WireValue(mode)} changes={cached.Corrections.Count}");
             // A cache hit still passes a second authorization, flagged as cached, so served
             // results stay counted against the plan.
-            if (bzs is not null && !await bzs.AuthorizeAsync(true, "rephrase"))
+            if (proxy is not null && !await proxy.AuthorizeAsync(true, "rephrase"))
             {
                 return CompletionResult.NotQueried;
             }
@@ -414,7 +414,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         {
             return CompletionResult.Empty;
         }
-        if (bzs is null)
+        if (proxy is null)
         {
             LogNoProxy("rephrase");
             return CompletionResult.Empty;
@@ -427,7 +427,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
             DebugLog.Suggestions(() => "rephrase: the person card was not read in time — no memory field");
         }
         cacheKey = CacheKey(memory);
-        var reply = await bzs.SuggestAsync(WithMemory(masked.Value.Item1, memory), token);
+        var reply = await proxy.SuggestAsync(WithMemory(masked.Value.Item1, memory), token);
         if (reply is null)
         {
             return CompletionResult.Empty;
@@ -455,7 +455,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
             var unchanged = new CompletionResult(
                 "", "", Array.Empty<WritingIssue>(), true, false, true,
                 null, "", "", reply.SuggestionId, null, false, null);
-            if (bzt)
+            if (cacheEnabled)
             {
                 Store(rephraseCache, cacheKey, unchanged);
             }
@@ -473,7 +473,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         var result = new CompletionResult(
             diff.Ghost, leading + cleaned, corrections, true, false, false,
             null, "", "", null, null, false, null) with { SuggestionId = reply.SuggestionId };
-        if (bzt)
+        if (cacheEnabled)
         {
             Store(rephraseCache, cacheKey, result);
         }

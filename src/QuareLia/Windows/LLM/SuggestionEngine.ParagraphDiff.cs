@@ -251,8 +251,8 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         disposed = true;
         // The reset is queued and not awaited, so Dispose returns without waiting for it.
         _ = ClearConversationHistory();
-        (bzr as IDisposable)?.Dispose();
-        bzs?.Dispose();
+        (privacy as IDisposable)?.Dispose();
+        proxy?.Dispose();
     }
 
     /// <summary>

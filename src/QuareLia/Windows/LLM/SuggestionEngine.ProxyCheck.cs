@@ -37,7 +37,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine
         CancellationToken token)
     {
         // With no proxy there is nothing to check against, so null means no repair.
-        if (bzs is null)
+        if (proxy is null)
             return null;
         // The reply is masked before it leaves the process; if masking yields nothing, no request
         // is sent.
@@ -52,7 +52,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine
             token);
         if (pieces is not { } masked)
             return null;
-        var redo = await bzs.SuggestAsync(masked.Item1, token);
+        var redo = await proxy.SuggestAsync(masked.Item1, token);
         if (redo is null)
             return null;
         // Masked values are restored first and the user token after, then outer whitespace is
