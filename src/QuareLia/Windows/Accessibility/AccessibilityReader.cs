@@ -83,9 +83,9 @@ internal sealed class AccessibilityReader : IDisposable
         string category = read.Category;
         string? parts = source.LastReadParts;
         string phase = fieldOnly ? "apply_read" : "context_read";
-        // The lambda captures timestamps and strings only. The format string and dbw calls run
+        // The lambda captures timestamps and strings only. The format string and ElapsedMilliseconds calls run
         // only when LastReadBenchmark is invoked, and each Read replaces the previous closure.
-        lastReadBenchmark = () => $"phase={phase} total_ms={dbw(started, ended)} capture_ms={dbw(started, captured)} provider_ms={dbw(captured, ended)} {parts ?? "parts=-"} result={category}";
+        lastReadBenchmark = () => $"phase={phase} total_ms={ElapsedMilliseconds(started, ended)} capture_ms={ElapsedMilliseconds(started, captured)} provider_ms={ElapsedMilliseconds(captured, ended)} {parts ?? "parts=-"} result={category}";
         return observation;
     }
 
@@ -415,5 +415,5 @@ internal sealed class AccessibilityReader : IDisposable
     }
 
     // The timings are formatted with InvariantCulture so benchmark lines read the same on every machine.
-    internal static string dbw(long from, long to) => Stopwatch.GetElapsedTime(from, to).TotalMilliseconds.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
+    internal static string ElapsedMilliseconds(long from, long to) => Stopwatch.GetElapsedTime(from, to).TotalMilliseconds.ToString("F2", System.Globalization.CultureInfo.InvariantCulture);
 }
