@@ -89,7 +89,7 @@ internal sealed partial class MemoryStore : IDisposable
                 ? null
                 : (knownPersons.TryGetValue((chat.Chat, MemoryText.Key(name)), out var person)
                     ? person
-                    : Locked(() => fgs.KnownPerson(MemoryText.Key(name), chat.Chat))) ?? -1;
+                    : Locked(() => store.KnownPerson(MemoryText.Key(name), chat.Chat))) ?? -1;
 
             var twins = conversations
                 .Where(c => c.IsGroup == false && c.Others.Count == 1 &&

@@ -544,9 +544,6 @@ internal sealed partial class MemoryStore : IDisposable
 
     private sealed partial class ChatView
     {
-        /// <summary>The store this view reads.</summary>
-        private MemoryStore fgs => store;
-
         /// <summary>
         /// The conditions that split an id list over statements, each an <c>AND column IN (…)</c>; one
         /// empty condition, every row, when <paramref name="wanted"/> is null.
