@@ -291,7 +291,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         var stored = identities?.Handle(SignedInIdentityStore.Scope(appId, browserHost));
         // A stored signed-in identity for this app and host scope is added on top of the base
         // resolver and does not replace it.
-        return stored is null ? resolver : resolver.Adding(new ai<string>(stored));
+        return stored is null ? resolver : resolver.Adding(new SingleItemList<string>(stored));
     }
 
     private async Task<CompletionResult> RephraseCoreAsync(
@@ -469,7 +469,7 @@ internal sealed partial class SuggestionEngine : ISuggestionEngine, IDisposable
         // offered as one replacement, so a changed rephrase is never left with no edit.
         IReadOnlyList<WritingIssue> corrections = diff.Corrections.Count != 0 || diff.Ghost.Length != 0
             ? diff.Corrections
-            : new ai<WritingIssue>(new WritingIssue(trimmed, cleaned, "rephrase", new TextRange(offset, trimmed.Length)));
+            : new SingleItemList<WritingIssue>(new WritingIssue(trimmed, cleaned, "rephrase", new TextRange(offset, trimmed.Length)));
         var result = new CompletionResult(
             diff.Ghost, leading + cleaned, corrections, true, false, false,
             null, "", "", null, null, false, null) with { SuggestionId = reply.SuggestionId };

@@ -3,7 +3,7 @@ using System.Collections;
 namespace QuareLia.Windows.LLM;
 
 /// A read-only list of exactly one item.
-internal sealed class ai<T>(T item) : IReadOnlyList<T>
+internal sealed class SingleItemList<T>(T item) : IReadOnlyList<T>
 {
     public T this[int index] => index == 0 ? item : throw new ArgumentOutOfRangeException(nameof(index));
 
