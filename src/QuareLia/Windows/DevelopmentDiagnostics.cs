@@ -7,7 +7,7 @@ using System.Text;
 
 namespace QuareLia.Windows;
 
-/// <summary>One normalized, local rolling diagnostics log. PII-100 / PRIVACY_PLAN.md: never a message
+/// <summary>One normalized, local rolling diagnostics log: never a message
 /// body, suggestion text, file contents, or credentials.</summary>
 internal static class DevelopmentDiagnostics
 {
