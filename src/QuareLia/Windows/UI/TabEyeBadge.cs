@@ -169,9 +169,9 @@ internal sealed class TabEyeBadge : FrameworkElement
             context.BeginFigure(new Point(rect.Left, middle), true, true);
             context.BezierTo(new Point(rect.Left + offset, top), new Point(rect.Right - offset, top), new Point(rect.Right, middle), true, false);
             context.BezierTo(new Point(rect.Right - offset, bottom), new Point(rect.Left + offset, bottom), new Point(rect.Left, middle), true, false);
-            geometry.Freeze();
-            return geometry;
         }
+        geometry.Freeze();
+        return geometry;
     }
 
     private static SolidColorBrush ColorBrush(Color color, double opacity)
