@@ -824,15 +824,15 @@ namespace Windows.Win32.Graphics.Imaging
             [Out, MarshalAs(UnmanagedType.LPArray, SizeParamIndex = 2)] byte[] pbBuffer
         );
 
-#pragma warning disable CA1416 // This call site is reachable on all platforms. 'IWICBitmap.Lock(WICRect, int, IWICBitmapLock)' is unsupported on: 'ios', 'maccatalyst', 'tvos'
+#pragma warning disable CA1416 // This call site is reachable on all platforms. 'IWICBitmap.Lock(ref WICRect, int, IWICBitmapLock)' is unsupported on: 'ios', 'maccatalyst', 'tvos'
         /// <summary>
         /// The flags select read and/or write access. Only one write lock is allowed at a time, so
         /// the returned lock must be released before locking again for writing.
         /// </summary>
-        public void Lock([In] WICRect rcLock, [In] int flags, [Out] out IWICBitmapLock ppILock);
+        public void Lock([In] ref WICRect rcLock, [In] int flags, [Out] out IWICBitmapLock ppILock);
         public void SetPalette([In] IWICPalette pIPalette);
         public void SetResolution([In] double dpiX, [In] double dpiY);
-#pragma warning restore CA1416 // This call site is reachable on all platforms. 'IWICBitmap.Lock(WICRect, int, IWICBitmapLock)' is unsupported on: 'ios', 'maccatalyst', 'tvos'
+#pragma warning restore CA1416 // This call site is reachable on all platforms. 'IWICBitmap.Lock(ref WICRect, int, IWICBitmapLock)' is unsupported on: 'ios', 'maccatalyst', 'tvos'
     }
 
 
