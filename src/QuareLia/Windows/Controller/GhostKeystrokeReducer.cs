@@ -147,8 +147,8 @@ public static class GhostKeystrokeReducer
         // Anchor and Original always grow by the typed characters, whether the ghost advanced,
         // cleared or was absent.
         ran = ran with { Anchor = ran.Anchor + characters, Original = ran.Original + characters };
-        // Ghost fully consumed by a match: the outcome was taken in full, which is what the fourth
-        // Step field reports. Example: Ghost "a", typed "a" leaves Ghost "" and the flag true.
+        // Ghost fully consumed by a match: the outcome was taken in full, which is what the third
+        // Step field (StreakReset) reports. Example: Ghost "a", typed "a" leaves Ghost "" and the flag true.
         bool cashs = advanced && ran.Ghost.Length == 0;
 
         return new(ran, extinguished, cashs, true,
